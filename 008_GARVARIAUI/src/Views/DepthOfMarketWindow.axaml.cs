@@ -1,0 +1,207 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace GARVARIA.UI.Views;
+
+public partial class DepthOfMarketWindow : Window
+{
+    /// <summary>Builds a ladder row (volume bar, size, price, sell/buy chevrons) and the live bid/ask strip.</summary>
+    private class DepthOfMarketTemplateBuilder
+    {
+        public static object BuildContent(IServiceProvider serviceProvider)
+        {
+            // When no root object provider or window is found, the rows still render but the sell
+            // and buy buttons get no click handlers.
+            var window = (serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as DepthOfMarketWindow;
+
+            // The ladder row and the quote strip share this grid's single cell. The IsLevelRow and
+            // IsLiveQuoteRow bindings decide which one shows, so an item with both true draws them
+            // on top of each other.
+            var root = new Grid();
+
+            // Ladder row
+            var rowBorder = new Border { Height = 20 };
+            rowBorder.Bind(Visual.IsVisibleProperty, new Binding("IsLevelRow"));
+            rowBorder.BorderThickness = new Thickness(0, 0, 0, 1);
+            // In this ARGB value the alpha is 0x22 (34/255, about 13%), which gives a faint black
+            // divider under each row.
+            rowBorder.BorderBrush = new ImmutableSolidColorBrush(0x22000000);
+            root.Children.Add(rowBorder);
+
+            // The three equal star columns give the volume, price and action areas one third of
+            // the row width each.
+            var rowGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*") };
+            rowBorder.Child = rowGrid;
+
+            var volumePanel = new Panel();
+            Grid.SetColumn(volumePanel, 0);
+            volumePanel.Bind(Panel.BackgroundProperty, new Binding("RowBackground"));
+            rowGrid.Children.Add(volumePanel);
+
+            // With an explicit Width, Left alignment anchors the bar to the left edge so it grows
+            // rightward instead of sitting centred.
+            var volumeBar = new Border { HorizontalAlignment = HorizontalAlignment.Left };
+            volumeBar.Bind(Layoutable.WidthProperty, new Binding("VolumeBarWidth"));
+            volumeBar.Bind(Border.BackgroundProperty, new Binding("VolumeBarBrush"));
+            // Panel children paint in the order they are added, so the bar goes in before the size
+            // text to keep the text on top.
+            volumePanel.Children.Add(volumeBar);
+
+            var volumeText = new TextBlock();
+            volumeText.Bind(TextBlock.TextProperty, new Binding("VolumeText"));
+            volumeText.HorizontalAlignment = HorizontalAlignment.Right;
+            volumeText.VerticalAlignment = VerticalAlignment.Center;
+            volumeText.Margin = new Thickness(0, 0, 8, 0);
+            volumeText.Foreground = new ImmutableSolidColorBrush(0xFF333333);
+            volumePanel.Children.Add(volumeText);
+
+            var pricePanel = new Panel();
+            Grid.SetColumn(pricePanel, 1);
+            pricePanel.Bind(Panel.BackgroundProperty, new Binding("RowBackground"));
+            rowGrid.Children.Add(pricePanel);
+
+            var priceText = new TextBlock();
+            priceText.Bind(TextBlock.TextProperty, new Binding("PriceText"));
+            priceText.HorizontalAlignment = HorizontalAlignment.Center;
+            priceText.VerticalAlignment = VerticalAlignment.Center;
+            priceText.Foreground = new ImmutableSolidColorBrush(0xFF222222);
+            pricePanel.Children.Add(priceText);
+
+            // Auto, star, Auto pins the sell chevron to the left edge and the buy chevron to the
+            // right, with the middle left empty.
+            var actionGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+            Grid.SetColumn(actionGrid, 2);
+            rowGrid.Children.Add(actionGrid);
+
+            var sellBorder = new Border();
+            Grid.SetColumn(sellBorder, 0);
+            sellBorder.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
+            actionGrid.Children.Add(sellBorder);
+
+            var sellButton = new Button();
+            sellButton.Classes.Add("DomChevron");
+            ToolTip.SetTip(sellButton, "Sell at this price");
+            // The shared click handlers can tell which level was clicked from the sender's Tag,
+            // which carries that row's Price.
+            sellButton.Bind(Control.TagProperty, new Binding("Price"));
+            if (window != null)
+                sellButton.Click += window.OnDomSellAtPrice;
+            sellButton.Content = new TextBlock
+            {
+                Text = "⌄",
+                FontSize = 12,
+                FontWeight = FontWeight.Bold,
+                Foreground = new ImmutableSolidColorBrush(0xFF7A8AA8)
+            };
+            sellBorder.Child = sellButton;
+
+            var buyButton = new Button();
+            Grid.SetColumn(buyButton, 2);
+            buyButton.Classes.Add("DomChevron");
+            ToolTip.SetTip(buyButton, "Buy at this price");
+            buyButton.Bind(Control.TagProperty, new Binding("Price"));
+            if (window != null)
+                buyButton.Click += window.OnDomBuyAtPrice;
+            buyButton.Content = new TextBlock
+            {
+                Text = "⌃",
+                FontSize = 12,
+                FontWeight = FontWeight.Bold,
+                Foreground = new ImmutableSolidColorBrush(0xFF7A8AA8)
+            };
+            actionGrid.Children.Add(buyButton);
+
+            // Live bid/ask strip
+            var quoteBorder = new Border { Height = 32 };
+            quoteBorder.Bind(Visual.IsVisibleProperty, new Binding("IsLiveQuoteRow"));
+            // Resource observables re-resolve from the border's place in the tree, so the strip
+            // follows theme changes.
+            quoteBorder.Bind(Border.BackgroundProperty, quoteBorder.GetResourceObservable("FormPriceBoxBgBrush"));
+            quoteBorder.Bind(Border.BorderBrushProperty, quoteBorder.GetResourceObservable("FormInputBorderBrush"));
+            quoteBorder.BorderThickness = new Thickness(0, 1, 0, 1);
+            quoteBorder.Padding = new Thickness(8, 0, 8, 0);
+            root.Children.Add(quoteBorder);
+
+            // Equal star columns around the Auto column keep the slash centred. The bid hugs it
+            // from the left and the ask from the right.
+            var quoteGrid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto,*"),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            quoteBorder.Child = quoteGrid;
+
+            var bidPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 5,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(bidPanel, 0);
+            quoteGrid.Children.Add(bidPanel);
+
+            var bidLabel = new TextBlock { Text = "BID", FontSize = 8, FontWeight = FontWeight.SemiBold };
+            bidLabel.Bind(TextBlock.ForegroundProperty, bidLabel.GetResourceObservable("SymbolDialogMutedTextBrush"));
+            bidLabel.VerticalAlignment = VerticalAlignment.Center;
+            bidPanel.Children.Add(bidLabel);
+
+            var bidText = new TextBlock();
+            bidText.Classes.Add("DomLiveBid");
+            bidText.Bind(TextBlock.TextProperty, new Binding("LiveBidText"));
+            bidText.FontSize = 14;
+            bidText.FontWeight = FontWeight.Bold;
+            // This local Foreground takes precedence over any style setter matched through the
+            // DomLiveBid class.
+            bidText.Foreground = new ImmutableSolidColorBrush(0xFF2F6FE0);
+            bidText.VerticalAlignment = VerticalAlignment.Center;
+            bidPanel.Children.Add(bidText);
+
+            var separator = new TextBlock
+            {
+                Text = "/",
+                Margin = new Thickness(10, 0, 10, 0),
+                FontSize = 14,
+                FontWeight = FontWeight.SemiBold
+            };
+            Grid.SetColumn(separator, 1);
+            separator.Bind(TextBlock.ForegroundProperty, separator.GetResourceObservable("SymbolDialogMutedTextBrush"));
+            separator.VerticalAlignment = VerticalAlignment.Center;
+            quoteGrid.Children.Add(separator);
+
+            var askPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 5,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(askPanel, 2);
+            quoteGrid.Children.Add(askPanel);
+
+            // The ask text comes before its label so the strip mirrors the bid side around the
+            // slash.
+            var askText = new TextBlock();
+            askText.Classes.Add("DomLiveAsk");
+            askText.Bind(TextBlock.TextProperty, new Binding("LiveAskText"));
+            askText.FontSize = 14;
+            askText.FontWeight = FontWeight.Bold;
+            askText.Foreground = new ImmutableSolidColorBrush(0xFFE03A3A);
+            askText.VerticalAlignment = VerticalAlignment.Center;
+            askPanel.Children.Add(askText);
+
+            var askLabel = new TextBlock { Text = "ASK", FontSize = 8, FontWeight = FontWeight.SemiBold };
+            askLabel.Bind(TextBlock.ForegroundProperty, askLabel.GetResourceObservable("SymbolDialogMutedTextBrush"));
+            askLabel.VerticalAlignment = VerticalAlignment.Center;
+            askPanel.Children.Add(askLabel);
+
+            return root;
+        }
+    }
+}
