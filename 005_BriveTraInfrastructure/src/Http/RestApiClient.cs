@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BriveTra.Core.Interfaces.Connections;
+using BriveTra.Core.Models.Common.Responses;
 using BriveTra.Infrastructure.Http.Configuration;
 using BriveTra.Infrastructure.Http.Handlers;
 using BriveTra.Infrastructure.Logging;
@@ -119,6 +120,40 @@ namespace BriveTra.Infrastructure.Http
             }, cancellationToken);
 
             return await _errorHandler.HandleResponseAsync<TResponse>(response, uri);
+        }
+
+        public async Task<ApiHttpResult<TResponse>> PostWithStatusAsync<TRequest, TResponse>(string endpoint, TRequest? requestBody, CancellationToken cancellationToken = default)
+        {
+            if (_disposed)
+            {
+                throw new ObjectDisposedException(nameof(RestApiClient));
+            }
+
+            var uri = BuildUri(endpoint);
+            if (_config.EnableLogging)
+            {
+                _errorHandler.LogRequest("POST", uri, requestBody);
+            }
+
+            using var response = await _retryHandler.ExecuteWithRetryAsync(async () =>
+            {
+                using var request = HttpRequestBuilder.Create()
+                    .Post(uri)
+                    .WithBody(requestBody)
+                    .Build();
+
+                _authHandler.ApplyAuthentication(request);
+                return await _httpClient.SendAsync(request, cancellationToken);
+            }, cancellationToken);
+
+            var content = await response.Content.ReadAsStringAsync(cancellationToken);
+            return new ApiHttpResult<TResponse>
+            {
+                IsSuccessStatusCode = response.IsSuccessStatusCode,
+                StatusCode = response.StatusCode,
+                RawContent = content,
+                Data = response.IsSuccessStatusCode ? JsonSerializer.Instance.Deserialize<TResponse>(content) : default
+            };
         }
 
         public async Task<TResponse?> PutAsync<TRequest, TResponse>(string endpoint, TRequest? requestBody, CancellationToken cancellationToken = default)

@@ -24,7 +24,7 @@ public sealed class MarginCalculator : IMarginCalculator
         // the symbol's own currency.
         if (refAskWithSpread > 0 && refBidWithSpread > 0)
         {
-            conversionRate = side == EnSideType.BUY ? refAskWithSpread : refBidWithSpread;
+            conversionRate = side == EnSideType.Buy ? refAskWithSpread : refBidWithSpread;
         }
 
         if (conversionRate <= 0)
@@ -33,7 +33,7 @@ public sealed class MarginCalculator : IMarginCalculator
         }
 
         // Calculate raw margin: fixed per lot for VOLUME, otherwise a percentage of the contract value
-        double margin = type == EnInitialMarginType.VOLUME ? (initialMargin * amount) : initialMargin / 100 * priceOpen * contractSize * amount;
+        double margin = type == EnInitialMarginType.Value ? (initialMargin * amount) : initialMargin / 100 * priceOpen * contractSize * amount;
 
         // Convert to account currency: multiply for CURRENCIES, divide for SYMBOLS.
         margin = symbolCalculationType == EnReferenceSymbolCalculationType.CURRENCIES ? margin * conversionRate : margin / conversionRate;

@@ -25,7 +25,7 @@ public sealed class ProfitCalculator : IProfitCalculator
         }
         
         // Use reference bid if side is BUY, reference ask if SELL
-        double referencePrice = side == EnSideType.BUY ? referenceSymbolBid : referenceSymbolAsk;
+        double referencePrice = side == EnSideType.Buy ? referenceSymbolBid : referenceSymbolAsk;
 
         if (referencePrice <= 0)
         {
@@ -51,19 +51,19 @@ public sealed class ProfitCalculator : IProfitCalculator
         
         // Calculate profit based on calculation type
         double profit;
-        if (calculationType == EnCalculationType.NORMAL)
+        if (calculationType == EnCalculationType.Direct)
         {
             // Normal: profit = (closePrice - openPrice) * contractSize * amount (for BUY)
             //         profit = (openPrice - closePrice) * contractSize * amount (for SELL)
-            double priceDifference = side == EnSideType.BUY 
+            double priceDifference = side == EnSideType.Buy 
                 ? (closePrice - openPrice) 
                 : (openPrice - closePrice);
             profit = amount * contractSize * priceDifference * conversionRate;
         }
-        else if (calculationType == EnCalculationType.INVERSE)
+        else if (calculationType == EnCalculationType.Indirect)
         {
             // Inverse: profit = (1/closePrice - 1/openPrice) * contractSize * amount
-            double priceDifference = side == EnSideType.BUY
+            double priceDifference = side == EnSideType.Buy
                 ? (1.0 / closePrice - 1.0 / openPrice)
                 : (1.0 / openPrice - 1.0 / closePrice);
             // For example a BUY of 1 lot, contract 1, open 50000, close 40000: (1/40000 − 1/50000)
@@ -101,11 +101,11 @@ public sealed class ProfitCalculator : IProfitCalculator
 
         switch (commissionType)
         {
-            case EnCommissionType.FREE:
+            case EnCommissionType.NoCommission:
                 commission = 0.0;
                 break;
 
-            case EnCommissionType.PERCENT:
+            case EnCommissionType.PercentOfTurnover:
                 // Contract value = amount × contractSize × closePrice
                 double contractValue = amount * contractSize * closePrice;
                 // Percent of the contract value
@@ -114,12 +114,12 @@ public sealed class ProfitCalculator : IProfitCalculator
                 commission = commissionInBase * ReferenceSymbolCalculation(referenceSymbolCalculationType, referencePrice);
                 break;
 
-            case EnCommissionType.CURRENCY:
+            case EnCommissionType.PerLot:
                 // Commission per lot (amount)
                 commission = amount * commissionValue;
                 break;
 
-            case EnCommissionType.COMMISSION_OPEN_RELATIVE:
+            case EnCommissionType.PerTrade:
                 // Commission is already in account currency per trade
                 commission = commissionValue;
                 break;

@@ -1,4 +1,3 @@
-using BriveTra.Core.Calculations;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Interfaces.Calculations;
 using BriveTra.Core.Interfaces.Repositories;
@@ -113,8 +112,8 @@ public sealed class PositionCalculator
             // PnL reference price based on position side:
             // Long position => use BID (you sell at bid to close)
             // Short position => use ASK (you buy at ask to close)
-            double pnlCurrentPrice = position.Side == EnSideType.Long ? bidWithSpread : askWithSpread;
-            double pnlRefPrice = position.Side == EnSideType.Long ? refBidWithSpread : refAskWithSpread;
+            double pnlCurrentPrice = position.Side == EnSideType.Buy ? bidWithSpread : askWithSpread;
+            double pnlRefPrice = position.Side == EnSideType.Buy ? refBidWithSpread : refAskWithSpread;
 
             // Calculate close commission
             double closeCommission = 0;
@@ -274,7 +273,7 @@ public sealed class PositionCalculator
             }
 
             // Determine current price based on position side
-            double currentPrice = position.Side == EnSideType.Long ? bid : ask;
+            double currentPrice = position.Side == EnSideType.Buy ? bid : ask;
 
             // Calculate profit/loss
             CalculatePositionProfitLoss(position, currentPrice, symbol, parameters, referenceSymbol, refParameters);

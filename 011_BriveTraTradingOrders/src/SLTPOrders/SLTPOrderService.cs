@@ -352,7 +352,7 @@ namespace BriveTra.Trading.Orders.SLTPOrders
             }
 
             // Placeholder above the price for a long, below it for a short.
-            double placeholderTakeProfit = position.Side == EnSideType.Long
+            double placeholderTakeProfit = position.Side == EnSideType.Buy
                 ? openPrice * 1.05
                 : openPrice * 0.95;
 

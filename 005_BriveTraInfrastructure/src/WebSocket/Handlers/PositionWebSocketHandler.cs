@@ -53,16 +53,16 @@ public sealed class PositionWebSocketHandler
             // unlisted types are ignored.
             switch (envelope.EventType)
             {
-                case EnEventType.PositionNew:
+                case EnEventType.NewPosition:
                     HandleNewPosition(envelope);
                     break;
-                case EnEventType.PositionUpdate:
+                case EnEventType.UpdatePosition:
                     HandleUpdatePosition(envelope);
                     break;
-                case EnEventType.PositionClose:
+                case EnEventType.ClosePosition:
                 // Close and cancel share one handler, and listeners see both as
                 // PositionEventType.Close.
-                case EnEventType.PositionCancel:
+                case EnEventType.DeletePosition:
                     HandleClosePosition(envelope);
                     break;
             }

@@ -3,9 +3,9 @@ using System.Runtime.Serialization;
 namespace BriveTra.Core.Enums;
 
 /// <summary>
-/// Order side enumeration
+/// Side of an order or position
 /// </summary>
-public enum EnOrderSide
+public enum EnSideType
 {
     /// <summary>
     /// Buy/Long position

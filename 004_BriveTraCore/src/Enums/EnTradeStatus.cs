@@ -1,0 +1,8 @@
+namespace BriveTra.Core.Enums;
+
+/// <summary>
+/// Carried by the server's models; no member is read by name.
+/// </summary>
+public enum EnTradeStatus
+{
+}
