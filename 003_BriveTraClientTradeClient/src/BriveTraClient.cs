@@ -1,5 +1,6 @@
 using BriveTra.Account.Authentication;
 using BriveTra.Account.Balance;
+using BriveTra.Account.DemoAccounts;
 using BriveTra.Account.Parameters;
 using BriveTra.Account.Profile;
 using BriveTra.Client.Facades;
@@ -163,7 +164,9 @@ namespace BriveTra.Client.TradeClient
             );
             _sltpOrderService = new SLTPOrderService(
                 _restApiClient,
-                _sltpOrderRepository
+                _sltpOrderRepository,
+                _positionRepository,
+                symbolRepository
             );
             _positionService = new PositionService(
                 _restApiClient,
@@ -206,13 +209,13 @@ namespace BriveTra.Client.TradeClient
 
             _positionHandler.PositionReceived += (sender, args) =>
             {
-                if (args.EventType == PositionEventType.Created || args.EventType == PositionEventType.Updated)
+                if (args.EventType == PositionEventType.New || args.EventType == PositionEventType.Update)
                 {
                     if (args.Position != null)
                     {
                         // Digits and margin are filled in only for Created events. An Updated
                         // event is stored as received, so it carries whatever the server sent.
-                        if (args.EventType == PositionEventType.Created)
+                        if (args.EventType == PositionEventType.New)
                         {
                             var symbol = symbolRepository.Get(args.Position.SymbolId);
                             if (symbol != null)
@@ -253,12 +256,12 @@ namespace BriveTra.Client.TradeClient
                         _positionRepository.AddOrUpdate(args.Position);
                         Session.EventHandler.OnPositionUpdated(args.Position);
                         Session.EventHandler.OnPositionChanged(
-                            args.EventType == PositionEventType.Created ? EnEventType.PositionCreated : EnEventType.PositionUpdated,
+                            args.EventType == PositionEventType.New ? EnEventType.NewPosition : EnEventType.UpdatePosition,
                             args.Position);
 
                         // Subscribing runs on a thread-pool task so the socket message handler is
                         // not blocked by the network call. Its failures are only logged.
-                        if (args.EventType == PositionEventType.Created)
+                        if (args.EventType == PositionEventType.New)
                         {
                             // Auto-subscribe to SignalR innerhalb eines Task.Run, um asynchrone Aufrufe zu ermöglichen
                             _ = Task.Run(async () =>
@@ -290,7 +293,7 @@ namespace BriveTra.Client.TradeClient
                         }
                     }
                 }
-                else if (args.EventType == PositionEventType.Closed)
+                else if (args.EventType == PositionEventType.Close)
                 {
                     // Handle position close - PositionEventArgs contains TicketId (PositionId)
                     if (args.PositionId.Value > 0)
@@ -312,7 +315,7 @@ namespace BriveTra.Client.TradeClient
                         if (_positionRepository.Remove(args.PositionId))
                         {
                             Session.EventHandler.OnPositionClosed(previous);
-                            Session.EventHandler.OnPositionChanged(EnEventType.PositionClosed, previous);
+                            Session.EventHandler.OnPositionChanged(EnEventType.ClosePosition, previous);
 
                             // Prüfe ob noch weitere Positionen für dieses Symbol offen sind und unsubscribe falls nötig
                             _ = Task.Run(() =>
@@ -361,18 +364,18 @@ namespace BriveTra.Client.TradeClient
 
             _orderHandler.MarketOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Created || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _marketOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnOrderExecuted(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Created ? EnEventType.MarketOrderCreated : EnEventType.MarketOrderUpdated,
+                            args.EventType == OrderEventType.New ? EnEventType.NewMarketOrder : EnEventType.UpdateMarketOrder,
                             args.Order);
                     }
                 }
-                else if (args.EventType == OrderEventType.ActivateFailed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -383,7 +386,7 @@ namespace BriveTra.Client.TradeClient
                         if (_marketOrderRepository.Remove(args.OrderId) && existing != null)
                         {
                             Session.EventHandler.OnOrderClosed(existing);
-                            Session.EventHandler.OnOrderChanged(EnEventType.MarketOrderClosed, existing);
+                            Session.EventHandler.OnOrderChanged(EnEventType.DeleteAcceptedMarketOrder, existing);
                         }
                     }
                 }
@@ -391,18 +394,18 @@ namespace BriveTra.Client.TradeClient
 
             _orderHandler.PendingOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Created || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _pendingOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnPendingOrderCreated(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Created ? EnEventType.PendingOrderCreated : EnEventType.PendingOrderUpdated,
+                            args.EventType == OrderEventType.New ? EnEventType.NewPendingOrder : EnEventType.UpdatePendingOrder,
                             pendingOrder: args.Order);
                     }
                 }
-                else if (args.EventType == OrderEventType.ActivateFailed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -412,7 +415,7 @@ namespace BriveTra.Client.TradeClient
                         if (_pendingOrderRepository.Remove(args.OrderId) && existing != null)
                         {
                             Session.EventHandler.OnPendingOrderCancelled(existing);
-                            Session.EventHandler.OnOrderChanged(EnEventType.PendingOrderCancelled, pendingOrder: existing);
+                            Session.EventHandler.OnOrderChanged(EnEventType.DeletePendingOrder, pendingOrder: existing);
                         }
                     }
                 }
@@ -420,18 +423,18 @@ namespace BriveTra.Client.TradeClient
 
             _orderHandler.SLTPOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Created || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _sltpOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnSLTPOrderUpdated(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Created ? EnEventType.SLTPOrderCreated : EnEventType.SLTPOrderUpdated,
+                            args.EventType == OrderEventType.New ? EnEventType.NewSLTPOrder : EnEventType.UpdateSLTPOrder,
                             sltpOrder: args.Order);
                     }
                 }
-                else if (args.EventType == OrderEventType.ActivateFailed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -441,7 +444,7 @@ namespace BriveTra.Client.TradeClient
                         if (_sltpOrderRepository.Remove(args.OrderId) && existing != null)
                         {
                             Session.EventHandler.OnSLTPOrderDeleted(existing);
-                            Session.EventHandler.OnOrderChanged(EnEventType.SLTPOrderDeleted, sltpOrder: existing);
+                            Session.EventHandler.OnOrderChanged(EnEventType.DeleteSLTPOrder, sltpOrder: existing);
                         }
                     }
                 }
@@ -449,12 +452,12 @@ namespace BriveTra.Client.TradeClient
 
             _alertHandler.AlertReceived += (sender, args) =>
             {
-                if (args.EventType == AlertEventType.Updated || args.EventType == AlertEventType.Received)
+                if (args.EventType == AlertEventType.Update || args.EventType == AlertEventType.New)
                 {
                     if (args.Alert != null)
                         alertService.OnAlertReceived(args.Alert);
                 }
-                else if (args.EventType == AlertEventType.Deleted)
+                else if (args.EventType == AlertEventType.Delete)
                 {
                     // Alert ids of zero or less are ignored on delete.
                     if (args.AlertId > 0)
@@ -465,7 +468,7 @@ namespace BriveTra.Client.TradeClient
             _mailHandler.MailReceived += (sender, args) =>
             {
                 // Only Received mail events are handled, and other mail event types are dropped.
-                if (args.EventType == MailEventType.Received && args.Mail != null)
+                if (args.EventType == MailEventType.New && args.Mail != null)
                 {
                     mailService.OnMailReceived(args.Mail);
                 }
@@ -488,7 +491,8 @@ namespace BriveTra.Client.TradeClient
                 accountService,
                 balanceService,
                 generalParametersService,
-                symbolParametersService
+                symbolParametersService,
+                new DemoAccountService(_restApiClient)
             );
             Notifications = new NotificationFacade(
                 alertService,
@@ -558,6 +562,7 @@ namespace BriveTra.Client.TradeClient
                 // The session, account facade and trading facade must all hold the same account id
                 // before data loads, because polling reads Session.AccountId.
                 Session.SetAuthenticatedInfo(username, selectedAccountId, clientId);
+                Session.SetServerInfo(loginResponse.CompanyName, _baseUrl, loginResponse.Client.FullName);
                 Account.SetCurrentAccountId(selectedAccountId);
                 Trading.SetAccountId(selectedAccountId);
 
@@ -944,6 +949,7 @@ namespace BriveTra.Client.TradeClient
                     Trading.GetAllSLTPOrdersAsync(cancellationToken),
                     accountSummaryTask
                 };
+                await Task.WhenAll(tradingTasks);
 
                 _logger.Info("Initial data loaded successfully");
             }
@@ -1199,8 +1205,8 @@ namespace BriveTra.Client.TradeClient
             _positionCalculator.UpdateAllPositions(
                 positions,
                 tick.SymbolId,
-                currentPrice: (double)tick.Bid,
-                currentAsk: (double)tick.Ask);
+                bid: (double)tick.Bid,
+                ask: (double)tick.Ask);
 
             var profitValues = positions.Select(position => new PositionProfitValue
             {
@@ -1383,7 +1389,7 @@ namespace BriveTra.Client.TradeClient
                     _positionRepository.AddOrUpdate(position);
                     Session.EventHandler.OnPositionUpdated(position);
                     Session.EventHandler.OnPositionChanged(
-                        hasPrevious ? EnEventType.PositionUpdated : EnEventType.PositionCreated,
+                        hasPrevious ? EnEventType.UpdatePosition : EnEventType.NewPosition,
                         position);
                 }
             }
@@ -1400,7 +1406,7 @@ namespace BriveTra.Client.TradeClient
                     if (_positionRepository.Remove(previous.Id))
                     {
                         Session.EventHandler.OnPositionClosed(previous);
-                        Session.EventHandler.OnPositionChanged(EnEventType.PositionClosed, previous);
+                        Session.EventHandler.OnPositionChanged(EnEventType.ClosePosition, previous);
                     }
                 }
             }
@@ -1420,7 +1426,7 @@ namespace BriveTra.Client.TradeClient
                     _marketOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnOrderExecuted(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.MarketOrderUpdated : EnEventType.MarketOrderCreated,
+                        hasPrevious ? EnEventType.UpdateMarketOrder : EnEventType.NewMarketOrder,
                         order);
                 }
             }
@@ -1432,7 +1438,7 @@ namespace BriveTra.Client.TradeClient
                     if (_marketOrderRepository.Remove(previous.Id))
                     {
                         Session.EventHandler.OnOrderClosed(previous);
-                        Session.EventHandler.OnOrderChanged(EnEventType.MarketOrderClosed, previous);
+                        Session.EventHandler.OnOrderChanged(EnEventType.DeleteAcceptedMarketOrder, previous);
                     }
                 }
             }
@@ -1452,7 +1458,7 @@ namespace BriveTra.Client.TradeClient
                     _pendingOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnPendingOrderCreated(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.PendingOrderUpdated : EnEventType.PendingOrderCreated,
+                        hasPrevious ? EnEventType.UpdatePendingOrder : EnEventType.NewPendingOrder,
                         pendingOrder: order);
                 }
             }
@@ -1464,7 +1470,7 @@ namespace BriveTra.Client.TradeClient
                     if (_pendingOrderRepository.Remove(previous.Id))
                     {
                         Session.EventHandler.OnPendingOrderCancelled(previous);
-                        Session.EventHandler.OnOrderChanged(EnEventType.PendingOrderCancelled, pendingOrder: previous);
+                        Session.EventHandler.OnOrderChanged(EnEventType.DeletePendingOrder, pendingOrder: previous);
                     }
                 }
             }
@@ -1484,7 +1490,7 @@ namespace BriveTra.Client.TradeClient
                     _sltpOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnSLTPOrderUpdated(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.SLTPOrderUpdated : EnEventType.SLTPOrderCreated,
+                        hasPrevious ? EnEventType.UpdateSLTPOrder : EnEventType.NewSLTPOrder,
                         sltpOrder: order);
                 }
             }
@@ -1496,7 +1502,7 @@ namespace BriveTra.Client.TradeClient
                     if (_sltpOrderRepository.Remove(previous.Id))
                     {
                         Session.EventHandler.OnSLTPOrderDeleted(previous);
-                        Session.EventHandler.OnOrderChanged(EnEventType.SLTPOrderDeleted, sltpOrder: previous);
+                        Session.EventHandler.OnOrderChanged(EnEventType.DeleteSLTPOrder, sltpOrder: previous);
                     }
                 }
             }

@@ -1,0 +1,23 @@
+using System.Collections.Concurrent;
+using BriveTra.Core.Models.Notifications.Alerts;
+
+namespace BriveTra.Notifications.Alerts
+{
+    /// <summary>
+    /// The account's alerts, by id.
+    /// </summary>
+    public sealed class AlertRepository
+    {
+        private readonly ConcurrentDictionary<ulong, Alert> _alerts = new();
+
+        public void AddOrUpdate(Alert alert) => _alerts[alert.Id] = alert;
+
+        public bool Remove(ulong alertId) => _alerts.TryRemove(alertId, out _);
+
+        public Alert? Get(ulong alertId) => _alerts.TryGetValue(alertId, out var alert) ? alert : null;
+
+        public IEnumerable<Alert> GetAll() => _alerts.Values.ToList();
+
+        public void Clear() => _alerts.Clear();
+    }
+}
