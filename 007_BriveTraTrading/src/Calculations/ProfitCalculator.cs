@@ -62,11 +62,11 @@ public sealed class ProfitCalculator : IProfitCalculator
         }
         else if (calculationType == EnCalculationType.Indirect)
         {
-            // Inverse: profit = (1/closePrice - 1/openPrice) * contractSize * amount
+            // Inverse: profit = (1/openPrice - 1/closePrice) * contractSize * amount (for BUY)
             double priceDifference = side == EnSideType.Buy
-                ? (1.0 / closePrice - 1.0 / openPrice)
-                : (1.0 / openPrice - 1.0 / closePrice);
-            // For example a BUY of 1 lot, contract 1, open 50000, close 40000: (1/40000 − 1/50000)
+                ? (1.0 / openPrice - 1.0 / closePrice)
+                : (1.0 / closePrice - 1.0 / openPrice);
+            // For example a BUY of 1 lot, contract 1, open 40000, close 50000: (1/40000 − 1/50000)
             // = 0.000005 before conversion.
             profit = amount * contractSize * priceDifference * conversionRate;
         }
@@ -233,8 +233,8 @@ public sealed class ProfitCalculator : IProfitCalculator
         // This rounds any fraction up in magnitude, not only midpoints: 1.23401 at 4 digits
         // becomes 1.2341.
         double rounded = scaled >= 0
-            ? Math.Ceiling(scaled)
-            : Math.Floor(scaled);
+            ? Math.Ceiling(Math.Round(scaled, 6))
+            : Math.Floor(Math.Round(scaled, 6));
 
         return rounded / pow;
     }
@@ -247,8 +247,8 @@ public sealed class ProfitCalculator : IProfitCalculator
 
         // Truncation: 0.00015 at 4 digits becomes 0.0001.
         double rounded = scaled >= 0
-            ? Math.Floor(scaled)
-            : Math.Ceiling(scaled);
+            ? Math.Floor(Math.Round(scaled, 6))
+            : Math.Ceiling(Math.Round(scaled, 6));
 
         return rounded / pow;
     }

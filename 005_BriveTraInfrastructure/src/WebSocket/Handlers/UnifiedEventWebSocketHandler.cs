@@ -302,8 +302,12 @@ namespace BriveTra.Infrastructure.WebSocket.Handlers
                 if (doc.RootElement.ValueKind == JsonValueKind.Object)
                 {
                     // Clone is required because the document is disposed when the using scope
-                    // ends; an uncloned element would point into released memory.
-                    payload = doc.RootElement.Clone();
+                    // ends; an uncloned element would point into released memory. The payload is
+                    // the envelope's value when it holds an object.
+                    payload = (doc.RootElement.TryGetProperty("value", out var value) || doc.RootElement.TryGetProperty("Value", out value))
+                              && value.ValueKind == JsonValueKind.Object
+                        ? value.Clone()
+                        : doc.RootElement.Clone();
                     return true;
                 }
             }
