@@ -684,8 +684,13 @@ namespace BriveTra.Client.TradeClient
             if (!Session.ClientId.HasValue)
                 throw new InvalidOperationException("ClientId is not available.");
 
+            var previousAccountId = Account.GetCurrentAccountId();
             Session.SwitchAccount(accountId);
             Account.SetCurrentAccountId(accountId);
+            Trading.SetAccountId(accountId);
+            // The event subscription is account-scoped on the server, so it moves with the account.
+            await TryUnsubscribeFromWebSocketAsync(previousAccountId, cancellationToken);
+            await SubscribeToWebSocketAsync(accountId, cancellationToken);
             await LoadInitialDataAsync(Session.ClientId.Value, accountId, cancellationToken);
             // If polling is already running, this call leaves it in place, and the next tick reads
             // the new account from the session.

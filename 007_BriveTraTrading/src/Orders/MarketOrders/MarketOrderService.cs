@@ -60,8 +60,9 @@ public sealed class MarketOrderService
             if (result != null)
             {
                 // The repository is touched only after the server confirms the close, so a failed
-                // or thrown call leaves the local position in place.
-                _repository.Remove(request!.PositionId);
+                // or thrown call leaves the local position in place; a partial close keeps it.
+                if (result.RemainingAmount <= 0)
+                    _repository.Remove(request!.PositionId);
                 _logger.Debug($"Closed market order position: {request?.PositionId}.");
                 return new ApiResponse<CloseMarketOrder> { Success = true, Data = result };
             }

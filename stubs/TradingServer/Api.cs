@@ -1,0 +1,328 @@
+// Stand-in for the broker's trading server: the REST endpoints under /api. Bodies are read case-insensitively
+// (PascalCase from the client), answers are bare JSON of the expected type; refusals are
+// {"errorCode","message"} with a 4xx status. Every handler runs under the engine's lock.
+using System.Text.Json;
+using BriveTra.Core.Models.Account.Authentication;
+using BriveTra.Core.Models.Account.Profile;
+using BriveTra.Core.Models.Common;
+using BriveTra.Core.Models.Market.MarketData;
+using BriveTra.Core.Models.Notifications;
+using BriveTra.Core.Models.Notifications.Alerts;
+using BriveTra.Core.Models.Notifications.Mails;
+using BriveTra.Core.Models.Trading.Orders;
+using BriveTra.Core.Models.ValueObject;
+
+namespace TradingServer;
+
+/// <summary>A body with every loosely used field; each endpoint reads the ones it needs.</summary>
+public sealed class Req
+{
+    public TicketId Id { get; set; }
+    public AccountId AccountId { get; set; }
+    public ClientId ClientId { get; set; }
+    public TicketId OrderId { get; set; }
+    public TicketId PositionId { get; set; }
+    public SymbolId SymbolId { get; set; }
+    public string? Name { get; set; }
+    public double Amount { get; set; }
+    public double? StopLoss { get; set; }
+    public double? TakeProfit { get; set; }
+    public string? Comment { get; set; }
+    public DateTime? From { get; set; }
+    public DateTime? To { get; set; }
+    public int Period { get; set; }
+    public int NumbersOfCandles { get; set; }
+    public string? RefreshToken { get; set; }
+    public string? Username { get; set; }
+    public string? Email { get; set; }
+    public string? Country { get; set; }
+    public string? Address { get; set; }
+    public string? Phone { get; set; }
+    public double Deposit { get; set; }
+}
+
+public static class Api
+{
+    private sealed record ErrorBody(string ErrorCode, string Message);
+
+    public sealed class Ctx(Session? session, JsonElement json, HttpContext http)
+    {
+        public Session S => session ?? throw new ApiError(401, "Unauthorized", "Login required.");
+        public UserRecord U => S.User;
+        public HttpContext Http => http;
+        public T Body<T>() => json.Deserialize<T>(Wire.Options) ?? throw new ApiError(400, "BadRequest", "A JSON body is required.");
+        public Req R => Body<Req>();
+    }
+
+    public static void Map(WebApplication app)
+    {
+        var engine = app.Services.GetRequiredService<TradingEngine>();
+        var sessions = app.Services.GetRequiredService<SessionStore>();
+        var market = app.Services.GetRequiredService<MarketSimulator>();
+        var seed = app.Services.GetRequiredService<SeedData>();
+
+        void On(string path, string[] verbs, Func<Ctx, object?> handler, bool anonymous = false)
+            => app.MapMethods(path, verbs, (HttpContext http) => Run(http, handler, anonymous, engine, sessions));
+        void Post(string path, Func<Ctx, object?> handler, bool anonymous = false) => On(path, ["POST"], handler, anonymous);
+        string[] put = ["PUT", "POST"], delete = ["DELETE", "POST"], get = ["GET", "POST"];
+
+        // --- login
+        Post("/api/Login/Login", c =>
+        {
+            var r = c.Body<LoginRequest>();
+            var s = sessions.Login(r.Username, r.Password)
+                    ?? throw new ApiError(401, "InvalidCredentials", "Wrong user name or password.");
+            var response = engine.LoginResponse(s, sessions.TokenMinutes);
+            s.User.LastLogin = DateTime.UtcNow;
+            return response;
+        }, anonymous: true);
+        Post("/api/Login/RefreshToken", c =>
+        {
+            var s = sessions.Refresh(c.R.RefreshToken)
+                    ?? throw new ApiError(401, "InvalidRefreshToken", "The refresh token is unknown or expired.");
+            return engine.LoginResponse(s, sessions.TokenMinutes);
+        }, anonymous: true);
+        Post("/api/Logout/Logout", c =>
+        {
+            sessions.Logout(c.S);
+            return true;
+        });
+
+        // --- accounts and client settings
+        Post("/api/Accounts/All", c => engine.Accounts(c.U));
+        Post("/api/Accounts/Account", c => engine.Own(c.U, new AccountId(c.R.Id.Value)).Info);
+        Post("/api/Accounts/History", c =>
+        {
+            var r = c.R;
+            return engine.History(c.U, r.AccountId, r.From, r.To);
+        });
+        Post("/api/Accounts/AccountDetails", c => engine.Details(c.U));
+        Post("/api/Accounts/Summary", c =>
+        {
+            var r = c.R;
+            return engine.Summary(engine.Own(c.U, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value)));
+        });
+        Post("/api/Clients/SymbolsParameters", c => c.U.SymbolParameters);
+        Post("/api/Clients/GeneralParameters", c => c.U.General);
+        Post("/api/Clients/ChangePassword", c => engine.ChangePassword(c.U, c.Body<ChangePasswordRequest>()));
+        Post("/api/Clients/ResetPassword", c =>
+        {
+            var r = c.R;
+            return engine.ResetPassword(r.Username, r.Email);
+        }, anonymous: true);
+        Post("/api/DemoAccounts/CreateWithoutUsername", c =>
+        {
+            var r = c.R;
+            return engine.CreateDemo(r.Name, r.Email, r.Deposit);
+        }, anonymous: true);
+
+        // --- symbols and candles
+        Post("/api/Symbols/All", _ => market.Definitions.Select(market.Snapshot).ToList());
+        Post("/api/Symbols/SymbolById", c =>
+            market.GetSymbol(c.R.Id is { IsValid: true } id ? new SymbolId(id.Value) : c.R.SymbolId) is { } s ? market.Snapshot(s) : null);
+        Post("/api/Symbols/SymbolByName", c => market.GetSymbol(c.R.Name) is { } s ? market.Snapshot(s) : null);
+        On("/api/SymbolsGroup/All", get, _ => market.Groups);
+        Post("/api/Candles/ChartHistory", c =>
+        {
+            var r = c.R;
+            var symbol = market.GetSymbol(r.SymbolId) ?? throw new ApiError(404, "SymbolNotFound", $"Symbol {r.SymbolId} not found.");
+            var period = Math.Max(1, r.Period);
+            var to = r.To is { } t && t != default ? t : DateTime.UtcNow;
+            var from = r.From is { } f && f != default ? f : Wire.Utc(to).AddMinutes(-500.0 * period);
+            return market.Candles(symbol.Id, period, MarketSimulator.Minute(from) / period, MarketSimulator.Minute(to) / period);
+        });
+        Post("/api/Candles/Last", c =>
+        {
+            var r = c.R;
+            var symbol = market.GetSymbol(r.SymbolId) ?? throw new ApiError(404, "SymbolNotFound", $"Symbol {r.SymbolId} not found.");
+            var period = Math.Max(1, r.Period);
+            var count = r.NumbersOfCandles > 0 ? r.NumbersOfCandles : 100;
+            var now = MarketSimulator.Minute(DateTime.UtcNow) / period;
+            return market.Candles(symbol.Id, period, now - count + 1, now);
+        });
+
+        // --- positions and market orders
+        Post("/api/Positions/All", c => engine.Positions(c.U, c.R.AccountId));
+        Post("/api/Positions/Position", c =>
+        {
+            var r = c.R;
+            var id = r.OrderId.IsValid ? r.OrderId : r.PositionId.IsValid ? r.PositionId : r.Id;
+            return engine.OwnPosition(c.U, id).Item2;
+        });
+        Post("/api/MarketOrders/All", c => engine.MarketOrders(c.U, c.R.AccountId));
+        Post("/api/MarketOrders/Order", c =>
+        {
+            var r = c.R;
+            return engine.MarketOrder(c.U, r.Id.IsValid ? r.Id : r.OrderId);
+        });
+        Post("/api/MarketOrders/New", c => engine.NewMarketOrder(c.U, c.Body<NewMarketOrderRequest>()));
+        Post("/api/MarketOrders/Close", c =>
+        {
+            var r = c.R;
+            if (r.PositionId.IsValid)
+                return engine.CloseMarketOrder(c.U, r.AccountId, r.PositionId, r.Amount, r.Comment);
+            if (!r.OrderId.IsValid)
+                throw new ApiError(400, "BadRequest", "PositionId or OrderId is required.");
+            engine.CloseMarketOrder(c.U, default, r.OrderId, 0, r.Comment);
+            return true;
+        });
+        Post("/api/MarketOrders/CloseByHedge", c => engine.CloseByHedge(c.U, c.Body<CloseMarketOrdersByHedgeRequest>()));
+        Post("/api/MarketOrders/Accept", _ => true);
+        Post("/api/MarketOrders/Reject", _ => true);
+        Post("/api/Batch/CloseAllMarketOrders", c => engine.CloseAll(c.U, c.R.AccountId));
+        Post("/api/Batch/CloseAllMarketOrdersByHedge", c => engine.CloseAllByHedge(c.U, c.R.AccountId));
+        Post("/api/Batch/DeleteAllPendingOrders", c => engine.DeleteAllPending(c.U, c.R.AccountId));
+        Post("/api/Batch/DeleteAllSLTPOrders", c => engine.DeleteAllSlTp(c.U, c.R.AccountId));
+
+        // --- pending orders
+        Post("/api/PendingOrders/All", c => engine.PendingOrders(c.U, c.R.AccountId));
+        Post("/api/PendingOrders/Order", c => engine.PendingOrder(c.U, c.R.Id));
+        Post("/api/PendingOrders/New", c => engine.NewPending(c.U, c.Body<NewPendingOrderRequest>()));
+        On("/api/PendingOrders/Update", put, c => engine.UpdatePending(c.U, c.Body<UpdatePendingOrderRequest>()));
+        On("/api/PendingOrders/Delete", delete, c => engine.DeletePending(c.U, c.R.Id));
+
+        // --- SL/TP orders
+        Post("/api/SLTPOrders/All", c =>
+        {
+            var r = c.R;
+            return engine.SlTpOrders(c.U, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value));
+        });
+        Post("/api/SLTPOrders/Order", c => engine.SlTpOrder(c.U, c.R.Id));
+        Post("/api/SLTPOrders/New", c =>
+        {
+            var r = c.R;
+            if (r.PositionId.IsValid)
+                return engine.NewSlTp(c.U, r.AccountId, r.PositionId, r.Amount, r.StopLoss, r.TakeProfit);
+            if (!r.OrderId.IsValid)
+                throw new ApiError(400, "BadRequest", "PositionId or OrderId is required.");
+            return engine.SetPositionSlTp(c.U, r.OrderId, r.StopLoss, r.TakeProfit);
+        });
+        On("/api/SLTPOrders/Update", put, c => engine.UpdateSlTp(c.U, c.Body<UpdateSLTPOrderRequest>()));
+        On("/api/SLTPOrders/Delete", delete, c => engine.DeleteSlTp(c.U, c.R.Id));
+
+        // --- events socket subscription
+        Post("/api/WebSocket/Subscribe", c => engine.Subscribe(c.S, c.R.AccountId));
+        On("/api/WebSocket/Unsubscribe", get, c =>
+        {
+            var q = c.Http.Request.Query["accountId"].ToString();
+            return engine.Unsubscribe(c.S, ulong.TryParse(q, out var id) ? new AccountId(id) : c.R.AccountId);
+        });
+
+        // --- alerts, mails, news, time
+        Post("/api/Alerts/All", c => engine.Alerts(c.U, c.R.AccountId));
+        Post("/api/Alerts/Alert", c => engine.Alert(c.U, c.R.Id.Value));
+        Post("/api/Alerts/New", c => engine.NewAlert(c.U, c.Body<NewAlertRequest>()));
+        On("/api/Alerts/Update", put, c => engine.UpdateAlert(c.U, c.Body<UpdateAlertRequest>()));
+        On("/api/Alerts/Delete", delete, c => engine.DeleteAlert(c.U, c.R.Id.Value));
+        Post("/api/Mails/SendToUsername", c => engine.SendMail(c.U, c.Body<SendMailRequest>()));
+        Post("/api/Mails/SendToDepartment", _ => true);
+        Post("/api/Mails/All", c => engine.Mails(c.U));
+        Post("/api/Mails/Mail", c => engine.ReadMail(c.U, c.R.Id.Value));
+        On("/api/Mails/Delete", delete, c => engine.DeleteMail(c.U, c.R.Id.Value));
+        On("/api/News/All", get, _ => seed.News.OrderByDescending(n => n.DateTime).ToList());
+        On("/api/ServerTime", get, _ => new ServerTimeModel
+        {
+            ServerUtc = DateTime.UtcNow,
+            ServerLocal = DateTime.Now,
+            UnixEpochMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            TimeZone = TimeZoneInfo.Local.Id
+        }, anonymous: true);
+
+        // --- market data over REST (the hub is the live path)
+        Post("/api/MarketData/SubscribeSymbols", c => MarketData(c.S, c.Body<SubscribeSymbolsRequest>().SymbolIds, market, true));
+        Post("/api/MarketData/UnsubscribeSymbols", c => MarketData(c.S, c.Body<UnsubscribeSymbolsRequest>().SymbolIds, market, false));
+        On("/api/MarketData/ConnectionInfo", get, c =>
+        {
+            lock (c.S.Symbols)
+                return new MarketDataConnectionInfo
+                {
+                    UserId = c.U.UserName,
+                    Subscriptions = c.S.Symbols.Select(v => new SymbolId(v)).ToList(),
+                    IsConnected = true
+                };
+        });
+    }
+
+    private static SubscribtionResponse MarketData(Session s, List<SymbolId> ids, MarketSimulator market, bool add)
+    {
+        var known = ids.Where(i => market.GetSymbol(i) != null).Distinct().ToList();
+        lock (s.Symbols)
+        {
+            if (add)
+                s.Symbols.UnionWith(known.Select(k => k.Value));
+            else
+                s.Symbols.ExceptWith(known.Select(k => k.Value));
+        }
+        return new SubscribtionResponse
+        {
+            Success = known.Count == ids.Distinct().Count(),
+            Message = add ? "Subscribed" : "Unsubscribed",
+            SymbolIds = known
+        };
+    }
+
+    private static async Task Run(HttpContext http, Func<Ctx, object?> handler, bool anonymous, TradingEngine engine,
+        SessionStore sessions)
+    {
+        Session? session = null;
+        if (!anonymous)
+        {
+            session = sessions.Validate(http.Request.Headers.Authorization.ToString());
+            if (session == null)
+            {
+                await Write(http, 401, new ErrorBody("Unauthorized", "Missing, invalid or expired token."));
+                return;
+            }
+        }
+
+        JsonElement json;
+        try
+        {
+            using var reader = new StreamReader(http.Request.Body);
+            var text = await reader.ReadToEndAsync();
+            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text);
+            json = doc.RootElement.Clone();
+        }
+        catch (JsonException e)
+        {
+            await Write(http, 400, new ErrorBody("BadRequest", "Invalid JSON: " + e.Message));
+            return;
+        }
+
+        int status;
+        object body;
+        try
+        {
+            lock (engine.Gate)
+            {
+                var result = handler(new Ctx(session, json, http));
+                status = result == null ? 404 : 200;
+                body = result ?? new ErrorBody("NotFound", "Not found.");
+                // Serialized under the lock: the result may be live engine state.
+                body = JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), Wire.Options);
+            }
+        }
+        catch (ApiError e)
+        {
+            (status, body) = (e.Status, new ErrorBody(e.Code, e.Message));
+        }
+        catch (Exception e) when (e is JsonException or BriveTra.Core.Exceptions.ValidationException or ArgumentException or FormatException)
+        {
+            (status, body) = (400, new ErrorBody("BadRequest", e.Message));
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine($"{http.Request.Path}: {e}");
+            (status, body) = (500, new ErrorBody("ServerError", e.Message));
+        }
+        await Write(http, status, body);
+    }
+
+    private static async Task Write(HttpContext http, int status, object body)
+    {
+        http.Response.StatusCode = status;
+        http.Response.ContentType = "application/json; charset=utf-8";
+        var bytes = body as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), Wire.Options);
+        await http.Response.Body.WriteAsync(bytes);
+    }
+}
