@@ -1,4 +1,5 @@
 using BriveTra.Account.Authentication;
+using BriveTra.Account.DemoAccounts;
 using BriveTra.Client.Session;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
@@ -97,6 +98,23 @@ public sealed class ClientJobTests(StandInServerFixture server) : ClientTestBase
 
         var history = await client.Account.GetAccountHistoryAsync(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
         Assert.Equal(2, history.Count(h => h.Type == EnHistoryType.Close && (h.OpenTicket == ticket.Value || h.Ticket == ticket.Value)));
+    }
+
+    [Fact]
+    public async Task ReversePosition_ClosesItAndOpensTheOppositeSide()
+    {
+        Server.Market.SetQuote(EurUsd, 1.10000, 1.10010);
+        var client = await LoginAsync();
+        var buy = await OpenAsync(client, EnSideType.Buy, 0.7);
+
+        var reversed = await client.Trading.ReversePositionAsync(buy);
+
+        Assert.True(reversed.Success, reversed.Message);
+        var positions = Server.Engine.GetPositions(client.Session.AccountId!.Value);
+        Assert.DoesNotContain(positions, p => p.Id == buy);
+        var sell = Assert.Single(positions, p => p.Id == reversed.Data.Id);
+        Assert.Equal(EnSideType.Sell, sell.Side);
+        Assert.Equal(0.7, sell.Amount, 6);
     }
 
     [Fact]
@@ -229,6 +247,22 @@ public sealed class ClientJobTests(StandInServerFixture server) : ClientTestBase
         var ticket = await OpenAsync(client, EnSideType.Buy, 1);
         Assert.Contains(Server.Engine.GetPositions(other), p => p.Id == ticket);
         Assert.Contains((await client.Trading.GetAllPositionsAsync()).Data!, p => p.Id == ticket);
+    }
+
+    [Fact]
+    public async Task DemoAccount_Created_CanLogIn()
+    {
+        var client = ClientBuilder.Create(Server.BaseUrl, "").Build();
+        var created = await client.Account.CreateDemoAccountAsync(new DemoAccountRequest
+        {
+            Name = "Ada", Country = "UK", Address = "1 Loop Rd", Deposit = 5000, Email = "ada@example.com", Phone = "123"
+        });
+        client.Dispose();
+
+        Assert.NotNull(created);
+        var demo = await LoginAsync(created.UserName, created.Password);
+        Assert.Equal(created.AccountID, demo.Session.AccountId);
+        Assert.Equal(5000, demo.Account.GetAccountBalance(0, 0, 0, 0).Balance);
     }
 
     [Fact]
