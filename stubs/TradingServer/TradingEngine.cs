@@ -314,7 +314,7 @@ public sealed class TradingEngine
     private double Gross(Symbol s, EnSideType side, double open, double close, double amount)
     {
         double diff = s.CalculationType == EnCalculationType.Indirect
-            ? (side == EnSideType.Buy ? 1 / close - 1 / open : 1 / open - 1 / close)
+            ? (side == EnSideType.Buy ? 1 / open - 1 / close : 1 / close - 1 / open)
             : (side == EnSideType.Buy ? close - open : open - close);
         return ToUsd(s, diff * s.ContractSize * amount, side);
     }
