@@ -167,8 +167,6 @@ public static class Api
             return true;
         });
         Post("/api/MarketOrders/CloseByHedge", c => engine.CloseByHedge(c.U, c.Body<CloseMarketOrdersByHedgeRequest>()));
-        Post("/api/MarketOrders/Accept", _ => true);
-        Post("/api/MarketOrders/Reject", _ => true);
         Post("/api/Batch/CloseAllMarketOrders", c => engine.CloseAll(c.U, c.R.AccountId));
         Post("/api/Batch/CloseAllMarketOrdersByHedge", c => engine.CloseAllByHedge(c.U, c.R.AccountId));
         Post("/api/Batch/DeleteAllPendingOrders", c => engine.DeleteAllPending(c.U, c.R.AccountId));
@@ -215,7 +213,6 @@ public static class Api
         On("/api/Alerts/Update", put, c => engine.UpdateAlert(c.U, c.Body<UpdateAlertRequest>()));
         On("/api/Alerts/Delete", delete, c => engine.DeleteAlert(c.U, c.R.Id.Value));
         Post("/api/Mails/SendToUsername", c => engine.SendMail(c.U, c.Body<SendMailRequest>()));
-        Post("/api/Mails/SendToDepartment", _ => true);
         Post("/api/Mails/All", c => engine.Mails(c.U));
         Post("/api/Mails/Mail", c => engine.ReadMail(c.U, c.R.Id.Value));
         On("/api/Mails/Delete", delete, c => engine.DeleteMail(c.U, c.R.Id.Value));
@@ -227,38 +224,6 @@ public static class Api
             UnixEpochMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             TimeZone = TimeZoneInfo.Local.Id
         }, anonymous: true);
-
-        // --- market data over REST (the hub is the live path)
-        Post("/api/MarketData/SubscribeSymbols", c => MarketData(c.S, c.Body<SubscribeSymbolsRequest>().SymbolIds, market, true));
-        Post("/api/MarketData/UnsubscribeSymbols", c => MarketData(c.S, c.Body<UnsubscribeSymbolsRequest>().SymbolIds, market, false));
-        On("/api/MarketData/ConnectionInfo", get, c =>
-        {
-            lock (c.S.Symbols)
-                return new MarketDataConnectionInfo
-                {
-                    UserId = c.U.UserName,
-                    Subscriptions = c.S.Symbols.Select(v => new SymbolId(v)).ToList(),
-                    IsConnected = true
-                };
-        });
-    }
-
-    private static SubscribtionResponse MarketData(Session s, List<SymbolId> ids, MarketSimulator market, bool add)
-    {
-        var known = ids.Where(i => market.GetSymbol(i) != null).Distinct().ToList();
-        lock (s.Symbols)
-        {
-            if (add)
-                s.Symbols.UnionWith(known.Select(k => k.Value));
-            else
-                s.Symbols.ExceptWith(known.Select(k => k.Value));
-        }
-        return new SubscribtionResponse
-        {
-            Success = known.Count == ids.Distinct().Count(),
-            Message = add ? "Subscribed" : "Unsubscribed",
-            SymbolIds = known
-        };
     }
 
     private static async Task Run(HttpContext http, Func<Ctx, object?> handler, bool anonymous, TradingEngine engine,

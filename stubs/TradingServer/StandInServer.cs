@@ -198,8 +198,6 @@ public sealed class Session
     public bool Closed { get; set; }
     /// <summary>Accounts subscribed through /api/WebSocket/Subscribe (guarded by the engine gate).</summary>
     public HashSet<ulong> Accounts { get; } = [];
-    /// <summary>Symbols subscribed through the hub or /api/MarketData (lock the set itself).</summary>
-    public HashSet<ulong> Symbols { get; } = [];
 }
 
 /// <summary>Opaque random tokens kept in a table: access token → session, refresh token → session.</summary>

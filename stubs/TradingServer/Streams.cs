@@ -130,7 +130,6 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
             Context.Abort();
             return Task.CompletedTask;
         }
-        Context.Items["session"] = session;
         return base.OnConnectedAsync();
     }
 
@@ -140,9 +139,6 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
         var known = ids.Where(i => market.GetSymbol(i) != null).ToList();
         foreach (var id in known)
             await Groups.AddToGroupAsync(Context.ConnectionId, Group(id));
-        if (Context.Items["session"] is Session s)
-            lock (s.Symbols)
-                s.Symbols.UnionWith(known.Select(k => k.Value));
         // Send the current prices at once, so a subscriber has quotes even when the walk is off.
         var quotes = known.Select(market.GetQuote).OfType<MarketSimulator.Quote>().Select(TickBroadcaster.ToTick).ToList();
         if (quotes.Count > 0)
@@ -156,9 +152,6 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
         var known = ids.Where(i => market.GetSymbol(i) != null).ToList();
         foreach (var id in known)
             await Groups.RemoveFromGroupAsync(Context.ConnectionId, Group(id));
-        if (Context.Items["session"] is Session s)
-            lock (s.Symbols)
-                s.Symbols.ExceptWith(known.Select(k => k.Value));
         return Response(ids, known, "Unsubscribed");
     }
 

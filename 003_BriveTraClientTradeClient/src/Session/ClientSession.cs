@@ -27,17 +27,10 @@ namespace BriveTra.Client.Session
         public DateTime LastActivity { get; private set; }
         public string? LastError { get; private set; }
 
-        public event EventHandler<SessionState>? StateChanged;
-
         public void SetState(SessionState state)
         {
             lock (_lock)
-            {
-                if (State == state)
-                    return;
                 State = state;
-            }
-            StateChanged?.Invoke(this, state);
         }
 
         public void StartAuthenticating()

@@ -108,7 +108,14 @@ namespace BriveTra.Infrastructure.Http
                 _errorHandler.LogRequest("POST", uri, requestBody);
             }
 
-            using var response = await _retryHandler.ExecuteWithRetryAsync(async () =>
+            using var response = await SendPostAsync(uri, requestBody, cancellationToken);
+
+            return await _errorHandler.HandleResponseAsync<TResponse>(response, uri);
+        }
+
+        private Task<HttpResponseMessage> SendPostAsync<TRequest>(string uri, TRequest? requestBody, CancellationToken cancellationToken)
+        {
+            return _retryHandler.ExecuteWithRetryAsync(async () =>
             {
                 using var request = HttpRequestBuilder.Create()
                     .Post(uri)
@@ -118,8 +125,6 @@ namespace BriveTra.Infrastructure.Http
                 _authHandler.ApplyAuthentication(request);
                 return await _httpClient.SendAsync(request, cancellationToken);
             }, cancellationToken);
-
-            return await _errorHandler.HandleResponseAsync<TResponse>(response, uri);
         }
 
         public async Task<ApiHttpResult<TResponse>> PostWithStatusAsync<TRequest, TResponse>(string endpoint, TRequest? requestBody, CancellationToken cancellationToken = default)
@@ -135,16 +140,7 @@ namespace BriveTra.Infrastructure.Http
                 _errorHandler.LogRequest("POST", uri, requestBody);
             }
 
-            using var response = await _retryHandler.ExecuteWithRetryAsync(async () =>
-            {
-                using var request = HttpRequestBuilder.Create()
-                    .Post(uri)
-                    .WithBody(requestBody)
-                    .Build();
-
-                _authHandler.ApplyAuthentication(request);
-                return await _httpClient.SendAsync(request, cancellationToken);
-            }, cancellationToken);
+            using var response = await SendPostAsync(uri, requestBody, cancellationToken);
 
             var content = await response.Content.ReadAsStringAsync(cancellationToken);
             return new ApiHttpResult<TResponse>

@@ -45,8 +45,6 @@ namespace BriveTra.Infrastructure.SignalR
             };
         }
 
-        public bool IsConnected => _connection?.State == HubConnectionState.Connected;
-
         public void Initialize(string baseUrl, string accessToken)
         {
             _hubUrl = baseUrl.TrimEnd('/') + ApiEndpoints.MarketDataHub;

@@ -19,8 +19,6 @@ namespace BriveTra.Notifications.News
             _repository = repository ?? throw new ArgumentNullException(nameof(repository));
         }
 
-        public IEnumerable<NewsItem> GetCachedNews() => _repository.GetAll();
-
         public async Task<ApiResponse<IEnumerable<NewsItem>>> GetAllNewsAsync(CancellationToken cancellationToken = default)
         {
             var news = await _apiClient.PostAsync<object, List<NewsItem>>(ApiEndpoints.NewsAll, new { }, cancellationToken);
