@@ -504,12 +504,30 @@ public sealed class TradingEngine
             throw new ApiError(400, "TradeModeCloseOnly", $"Only closing is allowed for {s.Name}.");
         if ((s.TradeMode == EnTradeMode.BuyOnly && side != EnSideType.Buy) || (s.TradeMode == EnTradeMode.SellOnly && side != EnSideType.Sell))
             throw new ApiError(400, "TradeModeSideDisabled", $"This side is not allowed for {s.Name}.");
+        if (!MarketOpen(s.TradingTimes, Now))
+            throw new ApiError(400, "MarketClosed", $"The market for {s.Name} is closed.");
         if (!(amount > 0) || double.IsInfinity(amount))
             throw new ApiError(400, "InvalidVolume", "The amount must be positive.");
         if (prm.MinimumAmountPerDeal > 0 && amount < prm.MinimumAmountPerDeal - 1e-9)
             throw new ApiError(400, "VolumeBelowMin", $"The minimum amount per deal is {prm.MinimumAmountPerDeal}.");
         if (prm.MaximumAmountPerDeal > 0 && amount > prm.MaximumAmountPerDeal + 1e-9)
             throw new ApiError(400, "VolumeAboveMax", $"The maximum amount per deal is {prm.MaximumAmountPerDeal}.");
+    }
+
+    /// <summary>Open from the weekly open to the weekly close (the same instant: open all week), UTC, outside the
+    /// daily closing times (From &gt; To spans midnight).</summary>
+    private static bool MarketOpen(TradingTimes? t, DateTime utc)
+    {
+        if (t == null)
+            return true;
+        const int week = 7 * 24 * 60;
+        static int MinuteOfWeek(DayOfWeek d, TimeOnly x) => (int)d * 24 * 60 + x.Hour * 60 + x.Minute;
+        var time = TimeOnly.FromDateTime(utc);
+        int now = MinuteOfWeek(utc.DayOfWeek, time), open = MinuteOfWeek(t.WeeklyOpenDay, t.WeeklyOpenFrom),
+            close = MinuteOfWeek(t.WeeklyCloseDay, t.WeeklyCloseTo);
+        if (open != close && (now - open + week) % week >= (close - open + week) % week)
+            return false;
+        return !(t.DailyClosingTimes ?? []).Any(c => c.From <= c.To ? time >= c.From && time < c.To : time >= c.From || time < c.To);
     }
 
     private Position Open(AccountRecord a, Symbol s, EnSideType side, double amount, double price, string? comment,
