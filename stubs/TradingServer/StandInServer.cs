@@ -81,6 +81,8 @@ public static class StandInServer
         });
         app.MapHub<MarketDataHub>("/hubs/marketdata");
         Api.Map(app);
+        Hosts.Map(app);
+        Assistant.Map(app);
         return app;
     }
 }
