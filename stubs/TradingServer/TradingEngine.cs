@@ -208,7 +208,11 @@ public sealed class TradingEngine
 
     internal LoginResponse LoginResponse(Session s, int minutes) => new()
     {
-        Client = new Client { Id = s.User.Id, UserName = s.User.UserName, FullName = s.User.FullName },
+        Client = new Client
+        {
+            Id = s.User.Id, UserName = s.User.UserName, FullName = s.User.FullName,
+            FirstName = s.User.FullName.Split(' ', 2)[0], LastName = s.User.FullName.Split(' ', 2).ElementAtOrDefault(1)
+        },
         Token = s.AccessToken,
         RefreshToken = s.RefreshToken,
         TokenExpiry = minutes,

@@ -177,7 +177,7 @@ namespace GARVARIA.UI.Converters
         {
             try
             {
-                var app = Application.Current;
+                var app = Avalonia.Application.Current;
                 // Application.Current is null outside a running app, for example in the designer
                 // or in tests, and the literal fallback covers that case.
                 if (app is not null && app.TryGetResource(resourceKey, app.ActualThemeVariant, out var resource)

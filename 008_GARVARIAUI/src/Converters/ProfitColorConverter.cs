@@ -88,7 +88,7 @@ namespace GARVARIA.UI.Converters
         {
             try
             {
-                var app = Application.Current;
+                var app = Avalonia.Application.Current;
 
                 if (app is not null && app.TryGetResource(key, app.ActualThemeVariant, out var resource) &&
                     resource is IBrush brush)

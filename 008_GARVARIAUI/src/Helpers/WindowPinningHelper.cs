@@ -9,7 +9,7 @@ namespace GARVARIA.UI.Helpers
     public static class WindowPinningHelper
     {
         public static Window? GetMainWindow()
-            => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+            => (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
         /// <summary>
         /// Shows the window owned by the main window and follows it across screens. With no main

@@ -27,3 +27,37 @@ namespace GARVARIA.UI.MessageWindow
         public string Email { get; init; } = "";
     }
 }
+
+namespace GARVARIA.UI.MessageWindow
+{
+    /// <summary>Shows the credentials of a newly opened account; "Log in" closes it with LoginRequested set.</summary>
+    public partial class AccountCreationSuccessWindow : Window
+    {
+        public AccountCreationSuccessWindow() : this(new RegistrationSuccessData()) { }
+
+        public AccountCreationSuccessWindow(RegistrationSuccessData data)
+        {
+            InitializeComponent();
+            Data = data;
+            FirstNameText.Text = data.FirstName;
+            ClientIdText.Text = data.ClientId.Value.ToString();
+            AccountIdText.Text = data.AccountId.Value.ToString();
+            UserNameText.Text = data.UserName;
+            PasswordText.Text = data.Password;
+            InvestorPasswordText.Text = data.InvestorPassword;
+            EmailText.Text = data.Email;
+        }
+
+        public RegistrationSuccessData Data { get; }
+
+        public bool LoginRequested { get; private set; }
+
+        private void OnLoginClick(object? sender, RoutedEventArgs e)
+        {
+            LoginRequested = true;
+            Close();
+        }
+
+        private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
+    }
+}

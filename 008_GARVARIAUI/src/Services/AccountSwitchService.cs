@@ -47,7 +47,7 @@ public static class AccountSwitchService
         // only and the rest still run.
         TryRun("SymbolCacheService", () => sp?.GetService(typeof(SymbolCacheService)) is SymbolCacheService svc ? new System.Action(svc.Clear) : null);
         // Method-group conversion yields the Clear delegate without calling it; TryRun invokes it.
-        TryRun("SymbolRepository", () => SymbolRepositoryManager.Instance.Clear);
+        TryRun("SymbolRepository", () => SymbolRepository.Instance.Clear);
         TryRun("SymbolParametersCache", () => SymbolParametersCache.Instance.Clear);
         TryRun("TickCacheService", () => sp?.GetService(typeof(TickCacheService)) is TickCacheService svc ? new System.Action(svc.ClearAll) : null);
         TryRun("ChartDataService", () => sp?.GetService(typeof(ChartDataService)) is ChartDataService svc ? new System.Action(svc.ClearAll) : null);

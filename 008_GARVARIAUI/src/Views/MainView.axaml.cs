@@ -12,14 +12,11 @@ using Dock.Avalonia.Controls;
 using Dock.Model.Core;
 using Dock.Model.Avalonia.Controls;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Infrastructure.Services.Dock;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI.Views.ToolWindow;
-using BriveTra.Core.Models.Market.Quotes;
-using BriveTra.Core.Enums.Market.Connection;
 
 namespace GARVARIA.UI.Views;
 
@@ -33,8 +30,8 @@ public partial class MainView : UserControl
     // - When collapsing, save the last user width so re-showing restores exactly.
     // - On first show, fall back to a comfortable default width.
     private const double AiPanelDefaultWidth = 380.0;
-    private const double AiPanelMinWidth = 280.0;
-    private const double AiPanelMaxWidth = 900.0;
+    public const double AiPanelMinWidth = 280.0;
+    public const double AiPanelMaxWidth = 900.0;
 
     /// <summary>
     /// Shrinks + grows the AI panel column in lockstep with AiPanel.IsVisible.

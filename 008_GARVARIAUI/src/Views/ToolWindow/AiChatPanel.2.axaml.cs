@@ -26,12 +26,6 @@ public partial class AiChatPanel : UserControl
         new FuncValueConverter<bool, string>(
             isEnglish => isEnglish ? "LeftToRight" : "RightToLeft");
 
-    public AiChatPanel()
-    {
-        MinWidth = 280;
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Hooks up the scroll-to-end behaviour once both the ScrollViewer and the
     /// view-model are available.

@@ -21,11 +21,6 @@ using GARVARIA.UI.ViewModels;
 /// </summary>
 public partial class AiChatPanel : UserControl
 {
-    public AiChatPanel()
-    {
-        InitializeComponent();
-    }
-
     private class ChatPanelBuilder
     {
         /// <summary>

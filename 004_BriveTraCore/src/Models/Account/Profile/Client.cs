@@ -10,4 +10,6 @@ public sealed class Client
     public ClientId Id { get; set; }
     public string UserName { get; set; } = string.Empty;
     public string? FullName { get; set; }
+    public string? FirstName { get; set; }
+    public string? LastName { get; set; }
 }

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GARVARIA.UI.ViewModels;
+
+public partial class ChartViewModel : ObservableObject
+{
+}

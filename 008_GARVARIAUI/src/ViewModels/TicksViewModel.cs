@@ -1,0 +1,5 @@
+namespace GARVARIA.UI.ViewModels;
+
+public class TicksViewModel
+{
+}

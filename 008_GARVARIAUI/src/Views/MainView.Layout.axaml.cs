@@ -1,0 +1,95 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GARVARIA.Domain.Branding;
+using GARVARIA.UI.Controls;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.Services.AiAssistant;
+using GARVARIA.UI.ViewModels;
+
+namespace GARVARIA.UI.Views;
+
+public partial class MainView
+{
+    /// <summary>Folder of the saved dock layouts.</summary>
+    private static string ConfigDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Layout");
+
+    /// <summary>The layout as the program first built it.</summary>
+    private static string InitialLayoutPath => Path.Combine(ConfigDirectory, "initial-layout.json");
+
+    /// <summary>The user's own layout; a reset deletes it.</summary>
+    private static string UserLayoutPath => Path.Combine(ConfigDirectory, "user-layout.json");
+
+    /// <summary>Tools that can't be closed and always count as visible.</summary>
+    private static readonly HashSet<string> AlwaysPinnedPanelIds = new() { "TradeWindow", "Terminal" };
+
+    /// <summary>The order a layout reset puts the docks and tools back in.</summary>
+    private static readonly string[] DefaultDockableRestoreOrder =
+    {
+        "LeftColumnDock", "MarketWatchDock", "MarketWatch", "NavigatorBottomDock", "Navigator",
+        "MdiDock", "TradeWindow", "BottomPane", "Terminal", "HistoryTool", "JournalTool", "AlertsTool", "NewsTool", "MailboxTool"
+    };
+
+    /// <summary>The proportions of the default layout (MainView.axaml).</summary>
+    private static readonly Dictionary<string, double> DefaultDockProportions = new()
+    {
+        ["LeftColumnDock"] = .05,
+        ["MarketWatchDock"] = .2,
+        ["NavigatorBottomDock"] = .2,
+        ["MdiDock"] = .3,
+        ["BottomPane"] = .3
+    };
+
+    public MainView()
+    {
+        InitializeComponent();
+        _toolCache = new();
+        _toolIndexCache = new();
+        _toolOwnerCache = new();
+        _toolSplitterCache = new();
+        _defaultDockableCache = new();
+        _defaultDockOwnerCache = new();
+        _defaultDockIndexCache = new();
+        _defaultDockSplitterCache = new();
+        _defaultDockProportionCache = new();
+
+        InitTrace();
+        WireAiPanelColumnSizing(AiChatPanel);
+        AiChatPanelService.Instance.Register(AiChatPanel);
+        Loaded += MainView_Loaded;
+        Loaded += (_, _) => Dispatcher.UIThread.Post(InitializeDockState, DispatcherPriority.Background);
+    }
+
+    private void DumpVisualTreeFull(Control? control, int depth, int maxDepth)
+    {
+        if (control == null || depth > maxDepth) return;
+        Console.WriteLine($"{new string(' ', depth * 2)}{control.GetType().Name} {control.Name}");
+        foreach (var child in control.GetVisualChildren().OfType<Control>())
+            DumpVisualTreeFull(child, depth + 1, maxDepth);
+    }
+
+    private static void InitializeWelcomeView(MdiHost mdiHost) => WelcomeViewService.Instance.Attach(mdiHost);
+
+    /// <summary>One tab per open chart window, in the host's order.</summary>
+    private static List<SymbolTabItem> BuildSymbolTabSnapshot()
+        => MdiChartService.Instance.GetMdiWindows()
+            .Select(w => new SymbolTabItem { ChartId = w.ChartId, DisplayName = w.SymbolName, Timeframe = w.Timeframe })
+            .ToList();
+
+    private void OnSymbolTabSelected(object? sender, SymbolTabItem tab)
+    {
+        if (_suppressTabActivation) return;
+        MdiChartService.Instance.FindWindowByChartId(tab.ChartId)?.BringToFront();
+    }
+
+    private void OnSymbolTabCloseRequested(object? sender, SymbolTabItem tab)
+        => MdiChartService.Instance.FindWindowByChartId(tab.ChartId)?.RequestClose();
+
+    private static Action? AttachChartTabVmListener(SymbolTabItem tab, ChartTabViewModel chartTabVm)
+    {
+        Action<int> handler = newPeriod => Dispatcher.UIThread.Post(() => tab.Timeframe = newPeriod);
+        chartTabVm.OnTimeframeChanged += handler;
+        return () => chartTabVm.OnTimeframeChanged -= handler;
+    }
+}

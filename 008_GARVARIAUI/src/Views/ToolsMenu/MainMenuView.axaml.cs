@@ -1,0 +1,69 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Views;
+
+namespace GARVARIA.UI.Views.ToolsMenu;
+
+/// <summary>The menu bar of the main window.</summary>
+public partial class MainMenuView : UserControl
+{
+    /// <summary>Asks the main view to show the tool with this id.</summary>
+    public event EventHandler<string>? ShowToolRequested;
+
+    /// <summary>Asks the main view to show or hide the tool with this id.</summary>
+    public event EventHandler<string>? ToggleToolRequested;
+
+    /// <summary>Raised when the active chart window changes (null: none).</summary>
+    public static event Action<object?>? ActiveWindowChanged;
+
+    public MainMenuView()
+    {
+        InitializeComponent();
+    }
+
+    public static void NotifyActiveWindowChanged(object? activeWindow) => ActiveWindowChanged?.Invoke(activeWindow);
+
+    protected void RequestShowTool(string toolId) => ShowToolRequested?.Invoke(this, toolId);
+
+    protected void RequestToggleTool(string toolId) => ToggleToolRequested?.Invoke(this, toolId);
+
+    private async void OnLoginToAccountClick(object? sender, RoutedEventArgs e) => await App.LoginToAnotherAccountAsync(demo: false);
+
+    private async void OnOpenDemoAccountClick(object? sender, RoutedEventArgs e) => await App.LoginToAnotherAccountAsync(demo: true);
+
+    private async void OnLogoutClick(object? sender, RoutedEventArgs e) => await App.LogoutAsync();
+
+    private void OnExitClick(object? sender, RoutedEventArgs e)
+    {
+        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.Shutdown();
+    }
+
+    /// <summary>Lists the saved accounts and the other accounts of this login, each switching to it on click.</summary>
+    private async void OnSwitchAccountMenuOpened(object? sender, RoutedEventArgs e)
+    {
+        var menu = SwitchAccountMenu;
+        var items = new List<MenuItem>();
+        var client = BriveTraClientService.Instance.Client;
+        if (client != null && client.IsAuthenticated)
+        {
+            foreach (var account in await client.GetAccessibleAccountsAsync())
+            {
+                var id = account.Id;
+                var item = new MenuItem { Header = $"#{id.Value}", IsEnabled = client.Session.AccountId != id };
+                item.Click += async (_, _) => await App.SwitchTradingAccountAsync(id);
+                items.Add(item);
+            }
+        }
+        var active = AccountsManagerService.Instance.GetActiveAccount();
+        foreach (var saved in AccountsManagerService.Instance.GetAllAccounts().Where(a => a != active))
+        {
+            var item = new MenuItem { Header = $"{saved.Login} ({saved.Server})" };
+            item.Click += async (_, _) => await App.SwitchSavedAccountAsync(saved.Login, saved.Server);
+            items.Add(item);
+        }
+        menu.ItemsSource = items.Count > 0 ? items : new[] { new MenuItem { Header = "(no other account)", IsEnabled = false } };
+    }
+}

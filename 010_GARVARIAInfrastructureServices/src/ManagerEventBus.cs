@@ -1,0 +1,49 @@
+using BriveTra.Core.Models.Account.Balance;
+using BriveTra.Core.Models.Trading.History;
+using BriveTra.Core.Models.ValueObject;
+
+namespace GARVARIA.Infrastructure.Services;
+
+public sealed class AccountChangedEventArgs(AccountId accountId) : EventArgs
+{
+    public AccountId AccountId { get; } = accountId;
+}
+
+public sealed class SymbolChangeEventArgs(SymbolId symbolId) : EventArgs
+{
+    public SymbolId SymbolId { get; } = symbolId;
+}
+
+public sealed class SymbolParametersChangeEventArgs(SymbolId symbolId) : EventArgs
+{
+    public SymbolId SymbolId { get; } = symbolId;
+}
+
+/// <summary>
+/// The program-wide bus of back-office news: account summary and transactions, account switch, symbol and symbol
+/// parameter changes. Publishers call the Publish methods; the panels subscribe to the events.
+/// </summary>
+public sealed class ManagerEventBus
+{
+    public static ManagerEventBus Instance { get; } = new();
+
+    public event EventHandler<AccountSummary>? AccountSummaryUpdated;
+    public event EventHandler<AccountHistory>? AccountTransactionReceived;
+    public event EventHandler<AccountChangedEventArgs>? AccountChanged;
+    public event EventHandler<SymbolChangeEventArgs>? SymbolChanged;
+    public event EventHandler<SymbolParametersChangeEventArgs>? SymbolParametersChanged;
+
+    public void PublishAccountSummary(AccountSummary summary) => AccountSummaryUpdated?.Invoke(this, summary);
+    public void PublishAccountTransaction(AccountHistory transaction) => AccountTransactionReceived?.Invoke(this, transaction);
+    public void PublishAccountChanged(AccountId accountId) => AccountChanged?.Invoke(this, new AccountChangedEventArgs(accountId));
+    public void PublishSymbolChanged(SymbolId symbolId) => SymbolChanged?.Invoke(this, new SymbolChangeEventArgs(symbolId));
+    public void PublishSymbolParametersChanged(SymbolId symbolId) => SymbolParametersChanged?.Invoke(this, new SymbolParametersChangeEventArgs(symbolId));
+}
+
+/// <summary>Keeps the account summary in step with the back office and announces each refresh.</summary>
+public sealed class BackOfficeSyncService
+{
+    public static BackOfficeSyncService Instance { get; } = new();
+
+    public event EventHandler? AccountSummaryRefreshed;
+}
