@@ -45,6 +45,8 @@ namespace GARVARIA.UI.Chart.Drawing
 
         private bool _isDragging;
         private double _dragLastX, _dragLastY;
+        /// <summary>Pixels per price unit when the handle drag began; a text resize scales by pixels.</summary>
+        private double _dragPixelsPerPrice;
         /// <summary>
         /// Which part of the selected drawing a drag moves. It is "start", "middle", "end", "body"
         /// or "resize", or empty when no drag is active.
@@ -303,12 +305,9 @@ namespace GARVARIA.UI.Chart.Drawing
                     double rY2 = vp.PriceToY(_endY, h);
                     var rP1 = new Point(rX1, rY1);
                     var rP2 = new Point(rX2, rY2);
-                    // The slope is in pixels. The line is extended from the first point to the
-                    // pane's right edge at x = w. Example: from (100,200) through (150,180) the
-                    // slope is -0.4, so at w=500 the end is at y=40.
-                    double rSlope = (rY2 - rY1) / (rX2 - rX1);
-                    double rEndY = rY1 + rSlope * (w - rX1);
-                    var rP3 = new Point(w, rEndY);
+                    // The line is extended from the first point through the second to the pane's
+                    // edge on the second point's side, as the committed RayLine draws it.
+                    var rP3 = RayLine.RayEnd(rP1, rP2, w, h);
                     ctx.DrawLine(dp, rP1, rP3);
                     ctx.DrawEllipse(db, null, rP1, 4, 4);
                     ctx.DrawEllipse(null, dp, rP2, 4, 4);
@@ -464,7 +463,7 @@ namespace GARVARIA.UI.Chart.Drawing
             var px = new Point(vp.IndexToX((int)chartX, chartW), vp.PriceToY(chartY, chartH));
 
             // Check for handle drag on already-selected drawing
-            if (!additive && _selectedDrawing != null)
+            if (!additive && _selectedDrawing != null && !_selectedDrawing.IsLocked)
             {
                 // Handles are checked before the body hit test, so grabbing an endpoint of the
                 // selected drawing resizes it rather than moving it. Additive presses skip this
@@ -472,6 +471,7 @@ namespace GARVARIA.UI.Chart.Drawing
                 var handle = GetHandle(px, _selectedDrawing, vp, chartW, chartH);
                 if (handle != "")
                 {
+                    _dragPixelsPerPrice = vp.PriceToY(0, chartH) - vp.PriceToY(1, chartH);
                     _isDragging = true;
                     _dragHandle = handle;
                     _dragLastX = chartX;
@@ -546,7 +546,7 @@ namespace GARVARIA.UI.Chart.Drawing
         /// </summary>
         public void AddToSelection(DrawingObject drawing)
         {
-            if (drawing == null) return;
+            if (drawing == null || drawing.IsLocked) return;
             // Drawings that belong to another manager are ignored, so selection never points
             // outside this collection.
             if (!_drawings.Contains(drawing)) return;
@@ -650,9 +650,9 @@ namespace GARVARIA.UI.Chart.Drawing
                     _copyDragMoved = true;
 
                 ApplyDrag(_selectedDrawing, _dragHandle, dx, dy);
-                // The last position is advanced to the raw pointer even though ApplyDrag rounds
-                // the bar delta.
-                _dragLastX = chartX; _dragLastY = chartY;
+                // X advances only by the whole bars ApplyDrag applied, so the remainder carries
+                // into the next move and the drawing keeps up with the pointer.
+                _dragLastX += Math.Round(dx); _dragLastY = chartY;
                 return true;
             }
 
@@ -794,7 +794,7 @@ namespace GARVARIA.UI.Chart.Drawing
                     case ChartDrawingMode.TrendLine:
                         _drawings.Add(new TrendLine((int)_startX, _startY, (int)_endX, _endY) { LineColor = Colors.Red }); break;
                     case ChartDrawingMode.ArrowedLine:
-                        _drawings.Add(new TrendLine((int)_startX, _startY, (int)_endX, _endY) { LineColor = Colors.Red }); break;
+                        _drawings.Add(new TrendLine((int)_startX, _startY, (int)_endX, _endY) { LineColor = Colors.Red, HasArrow = true }); break;
                     case ChartDrawingMode.Ray:
                         _drawings.Add(new RayLine((int)_startX, _startY, (int)_endX, _endY) { LineColor = Colors.Red }); break;
                     case ChartDrawingMode.Rectangle:
@@ -1053,6 +1053,9 @@ namespace GARVARIA.UI.Chart.Drawing
                 case EllipseDrawing el:
                     if (Dist(px, vp.IndexToX(el.StartIndex, w), vp.PriceToY(el.StartPrice, h)) < threshold) return "start";
                     if (Dist(px, vp.IndexToX(el.EndIndex, w), vp.PriceToY(el.EndPrice, h)) < threshold) return "end"; break;
+                case AdvancedTwoPointDrawing ad:
+                    if (Dist(px, vp.IndexToX(ad.StartIndex, w), vp.PriceToY(ad.StartPrice, h)) < threshold) return "start";
+                    if (Dist(px, vp.IndexToX(ad.EndIndex, w), vp.PriceToY(ad.EndPrice, h)) < threshold) return "end"; break;
                 case TextLabel tl:
                     // Text label supports move (body) and resize handles.
                     if (Dist(px, vp.IndexToX(tl.BarIndex, w), vp.PriceToY(tl.Price, h)) < threshold)
@@ -1072,7 +1075,7 @@ namespace GARVARIA.UI.Chart.Drawing
         /// The X delta is rounded to whole bars because indices are integers. A move of 0.8 bars
         /// shifts by 1, and one of 0.4 shifts by 0. The price delta is applied exactly.
         /// </summary>
-        private static void ApplyDrag(DrawingObject d, string handle, double dx, double dy)
+        private void ApplyDrag(DrawingObject d, string handle, double dx, double dy)
         {
             int dix = (int)Math.Round(dx);
             switch (d)
@@ -1119,6 +1122,11 @@ namespace GARVARIA.UI.Chart.Drawing
                     else if (handle == "end") { el.EndIndex += dix; el.EndPrice += dy; }
                     else { el.StartIndex += dix; el.EndIndex += dix; el.StartPrice += dy; el.EndPrice += dy; }
                     break;
+                case AdvancedTwoPointDrawing ad:
+                    if (handle == "start") { ad.StartIndex += dix; ad.StartPrice += dy; }
+                    else if (handle == "end") { ad.EndIndex += dix; ad.EndPrice += dy; }
+                    else { ad.StartIndex += dix; ad.EndIndex += dix; ad.StartPrice += dy; ad.EndPrice += dy; }
+                    break;
                 // This case stays ahead of HorizontalLine because switch patterns take the first
                 // matching case.
                 case AlertLine al: al.Price += dy; break; // Alert line drag → price updated
@@ -1136,8 +1144,8 @@ namespace GARVARIA.UI.Chart.Drawing
                     else if (handle == "resize")
                     {
                         const double minFont = 6.0, maxFont = 72.0;
-                        // Scale: every 2 units of drag = 1pt of font-size change.
-                        tl.FontSize = Math.Max(minFont, Math.Min(maxFont, tl.FontSize + (dy * 0.5)));
+                        // Scale: every 2 px of drag = 1pt of font-size change.
+                        tl.FontSize = Math.Max(minFont, Math.Min(maxFont, tl.FontSize + (dy * _dragPixelsPerPrice * 0.5)));
                     }
                     break;
                 case FreeHandDrawing fh:
