@@ -22,8 +22,8 @@ public partial class StockChart : Control
       int endIndex = Math.Min(Candles.Count, _viewport.EndIndex);
       var blueBrush = new SolidColorBrush(Color.Parse("#3C7FFF"));
       var redBrush = new SolidColorBrush(Color.Parse("#E04030"));
-      var outlinePen = new Pen(new SolidColorBrush(Color.FromArgb((byte)MaxShiftBars, (byte)MaxZoomMinVisibleCandles, (byte)MaxZoomMinVisibleCandles, (byte)MaxZoomMinVisibleCandles)), 0.8);
-      var linePen = new Pen(new SolidColorBrush(Color.FromArgb((byte)DefaultVisibleCandles, (byte)210, (byte)210, (byte)210)), 1) { DashStyle = new DashStyle(new double[] { 1, 2 }, 0) };
+      var outlinePen = new Pen(new SolidColorBrush(Color.FromArgb(200, 255, 255, 255)), 0.8);
+      var linePen = new Pen(new SolidColorBrush(Color.FromArgb(150, (byte)210, (byte)210, (byte)210)), 1) { DashStyle = new DashStyle(new double[] { 1, 2 }, 0) };
       double halfSize = Math.Clamp(_viewport.BarSpacing * 0.3, 3, 6);
 
       foreach (var item in _tradeHistoryItems)
@@ -247,8 +247,8 @@ public partial class StockChart : Control
 
    private List<(int startIdx, int endIdx, double top, double bottom, bool isActive)> GetDarvasBoxes()
    {
-      // The cache is keyed only on the candle count, so edits to existing candles that keep the
-      // count the same reuse stale boxes.
+      // The cache is keyed on the candle count; SetCandles and UpdateLastCandle clear it, so a
+      // change to the forming candle rebuilds the boxes too.
       if (_darvasBoxCache != null && _darvasCacheCandleCount == Candles.Count)
          return _darvasBoxCache;
 
@@ -306,10 +306,10 @@ public partial class StockChart : Control
                currentStart = i;
                barsSinceBreakout = 0;
             }
-            else if (breakoutLow)
+            else if (breakoutLow && barsSinceBreakout < 3)
             {
-               // A break below only lowers the bottom and resets the counter, so the box widens
-               // downward instead of closing.
+               // A break below within three bars of the box's last change lowers the bottom and
+               // resets the counter, so a young box widens downward.
                currentBottom = Candles[i].Low;
                barsSinceBreakout = 0;
             }
@@ -318,8 +318,7 @@ public partial class StockChart : Control
                barsSinceBreakout++;
             }
 
-            // Since a low breakout resets the counter to zero just before this check, this branch
-            // cannot be reached with the counter at 3 or more in the same step.
+            // A break below a box that has held for three or more bars closes it on this candle.
             if (breakoutLow && barsSinceBreakout >= 3)
             {
                boxes.Add((currentStart, i, currentTop, currentBottom, true));
@@ -370,7 +369,7 @@ public partial class StockChart : Control
       var topBrush = _darvasTopBrush!;
       var bottomBrush = _darvasBottomBrush!;
       double overhang = _viewport.BarSpacing * 0.5;
-      double minWidthForText = MaxYZoomFactor;
+      double minWidthForText = 40;
 
       for (int b = firstRelevant; b < boxes.Count; b++)
       {
@@ -410,10 +409,10 @@ public partial class StockChart : Control
          // pixels before the right border.
          if (x2 - x1 >= minWidthForText && x1 >= chartRect.Left && x1 < chartRect.Right - 60)
          {
-            var topText = new FormattedText($"▲ {box.top:F2}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding, topBrush);
+            var topText = new FormattedText($"▲ {box.top:F2}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10, topBrush);
             context.DrawText(topText, new Point(x1 + 4, yTop + 2));
             
-            var bottomText = new FormattedText($"▼ {box.bottom:F2}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding, bottomBrush);
+            var bottomText = new FormattedText($"▼ {box.bottom:F2}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10, bottomBrush);
             // The bottom label sits 14 pixels above the bottom edge so it stays inside the box.
             context.DrawText(bottomText, new Point(x1 + 4, yBottom - 14));
          }
@@ -437,7 +436,7 @@ public partial class StockChart : Control
       if (_isPositionLineDragging && _draggedPositionLine != null && _positionLineDragActivated)
       {
          double y = _viewport.PriceToY(_draggedPositionLinePrice, chartRect.Height);
-         if (y >= chartRect.Top - YScaleRightPadding && y <= chartRect.Bottom + YScaleRightPadding)
+         if (y >= chartRect.Top - 10 && y <= chartRect.Bottom + 10)
          {
             bool isEntry = _draggedPositionLine.LineType == PositionOverlayLineType.EntryPrice;
             var previewColor = Color.Parse(_draggedPositionLine.ColorHex);
@@ -467,7 +466,7 @@ public partial class StockChart : Control
             var previewPen = new Pen(new SolidColorBrush(previewColor), 1.2, DashStyle.Dash);
             context.DrawLine(previewPen, new Point(chartRect.Left, y), new Point(chartRect.Right, y));
 
-            var previewText = new FormattedText(previewLabel, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding, textBrush);
+            var previewText = new FormattedText(previewLabel, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10, textBrush);
             var previewBrush = new SolidColorBrush(previewColor);
             var previewRect = new Rect(chartRect.Right - previewText.Width - 12, y - 8, previewText.Width + 8, 16);
             context.DrawRectangle(previewBrush, null, previewRect, 2, 2);
@@ -486,14 +485,14 @@ public partial class StockChart : Control
                   {
                      double tpPrice = item.Price + gap;
                      double tpY = _viewport.PriceToY(tpPrice, chartRect.Height);
-                     if (tpY >= chartRect.Top - YScaleRightPadding && tpY <= chartRect.Bottom + YScaleRightPadding)
+                     if (tpY >= chartRect.Top - 10 && tpY <= chartRect.Bottom + 10)
                      {
                         Color tpColor = Color.Parse(item.ColorHex);
                         var tpPen = new Pen(new SolidColorBrush(tpColor), 1.2, DashStyle.Dash);
                         context.DrawLine(tpPen, new Point(chartRect.Left, tpY), new Point(chartRect.Right, tpY));
 
                         string tpLabel = $"{(item.LineType == PositionOverlayLineType.TakeProfit ? "TP" : "SL")} {FormatPrice(tpPrice)}";
-                        var tpTextLabel = new FormattedText(tpLabel, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding, Brushes.White);
+                        var tpTextLabel = new FormattedText(tpLabel, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10, Brushes.White);
                         var tpPattern = new Rect(chartRect.Right - tpTextLabel.Width - 12, tpY - 8, tpTextLabel.Width + 8, 16);
                         context.DrawRectangle(new SolidColorBrush(tpColor), null, tpPattern, 2, 2);
                         context.DrawText(tpTextLabel, new Point(tpPattern.Left + 4, tpPattern.Top + (tpPattern.Height - tpTextLabel.Height) / 2));
@@ -517,12 +516,12 @@ public partial class StockChart : Control
          bool hideLinkedTpSl = _isPositionLineDragging && _draggedPositionLine != null
                               && _positionLineDragActivated
                               && _draggedPositionLine.IsPendingOrder
-                              && _draggedPositionLine.LineType == PositionOverlayLineType.None
+                              && _draggedPositionLine.LineType == PositionOverlayLineType.EntryPrice
                               && item.Ticket == _draggedPositionLine.Ticket
                               && (item.LineType == PositionOverlayLineType.StopLoss || item.LineType == PositionOverlayLineType.TakeProfit);
 
          double y = _viewport.PriceToY(item.Price, chartRect.Height);
-         if (y < chartRect.Top - YScaleRightPadding || y > chartRect.Bottom + YScaleRightPadding) continue;
+         if (y < chartRect.Top - 10 || y > chartRect.Bottom + 10) continue;
 
          Color lineColor = Color.Parse(item.ColorHex);
          double opacity = (shouldHide || hideLinkedTpSl) ? 0.35 : 1.0;
@@ -532,7 +531,7 @@ public partial class StockChart : Control
          var brush = new SolidColorBrush(lineColor, opacity);
 
          Pen pen;
-         if (item.LineType != PositionOverlayLineType.None)
+         if (item.LineType != PositionOverlayLineType.EntryPrice)
          {
             pen = new Pen(brush, item.IsPartial ? 1.0 : 0.5) { DashStyle = new DashStyle([12, 3, 4, 3], 0) };
          }
@@ -542,9 +541,9 @@ public partial class StockChart : Control
          }
          context.DrawLine(pen, new Point(chartRect.Left, y), new Point(chartRect.Right, y));
 
-         if (item.LineType == PositionOverlayLineType.None)
+         if (item.LineType == PositionOverlayLineType.EntryPrice)
          {
-            var labelText = new FormattedText(item.Label, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding, Brushes.White);
+            var labelText = new FormattedText(item.Label, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10, Brushes.White);
             double labelX = chartRect.Left + 6;
             // Buy labels sit above the line and sell labels below it.
             double labelY = item.IsBuy ? y - labelText.Height - 2 : y + 2;
@@ -555,7 +554,7 @@ public partial class StockChart : Control
          if (item.LineType == PositionOverlayLineType.StopLoss || item.LineType == PositionOverlayLineType.TakeProfit)
          {
             string tpsl = item.LineType == PositionOverlayLineType.TakeProfit ? "TP" : "SL";
-            var tpslText = new FormattedText(item.IsPartial ? item.Label : $"{tpsl} @ {FormatPrice(item.Price)}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, YScaleRightPadding,
+            var tpslText = new FormattedText(item.IsPartial ? item.Label : $"{tpsl} @ {FormatPrice(item.Price)}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 10,
                new SolidColorBrush(lineColor, item.IsPartial ? 0.65 : 1.0));
             double tpslX = chartRect.Left + 6;
             double tpslY = y - tpslText.Height - 2;
@@ -577,7 +576,7 @@ public partial class StockChart : Control
             if (!string.IsNullOrWhiteSpace(provider))
             {
                double y = _viewport.PriceToY(hovered.Price, chartRect.Height);
-               if (y >= chartRect.Top - YScaleRightPadding && y <= chartRect.Bottom + YScaleRightPadding)
+               if (y >= chartRect.Top - 10 && y <= chartRect.Bottom + 10)
                {
                   Color lineColor = Color.Parse(hovered.ColorHex);
                   var hoverText = new FormattedText(provider, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _manropeTypeface, 11, Brushes.White);

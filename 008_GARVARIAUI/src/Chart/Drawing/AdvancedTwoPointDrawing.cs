@@ -25,7 +25,7 @@ public class AdvancedTwoPointDrawing : TwoPointDrawing
 
     public ChartDrawingMode Mode { get; }
 
-    protected override string DefaultName => Mode.ToString();
+    protected override string DefaultName => SplitWords(Mode.ToString());
 
     protected override IEnumerable<(Point A, Point B)> Lines(ChartViewport vp, double w, double h)
     {

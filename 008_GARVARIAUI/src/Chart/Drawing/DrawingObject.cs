@@ -27,11 +27,11 @@ public abstract class DrawingObject
 
     public string Name
     {
-        get => _name ?? SplitWords(DefaultName);
+        get => _name ?? DefaultName;
         set => _name = value;
     }
 
-    protected virtual string DefaultName => GetType().Name;
+    protected virtual string DefaultName => SplitWords(GetType().Name);
 
     /// <summary>The bar indices the drawing is anchored at, in a fixed order.</summary>
     protected abstract int[] Indices { get; set; }
@@ -144,7 +144,7 @@ public abstract class DrawingObject
     private static long Interval(IReadOnlyList<Candle> candles, int i)
         => i >= 0 && i + 1 < candles.Count && candles[i + 1].Time > candles[i].Time ? candles[i + 1].Time - candles[i].Time : 60_000;
 
-    private static string SplitWords(string s)
+    protected static string SplitWords(string s)
         => string.Concat(s.Select((c, i) => i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1]) ? " " + c : c.ToString()));
 }
 

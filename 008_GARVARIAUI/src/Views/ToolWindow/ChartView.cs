@@ -184,9 +184,14 @@ namespace GARVARIA.UI.Views.ToolWindow
             body.Children.Add(checkBoxesSection);
 
             var okButton = ToolPropertiesTheme.PrimaryButton("OK");
-            // OK only closes the window; the edited name and the checkbox states are not written
-            // back to the drawing settings.
-            okButton.Click += (_, _) => settingsWindow.Close();
+            // OK writes the edited name and the checkbox states back to the drawing settings.
+            okButton.Click += (_, _) =>
+            {
+                drawing.DrawingSettings.Name = nameBox.Text ?? string.Empty;
+                drawing.DrawingSettings.IsVisible = ((CheckBox)checkBoxesPanel.Children[0]).IsChecked == true;
+                drawing.DrawingSettings.IsLocked = ((CheckBox)checkBoxesPanel.Children[1]).IsChecked == true;
+                settingsWindow.Close();
+            };
             var footer = ToolPropertiesTheme.Footer(okButton);
             Grid.SetRow(footer, 1);
             panel.Children.Add(footer);
