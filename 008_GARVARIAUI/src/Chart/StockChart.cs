@@ -37,6 +37,9 @@ public partial class StockChart : Control
     private double _yZoom = 1;
     private bool _showRealVolumes;
     private bool _showPositionLines = true;
+    private bool _showTickVolumes = true;
+    private bool _showDarvasBoxes;
+    private bool _showPeriodSeparators = true;
 
     private List<(int startIdx, int endIdx, double top, double bottom, bool isActive)>? _darvasBoxCache;
     private int _darvasCacheCandleCount;
@@ -86,11 +89,11 @@ public partial class StockChart : Control
         set { _showPositionLines = value; InvalidateVisual(); }
     }
 
-    public bool ShowTickVolumes { get; set; } = true;
+    public bool ShowTickVolumes { get => _showTickVolumes; set { _showTickVolumes = value; InvalidateVisual(); } }
     /// <summary>Draws only real volumes; with none in view no volume bars are drawn instead of the high-low range.</summary>
     public bool ShowRealVolumes { get => _showRealVolumes; set { _showRealVolumes = value; InvalidateVisual(); } }
-    public bool ShowDarvasBoxes { get; set; }
-    public bool ShowPeriodSeparators { get; set; } = true;
+    public bool ShowDarvasBoxes { get => _showDarvasBoxes; set { _showDarvasBoxes = value; InvalidateVisual(); } }
+    public bool ShowPeriodSeparators { get => _showPeriodSeparators; set { _showPeriodSeparators = value; InvalidateVisual(); } }
 
     /// <summary>Text of the tooltip shown over a TP/SL line: (ticket, line type, price) → text or null.</summary>
     public Func<TicketId, PositionOverlayLineType, double, string?>? PositionLineHoverInfoProvider { get; set; }

@@ -100,6 +100,29 @@ public class StockChartTests
     }
 
     [AvaloniaFact]
+    public void Advanced_tool_is_resized_by_its_handle_unless_locked()
+    {
+        var (window, chart) = Open();
+        chart.DrawingManager.SetMode(ChartDrawingMode.GannLine);
+        Click(window, At(chart, 130, 1.10));
+        Click(window, At(chart, 150, 1.105));
+        var gann = Assert.IsType<AdvancedTwoPointDrawing>(Assert.Single(chart.DrawingManager.Drawings));
+
+        void DragEnd(int toBar)
+        {
+            window.MouseDown(At(chart, gann.EndIndex, gann.EndPrice), MouseButton.Left);
+            window.MouseMove(At(chart, toBar, gann.EndPrice));
+            window.MouseUp(At(chart, toBar, gann.EndPrice), MouseButton.Left);
+        }
+
+        DragEnd(160);
+        Assert.Equal((130, 160), (gann.StartIndex, gann.EndIndex));
+        gann.IsLocked = true;
+        DragEnd(170);
+        Assert.Equal((130, 160), (gann.StartIndex, gann.EndIndex));
+    }
+
+    [AvaloniaFact]
     public void Dragging_a_take_profit_line_reports_its_new_price()
     {
         var (window, chart) = Open();

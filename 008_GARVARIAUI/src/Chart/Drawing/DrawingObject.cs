@@ -170,6 +170,13 @@ public abstract class TwoPointDrawing : DrawingObject
     protected Point P1(ChartViewport vp, double w, double h) => At(vp, w, h, StartIndex, StartPrice);
     protected Point P2(ChartViewport vp, double w, double h) => At(vp, w, h, EndIndex, EndPrice);
 
+    /// <summary>The box with Start and End at opposite corners, whichever way round they lie.</summary>
+    protected Rect Corners(ChartViewport vp, double w, double h)
+    {
+        var (a, b) = (P1(vp, w, h), P2(vp, w, h));
+        return new Rect(new Point(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y)), new Point(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y)));
+    }
+
     protected override IEnumerable<(Point A, Point B)> Lines(ChartViewport vp, double w, double h) => [(P1(vp, w, h), P2(vp, w, h))];
     protected override IEnumerable<Point> Handles(ChartViewport vp, double w, double h) => [P1(vp, w, h), P2(vp, w, h)];
 

@@ -159,7 +159,7 @@ public class RectangleDrawing : TwoPointDrawing
 
     protected override string DefaultName => "Rectangle";
 
-    private Rect Box(ChartViewport vp, double w, double h) => new(P1(vp, w, h), P2(vp, w, h));
+    private Rect Box(ChartViewport vp, double w, double h) => Corners(vp, w, h);
 
     protected override IEnumerable<(Point A, Point B)> Lines(ChartViewport vp, double w, double h)
     {
@@ -181,7 +181,7 @@ public class EllipseDrawing : TwoPointDrawing
 
     protected override string DefaultName => "Ellipse";
 
-    private Rect Box(ChartViewport vp, double w, double h) => new(P1(vp, w, h), P2(vp, w, h));
+    private Rect Box(ChartViewport vp, double w, double h) => Corners(vp, w, h);
 
     protected override IEnumerable<(Point A, Point B)> Lines(ChartViewport vp, double w, double h) => [];
 
