@@ -63,6 +63,7 @@ public partial class App : Avalonia.Application
         services.AddSingleton<JournalViewModel>();
         services.AddSingleton<ChartViewModel>();
         services.AddSingleton<ToolbarConfigurationViewModel>();
+        services.AddSingleton<HistoryViewModel>();
         services.AddSingleton<TradePanelViewModel>();
         services.AddTransient<MainView>();
         return services.BuildServiceProvider();

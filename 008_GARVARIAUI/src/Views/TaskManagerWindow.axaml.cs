@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace GARVARIA.UI.Views;
+
+public partial class TaskManagerWindow : Window
+{
+    public TaskManagerWindow()
+    {
+        InitializeComponent();
+    }
+}
