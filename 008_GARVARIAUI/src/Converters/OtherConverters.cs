@@ -5,6 +5,7 @@ using Avalonia.Media;
 using ScottPlot;
 using Color = Avalonia.Media.Color;
 using Colors = Avalonia.Media.Colors;
+using HorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
 
 namespace GARVARIA.UI.Converters
 {
