@@ -52,7 +52,7 @@ public static class AccountLeverageHelper
             var symbolParams = client.Account.GetCachedSymbolParameters(symbol.Id);
             if (symbolParams == null || symbolParams.InitialMargin <= 0) continue;
 
-            if (symbolParams.InitialMarginType == EnInitialMarginType.InitialMarginDirect)
+            if (symbolParams.InitialMarginType == EnInitialMarginType.Percentage)
             {
                 // Direct margin is a percentage of notional, so 1% gives 100/1 = 1:100 and 0.2%
                 // gives 1:500.
@@ -60,7 +60,7 @@ public static class AccountLeverageHelper
                 // A margin over 200% rounds to 0 and falls through to the next pair.
                 if (marginPercent > 0) return $"1:{marginPercent}";
             }
-            else if (symbolParams.InitialMarginType == EnInitialMarginType.InitialMarginFixed && symbol.ContractSize > 0)
+            else if (symbolParams.InitialMarginType == EnInitialMarginType.Value && symbol.ContractSize > 0)
             {
                 var referencePrice = GetReferencePrice(client, symbol);
                 if (referencePrice <= 0) continue;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using GARVARIA.UI.Helpers;
 
 namespace GARVARIA.UI.Views;
 
@@ -8,5 +9,6 @@ public partial class HotKeysWindow : Window
     public HotKeysWindow()
     {
         InitializeComponent();
+        DataGridAutoSizeHelper.Apply(HotKeysGrid);
     }
 }

@@ -488,6 +488,7 @@ public partial class MainView : UserControl
             {
                 await MdiChartService.Instance.RestoreDetachedWindowsAsync(workspace.DetachedWindows);
             }
+            WorkspaceRestoreManager.Instance.Complete();
             Console.WriteLine("[Restore] Done.");
         }
         catch (Exception ex)
@@ -679,6 +680,11 @@ public partial class MainView : UserControl
         {
             var dockStateService = App.Services?.GetService<GARVARIA.Application.Services.DockStatePersistenceService>();
             if (dockStateService == null) return;
+
+            // Saved for the user logged in now, who may not be the one whose workspace was restored.
+            var clientId = AuthenticationService.Instance.UserId;
+            if (!string.IsNullOrEmpty(clientId)) dockStateService.SetClientId(clientId);
+            SaveChartWorkspace(clientId);
 
             var panelState = CollectDockPanelState();
             if (panelState != null)
@@ -881,6 +887,7 @@ public partial class MainView : UserControl
                             if (!_toolOwnerCache.ContainsKey(panelState.PanelId))
                                 _toolOwnerCache[panelState.PanelId] = owner;
                             owner.VisibleDockables.Remove(dockable);
+                            (dockControl.Factory as HidingDockFactory)?.CollapseEmptyAncestors(owner);
                         }
                     }
 

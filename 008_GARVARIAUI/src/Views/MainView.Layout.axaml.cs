@@ -1,11 +1,15 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using GARVARIA.Application.Services;
 using GARVARIA.Domain.Branding;
+using GARVARIA.Domain.DTOs;
+using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.Services.AiAssistant;
 using GARVARIA.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views;
 
@@ -85,6 +89,33 @@ public partial class MainView
 
     private void OnSymbolTabCloseRequested(object? sender, SymbolTabItem tab)
         => MdiChartService.Instance.FindWindowByChartId(tab.ChartId)?.RequestClose();
+
+    /// <summary>
+    /// Saves the open chart windows (MDI, in their z-order, and the active one) for the user logged in now,
+    /// through the workspace service, for the restore after that user's next login.
+    /// </summary>
+    private static void SaveChartWorkspace(string? clientId)
+    {
+        var workspaceService = App.Services?.GetService<WorkspacePersistenceService>();
+        if (workspaceService == null || string.IsNullOrEmpty(clientId)) return;
+        workspaceService.SetClientId(clientId);
+
+        var client = BriveTraClientService.Instance.Client;
+        var windows = MdiChartService.Instance.GetMdiWindows().OrderBy(w => w.ZIndex).ToList();
+        var state = new WorkspaceStateDto
+        {
+            MdiWindows = windows.Select((w, order) => new MdiWindowStateDto
+            {
+                ChartId = w.ChartId,
+                SymbolName = w.SymbolName,
+                SymbolId = client?.MarketData.GetCachedSymbolByName(w.SymbolName)?.Id.Value ?? 0,
+                Timeframe = w.Timeframe,
+                DisplayOrder = order
+            }).ToList(),
+            ActiveMdiWindowId = MdiChartService.Instance.GetActiveWindow()?.ChartId
+        };
+        workspaceService.SaveWorkspaceAsync(state);
+    }
 
     private static Action? AttachChartTabVmListener(SymbolTabItem tab, ChartTabViewModel chartTabVm)
     {

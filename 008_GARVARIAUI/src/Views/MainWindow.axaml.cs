@@ -1,6 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views;
@@ -16,7 +19,24 @@ public partial class MainWindow : Window
         Title = session?.AccountId is { } account
             ? $"{Brand.DisplayName} - {account.Value} - {session.ServerName ?? AuthenticationService.Instance.Server}"
             : Brand.DisplayName;
+        EnglishOnlyTextInputFilter.Register();
+        // Tunnel, so the hot keys work whichever control has the focus.
+        AddHandler(KeyDownEvent, OnHotKey, RoutingStrategies.Tunnel);
     }
 
     public MainView MainView => (MainView)Content!;
+
+    /// <summary>The key binder: Ctrl+M Market Watch, Ctrl+N Navigator, Ctrl+T the Trade panel.</summary>
+    private void OnHotKey(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyModifiers == KeyModifiers.Control)
+        {
+            switch (e.Key)
+            {
+                case Key.M: MainView.ToggleDockToolFromHotKey("MarketWatch"); e.Handled = true; break;
+                case Key.N: MainView.ToggleDockToolFromHotKey("Navigator"); e.Handled = true; break;
+                case Key.T: MainView.FocusTradePanelFromHotKey(); e.Handled = true; break;
+            }
+        }
+    }
 }

@@ -1,7 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using DaltaVex.Services;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Helpers;
+using GARVARIA.UI.Services.AiAssistant;
+using GARVARIA.UI.TextDisclaimer;
 using GARVARIA.UI.Views;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
@@ -21,7 +26,55 @@ public partial class MainMenuView : UserControl
     public MainMenuView()
     {
         InitializeComponent();
+        NotebooksMenu.SetupMenuItems(new ConfigurationService());
     }
+
+    private MainView? MainView => this.FindAncestorOfType<MainView>();
+
+    /// <summary>View menu: each tool's check mark shows whether the main view shows it.</summary>
+    private void OnViewMenuOpened(object? sender, RoutedEventArgs e)
+    {
+        var mainView = MainView;
+        if (mainView == null) return;
+        foreach (var item in ViewMenu.Items.OfType<MenuItem>())
+        {
+            if (item.ToggleType == MenuItemToggleType.CheckBox && item.Tag is string toolId)
+                item.IsChecked = mainView.IsToolVisible(toolId);
+        }
+        AiAssistantMenuItem.IsChecked = AiChatPanelService.Instance.IsVisible;
+    }
+
+    /// <summary>Shows or hides the tool (its View menu id: the bottom-pane tools' dock ids end in "Tool").</summary>
+    private void OnToggleToolClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: string toolId }) return;
+        RequestToggleTool(toolId switch
+        {
+            "History" => "HistoryTool",
+            "Journal" => "JournalTool",
+            "Mailbox" => "MailboxTool",
+            "Alerts" => "AlertsTool",
+            _ => toolId
+        });
+    }
+
+    private void OnShowToolClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { Tag: string toolId }) RequestShowTool(toolId);
+    }
+
+    private void OnAiAssistantClick(object? sender, RoutedEventArgs e) => AiChatPanelService.Instance.Toggle();
+
+    private void OnResetLayoutClick(object? sender, RoutedEventArgs e) => MainView?.ResetDockLayout();
+
+    private async void OnResetInterfaceClick(object? sender, RoutedEventArgs e)
+    {
+        if (MainView is { } mainView) await mainView.ResetInterfaceAsync();
+    }
+
+    private void OnRiskDisclosureClick(object? sender, RoutedEventArgs e) => DisclaimerWindow.ForRiskDisclosure().ShowPinnedToMain();
+
+    private void OnEulaClick(object? sender, RoutedEventArgs e) => DisclaimerWindow.ForEula().ShowPinnedToMain();
 
     public static void NotifyActiveWindowChanged(object? activeWindow) => ActiveWindowChanged?.Invoke(activeWindow);
 

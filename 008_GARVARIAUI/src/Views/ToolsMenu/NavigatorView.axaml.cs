@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using GARVARIA.UI.Helpers;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
 
@@ -8,5 +9,7 @@ public partial class NavigatorView : UserControl
     public NavigatorView()
     {
         InitializeComponent();
+        // Its outer edges resize the Navigator against its neighbours in the dock.
+        new PanelEdgeResizeHelper(this, "Navigator").Attach();
     }
 }
