@@ -10,8 +10,8 @@ namespace GARVARIA.UI.Controls;
 public class Navigator : UserControl
 {
     private readonly TabControl _tabs;
-    private readonly TabItem _chatSupportTab = new() { Header = "Chat Support" };
-    private readonly TabItem _telegramTab = new() { Header = "Telegram" };
+    private readonly TabItem _chatSupportTab = new() { Header = "Chat Support", FontSize = 13 };
+    private readonly TabItem _telegramTab = new() { Header = "Telegram", FontSize = 13 };
 
     /// <summary>The login's trading accounts; a double-click switches to one.</summary>
     private readonly TreeViewItem _accountsNode = new() { Header = "Accounts", Tag = "Accounts", IsExpanded = true };
@@ -27,7 +27,7 @@ public class Navigator : UserControl
         NavigatorTreeView.Items.Add(_accountsNode);
         NavigatorTreeView.Items.Add(_savedAccountsNode);
         _tabs = new TabControl();
-        _tabs.Items.Add(new TabItem { Header = "Navigator", Content = NavigatorTreeView });
+        _tabs.Items.Add(new TabItem { Header = "Navigator", FontSize = 13, Content = NavigatorTreeView });
         _tabs.Items.Add(_chatSupportTab);
         _tabs.Items.Add(_telegramTab);
         Content = _tabs;

@@ -22,6 +22,9 @@ public partial class MainWindow : Window
         EnglishOnlyTextInputFilter.Register();
         // Tunnel, so the hot keys work whichever control has the focus.
         AddHandler(KeyDownEvent, OnHotKey, RoutingStrategies.Tunnel);
+        // Closing the window (or Exit, whose shutdown closes it) saves the workspace; a programmatic shutdown
+        // raises no ShutdownRequested.
+        Closing += (_, _) => App.SaveWorkspace();
     }
 
     public MainView MainView => (MainView)Content!;
