@@ -1215,8 +1215,9 @@ namespace BriveTra.Client.TradeClient
 
             var profitValues = positions.Select(position => new PositionProfitValue
             {
+                PositionId = position.Id,
                 Profit = position.ProfitLoss,
-                Value = position.Amount
+                Value = position.CurrentPrice ?? 0
             }).ToList();
 
             Session.EventHandler.OnPositionProfitUpdated(new PositionProfitUpdate

@@ -92,6 +92,10 @@ namespace BriveTra.Client.Facades
             double? stopLoss = null, double? takeProfit = null, string? comment = null, CancellationToken cancellationToken = default)
             => _pendingOrderService.CreateOrderAsync(symbolId, type, amount, price, stopLoss, takeProfit, null, comment, cancellationToken);
 
+        public Task<ApiResponse<PendingOrder>> UpdatePendingOrderAsync(TicketId orderId, double price, double amount,
+            double? stopLoss = null, double? takeProfit = null, string comment = "", CancellationToken cancellationToken = default)
+            => _pendingOrderService.UpdateOrderAsync(orderId, price, amount, stopLoss, takeProfit, comment, cancellationToken);
+
         public Task<ApiResponse<bool>> DeletePendingOrderAsync(TicketId orderId, CancellationToken cancellationToken = default)
             => _pendingOrderService.DeleteOrderAsync(orderId, cancellationToken);
 

@@ -13,6 +13,7 @@ namespace BriveTra.Client.Session
 
     public sealed class PositionProfitValue
     {
+        public TicketId PositionId { get; set; }
         public double Profit { get; set; }
         public double Value { get; set; }
     }
