@@ -46,4 +46,26 @@ public sealed class BackOfficeSyncService
     public static BackOfficeSyncService Instance { get; } = new();
 
     public event EventHandler? AccountSummaryRefreshed;
+
+    /// <summary>Reloads the current account's summary from the server, publishes it on the bus and announces the refresh.</summary>
+    public async Task<AccountSummary?> RefreshAsync(CancellationToken cancellationToken = default)
+    {
+        var client = BriveTraClientService.Instance.Client;
+        if (client?.Session.AccountId is not { } accountId)
+            return null;
+        try
+        {
+            var summary = await client.Account.UpdateAccountSummaryAsync(accountId, cancellationToken);
+            if (summary == null)
+                return null;
+            ManagerEventBus.Instance.PublishAccountSummary(summary);
+            AccountSummaryRefreshed?.Invoke(this, EventArgs.Empty);
+            return summary;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Console.WriteLine($"[BackOfficeSync] account summary refresh failed: {ex.Message}");
+            return null;
+        }
+    }
 }

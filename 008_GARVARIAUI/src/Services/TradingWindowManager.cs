@@ -11,6 +11,7 @@ using BriveTra.Core.Models.Market.Symbols;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.ViewModels.Window;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
 

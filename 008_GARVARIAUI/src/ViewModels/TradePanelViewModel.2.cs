@@ -17,20 +17,14 @@ using BriveTra.Account.Parameters;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Account.Balance;
-using GARVARIA.UI.ViewModels.Dialogs;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views.Dialogs;
-using GARVARIA.UI.Views.Dialogs.Panels;
 using BriveTra.Core.Models.Account.Parameters;
 using BriveTra.Core.Models.Common.Responses;
-using BriveTra.Core.Models.Market.Snapshot;
 using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Session;
-using BriveTra.Infrastructure.Settings;
-using BriveTra.Trading.Orders.Business;
 
 namespace GARVARIA.UI.ViewModels;
 
@@ -73,7 +67,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             Journal.Add(JournalSource.Workspace, $"SL/TP updated: Position #{e.PositionId} SL={e.StopLoss} TP={e.TakeProfit}");
 
             // Read position data directly from WebSocket event - no API calls needed
-            await Dispatcher.UIThread.InvokeAsync(UpdatePositionFromSltpEvent);
+            await Dispatcher.UIThread.InvokeAsync(() => HandleSLTPOrderUpsert(e));
 
             // Force immediate update for chart watermark
             PositionLineService.Instance.ForceSLTPOrdersUpdatedImmediate();
@@ -176,10 +170,10 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                     {
                         position.StopLoss = 0;
                         position.StopLossValue = 0;
-                        position.StopLossDisplay = "0";
+                        position.StopLossDisplay = "-";
                         position.TakeProfit = 0;
                         position.TakeProfitValue = 0;
-                        position.TakeProfitDisplay = "0";
+                        position.TakeProfitDisplay = "-";
                     }
                 }
             });
@@ -368,16 +362,16 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             }
 
             // The compared value depends on the configured MinimumLiquidationType:
-            //   PercentBalance — MarginLevel (Equity/Margin*100) is compared.
-            //   PercentEquity  — Equity (currency) is compared directly.
+            //   MarginLevel — MarginLevel (Equity/Margin*100) is compared.
+            //   Equity      — Equity (currency) is compared directly.
             EnMinimumLiquidationType liquidationType = general.MinimumLiquidationType;
             // Selects the breach test by liquidation type: margin level (percent) for
-            // PercentBalance, raw equity in account currency for PercentEquity. Any other type
+            // MarginLevel, raw equity in account currency for Equity. Any other type
             // never counts as a breach, so no stop-out fires for it.
             bool breachecked = liquidationType switch
             {
-                EnMinimumLiquidationType.PercentBalance => _marginLevel > 0 && _marginLevel <= liquidationPoint,
-                EnMinimumLiquidationType.PercentEquity => _equity > 0 && _equity <= liquidationPoint,
+                EnMinimumLiquidationType.MarginLevel => _marginLevel > 0 && _marginLevel <= liquidationPoint,
+                EnMinimumLiquidationType.Equity => _equity > 0 && _equity <= liquidationPoint,
                 _ => false
             };
 
@@ -386,7 +380,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             bool balancePresent = _balance > 0;
             // The used-margin requirement applies only to the margin-level test. An equity
             // comparison needs no margin in use.
-            bool marginInUse = (general.MinimumLiquidationType == EnMinimumLiquidationType.PercentBalance)
+            bool marginInUse = (general.MinimumLiquidationType == EnMinimumLiquidationType.MarginLevel)
                 ? _usedMargin > 0
                 : true;
 
@@ -467,7 +461,9 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             Journal.Add(
                 JournalSource.Workspace,
                 $"⚠️ Stop-out confirmed after {elapsedMs:F0}ms / {_stopOutBreachTicks} ticks " +
-                $"(MarginLevel {_marginLevel:F2}% ≤ {liquidationPoint:0.##}%) — auto-liquidating");
+                (liquidationType == EnMinimumLiquidationType.Equity
+                    ? $"(Equity {_equity:F2} ≤ {liquidationPoint:0.##}) — auto-liquidating"
+                    : $"(MarginLevel {_marginLevel:F2}% ≤ {liquidationPoint:0.##}%) — auto-liquidating"));
             // Fire-and-forget. _isLiquidating keeps overlapping evaluations from starting a second
             // close.
             _ = LiquidateLargestLosingPositionAsync(general, liquidationPoint);

@@ -11,12 +11,10 @@ using BriveTra.Client.TradeClient;
 using BriveTra.Core.Models.Trading;
 using BriveTra.Trading;
 using GARVARIA.Application.Journal;
-using GARVARIA.Domain.Trading;
 using GARVARIA.Domain.Journal;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.Services.Trading;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Plugins.Domain;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Session;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -131,9 +129,9 @@ namespace GARVARIA.UI.ViewModels
             if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(
                 orderViewModel.SymbolId,
                 TradeOperation.DeletePending,
-                directionSell: 0,
-                symbolName: orderViewModel.Symbol,
-                showErrorIfFailed: true))
+                volume: 0,
+                symbolNameHint: orderViewModel.Symbol,
+                showDialog: true))
                 return;
 
             try
@@ -163,11 +161,11 @@ namespace GARVARIA.UI.ViewModels
                 if (response?.Success == true)
                 {
                     Journal.Add(JournalSource.UI, $"✅ Deleted pending order: {orderViewModel.Symbol} {orderViewModel.Type} #{orderViewModel.Ticket}");
-                    // The order leaves OpenOrders only after the server reports success, and the
+                    // The order leaves PendingOrders only after the server reports success, and the
                     // change runs on the UI thread.
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        OpenOrders.Remove(orderViewModel);
+                        PendingOrders.Remove(orderViewModel);
                         Journal.Add(JournalSource.UI, $"✅ Removed pending order from local list: {orderViewModel.Symbol}");
                     });
                 }

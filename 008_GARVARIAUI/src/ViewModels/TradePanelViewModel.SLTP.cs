@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
-using GARVARIA.Infrastructure.Mapping;
 using GARVARIA.Infrastructure.Services;
 
 namespace GARVARIA.UI.ViewModels;
@@ -25,8 +24,8 @@ public partial class TradePanelViewModel
         if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance
                 .EnsureAllowedAsync(position.SymbolId,
                     GARVARIA.UI.Services.Trading.TradeOperation.ClearStopLoss,
-                    volumeLots: 0,
-                    symbolName: position.Symbol)) return;
+                    volume: 0,
+                    symbolNameHint: position.Symbol)) return;
 
         try
         {
@@ -110,8 +109,8 @@ public partial class TradePanelViewModel
         if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance
                 .EnsureAllowedAsync(position.SymbolId,
                     GARVARIA.UI.Services.Trading.TradeOperation.ClearTakeProfit,
-                    volumeLots: 0,
-                    symbolName: position.Symbol)) return;
+                    volume: 0,
+                    symbolNameHint: position.Symbol)) return;
 
         try
         {

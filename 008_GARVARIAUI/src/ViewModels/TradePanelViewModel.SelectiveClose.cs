@@ -81,7 +81,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -119,7 +120,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -156,7 +158,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -192,7 +195,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -227,7 +231,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -265,7 +270,8 @@ namespace GARVARIA.UI.ViewModels
                     try
                     {
                         await DeletePendingOrderAsync(order);
-                        return (Success: true, order.Ticket);
+                        // DeletePendingOrderAsync never throws; a deleted order has left the list.
+                        return (Success: !PendingOrders.Contains(order), order.Ticket);
                     }
                     catch (Exception)
                     {
@@ -292,11 +298,11 @@ namespace GARVARIA.UI.ViewModels
                 // with it.
                 double.TryParse(position.Volume, NumberStyles.Any, CultureInfo.InvariantCulture, out var magnitude);
 
-                // The check uses the position's current side, Buy for a long and Sell for a short.
+                // The check is the validator's Inverse operation, an opening one.
                 // A false result returns here with no journal line and no sound.
                 if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(
                     position.SymbolId,
-                    position.IsBuy ? TradeOperation.Buy : TradeOperation.Sell,
+                    TradeOperation.Inverse,
                     magnitude,
                     position.Symbol,
                     true))

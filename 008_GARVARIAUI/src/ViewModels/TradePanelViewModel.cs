@@ -690,11 +690,11 @@ namespace GARVARIA.UI.ViewModels
             double marginLevel,
             double equity)
         {
-            // Worked example: with PER_EQUITY, equity 1234.5 and limit 50, this gives "StopOut
+            // Worked example: with Equity, equity 1234.5 and limit 50, this gives "StopOut
             // (Equity 1234.50 / Limit 50)". With any other type, margin level 48.123 and limit
             // 50.5, it gives "StopOut %48.12 (Limit %50.5)". The "0.##" format drops trailing
             // zeros from the limit.
-            return type == BriveTra.Core.Enums.EnMinimumLiquidationType.PER_EQUITY
+            return type == BriveTra.Core.Enums.EnMinimumLiquidationType.Equity
                 ? $"StopOut (Equity {equity:F2} / Limit {liquidationPoint:0.##})"
                 : $"StopOut %{marginLevel:F2} (Limit %{liquidationPoint:0.##})";
         }

@@ -4,11 +4,8 @@ using System.Timers;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Presentation.Common.Utilities;
 using GARVARIA.UI.Services;
-using BriveTra.Client.Callbacks;
 using BriveTra.Core.Models.Trading;
-using BriveTra.Client.UI;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
 using BriveTra.Core.Models.ValueObject;
@@ -21,90 +18,6 @@ namespace GARVARIA.UI.ViewModels
 {
     public partial class TradePanelViewModel : ObservableObject, IDisposable
     {
-        /// <summary>
-        /// Removes the take-profit from a position's protective order. The order is updated when it
-        /// still carries a stop-loss and deleted when it does not. A null position or a validator
-        /// refusal ends the call before any request is made.
-        /// </summary>
-        private async Task ClearTakeProfitAsync(PositionViewModel position)
-        {
-            if (position is null)
-            {
-                return;
-            }
-
-            if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, GARVARIA.UI.Services.Trading.TradeOperation.ClearTakeProfit, 0d, position.Symbol))
-            {
-                return;
-            }
-
-            try
-            {
-                var client = BriveTraClientService.Instance.Client;
-                if (client is null)
-                {
-                    return;
-                }
-
-                // The order list is fetched fresh, so the choice between update and delete rests
-                // on the order's current stop-loss and not on local state.
-                var ordersResponse = await client.Trading.GetAllSLTPOrdersAsync();
-                var existingSltpOrder = ordersResponse?.Data?.FirstOrDefault(o => o.PositionId.Equals(position.Ticket));
-
-                // A positive stop-loss must survive, so the order is rewritten with the same
-                // stop-loss and a null take-profit instead of being removed.
-                if (existingSltpOrder?.StopLoss is > 0)
-                {
-                    var updateResponse = await client.Trading.UpdateSLTPOrderAsync(
-                        existingSltpOrder.Id,
-                        double.Parse(position.Volume),
-                        existingSltpOrder.StopLoss,
-                        null);
-                    if (updateResponse?.Success == true)
-                    {
-                        Journal.Add(JournalSource.UI, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
-                        // HasTakeProfit is a bound view property, so it is changed on the UI
-                        // thread.
-                        await Dispatcher.UIThread.InvokeAsync(() =>
-                        {
-                            position.HasTakeProfit = false;
-                        });
-                    }
-                    else
-                    {
-                        Journal.Add(JournalSource.UI, $"❌ Failed to clear Take Profit for #{position.Ticket}: {updateResponse?.Message}");
-                    }
-                }
-                else if (existingSltpOrder is not null)
-                {
-                    var deleteResponse = await client.Trading.DeleteSLTPOrderAsync(existingSltpOrder.Id);
-                    if (deleteResponse?.Success == true)
-                    {
-                        Journal.Add(JournalSource.UI, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
-                        await Dispatcher.UIThread.InvokeAsync(() =>
-                        {
-                            position.HasTakeProfit = false;
-                        });
-                    }
-                    else
-                    {
-                        Journal.Add(JournalSource.UI, $"❌ Failed to clear Take Profit for #{position.Ticket}: {deleteResponse?.Message}");
-                    }
-                }
-                else
-                {
-                    await Dispatcher.UIThread.InvokeAsync(() =>
-                    {
-                        position.HasTakeProfit = false;
-                    });
-                }
-            }
-            catch (Exception ex)
-            {
-                Journal.Add(JournalSource.UI, $"Error clearing Take Profit: {ex.Message}");
-            }
-        }
-
         /// <summary>
         /// Closes the buy and sell positions of a symbol against each other in pairs,
         /// largest volumes first.
