@@ -9,6 +9,9 @@ public partial class HotKeysWindow : Window
     public HotKeysWindow()
     {
         InitializeComponent();
-        DataGridAutoSizeHelper.Apply(HotKeysGrid);
+        // The column widths the user gave the grid come back the next time the window opens.
+        var columnWidths = new DataGridPersistenceHelper(HotKeysGrid, "HotKeys");
+        Opened += async (_, _) => await columnWidths.InitializeAsync();
+        Closing += async (_, _) => await columnWidths.CleanupAsync();
     }
 }

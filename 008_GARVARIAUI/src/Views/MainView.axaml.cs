@@ -488,10 +488,11 @@ public partial class MainView : UserControl
                                         Math.Min(splitterIndex + 1, cachedOwner.VisibleDockables.Count),
                                         tool);
                                 }
-                                else if (cachedOwner.VisibleDockables.Count > 0 && !splitterInOwner)
+                                else if (cachedOwner is Dock.Model.Controls.IProportionalDock && cachedOwner.VisibleDockables.Count > 0 && !splitterInOwner)
                                 {
                                     // Without a saved splitter, a new one is placed at insertIndex
-                                    // with the tool right after it. It is cached so the next hide
+                                    // with the tool right after it (in a proportional dock only: a
+                                    // tool dock's tabs take no splitter). It is cached so the next hide
                                     // takes it out with the tool. Example: an owner with 1 child
                                     // and no saved index gives insertIndex 1, the splitter at 1
                                     // and the tool at 2.

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
+using GARVARIA.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views;
@@ -29,9 +30,14 @@ public partial class MainWindow : Window
 
     public MainView MainView => (MainView)Content!;
 
-    /// <summary>The key binder: Ctrl+M Market Watch, Ctrl+N Navigator, Ctrl+T the Trade panel.</summary>
+    /// <summary>The key binder: Ctrl+M Market Watch, Ctrl+N Navigator, Ctrl+T the Trade panel, F9 a new order.</summary>
     private void OnHotKey(object? sender, KeyEventArgs e)
     {
+        if (e.Key == Key.F9 && e.KeyModifiers == KeyModifiers.None)
+        {
+            TradingWindowManager.Instance.ShowNewTradeWindow();
+            e.Handled = true;
+        }
         if (e.KeyModifiers == KeyModifiers.Control)
         {
             switch (e.Key)

@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using DaltaVex.Services;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
+using GARVARIA.UI.Services;
 using GARVARIA.UI.Services.AiAssistant;
 using GARVARIA.UI.TextDisclaimer;
 using GARVARIA.UI.Views;
@@ -70,6 +71,28 @@ public partial class MainMenuView : UserControl
     private async void OnResetInterfaceClick(object? sender, RoutedEventArgs e)
     {
         if (MainView is { } mainView) await mainView.ResetInterfaceAsync();
+    }
+
+    private void OnNewOrderClick(object? sender, RoutedEventArgs e) => TradingWindowManager.Instance.ShowNewTradeWindow();
+
+    /// <summary>Tools and Help: the window named by the item's tag, through the window manager (one window at a time).</summary>
+    private void OnToolWindowClick(object? sender, RoutedEventArgs e)
+    {
+        var windows = TradingWindowManager.Instance;
+        switch ((sender as MenuItem)?.Tag as string)
+        {
+            case "TaskManager": windows.ShowTaskManagerWindow(); break;
+            case "HotKeys": windows.ShowHotKeysWindow(); break;
+            case "Devices": windows.ShowDevicesWindow(); break;
+            case "UserProfile": windows.ShowUserProfileWindow(); break;
+            case "UserSearch": windows.ShowUserSearchWindow(); break;
+            case "SymbolSpecification": windows.ShowSymbolSpecificationWindow(); break;
+            case "TemplateManager": windows.ShowTemplateManagerWindow(); break;
+            case "SoundSettings": windows.ShowSoundSettingsWindow(); break;
+            case "ForexCalculator": windows.ShowForexCalculatorWindow(); break;
+            case "Calculator": windows.ShowCalculatorWindow(); break;
+            case "About": windows.ShowAboutWindow(); break;
+        }
     }
 
     private void OnRiskDisclosureClick(object? sender, RoutedEventArgs e) => DisclaimerWindow.ForRiskDisclosure().ShowPinnedToMain();

@@ -1,0 +1,151 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Dock.Avalonia.Controls;
+using Dock.Model.Core;
+using GARVARIA.Application.Services;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.Tests.Trading;
+using GARVARIA.UI;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
+using GARVARIA.UI.Views.ToolsMenu;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GARVARIA.Tests.Dock;
+
+/// <summary>The dock and menu jobs: show/hide tools, hot keys, the saved workspace per user, reset layout, task manager.</summary>
+[Collection("Singletons")]
+public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(server)
+{
+    private static async Task LoginAsync(string login, string password)
+        => await new LoginViewModel { Server = Company, Login = login, Password = password }.LoginCommand.ExecuteAsync(null);
+
+    /// <summary>A main window as the next start builds it, once its workspace restore has run.</summary>
+    private static async Task<MainWindow> ShowMainAsync(MainWindow? window = null)
+    {
+        App.WorkspaceRestoreCompleted = false;
+        window ??= new MainWindow();
+        window.Show();
+        await Until(() => App.WorkspaceRestoreCompleted, "the workspace restore");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static IDock Layout(MainWindow window) => window.MainView.FindControl<DockControl>("DockControl")!.Layout!;
+
+    private static IDockable? Find(IDockable dockable, string id)
+        => dockable.Id == id ? dockable
+         : (dockable as IDock)?.VisibleDockables?.Select(d => Find(d, id)).FirstOrDefault(d => d != null);
+
+    private static IList<string?> Children(MainWindow window, string dockId)
+        => ((IDock)Find(Layout(window), dockId)!).VisibleDockables!.Select(d => d.Id).ToList();
+
+    private static void ClickMenu(MainWindow window, string tag)
+    {
+        var menu = window.MainView.GetLogicalDescendants().OfType<MainMenuView>().Single();
+        var item = menu.GetLogicalDescendants().OfType<MenuItem>().First(i => Equals(i.Tag, tag) || Equals(i.Header, tag));
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    [AvaloniaFact]
+    public async Task ViewMenu_HidesATool_AndASecondClickBringsItBackInItsPlace()
+    {
+        await LoginAsync("demo", "demo123");
+        var window = await ShowMainAsync();
+        var left = Children(window, "LeftColumnDock");
+        var bottom = Children(window, "BottomPane");
+
+        ClickMenu(window, "MarketWatch");
+        ClickMenu(window, "History");
+        Assert.False(window.MainView.IsToolVisible("MarketWatch"));
+        Assert.False(window.MainView.IsToolVisible("History"));
+        Assert.DoesNotContain("MarketWatchDock", Children(window, "LeftColumnDock"));
+        Assert.DoesNotContain("HistoryTool", Children(window, "BottomPane"));
+
+        ClickMenu(window, "MarketWatch");
+        ClickMenu(window, "History");
+        Assert.True(window.MainView.IsToolVisible("MarketWatch"));
+        Assert.Equal(left, Children(window, "LeftColumnDock"));
+        Assert.Equal(bottom, Children(window, "BottomPane"));
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlM_TogglesMarketWatch()
+    {
+        await LoginAsync("demo", "demo123");
+        var window = await ShowMainAsync();
+
+        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        Assert.False(window.MainView.IsToolVisible("MarketWatch"));
+        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        Assert.True(window.MainView.IsToolVisible("MarketWatch"));
+    }
+
+    [AvaloniaFact]
+    public async Task Workspace_SavedAtShutdown_ComesBackForThatUserOnly()
+    {
+        await LoginAsync("demo", "demo123");
+        var demoId = AuthenticationService.Instance.UserId!;
+        var main = await ShowMainAsync(App.ShowMainWindow());
+        try
+        {
+            if (main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
+            App.SaveWorkspace();
+
+            await BriveTraClientService.Instance.LogoutAsync();
+            await LoginAsync("demo", "demo123");
+            var next = await ShowMainAsync();
+            Assert.False(next.MainView.IsToolVisible("MarketWatch"));
+            Assert.True(next.MainView.IsToolVisible("Navigator"));
+
+            await BriveTraClientService.Instance.LogoutAsync();
+            await LoginAsync("trader", "trader123");
+            var other = await ShowMainAsync();
+            Assert.True(other.MainView.IsToolVisible("MarketWatch"));
+        }
+        finally
+        {
+            if (!main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
+            var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
+            dockState.SetClientId(demoId);
+            dockState.Delete();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ResetLayout_RestoresTheDefault()
+    {
+        await LoginAsync("demo", "demo123");
+        var window = await ShowMainAsync();
+        var left = Children(window, "LeftColumnDock");
+        var bottom = Children(window, "BottomPane");
+        window.MainView.ToggleDockToolFromHotKey("Navigator");
+        window.MainView.ToggleDockToolFromHotKey("MarketWatch");
+        window.MainView.ToggleDockToolFromHotKey("JournalTool");
+
+        ClickMenu(window, "Reset Layout");
+
+        Assert.Equal(left, Children(window, "LeftColumnDock"));
+        Assert.Equal(bottom, Children(window, "BottomPane"));
+        Assert.True(window.MainView.IsToolVisible("Navigator"));
+    }
+
+    [AvaloniaFact]
+    public async Task TaskManager_ShowsTheSessionsAccountAndServer()
+    {
+        await LoginAsync("trader", "trader123");
+        var window = await ShowMainAsync();
+
+        ClickMenu(window, "TaskManager");
+        await Until(() => OpenWindows.OfType<TaskManagerWindow>().Any(), "the task manager");
+        var taskManager = OpenWindows.OfType<TaskManagerWindow>().Single();
+        await Until(() => taskManager.FindControl<TextBlock>("DevAccountIdText")!.Text == "2001", "the account");
+        Assert.StartsWith(Company, taskManager.FindControl<TextBlock>("DevServerText")!.Text);
+        var grid = taskManager.FindControl<DataGrid>("DevAccountDeviceGrid")!;
+        await Until(() => grid.ItemsSource is IEnumerable<AccountDeviceInfo> rows && rows.Count() == 2, "the login's accounts");
+    }
+}
