@@ -66,6 +66,9 @@ public partial class App : Avalonia.Application
         services.AddSingleton<HistoryViewModel>();
         services.AddSingleton<TradePanelViewModel>();
         services.AddTransient<MainView>();
+        services.AddSingleton<AlertsViewModel>();
+        services.AddSingleton<NewsViewModel>();
+        services.AddSingleton<MailboxViewModel>();
         return services.BuildServiceProvider();
     }
 

@@ -21,14 +21,16 @@ namespace GARVARIA.UI.Converters
             // value gives an empty string.
             return historyType switch
             {
-                EnHistoryType.BuyPending or
-                EnHistoryType.SellPending or
-                EnHistoryType.BuyStopPending or
-                EnHistoryType.SellStopPending => "Order",
-                EnHistoryType.None or
-                EnHistoryType.Buy or
-                EnHistoryType.Sell or
-                EnHistoryType.Balance => "Deal",
+                EnHistoryType.BuyLimit or
+                EnHistoryType.SellLimit or
+                EnHistoryType.BuyStop or
+                EnHistoryType.SellStop or
+                EnHistoryType.SLTP => "Order",
+                EnHistoryType.New or
+                EnHistoryType.Close or
+                EnHistoryType.Delivery or
+                EnHistoryType.Deposit or EnHistoryType.Withdrawal or EnHistoryType.Adjustment or
+                EnHistoryType.CreditIn or EnHistoryType.CreditOut => "Deal",
                 _ => string.Empty
             };
         }

@@ -293,7 +293,7 @@ public sealed class AlertRuntimeService
         // Tolerance is 100 points: 0.001 at 5 digits, 0.1 at 3 digits.
         double point     = PointSize(digits) * 100;
         // Only the Ask conditions read the ask; every other condition is judged on the bid.
-        double px        = condition is EnAlertConditions.AskHigherThan or EnAlertConditions.AskLowerThan
+        double px        = condition is EnAlertConditions.AskGreater or EnAlertConditions.AskLess
                          ? ask : bid;
         // A non-positive quote or threshold is treated as no data and never hits.
         if (px <= 0 || alertValue <= 0)
@@ -304,11 +304,11 @@ public sealed class AlertRuntimeService
         bool within      = Math.Abs(px - alertValue) <= point;
         return condition switch
         {
-            EnAlertConditions.BidHigherChartsBaseline => bid >= alertValue - point,
-            EnAlertConditions.BidLowerChartsBaseline  => bid <= alertValue + point,
-            EnAlertConditions.AskHigherThan           => ask >= alertValue - point,
-            EnAlertConditions.AskLowerThan            => ask <= alertValue + point,
-            _                                         => within,
+            EnAlertConditions.BidGreater  => bid >= alertValue - point,
+            EnAlertConditions.BidLess     => bid <= alertValue + point,
+            EnAlertConditions.AskGreater  => ask >= alertValue - point,
+            EnAlertConditions.AskLess     => ask <= alertValue + point,
+            _                             => within,
         };
     }
 
@@ -325,14 +325,14 @@ public sealed class AlertRuntimeService
 
         return condition switch
         {
-            EnAlertConditions.BalanceHigher => balance >= alertValue,
-            EnAlertConditions.BalanceLower  => balance <= alertValue,
-            EnAlertConditions.EquityHigher  => equity >= alertValue,
-            EnAlertConditions.EquityLower   => equity <= alertValue,
-            EnAlertConditions.MarginLevelHigher => marginLevel >= alertValue,
-            EnAlertConditions.MarginLevelLower  => marginLevel <= alertValue,
-            EnAlertConditions.ProfitLossHigher  => profitLoss >= alertValue,
-            EnAlertConditions.ProfitLossLower   => profitLoss <= alertValue,
+            EnAlertConditions.BalanceGreater => balance >= alertValue,
+            EnAlertConditions.BalanceLess   => balance <= alertValue,
+            EnAlertConditions.EquityGreater => equity >= alertValue,
+            EnAlertConditions.EquityLess    => equity <= alertValue,
+            EnAlertConditions.MarginLevelGreater => marginLevel >= alertValue,
+            EnAlertConditions.MarginLevelLess   => marginLevel <= alertValue,
+            EnAlertConditions.ProfitLossGreater => profitLoss >= alertValue,
+            EnAlertConditions.ProfitLossLess    => profitLoss <= alertValue,
             _ => false,
         };
     }

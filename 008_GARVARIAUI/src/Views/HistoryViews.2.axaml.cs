@@ -123,7 +123,7 @@ namespace GARVARIA.UI.Views
                 // Five decimals, the same as the open price, so 1.2 shows as "1.20000" in both
                 // columns.
                 TextBlock cell = CreateGridCell(pricePath, "{0:F5}");
-                // The converter receives its values in this order (open price, stop loss, take
+                // The converter receives its values in this order (close price, stop loss, take
                 // profit, comment) plus "SL" or "TP" as parameter. Reordering the bindings changes
                 // what it reads.
                 cell.Bind(TextBlock.ForegroundProperty, new MultiBinding
@@ -132,7 +132,7 @@ namespace GARVARIA.UI.Views
                     Converter = new CloseReasonColorConverter(),
                     Bindings =
                     {
-                        new Binding("OpenPrice"),
+                        new Binding("ClosePrice"),
                         new Binding("StopLoss"),
                         new Binding("TakeProfit"),
                         new Binding("Comment")

@@ -134,7 +134,7 @@ public partial class HistoryViews : UserControl
                 Converter = new CloseReasonColorConverter(),
                 Bindings =
                 {
-                    new Binding("OpenPrice"),
+                    new Binding("ClosePrice"),
                     new Binding("StopLoss"),
                     new Binding("TakeProfit"),
                     new Binding("Comment")
@@ -164,7 +164,7 @@ public partial class HistoryViews : UserControl
                 Converter = new CloseReasonColorConverter(),
                 Bindings =
                 {
-                    new Binding("OpenPrice"),
+                    new Binding("ClosePrice"),
                     new Binding("StopLoss"),
                     new Binding("TakeProfit"),
                     new Binding("Comment")

@@ -5,11 +5,94 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using GARVARIA.UI.Converters;
+using System.Collections.Generic;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 
 namespace GARVARIA.UI.Views;
 
 public partial class HistoryViews : UserControl
 {
+    /// <summary>The four grids of the History tab, each column built by its cell factory.</summary>
+    public HistoryViews()
+    {
+        InitializeComponent();
+        var sp = new CellServiceProvider();
+
+        AddColumns(PositionsGrid,
+            ("Position", () => HistoryGridCells.BuildIdCell()),
+            ("Symbol", () => (Control)HistoryCellBuilders.BuildSymbolNameCell(sp)),
+            ("Open Time", () => HistoryGridCells.BuildOpenTimeCell()),
+            ("Type", () => HistoryGridCells.BuildSideCell()),
+            ("Volume", () => HistoryGridCells.BuildAmountCell()),
+            ("Open Price", () => HistoryGridCells.BuildOpenPriceCell()),
+            ("S / L", () => HistoryGridCells.BuildStopLossCell()),
+            ("T / P", () => HistoryGridCells.BuildTakeProfitCell()),
+            ("Close Time", () => HistoryGridCells.BuildCloseTimeCell()),
+            ("Close Price", () => HistoryGridCells.BuildClosePriceCell()),
+            ("Duration", () => HistoryGridCells.BuildDurationCell(sp)),
+            ("Commission", () => HistoryGridCells.BuildCommissionCell()),
+            ("Interest", () => HistoryGridCells.BuildInterestCell()),
+            ("Profit", () => (Control)HistoryCellBuilders.BuildProfitLossCell(sp)),
+            ("Comment", () => (Control)HistoryCellBuilders.BuildCommentCell(sp)));
+
+        AddColumns(OrdersGrid,
+            ("Ticket", () => (Control)HistoryCellBuilders.BuildTicketCell2(sp)),
+            ("Time", () => (Control)HistoryCellBuilders.BuildDateTimeCell2(sp)),
+            ("Symbol", () => (Control)HistoryCellBuilders.BuildSymbolNameCell2(sp)),
+            ("Source", () => (Control)HistoryCellBuilders.BuildTypeCell3(sp)),
+            ("Type", () => (Control)HistoryCellBuilders.BuildTypeCell2(sp)),
+            ("Side", () => (Control)HistoryCellBuilders.BuildSideCell2(sp)),
+            ("Volume", () => (Control)HistoryCellBuilders.BuildAmountCell2(sp)),
+            ("Price", () => (Control)HistoryCellBuilders.BuildOpenPriceCell2(sp)),
+            ("S / L", () => (Control)HistoryCellBuilders.BuildSlCloseReasonCell(sp)),
+            ("T / P", () => (Control)HistoryCellBuilders.BuildTpCloseReasonCell(sp)),
+            ("Status", () => (Control)HistoryCellBuilders.BuildOrderStatusCell(sp)),
+            ("Comment", () => (Control)HistoryCellBuilders.BuildOrderCommentCell(sp)));
+
+        AddColumns(DealsGrid,
+            ("Time", () => (Control)HistoryCellBuilders.BuildDealTimeCell(sp)),
+            ("Deal", () => (Control)HistoryCellBuilders.BuildDealTicketCell(sp)),
+            ("Symbol", () => (Control)HistoryCellBuilders.BuildDealSymbolCell(sp)),
+            ("Type", () => (Control)HistoryCellBuilders.BuildDealTypeCell(sp)),
+            ("Side", () => (Control)HistoryCellBuilders.BuildDealSideCell(sp)),
+            ("Volume", () => (Control)HistoryCellBuilders.BuildDealAmountCell(sp)),
+            ("S / L", () => (Control)HistoryCellBuilders.BuildDealStopLossCell(sp)),
+            ("T / P", () => (Control)HistoryCellBuilders.BuildDealTakeProfitCell(sp)),
+            ("Commission", () => (Control)HistoryCellBuilders.BuildCommissionCell(sp)),
+            ("Profit", () => (Control)HistoryCellBuilders.BuildDealProfitCell(sp)),
+            ("Comment", () => (Control)HistoryCellBuilders.BuildDealCommentCell(sp)));
+
+        AddColumns(BalanceGrid,
+            ("Time", () => (Control)HistoryCellBuilders.BuildBalanceTimeCell(sp)),
+            ("Ticket", () => (Control)HistoryCellBuilders.BuildBalanceTicketCell(sp)),
+            ("Type", () => (Control)HistoryCellBuilders.BuildBalanceTypeCell(sp)),
+            ("Amount", () => (Control)HistoryCellBuilders.BuildBalanceAmountCell(sp)),
+            ("Comment", () => (Control)HistoryCellBuilders.BuildBalanceCommentCell(sp)));
+    }
+
+    private static void AddColumns(DataGrid grid, params (string Header, Func<Control> Build)[] columns)
+    {
+        foreach (var (header, build) in columns)
+        {
+            grid.Columns.Add(new DataGridTemplateColumn
+            {
+                Header = header,
+                CellTemplate = new FuncDataTemplate<object>((_, _) => build())
+            });
+        }
+    }
+
+    /// <summary>What the cell factories ask of their service provider: the parents whose resources a
+    /// StaticResource (the HistoryTypeSourceConverter) is looked up in.</summary>
+    private sealed class CellServiceProvider : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public IEnumerable<object> Parents => new object[] { Avalonia.Application.Current };
+
+        public object GetService(Type serviceType)
+            => serviceType == typeof(IAvaloniaXamlIlParentStackProvider) ? this : null;
+    }
+
     /// <summary>
     /// Factory methods that build one history-grid cell each, bound to a row's trade properties by
     /// name; the property names must match the row type or the binding stays empty.

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using GARVARIA.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
 
@@ -8,5 +10,6 @@ public partial class JournalTerminalView : UserControl
     public JournalTerminalView()
     {
         InitializeComponent();
+        DataContext = App.Services?.GetService<JournalViewModel>();
     }
 }
