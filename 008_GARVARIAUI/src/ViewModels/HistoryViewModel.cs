@@ -24,7 +24,6 @@ public partial class HistoryViewModel : ObservableObject
             await ResetForAccountChangeAsync();
             await ActivateAsync();
         };
-        ManagerEventBus.Instance.AccountTransactionReceived += (_, _) => _ = RefreshLatestAsync();
     }
 
     public IReadOnlyList<PeriodPreset> PeriodPresets { get; } = Enum.GetValues<PeriodPreset>();
@@ -52,7 +51,7 @@ public partial class HistoryViewModel : ObservableObject
     public Task ActivateAsync() => LoadAsync();
 
     /// <summary>The period a preset covers; None and EntireHistory have no lower limit.</summary>
-    public static (DateTime From, DateTime To) GetRange(PeriodPreset preset, DateTime now)
+    private static (DateTime From, DateTime To) GetRange(PeriodPreset preset, DateTime now)
     {
         var from = preset switch
         {

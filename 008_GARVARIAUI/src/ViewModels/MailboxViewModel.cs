@@ -54,8 +54,8 @@ public partial class MailboxViewModel : ObservableObject
         if (mail == null) return;
         new EmailWindow(mail.Id).ShowPinnedToMain();
         var index = Mails.IndexOf(mail);
-        mail.IsRead = true;
-        if (index >= 0) Mails[index] = mail;
+        if (index >= 0)
+            Mails[index] = new Mail { Id = mail.Id, From = mail.From, To = mail.To, Subject = mail.Subject, Body = mail.Body, DateTime = mail.DateTime, IsRead = true };
     }
 
     [RelayCommand]
