@@ -45,12 +45,22 @@ public sealed class HistoryJournalTests(StandInServerFixture server) : UiTestBas
             DemoAccount.History.Add(new AccountHistory
             {
                 AccountId = DemoAccount.Id, Ticket = 990001, Type = EnHistoryType.Close, DateTime = DateTime.UtcNow.AddDays(-5),
-                SymbolName = "EURUSD", Amount = 1, Side = EnSideType.Buy, OpenPrice = 1.1, ClosePrice = 1.2, OpenTicket = 990000
+                SymbolName = "EURUSD", Amount = 1, Side = EnSideType.Buy, OpenPrice = 1.1, ClosePrice = 1.2, TakeProfit = 1.2,
+                OpenTicket = 990000
             });
         var view = Show(new HistoryTerminalView());
         view.FindControl<ComboBox>("PeriodBox")!.SelectedItem = PeriodPreset.LastWeek;
         var grid = view.GetVisualDescendants().OfType<DataGrid>().Single(g => g.Name == "PositionsGrid");
         await Until(() => Texts(grid).Contains("990000"), "the older close in the last week");
+
+        // The Orders tab names a close a deal and judges its T/P tint on the close price: a close at the take-profit is lit.
+        var tabs = view.FindControl<HistoryViews>("History")!.FindControl<TabControl>("HistoryTabs")!;
+        tabs.SelectedIndex = 1;
+        await Until(() => tabs.GetVisualDescendants().OfType<Border>().Any(b => b.Classes.Contains("TpTintOpen")), "the Orders tab");
+        var tp = tabs.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("TpTintOpen") && ((TextBlock)b.Child!).Text == "1.20000");
+        Assert.Same(Avalonia.Application.Current!.FindResource("HistoryCloseHitForegroundBrush"), ((TextBlock)tp.Child!).Foreground);
+        Assert.Contains("Deal", Texts(tabs));
+        tabs.SelectedIndex = 0;
 
         Server.Market.SetQuote(EurUsd, 1.10000, 1.10010);
         var opened = await client.Trading.CreateNewOrderAsync(new NewMarketOrderRequest
