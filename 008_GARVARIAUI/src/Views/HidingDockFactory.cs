@@ -27,6 +27,7 @@ public class HidingDockFactory : Factory
         if (dockable.Owner is IRootDock root && root.HiddenDockables?.Contains(dockable) == true)
             root.HiddenDockables.Remove(dockable);
         Insert(slot, dockable);
+        slot.Owner.IsEmpty = false;
         dockable.Owner = slot.Owner;
         dockable.OriginalOwner = null;
         SavedState.Remove(id);
@@ -35,13 +36,15 @@ public class HidingDockFactory : Factory
 
     /// <summary>
     /// Makes every dock between the dockable and the root list its child again (putting collapsed docks back into
-    /// their saved slots); false when the chain does not reach a root dock.
+    /// their saved slots), none of them shown as empty; false when the chain does not reach a root dock.
     /// </summary>
     public static bool EnsureAncestorVisible(IDockable dockable)
     {
         var current = dockable;
         for (int walk = 0; walk < 64 && current is not IRootDock; walk++)
         {
+            // A dock the factory emptied stays collapsed while IsEmpty is set, whatever goes back into it.
+            if (current is IDock) current.IsEmpty = false;
             if (current.Owner is not IDock owner || owner.VisibleDockables == null) return false;
             if (!owner.VisibleDockables.Contains(current))
             {

@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
 using Dock.Model.Core;
 using GARVARIA.Application.Services;
@@ -71,6 +72,23 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         Assert.True(window.MainView.IsToolVisible("MarketWatch"));
         Assert.Equal(left, Children(window, "LeftColumnDock"));
         Assert.Equal(bottom, Children(window, "BottomPane"));
+    }
+
+    [AvaloniaFact]
+    public async Task ToolClosedFromItsTab_ComesBackShownInItsPlace()
+    {
+        await LoginAsync("demo", "demo123");
+        var window = await ShowMainAsync();
+        var left = Children(window, "LeftColumnDock");
+        var chrome = window.MainView.GetVisualDescendants().OfType<ToolChromeControl>()
+            .First(c => c.DataContext is IDock { Id: "MarketWatchDock" });
+        var close = chrome.GetVisualDescendants().OfType<Button>().First(b => b.Name == "PART_CloseButton");
+        close.Command!.Execute(close.CommandParameter);
+        Assert.DoesNotContain("MarketWatchDock", Children(window, "LeftColumnDock"));
+
+        ClickMenu(window, "MarketWatch");
+        Assert.Equal(left, Children(window, "LeftColumnDock"));
+        Assert.False(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
     }
 
     [AvaloniaFact]
