@@ -14,10 +14,10 @@ public class Navigator : UserControl
     private readonly TabItem _telegramTab = new() { Header = "Telegram", FontSize = 13 };
 
     /// <summary>The login's trading accounts; a double-click switches to one.</summary>
-    private readonly TreeViewItem _accountsNode = new() { Header = "Accounts", Tag = "Accounts", IsExpanded = true };
+    private readonly TreeViewItem _accountsNode = new() { Header = "Accounts", Tag = "Accounts" };
 
     /// <summary>The saved logins; a double-click switches to one.</summary>
-    private readonly TreeViewItem _savedAccountsNode = new() { Header = "Saved accounts", Tag = "SavedAccounts", IsExpanded = true };
+    private readonly TreeViewItem _savedAccountsNode = new() { Header = "Saved accounts", Tag = "SavedAccounts" };
 
     public TreeView NavigatorTreeView { get; }
 

@@ -915,7 +915,7 @@ public partial class MainView : UserControl
         }
     }
 
-    private void RestoreNavigatorExpandedNodes(List<string> expandedIds)
+    private void RestoreNavigatorExpandedNodes(List<string> expandedIds, int retryCount = 0)
     {
         try
         {
@@ -923,7 +923,20 @@ public partial class MainView : UserControl
                 .OfType<TreeView>()
                 .FirstOrDefault(tv => tv.Name == "NavigatorTreeView" || tv.GetVisualParent()?.GetType().Name.Contains("Navigator") == true);
 
-            if (navigatorTree == null) return;
+            if (navigatorTree == null)
+            {
+                // The dock presents the Navigator's content after the restore has started; tried again up to
+                // 10 times, 100 ms apart.
+                if (retryCount < 10)
+                {
+                    Dispatcher.UIThread.Post(async () =>
+                    {
+                        await Task.Delay(100);
+                        RestoreNavigatorExpandedNodes(expandedIds, retryCount + 1);
+                    }, DispatcherPriority.Background);
+                }
+                return;
+            }
 
             foreach (var item in navigatorTree.Items)
             {

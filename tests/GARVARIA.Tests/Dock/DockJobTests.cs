@@ -11,6 +11,7 @@ using GARVARIA.Application.Services;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
 using GARVARIA.UI;
+using GARVARIA.UI.Controls;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
@@ -44,6 +45,10 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
 
     private static IList<string?> Children(MainWindow window, string dockId)
         => ((IDock)Find(Layout(window), dockId)!).VisibleDockables!.Select(d => d.Id).ToList();
+
+    private static TreeViewItem SavedAccountsNode(MainWindow window)
+        => window.MainView.GetVisualDescendants().OfType<Navigator>().Single()
+            .NavigatorTreeView.Items.OfType<TreeViewItem>().Single(i => Equals(i.Tag, "SavedAccounts"));
 
     private static void ClickMenu(MainWindow window, string tag)
     {
@@ -112,6 +117,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         try
         {
             if (main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
+            SavedAccountsNode(main).IsExpanded = true;
             App.SaveWorkspace();
 
             await BriveTraClientService.Instance.LogoutAsync();
@@ -119,14 +125,17 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             var next = await ShowMainAsync();
             Assert.False(next.MainView.IsToolVisible("MarketWatch"));
             Assert.True(next.MainView.IsToolVisible("Navigator"));
+            await Until(() => SavedAccountsNode(next).IsExpanded, "the Navigator's expanded node");
 
             await BriveTraClientService.Instance.LogoutAsync();
             await LoginAsync("trader", "trader123");
             var other = await ShowMainAsync();
             Assert.True(other.MainView.IsToolVisible("MarketWatch"));
+            Assert.False(SavedAccountsNode(other).IsExpanded);
         }
         finally
         {
+            SavedAccountsNode(main).IsExpanded = false;
             if (!main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
             var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
             dockState.SetClientId(demoId);
