@@ -61,8 +61,9 @@ public partial class MainView
         InitTrace();
         WireAiPanelColumnSizing(AiChatPanel);
         AiChatPanelService.Instance.Register(AiChatPanel);
-        Loaded += MainView_Loaded;
+        // The default layout is captured before the workspace restore (posted by MainView_Loaded) changes it.
         Loaded += (_, _) => Dispatcher.UIThread.Post(InitializeDockState, DispatcherPriority.Background);
+        Loaded += MainView_Loaded;
     }
 
     private void DumpVisualTreeFull(Control? control, int depth, int maxDepth)

@@ -126,6 +126,8 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             Assert.False(next.MainView.IsToolVisible("MarketWatch"));
             Assert.True(next.MainView.IsToolVisible("Navigator"));
             await Until(() => SavedAccountsNode(next).IsExpanded, "the Navigator's expanded node");
+            ClickMenu(next, "Reset Layout");
+            Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(next, "LeftColumnDock"));
 
             await BriveTraClientService.Instance.LogoutAsync();
             await LoginAsync("trader", "trader123");
