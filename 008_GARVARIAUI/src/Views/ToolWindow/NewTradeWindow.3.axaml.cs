@@ -33,11 +33,11 @@ public partial class NewTradeWindow : Avalonia.Controls.Window
             nameScope?.Register("PART_Spinner", buttonSpinner);
             // The cast throws if the resource is not a ControlTheme.
             buttonSpinner.Theme = (ControlTheme)new StaticResourceExtension("TradeCompactButtonSpinnerTheme").ProvideValue(serviceProvider);
-            buttonSpinner.Bind(TemplatedControl.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            buttonSpinner.Bind(TemplatedControl.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-            buttonSpinner.Bind(TemplatedControl.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-            buttonSpinner.Bind(TemplatedControl.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-            buttonSpinner.Bind(TemplatedControl.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            buttonSpinner.Bind(TemplatedControl.BackgroundProperty, (IBinding)new TemplateBinding(TemplatedControl.BackgroundProperty));
+            buttonSpinner.Bind(TemplatedControl.BorderThicknessProperty, (IBinding)new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+            buttonSpinner.Bind(TemplatedControl.BorderBrushProperty, (IBinding)new TemplateBinding(TemplatedControl.BorderBrushProperty));
+            buttonSpinner.Bind(TemplatedControl.CornerRadiusProperty, (IBinding)new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+            buttonSpinner.Bind(TemplatedControl.ForegroundProperty, (IBinding)new TemplateBinding(TemplatedControl.ForegroundProperty));
             // Focus goes to the text box, not to the spinner around it.
             buttonSpinner.IsTabStop = false;
             buttonSpinner.Padding = new Thickness(0.0, 0.0, 0.0, 0.0);
@@ -46,8 +46,8 @@ public partial class NewTradeWindow : Avalonia.Controls.Window
             buttonSpinner.VerticalContentAlignment = VerticalAlignment.Stretch;
             // These template bindings read NumericUpDown properties, so this template only fits a
             // NumericUpDown.
-            buttonSpinner.Bind(ButtonSpinner.AllowSpinProperty, new TemplateBinding(NumericUpDown.AllowSpinProperty));
-            buttonSpinner.Bind(ButtonSpinner.ShowButtonSpinnerProperty, new TemplateBinding(NumericUpDown.ShowButtonSpinnerProperty));
+            buttonSpinner.Bind(ButtonSpinner.AllowSpinProperty, (IBinding)new TemplateBinding(NumericUpDown.AllowSpinProperty));
+            buttonSpinner.Bind(ButtonSpinner.ShowButtonSpinnerProperty, (IBinding)new TemplateBinding(NumericUpDown.ShowButtonSpinnerProperty));
             buttonSpinner.ButtonSpinnerLocation = Location.Right;
 
             // The text box is the spinner's content, so the spinner buttons sit to its right.
@@ -60,18 +60,18 @@ public partial class NewTradeWindow : Avalonia.Controls.Window
             textBox.BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0);
             textBox.CornerRadius = new CornerRadius(0.0, 0.0, 0.0, 0.0);
             textBox.Margin = new Thickness(16.0, 0.0, 0.0, 0.0);
-            textBox.Bind(TemplatedControl.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            textBox.Bind(TemplatedControl.PaddingProperty, (IBinding)new TemplateBinding(TemplatedControl.PaddingProperty));
             // A zero minimum width lets the compact box shrink below theme defaults. MinHeight
             // still keeps it at least 20 tall.
             textBox.MinWidth = 0.0;
             textBox.MinHeight = 20.0;
-            textBox.Bind(TemplatedControl.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+            textBox.Bind(TemplatedControl.ForegroundProperty, (IBinding)new TemplateBinding(TemplatedControl.ForegroundProperty));
             textBox.SelectionBrush = new ImmutableSolidColorBrush(4282090230u);
-            textBox.Bind(TextBox.WatermarkProperty, new TemplateBinding(NumericUpDown.WatermarkProperty));
-            textBox.Bind(TextBox.IsReadOnlyProperty, new TemplateBinding(NumericUpDown.IsReadOnlyProperty));
+            textBox.Bind(TextBox.WatermarkProperty, (IBinding)new TemplateBinding(NumericUpDown.WatermarkProperty));
+            textBox.Bind(TextBox.IsReadOnlyProperty, (IBinding)new TemplateBinding(NumericUpDown.IsReadOnlyProperty));
             textBox.VerticalContentAlignment = VerticalAlignment.Center;
             textBox.HorizontalContentAlignment = HorizontalAlignment.Center;
-            textBox.Bind(TextBox.TextProperty, new TemplateBinding(NumericUpDown.TextProperty));
+            textBox.Bind(TextBox.TextProperty, (IBinding)new TemplateBinding(NumericUpDown.TextProperty));
             textBox.TextAlignment = TextAlignment.Center;
             // Enter never inserts a line break, so the value stays on a single line.
             textBox.AcceptsReturn = false;

@@ -1,0 +1,232 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using BriveTra.Account.Parameters;
+using BriveTra.Client.TradeClient;
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Trading.Orders;
+using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.Tests.Trading;
+using GARVARIA.UI;
+using GARVARIA.UI.MessageWindow;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GARVARIA.Tests.TradingUi;
+
+/// <summary>The trading jobs through the trade panel and the order windows, as the program joins them, against the stand-in.</summary>
+[Collection("Singletons")]
+public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(server)
+{
+    private static readonly SymbolId EurUsd = StandInServerFixture.EurUsd;
+    private static readonly SymbolId UsdRub = new(7);
+    private BriveTraClient Client => BriveTraClientService.Instance.Client!;
+    private AccountId Account => Client.Session.AccountId!.Value;
+
+    /// <summary>Logs in as the login window does and shows the main window; the panel reloads for the account.</summary>
+    private async Task<TradePanelViewModel> LoginAsync()
+    {
+        await new LoginViewModel { Server = Company, Login = "demo", Password = "demo123" }.LoginCommand.ExecuteAsync(null);
+        Server.Market.SetQuote(EurUsd, 1.08500, 1.08510);
+        App.ShowMainWindow();
+        var panel = App.Services.GetRequiredService<TradePanelViewModel>();
+        ManagerEventBus.Instance.PublishAccountChanged(Account);
+        await Until(() => panel.Balance > 0, "the footer balance");
+        return panel;
+    }
+
+    private async Task<NewTradeWindow> OrderWindowAsync(Action open)
+    {
+        open();
+        await Until(() => OpenWindows.OfType<NewTradeWindow>().Any(), "the order window");
+        return OpenWindows.OfType<NewTradeWindow>().Single();
+    }
+
+    private async Task<PositionViewModel> OpenAsync(TradePanelViewModel panel, EnSideType side, double volume)
+    {
+        var opened = await Client.Trading.CreateNewOrderAsync(new NewMarketOrderRequest { AccountId = Account, SymbolId = EurUsd, Side = side, Amount = volume });
+        Assert.True(opened.Success, opened.Message);
+        await Until(() => panel.Positions.Any(p => p.Ticket == opened.Data.Id), "the position row");
+        return panel.Positions.Single(p => p.Ticket == opened.Data.Id);
+    }
+
+    private async Task<List<BriveTra.Core.Models.Trading.Positions.Position>> ServerPositionsAsync()
+        => (await Client.Trading.GetAllPositionsAsync()).Data!.ToList();
+
+    [AvaloniaFact]
+    public async Task MarketBuy_FromOrderWindow_RowWithLiveProfit_PartialClose_ThenClose()
+    {
+        var panel = await LoginAsync();
+        var balance = Server.Engine.GetBalance(Account);
+
+        var window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", EurUsd));
+        window.ViewModel.Volume = 0.2m;
+        await window.ViewModel.BuyCommand.ExecuteAsync(null);
+        await Until(() => panel.Positions.Count == 1, "the bought position's row");
+        Assert.False(window.IsVisible);
+        var row = panel.Positions[0];
+        Assert.Equal(("Buy", "0.20", "1.08510"), (row.Type, row.Volume, row.OpenPrice));
+
+        Server.Market.SetQuote(EurUsd, 1.08610, 1.08620);
+        await Until(() => row.ProfitValue > 15 && row.CurrentPrice == "1.08610", "the live P/L");
+        await Until(() => Math.Abs(panel.Profit - row.ProfitValue) < 0.01, "the footer P/L");
+
+        window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowMarketExecutionWindow(row));
+        Assert.True(window.ViewModel.IsClosingPosition);
+        window.ViewModel.Volume = 0.05m;
+        await window.ViewModel.ClosePositionCommand.ExecuteAsync(null);
+        await Until(() => panel.Positions.Single().Volume == "0.15", "the partly closed row");
+
+        await panel.ClosePositionCommand.ExecuteAsync(panel.Positions.Single());
+        Assert.Empty(panel.Positions);
+        Assert.Empty(await ServerPositionsAsync());
+        Assert.True(Server.Engine.GetBalance(Account) > balance);
+        await Until(() => Math.Abs(panel.Balance - Server.Engine.GetBalance(Account)) < 0.01, "the footer balance after the close");
+    }
+
+    [AvaloniaFact]
+    public async Task PendingOrder_PlaceModifyDelete_AndBulkDelete()
+    {
+        var panel = await LoginAsync();
+
+        var window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowPendingOrderWindow("EURUSD", EurUsd));
+        window.ViewModel.SelectedPendingType = "Buy Limit";
+        window.ViewModel.PendingPrice = 1.08000m;
+        window.ViewModel.Volume = 0.1m;
+        await window.ViewModel.PlaceOrderCommand.ExecuteAsync(null);
+        await Until(() => panel.PendingOrders.Count == 1, "the pending order's row");
+        var order = panel.PendingOrders[0];
+        Assert.Equal(("Buy Limit", "1.08000"), (order.Type, order.Price));
+
+        window = await OrderWindowAsync(() => panel.ModifyPendingOrderCommand.Execute(order));
+        window.ViewModel.PendingPrice = 1.07900m;
+        window.ViewModel.StopLoss = 1.07000m;
+        await window.ViewModel.ModifyCommand.ExecuteAsync(null);
+        await Until(() => panel.PendingOrders.Single().Price == "1.07900", "the modified price");
+        Assert.Equal("1.07000", panel.PendingOrders.Single().StopLoss);
+
+        await panel.DeletePendingOrderCommand.ExecuteAsync(panel.PendingOrders.Single());
+        Assert.Empty(panel.PendingOrders);
+        Assert.Empty((await Client.Trading.GetAllPendingOrdersAsync()).Data!);
+
+        // Bulk: stop orders go, the limit order stays.
+        await Client.Trading.CreatePendingOrderAsync(EurUsd, EnPendingType.SellStop, 0.1, 1.08000);
+        await Client.Trading.CreatePendingOrderAsync(EurUsd, EnPendingType.BuyLimit, 0.1, 1.08000);
+        await Until(() => panel.PendingOrders.Count == 2, "two pending rows");
+        await panel.DeleteStopOrdersCommand.ExecuteAsync(null);
+        Assert.Equal("Buy Limit", panel.PendingOrders.Single().Type);
+        await panel.DeleteAllOrdersCommand.ExecuteAsync(null);
+        Assert.Empty((await Client.Trading.GetAllPendingOrdersAsync()).Data!);
+    }
+
+    [AvaloniaFact]
+    public async Task StopLossTakeProfit_SetModifyClear()
+    {
+        var panel = await LoginAsync();
+        var row = await OpenAsync(panel, EnSideType.Buy, 0.1);
+
+        var window = await OrderWindowAsync(() => panel.ModifyPositionCommand.Execute(row));
+        window.ViewModel.StopLoss = 1.08000m;
+        window.ViewModel.TakeProfit = 1.09000m;
+        await window.ViewModel.ModifyCommand.ExecuteAsync(null);
+        await Until(() => row.StopLossDisplay == "1.08000" && row.TakeProfitDisplay == "1.09000", "SL/TP on the row");
+
+        window = await OrderWindowAsync(() => panel.ModifyPositionCommand.Execute(row));
+        window.ViewModel.StopLoss = 1.08200m;
+        await window.ViewModel.ModifyCommand.ExecuteAsync(null);
+        await Until(() => row.StopLossDisplay == "1.08200", "the modified SL");
+
+        await panel.ClearStopLossCommand.ExecuteAsync(row);
+        Assert.Equal("-", row.StopLossDisplay);
+        await panel.ClearTakeProfitCommand.ExecuteAsync(row);
+        Assert.Equal("-", row.TakeProfitDisplay);
+        var position = (await ServerPositionsAsync()).Single();
+        Assert.Null(position.StopLoss);
+        Assert.Null(position.TakeProfit);
+    }
+
+    [AvaloniaFact]
+    public async Task CloseByHedge_Inverse_CloseAll()
+    {
+        var panel = await LoginAsync();
+        var buy = await OpenAsync(panel, EnSideType.Buy, 0.3);
+        await OpenAsync(panel, EnSideType.Sell, 0.1);
+
+        await panel.CloseAllByHedgeCommand.ExecuteAsync(buy);
+        await Until(() => panel.Positions.Count == 1 && panel.Positions[0].Volume == "0.20", "the hedged remainder");
+        Assert.Equal(EnSideType.Buy, (await ServerPositionsAsync()).Single().Side);
+
+        await panel.InverseCommand.ExecuteAsync(panel.Positions[0]);
+        await Until(() => panel.Positions.Count == 1 && panel.Positions[0].Type == "Sell", "the inverted position");
+        var inverted = (await ServerPositionsAsync()).Single();
+        Assert.Equal((EnSideType.Sell, 0.2), (inverted.Side, inverted.Amount));
+
+        await OpenAsync(panel, EnSideType.Buy, 0.1);
+        await panel.CloseAllPositionsCommand.ExecuteAsync(null);
+        Assert.Empty(panel.Positions);
+        Assert.Empty(await ServerPositionsAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task TrailingStop_MovesTheStopLossWithThePrice()
+    {
+        var panel = await LoginAsync();
+        var row = await OpenAsync(panel, EnSideType.Buy, 0.1);
+        panel.SetTrailingStop(row, 20);
+        Assert.True(TrailingStopRegistry.WasArmed(row.Ticket.Value));
+
+        Server.Market.SetQuote(EurUsd, 1.08600, 1.08610);
+        await Until(() => row.StopLossDisplay == "1.08580", "the stop loss 20 points under the bid");
+        Server.Market.SetQuote(EurUsd, 1.08590, 1.08600);
+        Server.Market.SetQuote(EurUsd, 1.08700, 1.08710);
+        await Until(() => row.StopLossDisplay == "1.08680", "the stop loss following up, never back");
+        Assert.Equal(1.08680, (await ServerPositionsAsync()).Single().StopLoss!.Value, 9);
+    }
+
+    [AvaloniaFact]
+    public async Task Checks_VolumeBelowMinimum_And_ClosedMarket_Refused()
+    {
+        await LoginAsync();
+        var window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", EurUsd));
+        window.ViewModel.Volume = 0.001m;
+        var buy = window.ViewModel.BuyCommand.ExecuteAsync(null);
+        await Until(() => OpenWindows.OfType<UltraErrorWindow>().Any(), "the invalid volume box");
+        var error = OpenWindows.OfType<UltraErrorWindow>().Single();
+        Assert.Contains("below the minimum", error.FindControl<TextBlock>("MessageText")!.Text);
+        error.Close();
+        await buy;
+        window.Close();
+
+        var sounds = SoundOutput.Played.Count;
+        window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowNewTradeWindow("USDRUB", UsdRub));
+        window.ViewModel.Volume = 0.1m;
+        await window.ViewModel.SellCommand.ExecuteAsync(null);
+        await Until(() => OpenWindows.Any(w => w.Title?.Contains("Market Is Closed") == true), "the market closed toast");
+        Assert.Contains(SoundOutput.Played.Skip(sounds), p => p.Type == SoundType.AlarmMarketClosed);
+        Assert.Contains(GARVARIA.Application.Journal.Journal.Entries, e => e.Text.Contains("BLOCKED Sell (USDRUB)"));
+        Assert.Empty(await ServerPositionsAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task StopOut_ClosesTheLargestLoser()
+    {
+        var panel = await LoginAsync();
+        var general = ParametersCache.Instance.GetGeneralParameters()!;
+        general.AutoLiquidation = true;
+        try
+        {
+            var large = await OpenAsync(panel, EnSideType.Buy, 3);
+            var small = await OpenAsync(panel, EnSideType.Buy, 1);
+            Server.Market.SetQuote(EurUsd, 1.06500, 1.06510);
+            await Until(() => panel.Positions.Count == 1, "the stop-out close", 15000);
+            Assert.Equal(small.Ticket, (await ServerPositionsAsync()).Single().Id);
+            Assert.True(CloseReasonRegistry.TryGet(large.Ticket.Value, out var reason) && reason.StartsWith("StopOut"));
+        }
+        finally
+        {
+            general.AutoLiquidation = false;
+        }
+    }
+}
