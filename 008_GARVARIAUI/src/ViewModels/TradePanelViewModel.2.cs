@@ -296,7 +296,8 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                 if (!string.IsNullOrEmpty(position.Commission) &&
                     double.TryParse(position.Commission.Replace(",", string.Empty), out var commission))
                 {
-                    totalCommission += commission;
+                    // Charges reach GetAccountBalance as negative values, so they lower equity.
+                    totalCommission -= commission;
                 }
 
                 if (!string.IsNullOrEmpty(position.Interest) &&

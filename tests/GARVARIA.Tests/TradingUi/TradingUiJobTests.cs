@@ -26,9 +26,9 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
     private AccountId Account => Client.Session.AccountId!.Value;
 
     /// <summary>Logs in as the login window does and shows the main window; the panel reloads for the account.</summary>
-    private async Task<TradePanelViewModel> LoginAsync()
+    private async Task<TradePanelViewModel> LoginAsync(string login = "demo", string password = "demo123")
     {
-        await new LoginViewModel { Server = Company, Login = "demo", Password = "demo123" }.LoginCommand.ExecuteAsync(null);
+        await new LoginViewModel { Server = Company, Login = login, Password = password }.LoginCommand.ExecuteAsync(null);
         Server.Market.SetQuote(EurUsd, 1.08500, 1.08510);
         App.ShowMainWindow();
         var panel = App.Services.GetRequiredService<TradePanelViewModel>();
@@ -228,5 +228,21 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         {
             general.AutoLiquidation = false;
         }
+    }
+
+    [AvaloniaFact]
+    public async Task AccountSwitch_ClearsAndReloadsThePanel_ForTheNewAccount()
+    {
+        var panel = await LoginAsync("trader", "trader123");
+        await OpenAsync(panel, EnSideType.Buy, 0.1);
+
+        await App.SwitchTradingAccountAsync(new AccountId(2002));
+        await Until(() => panel.Positions.Count == 0 && Math.Abs(panel.Balance - Server.Engine.GetBalance(new AccountId(2002))) < 0.01, "the other account's empty panel");
+        var row = await OpenAsync(panel, EnSideType.Sell, 0.2);
+        Assert.Equal("Sell", row.Type);
+
+        await App.SwitchTradingAccountAsync(new AccountId(2001));
+        await Until(() => panel.Positions.Count == 1 && panel.Positions[0].Type == "Buy", "the first account's position again");
+        await Client.Trading.CloseAllMarketOrdersBatchAsync(new AccountId(2002));
     }
 }
