@@ -16,11 +16,15 @@ namespace GARVARIA.UI.ViewModels;
 public partial class TradePanelViewModel
 {
     private readonly HashSet<TicketId> _trailingInFlight = new();
+    // The symbols of armed positions, read on the tick thread so a tick of another symbol posts nothing.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<TicketId, SymbolId> _armedTrailing = new();
 
     /// <summary>Arms the trailing stop of a position at the given distance in points; 0 disarms it.</summary>
     public void SetTrailingStop(PositionViewModel position, int points)
     {
         position.TrailingStopPoints = Math.Max(0, points);
+        if (points > 0) _armedTrailing[position.Ticket] = position.SymbolId;
+        else _armedTrailing.TryRemove(position.Ticket, out _);
         if (points > 0)
         {
             TrailingStopRegistry.MarkArmed(position.Ticket.Value);
@@ -51,13 +55,17 @@ public partial class TradePanelViewModel
             var (bid, ask, _) = MarketWatchPriceLookup.GetPrices(position.Symbol, position.SymbolId, 0, 0);
             var price = position.IsBuy ? bid : ask;
             if (position.StopLossValue is > 0 && price > 0)
+            {
                 position.TrailingStopPoints = (int)Math.Round(Math.Abs(price - position.StopLossValue.Value) / point);
+                _armedTrailing[position.Ticket] = position.SymbolId;
+            }
         }
     }
 
     private void OnTickForTrailingStop(object? sender, MarketTickQuote tick)
     {
         if (_isDisposed || tick == null || tick.Bid <= 0 || tick.Ask <= 0) return;
+        if (!_armedTrailing.Values.Contains(tick.SymbolId)) return;
         Dispatcher.UIThread.Post(() =>
         {
             foreach (var position in Positions.ToList())

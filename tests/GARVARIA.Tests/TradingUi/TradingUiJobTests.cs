@@ -117,6 +117,12 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         await Until(() => panel.PendingOrders.Count == 2, "two pending rows");
         await panel.DeleteStopOrdersCommand.ExecuteAsync(null);
         Assert.Equal("Buy Limit", panel.PendingOrders.Single().Type);
+
+        // The order window's price ladder: a sell at a level above the price is a sell limit there.
+        window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", EurUsd));
+        var level = window.ViewModel.DomRows[0];
+        await window.ViewModel.PlaceOrderAtPriceAsync(false, level.Price);
+        await Until(() => panel.PendingOrders.Any(o => o.Type == "Sell Limit" && o.Price == level.PriceText), "the ladder's sell limit");
         await panel.DeleteAllOrdersCommand.ExecuteAsync(null);
         Assert.Empty((await Client.Trading.GetAllPendingOrdersAsync()).Data!);
     }
