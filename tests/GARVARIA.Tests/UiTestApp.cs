@@ -5,6 +5,10 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
 
 [assembly: AvaloniaTestApplication(typeof(GARVARIA.Tests.UiTestApp))]
+// One Avalonia application and dispatcher for the whole test assembly: with per-test isolation the dispatcher is
+// reset before each test, and a background post of the program (the trade panel's footer timer, tick and socket
+// handlers) in that moment takes the UI thread, so the next test fails at once in Dispatcher.PushFrame.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // The client and the program work through process-wide singletons: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
