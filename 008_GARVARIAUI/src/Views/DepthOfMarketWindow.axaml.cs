@@ -1,18 +1,150 @@
 using System;
+using System.Collections.ObjectModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using BriveTra.Client.TradeClient;
+using BriveTra.Core.Models.Market.Ticks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Views;
 
 public partial class DepthOfMarketWindow : Window
 {
+    /// <summary>Price levels shown on each side of the market.</summary>
+    private const int LevelsPerSide = 10;
+
+    private readonly MarketSymbol _symbol;
+    private readonly double _step;
+    private readonly ObservableCollection<LadderRow> _rows = new();
+    private readonly BriveTraClient? _client;
+    private double _bid;
+    private double _ask;
+
+    /// <summary>
+    /// The ladder of one symbol. The library has no order book, so the levels are the prices at the
+    /// symbol's price step around the live bid/ask, with no volumes; the BID/ASK strip follows ticks.
+    /// </summary>
+    public DepthOfMarketWindow(MarketSymbol symbol)
+    {
+        _symbol = symbol;
+        InitializeComponent();
+        Title = $"Depth of Market - {symbol.Symbol}";
+        SymbolText.Text = symbol.Symbol;
+
+        _client = BriveTraClientService.Instance.Client;
+        var tickSize = _client?.MarketData.GetCachedSymbol(symbol.SymbolId)?.TickSize ?? 0;
+        _step = tickSize > 0 ? tickSize : Math.Pow(10, -symbol.Digits);
+
+        Styles.Add(new Style(x => x.OfType<ButtonSpinner>())
+        {
+            Setters =
+            {
+                new Setter(TemplateProperty, new FuncControlTemplate<ButtonSpinner>((_, scope) =>
+                    (Control)DepthOfMarketTemplateBuilder.BuildTemplate(new TemplateServices(this, scope))))
+            }
+        });
+        VolumeInput.Template = new FuncControlTemplate<NumericUpDown>((_, scope) =>
+            (Control)DepthOfMarketTemplateBuilder.BuildSpinnerTemplate(new TemplateServices(this, scope)));
+        LadderItems.ItemTemplate = new FuncDataTemplate<LadderRow>((_, scope) =>
+            (Control)DepthOfMarketTemplateBuilder.BuildContent(new TemplateServices(this, scope)), true);
+
+        var askBackground = new ImmutableSolidColorBrush(0x14E03A3A);
+        var bidBackground = new ImmutableSolidColorBrush(0x142F6FE0);
+        for (int i = 0; i < LevelsPerSide; i++) _rows.Add(new LadderRow { IsLevelRow = true, RowBackground = askBackground });
+        _rows.Add(new LadderRow { IsLevelRow = false });
+        for (int i = 0; i < LevelsPerSide; i++) _rows.Add(new LadderRow { IsLevelRow = true, RowBackground = bidBackground });
+        LadderItems.ItemsSource = _rows;
+        ApplyQuote(symbol.Bid, symbol.Ask);
+
+        if (_client != null)
+        {
+            _client.MarketData.TickReceived += OnTickReceived;
+            _client.MarketData.SubscribeToSymbol(symbol.SymbolId);
+            Closed += (_, _) => _client.MarketData.TickReceived -= OnTickReceived;
+        }
+    }
+
+    private void OnTickReceived(object? sender, MarketTickQuote tick)
+    {
+        if (tick.SymbolId == _symbol.SymbolId)
+            Dispatcher.UIThread.Post(() => ApplyQuote(tick.Bid, tick.Ask));
+    }
+
+    /// <summary>Ask levels from the best ask upwards above the strip, bid levels from the best bid downwards below it.</summary>
+    private void ApplyQuote(double bid, double ask)
+    {
+        _bid = bid;
+        _ask = ask;
+        for (int i = 0; i < LevelsPerSide; i++)
+        {
+            _rows[LevelsPerSide - 1 - i].SetPrice(Math.Round(ask + i * _step, _symbol.Digits), _symbol);
+            _rows[LevelsPerSide + 1 + i].SetPrice(Math.Round(bid - i * _step, _symbol.Digits), _symbol);
+        }
+        var strip = _rows[LevelsPerSide];
+        strip.LiveBidText = _symbol.FormatPrice(bid);
+        strip.LiveAskText = _symbol.FormatPrice(ask);
+    }
+
+    private void OnDomSellAtPrice(object? sender, RoutedEventArgs e)
+    {
+    }
+
+    private void OnDomBuyAtPrice(object? sender, RoutedEventArgs e)
+    {
+    }
+
+    /// <summary>One ladder item: a price level, or the live BID/ASK strip between the two sides.</summary>
+    public sealed partial class LadderRow : ObservableObject
+    {
+        public bool IsLevelRow { get; init; }
+        public bool IsSpreadRow => !IsLevelRow;
+        public IBrush? RowBackground { get; init; }
+
+        // The library serves no order book: no size at any level.
+        public double VolumeBarWidth => 0;
+        public IBrush? VolumeBarBrush => null;
+        public string VolumeText => string.Empty;
+
+        [ObservableProperty] private double _price;
+        [ObservableProperty] private string _priceText = string.Empty;
+        [ObservableProperty] private string _liveBidText = string.Empty;
+        [ObservableProperty] private string _liveAskText = string.Empty;
+
+        public void SetPrice(double price, MarketSymbol symbol)
+        {
+            Price = price;
+            PriceText = symbol.FormatPrice(price);
+        }
+    }
+
+    /// <summary>
+    /// What the template builders ask of the XAML runtime: the window as root object (for the chevrons'
+    /// handlers), the template's name scope, and the window and application as parents for resources.
+    /// </summary>
+    private sealed class TemplateServices(DepthOfMarketWindow window, INameScope scope)
+        : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public IEnumerable<object> Parents => new object[] { window, Avalonia.Application.Current! };
+        public object? GetService(Type serviceType)
+            => serviceType == typeof(INameScope) ? scope : serviceType.IsInstanceOfType(this) ? this : null;
+    }
+
     /// <summary>Builds a ladder row (volume bar, size, price, sell/buy chevrons) and the live bid/ask strip.</summary>
-    private class DepthOfMarketTemplateBuilder
+    private partial class DepthOfMarketTemplateBuilder
     {
         public static object BuildContent(IServiceProvider serviceProvider)
         {
@@ -21,7 +153,7 @@ public partial class DepthOfMarketWindow : Window
             var window = (serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as DepthOfMarketWindow;
 
             // The ladder row and the quote strip share this grid's single cell. The IsLevelRow and
-            // IsLiveQuoteRow bindings decide which one shows, so an item with both true draws them
+            // IsSpreadRow bindings decide which one shows, so an item with both true draws them
             // on top of each other.
             var root = new Grid();
 
@@ -119,7 +251,7 @@ public partial class DepthOfMarketWindow : Window
 
             // Live bid/ask strip
             var quoteBorder = new Border { Height = 32 };
-            quoteBorder.Bind(Visual.IsVisibleProperty, new Binding("IsLiveQuoteRow"));
+            quoteBorder.Bind(Visual.IsVisibleProperty, new Binding("IsSpreadRow"));
             // Resource observables re-resolve from the border's place in the tree, so the strip
             // follows theme changes.
             quoteBorder.Bind(Border.BackgroundProperty, quoteBorder.GetResourceObservable("FormPriceBoxBgBrush"));

@@ -13,7 +13,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using GARVARIA.UI.Utilities;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GARVARIA.UI.Views;
 
@@ -46,7 +46,7 @@ public partial class DepthOfMarketWindow : Window
                 [!Border.BorderBrushProperty] = new TemplateBinding(TemplatedControl.BorderBrushProperty),
                 [!Visual.IsVisibleProperty] = new TemplateBinding(ButtonSpinner.ShowButtonSpinnerProperty),
             };
-            spinnerBorder.SetValue(DockPanel.DockProperty, Dock.Right, BindingPriority.Template);
+            spinnerBorder.SetValue(DockPanel.DockProperty, Avalonia.Controls.Dock.Right, BindingPriority.Template);
             spinnerBorder.SetValue(Layoutable.WidthProperty, 16d, BindingPriority.Template);
             spinnerBorder.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x08000000u), BindingPriority.Template);
             spinnerBorder.SetValue(Border.BorderThicknessProperty, new Thickness(1, 0, 0, 0), BindingPriority.Template);

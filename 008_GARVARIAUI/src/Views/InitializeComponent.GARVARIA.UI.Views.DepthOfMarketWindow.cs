@@ -16,7 +16,7 @@ namespace GARVARIA.UI.Views {
     /// GARVARIA.UI.Views.DepthOfMarketWindow
     /// </summary>
     public partial class DepthOfMarketWindow : Avalonia.Controls.Window {
-        private class DepthOfMarketTemplateBuilder {
+        private partial class DepthOfMarketTemplateBuilder {
             public static object BuildSpinnerTemplate(System.IServiceProvider? property) {
                 // Wrapping the spinner in this control lets validation errors from the owner
                 // appear around the whole field.

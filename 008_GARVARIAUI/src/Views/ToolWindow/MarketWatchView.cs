@@ -206,10 +206,9 @@ namespace GARVARIA.UI.Views.ToolWindow
                     FontSize = 8,
                     FontWeight = FontWeight.Bold
                 };
-                // The F5 format gives five decimal places, so 1.2 shows as 1.20000. The format
-                // applies only when the bound value is numeric; a string such as DailyChangeText
-                // passes through unformatted.
-                tb.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(bindingPath) { StringFormat = "{0:F5}" });
+                // A number shows with the row's Digits, so 1.2 shows as 1.20000 for a five-digit
+                // symbol; a string such as DailyChangeText passes through unformatted.
+                tb.Bind(TextBlock.TextProperty, new Avalonia.Data.MultiBinding { Bindings = { new Avalonia.Data.Binding(bindingPath), new Avalonia.Data.Binding("Digits") }, Converter = PriceTextConverter });
                 tb.Bind(TextBlock.ForegroundProperty, new Avalonia.Data.Binding(colorPath));
                 return tb;
             });

@@ -1,0 +1,83 @@
+using System.ComponentModel;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using GARVARIA.Tests.Trading;
+using GARVARIA.UI;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow;
+
+namespace GARVARIA.Tests.MarketWatch;
+
+/// <summary>The Market Watch jobs, through the main window's Market Watch against the stand-in.</summary>
+[Collection("Singletons")]
+public sealed class MarketWatchJobTests(StandInServerFixture server) : UiTestBase(server)
+{
+    /// <summary>Logs in as demo and shows the main window's Market Watch with the login's symbols (as MainView's LoadData does).</summary>
+    private async Task<DataGrid> ShowMarketWatchAsync()
+    {
+        await new LoginViewModel { Server = Company, Login = "demo", Password = "demo123" }.LoginCommand.ExecuteAsync(null);
+        var main = App.ShowMainWindow();
+        await Until(() => main.GetVisualDescendants().OfType<MarketWatchView>().Any(), "the Market Watch");
+        var view = main.GetVisualDescendants().OfType<MarketWatchView>().Single();
+        await ((SymbolsViewModel)view.DataContext!).LoadAsync();
+        var grid = view.FindControl<DataGrid>("MarketWatchDataGrid")!;
+        await Until(() => CellText(grid, "EURUSD", "Bid") != null, "the EURUSD row");
+        return grid;
+    }
+
+    /// <summary>The text the user sees in a row's cell under the given column header.</summary>
+    private static string? CellText(DataGrid grid, string symbol, string header)
+    {
+        var column = grid.Columns.FirstOrDefault(c => Equals(c.Header, header));
+        var row = grid.GetVisualDescendants().OfType<DataGridRow>()
+            .FirstOrDefault(r => r.IsVisible && (r.DataContext as MarketSymbol)?.Symbol == symbol);
+        if (column == null || row == null) return null;
+        return (column.GetCellContent(row) as TextBlock)?.Text;
+    }
+
+    [AvaloniaFact]
+    public async Task Quotes_MoveInTheRows_WithTheSymbolsDigits()
+    {
+        var grid = await ShowMarketWatchAsync();
+        Server.Market.SetQuote(StandInServerFixture.EurUsd, 1.23456, 1.23466);
+        Server.Market.SetQuote(new(3), 151.5, 151.52);
+        await Until(() => CellText(grid, "EURUSD", "Bid") == "1.23456" && CellText(grid, "USDJPY", "Ask") == "151.520",
+            "the new quotes in the EURUSD and USDJPY rows");
+        Assert.Equal("10", CellText(grid, "EURUSD", "Spread"));
+    }
+
+    [AvaloniaFact]
+    public async Task ColumnChooser_UncheckingAColumnRemovesIt()
+    {
+        var grid = await ShowMarketWatchAsync();
+        var columns = grid.ContextMenu!.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "Columns"));
+        var spread = ((MenuItem)columns.Items[0]!).GetLogicalDescendants().OfType<Border>()
+            .Single(b => (b.Tag as ColumnOption)?.Header == "Spread");
+
+        spread.RaiseEvent(new PointerPressedEventArgs(spread, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), spread,
+            default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+
+        await Until(() => !grid.Columns.Any(c => Equals(c.Header, "Spread")), "the Spread column to go");
+        Assert.Contains(grid.Columns, c => Equals(c.Header, "Bid"));
+        ((ColumnOption)spread.Tag!).IsChecked = true;
+    }
+
+    [AvaloniaFact]
+    public async Task SortingByBid_OrdersTheRows()
+    {
+        var grid = await ShowMarketWatchAsync();
+        Server.Market.SetQuote(new(2), 3.5, 3.5001);   // GBPUSD above EURUSD
+        await Until(() => CellText(grid, "GBPUSD", "Bid") == "3.50000", "GBPUSD's new bid");
+
+        grid.Columns.Single(c => Equals(c.Header, "Bid")).Sort(ListSortDirection.Ascending);
+
+        List<string?> Shown() => grid.GetVisualDescendants().OfType<DataGridRow>().Where(r => r.IsVisible)
+            .OrderBy(r => r.GetIndex()).Select(r => (r.DataContext as MarketSymbol)?.Symbol).ToList();
+        var byBid = ((SymbolsViewModel)grid.DataContext!).Symbols.OrderBy(s => s.Bid).Select(s => (string?)s.Symbol).ToList();
+        await Until(() => Shown().SequenceEqual(byBid), "rows in bid order");
+        Assert.True(Shown().IndexOf("EURUSD") < Shown().IndexOf("GBPUSD"));
+    }
+}
