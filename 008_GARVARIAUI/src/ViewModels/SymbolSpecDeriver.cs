@@ -190,6 +190,19 @@ internal static partial class SymbolSpecDeriver
         return AssetClass.Unknown;
     }
 
+    /// <summary>
+    /// Upper case, without a broker suffix after a dot, hash or underscore ("EURUSD.m", "XAUUSD#")
+    /// and without separators inside ("BTC/USD", "EUR-USD").
+    /// </summary>
+    private static string CleanName(string symbolName)
+    {
+        var name = (symbolName ?? string.Empty).Trim().ToUpperInvariant();
+        var cut = name.IndexOfAny(new[] { '.', '#', '_' });
+        if (cut > 0)
+            name = name[..cut];
+        return name.Replace("/", string.Empty).Replace("-", string.Empty).Replace(" ", string.Empty);
+    }
+
     public static string FormatAmount(double value)
     {
         if (double.IsNaN(value) || double.IsInfinity(value))

@@ -15,6 +15,7 @@ public partial class SymbolsViewModel : ObservableObject
     private readonly Dictionary<SymbolId, MarketSymbol> _rowsById = new();
     private readonly HashSet<SymbolId> _subscribed = new();
     private BriveTraClient? _tickClient;
+    private List<MarketSymbol> _visible = new();
 
     public SymbolsViewModel()
     {
@@ -96,14 +97,23 @@ public partial class SymbolsViewModel : ObservableObject
         var symbols = response.Data?.ToList() ?? new();
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            Symbols.Clear();
-            lock (_rowsById)
+            // Rows of symbols the login still has are kept (with their selection and place in the
+            // sort); the others go, and new symbols get a row.
+            var names = symbols.ToDictionary(s => s.Id, s => s.Name);
+            foreach (var stale in Symbols.Where(r => !names.TryGetValue(r.SymbolId, out var n) || n != r.Symbol).ToList())
             {
-                _rowsById.Clear();
-                _subscribed.Clear();
+                Symbols.Remove(stale);
+                lock (_rowsById) _rowsById.Remove(stale.SymbolId);
             }
             foreach (var s in symbols)
             {
+                MarketSymbol? existing;
+                lock (_rowsById) _rowsById.TryGetValue(s.Id, out existing);
+                if (existing != null)
+                {
+                    existing.ApplyQuote(s.Bid, s.Ask, s.High, s.Low, s.LastQuoteTime);
+                    continue;
+                }
                 var parameters = client.Account.GetCachedSymbolParameters(s.Id);
                 string Price(double p) => p.ToString("F" + s.Digits, CultureInfo.InvariantCulture);
                 var row = new MarketSymbol
@@ -129,6 +139,10 @@ public partial class SymbolsViewModel : ObservableObject
             client.MarketData.TickReceived += OnTickReceived;
             _tickClient = client;
         }
+
+        // A new login starts with no subscriptions: the rows on screen are subscribed again.
+        lock (_rowsById) _subscribed.Clear();
+        UpdateViewport(_visible.ToList());
     }
 
     /// <summary>Resets the list to the default symbols of the login.</summary>
@@ -137,9 +151,10 @@ public partial class SymbolsViewModel : ObservableObject
     /// <summary>The rows on screen: their symbols are subscribed for live ticks.</summary>
     public void UpdateViewport(IEnumerable<MarketSymbol> visible)
     {
+        _visible = visible.ToList();
         var client = BriveTraClientService.Instance.Client;
         if (client is not { IsAuthenticated: true }) return;
-        foreach (var row in visible)
+        foreach (var row in _visible)
         {
             lock (_rowsById)
             {

@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 using GARVARIA.Tests.Trading;
 using GARVARIA.UI;
 using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
 
 namespace GARVARIA.Tests.MarketWatch;
@@ -79,5 +80,21 @@ public sealed class MarketWatchJobTests(StandInServerFixture server) : UiTestBas
         var byBid = ((SymbolsViewModel)grid.DataContext!).Symbols.OrderBy(s => s.Bid).Select(s => (string?)s.Symbol).ToList();
         await Until(() => Shown().SequenceEqual(byBid), "rows in bid order");
         Assert.True(Shown().IndexOf("EURUSD") < Shown().IndexOf("GBPUSD"));
+    }
+
+    [AvaloniaFact]
+    public async Task Specification_ShowsTheSymbolsContractSizeAndDigits()
+    {
+        var grid = await ShowMarketWatchAsync();
+        grid.SelectedItem = ((SymbolsViewModel)grid.DataContext!).Symbols.Single(s => s.Symbol == "USDJPY");
+
+        var window = new SymbolSpecificationWindow();
+        window.Show();
+
+        string? Value(string name) => window.GetVisualDescendants().OfType<TextBlock>()
+            .SkipWhile(t => t.Text != name).Skip(1).FirstOrDefault()?.Text;
+        await Until(() => Value("Digits") != null, "the specification rows");
+        Assert.Equal("3", Value("Digits"));
+        Assert.Equal("100 000 USD", Value("Contract size"));
     }
 }

@@ -1,4 +1,6 @@
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.ValueObject;
 
@@ -194,4 +196,10 @@ public sealed class SymbolParameters
     public double? MaxQuantity { get; set; }
 
     #endregion
+
+    /// <summary>
+    /// Gets or sets the server's fields that have no property here (read by name in the UI)
+    /// </summary>
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalData { get; set; }
 }
