@@ -13,9 +13,14 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using BriveTra.Client.TradeClient;
+using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Market.Ticks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using GARVARIA.Application.Journal;
+using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.Services.Trading;
 using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Views;
@@ -46,6 +51,9 @@ public partial class DepthOfMarketWindow : Window
         _client = BriveTraClientService.Instance.Client;
         var tickSize = _client?.MarketData.GetCachedSymbol(symbol.SymbolId)?.TickSize ?? 0;
         _step = tickSize > 0 ? tickSize : Math.Pow(10, -symbol.Digits);
+        // The volume starts at the symbol's minimal deal.
+        if (_client?.Account.GetCachedSymbolParameters(symbol.SymbolId) is { MinimumAmountPerDeal: > 0 } parameters)
+            VolumeInput.Value = VolumeInput.Minimum = (decimal)parameters.MinimumAmountPerDeal;
 
         Styles.Add(new Style(x => x.OfType<ButtonSpinner>())
         {
@@ -99,10 +107,36 @@ public partial class DepthOfMarketWindow : Window
 
     private void OnDomSellAtPrice(object? sender, RoutedEventArgs e)
     {
+        if (sender is Control { Tag: double price } && price > 0)
+            _ = PlaceAtPriceAsync(false, price);
     }
 
     private void OnDomBuyAtPrice(object? sender, RoutedEventArgs e)
     {
+        if (sender is Control { Tag: double price } && price > 0)
+            _ = PlaceAtPriceAsync(true, price);
+    }
+
+    /// <summary>A chevron: a buy or sell order at the row's price, a limit or stop order from where the market is.</summary>
+    private async Task PlaceAtPriceAsync(bool isBuy, double price)
+    {
+        var type = isBuy
+            ? price < _ask ? EnPendingType.BuyLimit : EnPendingType.BuyStop
+            : price > _bid ? EnPendingType.SellLimit : EnPendingType.SellStop;
+        var label = PendingOrderViewModel.TypeText(type);
+        var volume = (double)(VolumeInput.Value ?? 0);
+        if (await VolumeGuard.IsInvalidAsync(_symbol.SymbolId, volume, label, true, _symbol.Symbol)) return;
+        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(_symbol.SymbolId,
+                isBuy ? TradeOperation.CreatePendingBuy : TradeOperation.CreatePendingSell, volume, _symbol.Symbol))
+            return;
+        var client = BriveTraClientService.Instance.Client;
+        if (client == null) return;
+        var response = await client.Trading.CreatePendingOrderAsync(_symbol.SymbolId, type, volume, price);
+        var text = response?.Success == true
+            ? $"{label} {volume:0.##} {_symbol.Symbol} at {_symbol.FormatPrice(price)} placed (#{response.Data?.Id})"
+            : $"{label} {_symbol.Symbol} at {_symbol.FormatPrice(price)} rejected: {response?.Message}";
+        StatusText.Text = text;
+        Journal.Add(JournalSource.TradePanel, text);
     }
 
     /// <summary>One ladder item: a price level, or the live BID/ASK strip between the two sides.</summary>

@@ -35,11 +35,11 @@ namespace GARVARIA.UI.Views {
                 // Template priority beats plain style setters but loses to local values and
                 // triggered styles, so the owner can still override these values.
                 spinner.SetValue(StyledElement.ThemeProperty, theme as ControlTheme, BindingPriority.Template);
-                spinner.Bind(TemplatedControl.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-                spinner.Bind(TemplatedControl.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-                spinner.Bind(TemplatedControl.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-                spinner.Bind(TemplatedControl.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-                spinner.Bind(TemplatedControl.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+                spinner.Bind(TemplatedControl.BackgroundProperty, (IBinding)new TemplateBinding(TemplatedControl.BackgroundProperty));
+                spinner.Bind(TemplatedControl.BorderThicknessProperty, (IBinding)new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+                spinner.Bind(TemplatedControl.BorderBrushProperty, (IBinding)new TemplateBinding(TemplatedControl.BorderBrushProperty));
+                spinner.Bind(TemplatedControl.CornerRadiusProperty, (IBinding)new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+                spinner.Bind(TemplatedControl.ForegroundProperty, (IBinding)new TemplateBinding(TemplatedControl.ForegroundProperty));
                 // This keeps keyboard focus from stopping on the spinner, so Tab goes straight to
                 // the text box.
                 spinner.SetValue(InputElement.IsTabStopProperty, false, BindingPriority.Template);
@@ -48,8 +48,8 @@ namespace GARVARIA.UI.Views {
                 spinner.SetValue(Layoutable.MinWidthProperty, 0d, BindingPriority.Template);
                 spinner.SetValue(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch, BindingPriority.Template);
                 spinner.SetValue(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Stretch, BindingPriority.Template);
-                spinner.Bind(ButtonSpinner.AllowSpinProperty, new TemplateBinding(NumericUpDown.AllowSpinProperty));
-                spinner.Bind(ButtonSpinner.ShowButtonSpinnerProperty, new TemplateBinding(NumericUpDown.ShowButtonSpinnerProperty));
+                spinner.Bind(ButtonSpinner.AllowSpinProperty, (IBinding)new TemplateBinding(NumericUpDown.AllowSpinProperty));
+                spinner.Bind(ButtonSpinner.ShowButtonSpinnerProperty, (IBinding)new TemplateBinding(NumericUpDown.ShowButtonSpinnerProperty));
                 spinner.SetValue(ButtonSpinner.ButtonSpinnerLocationProperty, Location.Right, BindingPriority.Template);
 
                 var textBox = new TextBox();
@@ -66,16 +66,16 @@ namespace GARVARIA.UI.Views {
                 textBox.SetValue(Layoutable.MarginProperty, new Thickness(16, 0, 0, 0), BindingPriority.Template);
                 // The owner's padding is applied only here, inside the text box, because the
                 // spinner's own padding is forced to zero.
-                textBox.Bind(TemplatedControl.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+                textBox.Bind(TemplatedControl.PaddingProperty, (IBinding)new TemplateBinding(TemplatedControl.PaddingProperty));
                 textBox.SetValue(Layoutable.MinWidthProperty, 0d, BindingPriority.Template);
                 textBox.SetValue(Layoutable.MinHeightProperty, 20d, BindingPriority.Template);
-                textBox.Bind(TemplatedControl.ForegroundProperty, new TemplateBinding(TemplatedControl.ForegroundProperty));
+                textBox.Bind(TemplatedControl.ForegroundProperty, (IBinding)new TemplateBinding(TemplatedControl.ForegroundProperty));
                 textBox.SetValue(TextBox.SelectionBrushProperty, new ImmutableSolidColorBrush(0xFF3B82F6u), BindingPriority.Template);
-                textBox.Bind(TextBox.WatermarkProperty, new TemplateBinding(NumericUpDown.WatermarkProperty));
-                textBox.Bind(TextBox.IsReadOnlyProperty, new TemplateBinding(NumericUpDown.IsReadOnlyProperty));
+                textBox.Bind(TextBox.WatermarkProperty, (IBinding)new TemplateBinding(NumericUpDown.WatermarkProperty));
+                textBox.Bind(TextBox.IsReadOnlyProperty, (IBinding)new TemplateBinding(NumericUpDown.IsReadOnlyProperty));
                 textBox.SetValue(TextBox.VerticalContentAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
                 textBox.SetValue(TextBox.HorizontalContentAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
-                textBox.Bind(TextBox.TextProperty, new TemplateBinding(NumericUpDown.TextProperty));
+                textBox.Bind(TextBox.TextProperty, (IBinding)new TemplateBinding(NumericUpDown.TextProperty));
                 textBox.SetValue(TextBox.TextAlignmentProperty, TextAlignment.Center, BindingPriority.Template);
                 // Turning off returns and wrapping keeps the entry to a single line.
                 textBox.SetValue(TextBox.AcceptsReturnProperty, false, BindingPriority.Template);

@@ -2,8 +2,11 @@ using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using BriveTra.Core.Enums;
+using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
 using GARVARIA.UI;
 using GARVARIA.UI.ViewModels;
@@ -82,19 +85,61 @@ public sealed class MarketWatchJobTests(StandInServerFixture server) : UiTestBas
         Assert.True(Shown().IndexOf("EURUSD") < Shown().IndexOf("GBPUSD"));
     }
 
+    /// <summary>Selects the symbol's row and clicks an item of the row's context menu.</summary>
+    private static void ClickRowMenu(DataGrid grid, string symbol, string item)
+    {
+        grid.SelectedItem = ((SymbolsViewModel)grid.DataContext!).Symbols.Single(s => s.Symbol == symbol);
+        grid.ContextMenu!.Items.OfType<MenuItem>().Single(m => Equals(m.Header, item)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
     [AvaloniaFact]
-    public async Task Specification_ShowsTheSymbolsContractSizeAndDigits()
+    public async Task RowMenu_NewOrderOpensTheOrderWindowForTheRow()
     {
         var grid = await ShowMarketWatchAsync();
-        grid.SelectedItem = ((SymbolsViewModel)grid.DataContext!).Symbols.Single(s => s.Symbol == "USDJPY");
+        ClickRowMenu(grid, "USDJPY", "New Order");
+        await Until(() => OpenWindows.OfType<NewTradeWindow>().Any(), "the New Order window");
+        Assert.Equal("USDJPY", OpenWindows.OfType<NewTradeWindow>().Single().ViewModel.SymbolName);
+    }
 
-        var window = new SymbolSpecificationWindow();
-        window.Show();
+    [AvaloniaFact]
+    public async Task RowMenu_SpecificationShowsTheSymbolsContractSizeAndDigits()
+    {
+        var grid = await ShowMarketWatchAsync();
+        ClickRowMenu(grid, "USDJPY", "Specification");
+        await Until(() => OpenWindows.OfType<SymbolSpecificationWindow>().Any(), "the specification window");
+        var window = OpenWindows.OfType<SymbolSpecificationWindow>().Single();
 
         string? Value(string name) => window.GetVisualDescendants().OfType<TextBlock>()
             .SkipWhile(t => t.Text != name).Skip(1).FirstOrDefault()?.Text;
         await Until(() => Value("Digits") != null, "the specification rows");
         Assert.Equal("3", Value("Digits"));
         Assert.Equal("100 000 USD", Value("Contract size"));
+    }
+
+    [AvaloniaFact]
+    public async Task DepthOfMarket_ShowsTheLiveBidAsk_AndAChevronPlacesAnOrderAtItsPrice()
+    {
+        var grid = await ShowMarketWatchAsync();
+        var us30 = new BriveTra.Core.Models.ValueObject.SymbolId(6);
+        Server.Market.SetQuote(us30, 39000.0, 39002.0);
+        ClickRowMenu(grid, "US30", "Depth of Market");
+        await Until(() => OpenWindows.OfType<DepthOfMarketWindow>().Any(), "the depth of market window");
+        var window = OpenWindows.OfType<DepthOfMarketWindow>().Single();
+
+        string? Live(string cls) => window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Classes.Contains(cls) && t.IsEffectivelyVisible)?.Text;
+        await Until(() => Live("DomLiveBid") == "39000.0" && Live("DomLiveAsk") == "39002.0", "the live bid/ask");
+        Server.Market.SetQuote(us30, 39010.0, 39012.0);
+        await Until(() => Live("DomLiveBid") == "39010.0" && Live("DomLiveAsk") == "39012.0", "the moved bid/ask");
+
+        var buy = window.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Classes.Contains("DomChevron") && Equals(ToolTip.GetTip(b), "Buy at this price") && Equals(b.Tag, 39009.5));
+        buy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        await Until(() => status.Text?.Contains("placed") == true, "the order placed");
+        var client = BriveTraClientService.Instance.Client!;
+        var order = (await client.Trading.GetAllPendingOrdersAsync()).Data!.Single(o => o.SymbolId == us30 && o.Price == 39009.5);
+        Assert.Equal(EnPendingType.BuyLimit, order.Type);
+        await client.Trading.DeletePendingOrderAsync(order.Id);
     }
 }

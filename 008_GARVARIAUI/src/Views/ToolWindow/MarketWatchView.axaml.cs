@@ -128,6 +128,7 @@ public partial class MarketWatchView : UserControl
 
     private void OnNewOrderClick(object? sender, RoutedEventArgs e)
     {
+        if (SelectedRow is { } row) TradingWindowManager.Instance.ShowNewTradeWindow(row.Symbol, row.SymbolId, row.Bid, row.Ask);
     }
 
     private void OnChartWindowClick(object? sender, RoutedEventArgs e)
@@ -140,7 +141,9 @@ public partial class MarketWatchView : UserControl
         if (SelectedRow is { } row) DepthOfMarketHelper.OpenForSymbol(row);
     }
 
+    /// <summary>The specification window opens on the selected row's symbol.</summary>
     private void OnSpecificationClick(object? sender, RoutedEventArgs e)
     {
+        TradingWindowManager.Instance.ShowSymbolSpecificationWindow();
     }
 }
