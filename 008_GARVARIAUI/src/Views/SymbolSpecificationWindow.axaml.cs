@@ -68,6 +68,8 @@ public partial class SymbolSpecificationWindow : Window
         if (SymbolPicker.SelectedItem is not CopyFromItem item) return;
         if (item.IsGroup)
         {
+            // Unselected first: a group kept selected in the refreshed list would toggle again.
+            SymbolPicker.SelectedItem = null;
             item.IsExpanded = !item.IsExpanded;
             RefreshPicker();
             return;

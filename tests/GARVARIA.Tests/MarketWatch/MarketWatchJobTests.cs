@@ -114,6 +114,15 @@ public sealed class MarketWatchJobTests(StandInServerFixture server) : UiTestBas
         await Until(() => Value("Digits") != null, "the specification rows");
         Assert.Equal("3", Value("Digits"));
         Assert.Equal("100 000 USD", Value("Contract size"));
+
+        var picker = window.FindControl<ListBox>("SymbolPicker")!;
+        CopyFromItem Item(string name) => picker.Items.OfType<CopyFromItem>().Single(i => i.Name == name);
+        picker.SelectedItem = Item("Metals");
+        Assert.DoesNotContain(picker.Items.OfType<CopyFromItem>(), i => i.Name == "XAUUSD");
+        picker.SelectedItem = Item("Metals");
+        picker.SelectedItem = Item("XAUUSD");
+        await Until(() => Value("Contract size") == "100 XAU", "XAUUSD's specification");
+        Assert.Equal("2", Value("Digits"));
     }
 
     [AvaloniaFact]
