@@ -1,5 +1,7 @@
 using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -90,6 +92,33 @@ public sealed class MarketWatchJobTests(StandInServerFixture server) : UiTestBas
     {
         grid.SelectedItem = ((SymbolsViewModel)grid.DataContext!).Symbols.Single(s => s.Symbol == symbol);
         grid.ContextMenu!.Items.OfType<MenuItem>().Single(m => Equals(m.Header, item)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    [AvaloniaFact]
+    public async Task DoubleClickOnARow_AsksForItsChart()
+    {
+        var grid = await ShowMarketWatchAsync();
+        var asked = new List<string>();
+        Action<string, BriveTra.Core.Models.ValueObject.SymbolId> onDoubleClick = (name, _) => asked.Add(name);
+        var vm = (SymbolsViewModel)grid.DataContext!;
+        vm.OnSymbolDoubleClicked += onDoubleClick;
+        try
+        {
+            var row = grid.GetVisualDescendants().OfType<DataGridRow>().First(r => (r.DataContext as MarketSymbol)?.Symbol == "GBPUSD");
+            var main = (Window)TopLevel.GetTopLevel(grid)!;
+            var point = row.TranslatePoint(new Point(20, row.Bounds.Height / 2), main)!.Value;
+            for (var i = 0; i < 2; i++)
+            {
+                main.MouseDown(point, MouseButton.Left);
+                main.MouseUp(point, MouseButton.Left);
+            }
+            await Until(() => asked.Count > 0, "the double-click");
+            Assert.Equal(["GBPUSD"], asked);
+        }
+        finally
+        {
+            vm.OnSymbolDoubleClicked -= onDoubleClick;
+        }
     }
 
     [AvaloniaFact]

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
@@ -114,9 +115,11 @@ public partial class MarketWatchView : UserControl
 
     private MarketSymbol? SelectedRow => MarketWatchDataGrid.SelectedItem as MarketSymbol;
 
+    /// <summary>A double-click on a row (not on a header) opens the symbol's chart, as MainView wires it.</summary>
     private void OnDataGridDoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (SelectedRow is { } row) _viewModel?.RaiseSymbolDoubleClicked(row);
+        if ((e.Source as Visual)?.FindAncestorOfType<DataGridRow>() is { DataContext: MarketSymbol row })
+            _viewModel?.RaiseSymbolDoubleClicked(row);
     }
 
     /// <summary>A right-click selects the row under the pointer, so the menu acts on it.</summary>
