@@ -6,19 +6,20 @@ namespace GARVARIA.UI.Views;
 
 /// <summary>
 /// The main dock's factory: a closed tool is hidden, not destroyed, and a hidden tool's slot is remembered so it
-/// comes back where it was.
+/// comes back where it was. A dock left without tools is collapsed in place (it keeps its slot and its share of
+/// the space for when a tool comes back).
 /// </summary>
 public class HidingDockFactory : Factory
 {
-    /// <summary>Where a hidden dockable sat: its owner, its index there and the splitter that went with it.</summary>
-    private sealed record Slot(IDock Owner, int Index, IDockable? Splitter, bool SplitterAfter);
+    /// <summary>Where a hidden dockable sat: its owner and its index there.</summary>
+    private sealed record Slot(IDock Owner, int Index);
 
-    /// <summary>The slots of the dockables hidden by a close or collapsed as empty, by dock id.</summary>
+    /// <summary>The slots of the dockables hidden by a close from their tab, by dock id.</summary>
     private static readonly Dictionary<string, Slot> SavedState = new();
 
     public static bool HasSavedState(string id) => SavedState.ContainsKey(id);
 
-    /// <summary>Puts the dockable back into its saved slot (making its owner's ancestors visible first).</summary>
+    /// <summary>Puts the dockable back into its saved slot (making its owner and the owner's ancestors visible first).</summary>
     public static bool RestoreFromSavedState(string id, IDockable dockable)
     {
         if (!SavedState.TryGetValue(id, out var slot) || slot.Owner.VisibleDockables == null) return false;
@@ -26,8 +27,8 @@ public class HidingDockFactory : Factory
 
         if (dockable.Owner is IRootDock root && root.HiddenDockables?.Contains(dockable) == true)
             root.HiddenDockables.Remove(dockable);
-        Insert(slot, dockable);
-        slot.Owner.IsEmpty = false;
+        var list = slot.Owner.VisibleDockables;
+        if (!list.Contains(dockable)) list.Insert(Math.Min(slot.Index, list.Count), dockable);
         dockable.Owner = slot.Owner;
         dockable.OriginalOwner = null;
         SavedState.Remove(id);
@@ -35,29 +36,18 @@ public class HidingDockFactory : Factory
     }
 
     /// <summary>
-    /// Makes every dock between the dockable and the root list its child again (putting collapsed docks back into
-    /// their saved slots), none of them shown as empty; false when the chain does not reach a root dock.
+    /// Makes the dockable and every dock above it up to the root shown: listed by its owner and not collapsed as
+    /// empty. False when the chain does not reach a root dock.
     /// </summary>
     public static bool EnsureAncestorVisible(IDockable dockable)
     {
         var current = dockable;
         for (int walk = 0; walk < 64 && current is not IRootDock; walk++)
         {
-            // A dock the factory emptied stays collapsed while IsEmpty is set, whatever goes back into it.
+            // A dock marked empty stays collapsed whatever goes back into it.
             if (current is IDock) current.IsEmpty = false;
             if (current.Owner is not IDock owner || owner.VisibleDockables == null) return false;
-            if (!owner.VisibleDockables.Contains(current))
-            {
-                if (current.Id != null && SavedState.TryGetValue(current.Id, out var slot) && ReferenceEquals(slot.Owner, owner))
-                {
-                    Insert(slot, current);
-                    SavedState.Remove(current.Id);
-                }
-                else
-                {
-                    owner.VisibleDockables.Add(current);
-                }
-            }
+            if (!owner.VisibleDockables.Contains(current)) owner.VisibleDockables.Add(current);
             current = owner;
         }
         return current is IRootDock;
@@ -69,59 +59,21 @@ public class HidingDockFactory : Factory
     public override void HideDockable(IDockable dockable)
     {
         var owner = dockable.Owner as IDock;
-        Remember(dockable);
+        if (owner?.VisibleDockables?.IndexOf(dockable) is >= 0 and var index)
+            SavedState[dockable.Id ?? string.Empty] = new Slot(owner, index);
         base.HideDockable(dockable);
         if (owner != null) CollapseEmptyAncestors(owner);
     }
 
-    /// <summary>Takes docks left without any dockable out of the layout, going up while they empty.</summary>
+    /// <summary>Collapses the docks left without any tool, going up while they empty (they stay in the layout).</summary>
     public void CollapseEmptyAncestors(IDock dock)
     {
-        var current = dock;
-        while (current is not IRootDock && current.IsCollapsable
-               && current.Owner is IDock owner && owner.VisibleDockables != null
-               && owner.VisibleDockables.Contains(current)
-               && current.VisibleDockables?.Any(d => d is not IProportionalDockSplitter) != true)
+        IDockable? current = dock;
+        while (current is IDock { IsCollapsable: true } empty and not IRootDock
+               && empty.VisibleDockables?.Any(d => d is not IProportionalDockSplitter && !(d is IDock && d.IsEmpty)) != true)
         {
-            Remember(current);
-            var slot = SavedState[current.Id ?? string.Empty];
-            owner.VisibleDockables.Remove(current);
-            if (slot.Splitter != null) owner.VisibleDockables.Remove(slot.Splitter);
-            if (ReferenceEquals(owner.ActiveDockable, current))
-                owner.ActiveDockable = owner.VisibleDockables.FirstOrDefault(d => d is not IProportionalDockSplitter);
-            current = owner;
-        }
-    }
-
-    private static void Remember(IDockable dockable)
-    {
-        if (dockable.Owner is not IDock owner || owner.VisibleDockables == null) return;
-        var list = owner.VisibleDockables;
-        var index = list.IndexOf(dockable);
-        if (index < 0) return;
-        // The splitter before the dockable goes with it; the first child takes the one after it.
-        IDockable? splitter = null;
-        bool after = false;
-        if (index > 0 && list[index - 1] is IProportionalDockSplitter before) splitter = before;
-        else if (index + 1 < list.Count && list[index + 1] is IProportionalDockSplitter next) { splitter = next; after = true; }
-        SavedState[dockable.Id ?? string.Empty] = new Slot(owner, splitter != null && !after ? index - 1 : index, splitter, after);
-    }
-
-    private static void Insert(Slot slot, IDockable dockable)
-    {
-        var list = slot.Owner.VisibleDockables!;
-        if (list.Contains(dockable)) return;
-        var index = Math.Min(slot.Index, list.Count);
-        var withSplitter = slot.Splitter != null && !list.Contains(slot.Splitter) && list.Count > 0;
-        if (withSplitter && !slot.SplitterAfter)
-        {
-            list.Insert(index, slot.Splitter!);
-            list.Insert(index + 1, dockable);
-        }
-        else
-        {
-            list.Insert(index, dockable);
-            if (withSplitter) list.Insert(index + 1, slot.Splitter!);
+            empty.IsEmpty = true;
+            current = empty.Owner;
         }
     }
 }

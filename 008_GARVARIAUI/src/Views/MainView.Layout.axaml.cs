@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Recycling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GARVARIA.Application.Services;
@@ -58,6 +59,11 @@ public partial class MainView
         _defaultDockSplitterCache = new();
         _defaultDockProportionCache = new();
 
+        // Each tool keeps its view: a hidden tool shown again (or a tab shown again) gets the same control back,
+        // not a new one built from its content template beside the old one still bound to the view models.
+        var recycling = new ToolViewRecycling();
+        foreach (var tool in Tools(Root))
+            ControlRecyclingDataTemplate.SetControlRecycling(tool, recycling);
         InitTrace();
         WireAiPanelColumnSizing(AiChatPanel);
         AiChatPanelService.Instance.Register(AiChatPanel);
@@ -65,6 +71,14 @@ public partial class MainView
         Loaded += (_, _) => Dispatcher.UIThread.Post(InitializeDockState, DispatcherPriority.Background);
         Loaded += MainView_Loaded;
     }
+
+    private static IEnumerable<Dock.Model.Avalonia.Controls.Tool> Tools(Dock.Model.Core.IDockable? dockable)
+        => dockable switch
+        {
+            Dock.Model.Avalonia.Controls.Tool tool => new[] { tool },
+            Dock.Model.Core.IDock { VisibleDockables: { } children } => children.SelectMany(Tools),
+            _ => Enumerable.Empty<Dock.Model.Avalonia.Controls.Tool>()
+        };
 
     private void DumpVisualTreeFull(Control? control, int depth, int maxDepth)
     {

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls.Recycling;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -26,15 +27,33 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     private static async Task LoginAsync(string login, string password)
         => await new LoginViewModel { Server = Company, Login = login, Password = password }.LoginCommand.ExecuteAsync(null);
 
-    /// <summary>A main window as the next start builds it, once its workspace restore has run.</summary>
-    private static async Task<MainWindow> ShowMainAsync(MainWindow? window = null)
+    /// <summary>The main window, once its view's workspace restore has run.</summary>
+    private static async Task<MainWindow> ShowMainAsync()
     {
-        App.WorkspaceRestoreCompleted = false;
-        window ??= new MainWindow();
-        window.Show();
+        var window = App.ShowMainWindow();
         await Until(() => App.WorkspaceRestoreCompleted, "the workspace restore");
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+    /// <summary>
+    /// The main window with a new main view, as the next start builds it. The view it replaces (all its tools shown)
+    /// is cut from the program's view models and its dock (its Market Watch double-click handler then opens no
+    /// chart), since the program never has two.
+    /// </summary>
+    private static async Task<MainWindow> RestartMainViewAsync()
+    {
+        var window = App.ShowMainWindow();
+        var retired = window.MainView;
+        App.WorkspaceRestoreCompleted = false;
+        retired.ResetDockLayout();
+        var toolViews = Tools(Layout(window)).Select(tool =>
+            ControlRecyclingDataTemplate.GetControlRecycling((Avalonia.AvaloniaObject)tool)?.TryGetValue(tool.Id, out var view) == true ? view as Control : null);
+        foreach (var element in toolViews.OfType<Control>().Prepend(retired).SelectMany(c => c.GetVisualDescendants().OfType<Avalonia.StyledElement>().Prepend(c)))
+            element.DataContext = null;
+        retired.FindControl<DockControl>("DockControl")!.Layout = null;
+        window.Content = App.Services!.GetRequiredService<MainView>();
+        return await ShowMainAsync();
     }
 
     private static IDock Layout(MainWindow window) => window.MainView.FindControl<DockControl>("DockControl")!.Layout!;
@@ -42,6 +61,9 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     private static IDockable? Find(IDockable dockable, string id)
         => dockable.Id == id ? dockable
          : (dockable as IDock)?.VisibleDockables?.Select(d => Find(d, id)).FirstOrDefault(d => d != null);
+
+    private static IEnumerable<IDockable> Tools(IDockable dockable)
+        => dockable is IDock { VisibleDockables: { } children } ? children.SelectMany(Tools) : [dockable];
 
     private static IList<string?> Children(MainWindow window, string dockId)
         => ((IDock)Find(Layout(window), dockId)!).VisibleDockables!.Select(d => d.Id).ToList();
@@ -69,12 +91,13 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         ClickMenu(window, "History");
         Assert.False(window.MainView.IsToolVisible("MarketWatch"));
         Assert.False(window.MainView.IsToolVisible("History"));
-        Assert.DoesNotContain("MarketWatchDock", Children(window, "LeftColumnDock"));
+        Assert.True(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
         Assert.DoesNotContain("HistoryTool", Children(window, "BottomPane"));
 
         ClickMenu(window, "MarketWatch");
         ClickMenu(window, "History");
         Assert.True(window.MainView.IsToolVisible("MarketWatch"));
+        Assert.False(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
         Assert.Equal(left, Children(window, "LeftColumnDock"));
         Assert.Equal(bottom, Children(window, "BottomPane"));
     }
@@ -89,7 +112,8 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             .First(c => c.DataContext is IDock { Id: "MarketWatchDock" });
         var close = chrome.GetVisualDescendants().OfType<Button>().First(b => b.Name == "PART_CloseButton");
         close.Command!.Execute(close.CommandParameter);
-        Assert.DoesNotContain("MarketWatchDock", Children(window, "LeftColumnDock"));
+        Assert.False(window.MainView.IsToolVisible("MarketWatch"));
+        Assert.True(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
 
         ClickMenu(window, "MarketWatch");
         Assert.Equal(left, Children(window, "LeftColumnDock"));
@@ -102,9 +126,16 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         await LoginAsync("demo", "demo123");
         var window = await ShowMainAsync();
 
-        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        // The keys go to the focused element (which an earlier test may have left in a window of its own).
+        window.MainView.GetVisualDescendants().OfType<InputElement>().First(e => e.Focusable && e.IsEffectivelyVisible).Focus();
+        void CtrlM()
+        {
+            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+            window.KeyRelease(Key.M, RawInputModifiers.None, PhysicalKey.M, "m");
+        }
+        CtrlM();
         Assert.False(window.MainView.IsToolVisible("MarketWatch"));
-        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        CtrlM();
         Assert.True(window.MainView.IsToolVisible("MarketWatch"));
     }
 
@@ -113,7 +144,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     {
         await LoginAsync("demo", "demo123");
         var demoId = AuthenticationService.Instance.UserId!;
-        var main = await ShowMainAsync(App.ShowMainWindow());
+        var main = await ShowMainAsync();
         try
         {
             if (main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
@@ -122,7 +153,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
 
             await BriveTraClientService.Instance.LogoutAsync();
             await LoginAsync("demo", "demo123");
-            var next = await ShowMainAsync();
+            var next = await RestartMainViewAsync();
             Assert.False(next.MainView.IsToolVisible("MarketWatch"));
             Assert.True(next.MainView.IsToolVisible("Navigator"));
             await Until(() => SavedAccountsNode(next).IsExpanded, "the Navigator's expanded node");
@@ -131,14 +162,12 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
 
             await BriveTraClientService.Instance.LogoutAsync();
             await LoginAsync("trader", "trader123");
-            var other = await ShowMainAsync();
+            var other = await RestartMainViewAsync();
             Assert.True(other.MainView.IsToolVisible("MarketWatch"));
             Assert.False(SavedAccountsNode(other).IsExpanded);
         }
         finally
         {
-            SavedAccountsNode(main).IsExpanded = false;
-            if (!main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
             var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
             dockState.SetClientId(demoId);
             dockState.Delete();
@@ -150,16 +179,14 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     {
         await LoginAsync("demo", "demo123");
         var window = await ShowMainAsync();
-        var left = Children(window, "LeftColumnDock");
-        var bottom = Children(window, "BottomPane");
         window.MainView.ToggleDockToolFromHotKey("Navigator");
         window.MainView.ToggleDockToolFromHotKey("MarketWatch");
         window.MainView.ToggleDockToolFromHotKey("JournalTool");
 
         ClickMenu(window, "Reset Layout");
 
-        Assert.Equal(left, Children(window, "LeftColumnDock"));
-        Assert.Equal(bottom, Children(window, "BottomPane"));
+        Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(window, "LeftColumnDock"));
+        Assert.Equal(["Terminal", "HistoryTool", "JournalTool", "AlertsTool", "NewsTool", "MailboxTool"], Children(window, "BottomPane"));
         Assert.True(window.MainView.IsToolVisible("Navigator"));
     }
 
