@@ -188,6 +188,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(window, "LeftColumnDock"));
         Assert.Equal(["Terminal", "HistoryTool", "JournalTool", "AlertsTool", "NewsTool", "MailboxTool"], Children(window, "BottomPane"));
         Assert.True(window.MainView.IsToolVisible("Navigator"));
+        Assert.False(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
     }
 
     [AvaloniaFact]
