@@ -1,4 +1,5 @@
 using BriveTra.Core.Models.Common.Responses;
+using BriveTra.Core.Models.Market.Candles;
 using BriveTra.Core.Models.Market.Symbols;
 using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.ValueObject;
@@ -39,6 +40,12 @@ namespace BriveTra.Client.Facades
         public Symbol? GetCachedSymbolByName(string symbolName) => _symbolService.GetCachedSymbolByName(symbolName);
 
         public MarketTickQuote? GetLatestTick(SymbolId symbolId) => _tickService.GetLatestTick(symbolId);
+
+        /// <summary>
+        /// A symbol's candles of one period between From and To.
+        /// </summary>
+        public Task<ApiResponse<IEnumerable<Candle>>> GetChartHistoryAsync(GetChartHistoryRequest request, CancellationToken cancellationToken = default)
+            => _candleService.GetChartHistoryAsync(request, cancellationToken);
 
         /// <summary>
         /// Asks for live ticks of a symbol; the hub subscribes on the server.
