@@ -1,24 +1,62 @@
 using System.Collections.ObjectModel;
 using Avalonia.Controls;
+using CommunityToolkit.Mvvm.Input;
 
 namespace GARVARIA.UI.Controls;
 
 /// <summary>The tab bar above the charts: one tab per open chart, the active chart's info and OHLC.</summary>
-public class SymbolTabBar : UserControl
+public partial class SymbolTabBar : UserControl
 {
+    private SymbolTabItem? _selectedTab;
+
+    public SymbolTabBar()
+    {
+        SelectTabCommand = new RelayCommand<SymbolTabItem>(tab => SelectedTab = tab);
+        CloseTabCommand = new RelayCommand<SymbolTabItem>(tab => { if (tab != null) TabCloseRequested?.Invoke(this, tab); });
+        InitializeComponent();
+        TabsList.ItemsSource = Tabs;
+    }
+
     public ObservableCollection<SymbolTabItem>? Tabs { get; private set; } = new();
-    public SymbolTabItem? SelectedTab { get; set; }
+
+    /// <summary>The highlighted tab; choosing another raises TabSelected.</summary>
+    public SymbolTabItem? SelectedTab
+    {
+        get => _selectedTab;
+        set
+        {
+            if (ReferenceEquals(_selectedTab, value)) return;
+            Select(value);
+            if (value != null) TabSelected?.Invoke(this, value);
+        }
+    }
+
+    public IRelayCommand<SymbolTabItem> SelectTabCommand { get; }
+    public IRelayCommand<SymbolTabItem> CloseTabCommand { get; }
 
     public event EventHandler<SymbolTabItem>? TabSelected;
     public event EventHandler<SymbolTabItem>? TabCloseRequested;
 
+    /// <summary>Shows these tabs with the active chart's highlighted, without raising TabSelected.</summary>
     public void SetTabs(IEnumerable<SymbolTabItem> tabs, string? activeChartId)
     {
         Tabs = new ObservableCollection<SymbolTabItem>(tabs);
-        SelectedTab = Tabs.FirstOrDefault(t => t.ChartId == activeChartId);
+        TabsList.ItemsSource = Tabs;
+        Select(Tabs.FirstOrDefault(t => t.ChartId == activeChartId));
     }
 
     public void ClearTabs() => Tabs?.Clear();
-    public void UpdateChartInfo(string symbol, string timeframe, string description) { }
-    public void UpdateOHLC(string open, string high, string low, string close) { }
+
+    public void UpdateChartInfo(string symbol, string timeframe, string description)
+        => InfoText.Text = string.Join(" · ", new[] { symbol, timeframe, description }.Where(s => !string.IsNullOrEmpty(s)));
+
+    public void UpdateOHLC(string open, string high, string low, string close)
+        => OhlcText.Text = string.IsNullOrEmpty(open) ? string.Empty : $"O {open}   H {high}   L {low}   C {close}";
+
+    private void Select(SymbolTabItem? tab)
+    {
+        if (_selectedTab != null) _selectedTab.IsSelected = false;
+        _selectedTab = tab;
+        if (tab != null) tab.IsSelected = true;
+    }
 }

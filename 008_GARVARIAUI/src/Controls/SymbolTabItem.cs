@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using GARVARIA.UI.StockModels;
 
 namespace GARVARIA.UI.Controls;
 
@@ -7,5 +8,10 @@ public partial class SymbolTabItem : ObservableObject
 {
     public string ChartId { get; set; } = string.Empty;
     public string DisplayName { get; set; } = string.Empty;
-    [ObservableProperty] private int _timeframe;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TimeframeLabel))]
+    private int _timeframe;
+    [ObservableProperty] private bool _isSelected;
+
+    public string TimeframeLabel => TimeframeRegistry.GetLabel(Timeframe);
 }
