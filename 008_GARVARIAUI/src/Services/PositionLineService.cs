@@ -192,6 +192,20 @@ public sealed class PositionLineService
                     ? $"✅ {(lineType == PositionOverlayLineType.StopLoss ? "Stop Loss" : "Take Profit")} of #{ticket} moved to {price.ToString(CultureInfo.InvariantCulture)} from the chart"
                     : $"❌ SL/TP of #{ticket} not changed from the chart: {response.Message}");
             }
+            else if ((await client.Trading.GetAllPendingOrdersAsync()).Data?.FirstOrDefault(o => o.Id == ticket) is { } order)
+            {
+                price = Round(client, order.SymbolId, price);
+                var (entry, stopLoss, takeProfit) = lineType switch
+                {
+                    PositionOverlayLineType.EntryPrice => (price, order.StopLoss, order.TakeProfit),
+                    PositionOverlayLineType.StopLoss => (order.Price, price, order.TakeProfit),
+                    _ => (order.Price, order.StopLoss, (double?)price)
+                };
+                var response = await client.Trading.UpdatePendingOrderAsync(order.Id, entry, order.Amount, stopLoss, takeProfit, order.Comment ?? string.Empty);
+                Journal.Add(JournalSource.TradePanel, response.Success
+                    ? $"✅ Pending order #{ticket} modified from the chart: price {entry.ToString(CultureInfo.InvariantCulture)}, SL {stopLoss?.ToString(CultureInfo.InvariantCulture) ?? "-"}, TP {takeProfit?.ToString(CultureInfo.InvariantCulture) ?? "-"}"
+                    : $"❌ Pending order #{ticket} not modified from the chart: {response.Message}");
+            }
 
             await RefreshAsync();
             RequestTradePanelRefresh();

@@ -25,6 +25,11 @@ public partial class ChartViewModel : ObservableObject
             return;
         }
         var view = ActiveChartView;
+        if (view == null && itemId == nameof(ChartToolbarAction.NewOrder))
+        {
+            TradingWindowManager.Instance.ShowNewTradeWindow();
+            return;
+        }
         if (view == null || itemId == null) return;
 
         if (itemId.StartsWith(ToolbarConfigurationViewModel.DrawItemPrefix, StringComparison.Ordinal)
@@ -37,6 +42,9 @@ public partial class ChartViewModel : ObservableObject
         if (!Enum.TryParse<ChartToolbarAction>(itemId, out var action)) return;
         switch (action)
         {
+            case ChartToolbarAction.NewOrder:
+                view.OpenNewOrder(fromChartMenu: false);
+                break;
             case ChartToolbarAction.ChartOptions:
                 view.ShowOptions();
                 break;
