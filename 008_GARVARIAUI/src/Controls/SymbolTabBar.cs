@@ -37,10 +37,20 @@ public partial class SymbolTabBar : UserControl
     public event EventHandler<SymbolTabItem>? TabSelected;
     public event EventHandler<SymbolTabItem>? TabCloseRequested;
 
-    /// <summary>Shows these tabs with the active chart's highlighted, without raising TabSelected.</summary>
+    /// <summary>
+    /// Shows these tabs with the active chart's highlighted, without raising TabSelected; a chart already shown keeps
+    /// its tab item (listeners hold it), updated from the new one.
+    /// </summary>
     public void SetTabs(IEnumerable<SymbolTabItem> tabs, string? activeChartId)
     {
-        Tabs = new ObservableCollection<SymbolTabItem>(tabs);
+        var shown = Tabs?.Where(t => !string.IsNullOrEmpty(t.ChartId)).ToDictionary(t => t.ChartId) ?? new();
+        Tabs = new ObservableCollection<SymbolTabItem>(tabs.Select(tab =>
+        {
+            if (!shown.TryGetValue(tab.ChartId, out var kept)) return tab;
+            kept.DisplayName = tab.DisplayName;
+            kept.Timeframe = tab.Timeframe;
+            return kept;
+        }));
         TabsList.ItemsSource = Tabs;
         Select(Tabs.FirstOrDefault(t => t.ChartId == activeChartId));
     }

@@ -68,18 +68,22 @@ public sealed class ChartJobTests(StandInServerFixture server) : UiTestBase(serv
     }
 
     [AvaloniaFact]
-    public async Task Toolbar_timeframe_reloads_the_active_chart()
+    public async Task Toolbar_timeframe_reloads_the_active_chart_and_its_tab()
     {
         var main = await MainWindowAsync();
         var view = await DoubleClickAsync("EURUSD");
+        await DoubleClickAsync("GBPUSD");
+        var tabBar = main.GetVisualDescendants().OfType<SymbolTabBar>().Single();
+        await Until(() => tabBar.Tabs!.Count == 2, "two tabs");
+        tabBar.SelectTabCommand.Execute(tabBar.Tabs!.Single(t => t.DisplayName == "EURUSD"));
         var toolbar = main.GetVisualDescendants().OfType<ConfigurableToolbarView>().Single();
 
         var h4 = toolbar.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "H4"));
         h4.Command!.Execute(h4.CommandParameter);
 
         await Until(() => view.Chart.Candles.Count > 1 && view.Chart.Candles[^1].Time - view.Chart.Candles[^2].Time == 4 * 3_600_000, "H4 candles");
-        Assert.Equal(6, MdiChartService.Instance.GetActiveWindow()!.Timeframe);
         Assert.Equal("EURUSD, H4", MdiChartService.Instance.GetActiveWindow()!.Title);
+        await Until(() => tabBar.Tabs!.Single(t => t.DisplayName == "EURUSD").TimeframeLabel == "H4", "the EURUSD tab at H4");
     }
 
     [AvaloniaFact]
