@@ -36,7 +36,7 @@ public sealed class ChartJobTests(StandInServerFixture server) : UiTestBase(serv
     private static async Task<StockChartView> DoubleClickAsync(string symbol)
     {
         var id = BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbolByName(symbol)!.Id;
-        // The main window's view model: the main window outlives the service container of one test.
+        // Market Watch's model as the main view holds it (its double-click on a row raises this).
         ((MainViewModel)App.MainWindow!.MainView.DataContext!).SymbolsViewModel.RaiseSymbolDoubleClicked(new MarketSymbol { Symbol = symbol, SymbolId = id });
         StockChartView? view = null;
         await Until(() =>
@@ -60,7 +60,7 @@ public sealed class ChartJobTests(StandInServerFixture server) : UiTestBase(serv
         await MainWindowAsync();
         var chart = (await DoubleClickAsync("EURUSD")).Chart;
         Assert.True(chart.Candles.Count > 100);
-        Assert.Equal(("EURUSD", 5), (MdiChartService.Instance.GetActiveChartSymbolInfo()!.Value.Item1, MdiChartService.Instance.GetActiveChartSymbolInfo()!.Value.Item3));
+        Assert.Equal(("EURUSD", StandInServerFixture.EurUsd, 5), MdiChartService.Instance.GetActiveChartSymbolInfo());
 
         Server.Market.SetQuote(StandInServerFixture.EurUsd, 1.23456, 1.23466);
         await Until(() => chart.Candles[^1].Close == 1.23456, "the last candle to move with the tick");
