@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using GARVARIA.UI.Services.AiAssistant;
+using GARVARIA.UI.Services.AiAssistant.Providers;
 
 namespace GARVARIA.UI.Services.AiAssistant
 {

@@ -18,7 +18,8 @@ public sealed class AiSettings
     // claude-haiku-4-5-20251001 if you want a cheaper, faster read-out.
     public string Model { get; set; } = "claude-sonnet-4-6";
 
-    // Required only when Provider == CustomProxy. Must be https://….
+    // Base URL of the provider's API; required when Provider == CustomProxy, otherwise it replaces the
+    // provider's public host when set. Must be https://… (http:// only on a loopback address).
     public string? CustomProxyBaseUrl { get; set; }
 
     // Lower temperature for rule-based chart analysis; we want determinism.
@@ -54,6 +55,7 @@ public sealed class AiSettings
     {
         AiProvider.Anthropic => new[]
         {
+            "claude-sonnet-4-6",
             "claude-3-5-sonnet-20241022",
             "claude-3-5-haiku-20241022",
             "claude-3-opus-20240229",
@@ -75,6 +77,7 @@ public sealed class AiSettings
         AiProvider.CustomProxy => new[]
         {
             // For custom proxies, models are typically provider-defined
+            "claude-sonnet-4-6",
             "claude-3-5-sonnet-20241022",
             "claude-3-5-haiku-20241022",
             "claude-3-opus-20240229",
@@ -155,19 +158,13 @@ public sealed class AiSettings
             }
         }
 
-        // Sanitize custom proxy URL
-        if (s.Provider != AiProvider.CustomProxy)
+        // Sanitize custom proxy URL (kept for every provider: it is where their requests go)
+        if (!string.IsNullOrWhiteSpace(s.CustomProxyBaseUrl))
         {
-            // The proxy URL is dropped whenever another provider is selected. Switching back to
-            // CustomProxy means entering it again.
-            s.CustomProxyBaseUrl = null;
-        }
-        else if (!string.IsNullOrWhiteSpace(s.CustomProxyBaseUrl))
-        {
-            // Only absolute https URLs survive. An http or relative value is cleared, leaving
-            // CustomProxy with no base URL.
+            // Only absolute https URLs survive, and http on a loopback address. Any other value is
+            // cleared, leaving the provider with its default base URL.
             if (!Uri.TryCreate(s.CustomProxyBaseUrl, UriKind.Absolute, out var uri) ||
-                uri.Scheme != Uri.UriSchemeHttps)
+                (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
             {
                 // Invalid URL, clear it
                 s.CustomProxyBaseUrl = null;

@@ -50,7 +50,7 @@ public static class ChartAiSnapshotProvider
             return new ChartAiSnapshot
             {
                 SymbolName = symbol,
-                TimeframeMinutes = timeframe,
+                TimeframeMinutes = TimeframeRegistry.GetMinutes(timeframe),
                 TimeframeLabel = TimeframeRegistry.GetLabel(timeframe),
                 Digits = InferDigits(list),
                 Candles = list,
@@ -117,11 +117,12 @@ public static class ChartAiSnapshotProvider
         var vm = FindStockChartVm(symbol, timeframe);
         if (vm != null)
         {
+            // The timeframe is the found chart's, so the label matches the candles it supplies.
             if (string.IsNullOrEmpty(symbol))
             {
                 symbol = vm.Symbol ?? string.Empty;
-                timeframe = vm.CurrentPeriod;
             }
+            timeframe = vm.CurrentPeriod;
             return (symbol, timeframe, CopyLiveCandles(vm));
         }
 
@@ -129,8 +130,8 @@ public static class ChartAiSnapshotProvider
     }
 
     /// <summary>
-    /// Preference order: same symbol and period, then same symbol at any period, then the active
-    /// chart, then any chart; only charts with bars qualify.
+    /// Preference order: same symbol and period, then same symbol at any period; without a known
+    /// symbol, the active chart, then any chart. Only charts with bars qualify.
     /// </summary>
     private static StockChartViewModel? FindStockChartVm(string? symbol, int period)
     {
@@ -149,6 +150,8 @@ public static class ChartAiSnapshotProvider
                 string.Equals(v.Symbol, symbol, System.StringComparison.OrdinalIgnoreCase)
                 && v.Candles.Count > 0);
             if (bySym != null) return bySym;
+            // Another symbol's chart would put its candles under this symbol's name.
+            return null;
         }
 
         var active = vms.FirstOrDefault(v => v.IsActiveChart && v.Candles.Count > 0);

@@ -32,7 +32,9 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
         _model = settings.Model;
         _temperature = settings.Temperature;
         _maxTokens = settings.MaxOutputTokens;
-        _http = AiHttpClientFactory.Get(DefaultBaseUrl);
+        _http = AiHttpClientFactory.Get(string.IsNullOrWhiteSpace(settings.CustomProxyBaseUrl)
+            ? DefaultBaseUrl
+            : settings.CustomProxyBaseUrl);
     }
 
     /// <summary>
@@ -44,9 +46,12 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
         IReadOnlyList<AiChatTurn> conversation,
         CancellationToken ct)
     {
+        // o1 models take neither a system message, max_tokens nor temperature: the prompt goes first as a
+        // user message and the cap as max_completion_tokens.
+        var isO1 = _model.StartsWith("o1", StringComparison.Ordinal);
         var messages = new List<OpenAiMessage>(conversation.Count + 1)
         {
-            new() { Role = "system", Content = systemPrompt }
+            new() { Role = isO1 ? "user" : "system", Content = systemPrompt }
         };
         foreach (var t in conversation)
         {
@@ -61,8 +66,9 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
         {
             Model = _model,
             Messages = messages,
-            MaxTokens = _maxTokens,
-            Temperature = _temperature
+            MaxTokens = isO1 ? null : _maxTokens,
+            MaxCompletionTokens = isO1 ? _maxTokens : null,
+            Temperature = isO1 ? null : _temperature
         };
 
         using var http = new HttpRequestMessage(HttpMethod.Post, "/v1/chat/completions");
@@ -111,8 +117,9 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
     {
         [JsonPropertyName("model")]       public string Model { get; set; } = "";
         [JsonPropertyName("messages")]    public List<OpenAiMessage> Messages { get; set; } = new();
-        [JsonPropertyName("max_tokens")]  public int MaxTokens { get; set; }
-        [JsonPropertyName("temperature")] public double Temperature { get; set; }
+        [JsonPropertyName("max_tokens")]  public int? MaxTokens { get; set; }
+        [JsonPropertyName("max_completion_tokens")] public int? MaxCompletionTokens { get; set; }
+        [JsonPropertyName("temperature")] public double? Temperature { get; set; }
     }
 
     private sealed class OpenAiMessage
