@@ -23,8 +23,22 @@ public partial class AiChatPanel : UserControl
             isUser => isUser ? Avalonia.Layout.HorizontalAlignment.Right : Avalonia.Layout.HorizontalAlignment.Left);
 
     public static readonly IValueConverter FlowConverter =
-        new FuncValueConverter<bool, string>(
-            isEnglish => isEnglish ? "LeftToRight" : "RightToLeft");
+        new FuncValueConverter<string?, string>(
+            text => IsEnglish(text) ? "LeftToRight" : "RightToLeft");
+
+    /// <summary>
+    /// The first letter decides: Hebrew, Arabic, Syriac, Thaana and N'Ko letters (and the Hebrew and Arabic
+    /// presentation forms) read right to left; any other text, and text without letters, left to right.
+    /// </summary>
+    private static bool IsEnglish(string? text)
+    {
+        foreach (var ch in text ?? string.Empty)
+        {
+            if (char.IsLetter(ch))
+                return ch is not ((>= '\u0590' and <= '\u08FF') or (>= '\uFB1D' and <= '\uFDFF') or (>= '\uFE70' and <= '\uFEFF'));
+        }
+        return true;
+    }
 
     /// <summary>
     /// Hooks up the scroll-to-end behaviour once both the ScrollViewer and the

@@ -40,7 +40,7 @@ public partial class AiChatPanel : UserControl
             bubble.MaxWidth = 480;
             bubble.CornerRadius = new CornerRadius(10, 10, 10, 10);
             bubble.Padding = new Thickness(12, 10, 12, 10);
-            bubble.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("IsAssistant")
+            bubble.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("!IsAssistant")
             {
                 Converter = (IValueConverter)new StaticResourceExtension("AlignConv").ProvideValue(serviceProvider),
             });
@@ -52,6 +52,20 @@ public partial class AiChatPanel : UserControl
                     new Setter(Border.BackgroundProperty, new DynamicResourceExtension("ChatBubbleAi")),
                 },
             });
+            bubble.Styles.Add(new Style(x => x.OfType<Border>().Descendant().OfType<SelectableTextBlock>())
+            {
+                Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatBubbleAiText")) },
+            });
+            // The user's own messages take the user bubble's colours.
+            bubble.Styles.Add(new Style(x => x.OfType<Border>().Class("user"))
+            {
+                Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("ChatBubbleUser")) },
+            });
+            bubble.Styles.Add(new Style(x => x.OfType<Border>().Class("user").Descendant().OfType<SelectableTextBlock>())
+            {
+                Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatBubbleUserText")) },
+            });
+            bubble.BindClass("user", new Binding("!IsAssistant"), null);
 
             var content = new StackPanel();
             bubble.Child = content;
@@ -68,7 +82,6 @@ public partial class AiChatPanel : UserControl
             {
                 Converter = (IValueConverter)new StaticResourceExtension("FlowConv").ProvideValue(serviceProvider),
             });
-            messageText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ChatBubbleAiText"));
 
             var footer = new DockPanel();
             content.Children.Add(footer);

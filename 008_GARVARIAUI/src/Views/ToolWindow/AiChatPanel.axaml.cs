@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -15,6 +16,15 @@ public partial class AiChatPanel : UserControl
     public AiChatPanel()
     {
         InitializeComponent();
+
+        // The bubble template (ChatPanelBuilder) resolves its converters as resources of the panel.
+        Resources["AlignConv"] = AlignConverter;
+        Resources["FlowConv"] = FlowConverter;
+        MessageList.ItemTemplate = new FuncDataTemplate<AiChatMessage>(
+            (_, _) => (Control)ChatPanelBuilder.BuildChatPanel(new ResourceScope(this)));
+
+        // Tunnelling, so Enter arrives before the TextBox turns it into a new line (AcceptsReturn).
+        InputBox.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
 
         DataContext = new AiChatViewModel();
 
@@ -36,36 +46,8 @@ public partial class AiChatPanel : UserControl
         // subscribed twice.
         if (ReferenceEquals(_vm, next)) return;
 
-        // Unsubscribe so the old collection no longer scrolls this view.
-        if (_vm != null)
-            _vm.Messages.CollectionChanged -= OnMessagesChanged;
-
+        // Scrolling follows the view model's ScrollToEnd signal (AttachScrollHandler).
         _vm = next;
-
-        if (_vm != null)
-            _vm.Messages.CollectionChanged += OnMessagesChanged;
-
-        ScrollToEnd();
-    }
-
-    private void OnMessagesChanged(object? sender, NotifyCollectionChangedEventArgs e)
-    {
-        // Posted at Background priority so the scroll runs after layout has measured the new
-        // message; scrolling at once could stop short of it.
-        Dispatcher.UIThread.Post(ScrollToEnd, DispatcherPriority.Background);
-    }
-
-    private void ScrollToEnd()
-    {
-        try
-        {
-            _scroll?.ScrollToEnd();
-        }
-        catch
-        {
-            // Scrolling failures are ignored so a chat-list refresh never
-            // brings down the view.
-        }
     }
 
     /// <summary>
@@ -85,8 +67,8 @@ public partial class AiChatPanel : UserControl
         // when nothing gets sent.
         e.Handled = true;
         if (_vm is null) return;
-        if (_vm.IsProcessing) return;
-        if (_vm.SendMessageCommand.CanExecute(null))
-            _vm.SendMessageCommand.Execute(null);
+        if (_vm.IsBusy) return;
+        if (_vm.SendCommand.CanExecute(null))
+            _vm.SendCommand.Execute(null);
     }
 }

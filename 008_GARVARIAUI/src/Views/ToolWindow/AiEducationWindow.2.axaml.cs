@@ -80,7 +80,7 @@ public partial class AiEducationWindow : Window
                 Content = "🔊"
             };
             footer.Children.Add(speakButton);
-            DockPanel.SetDock(speakButton, Dock.Left);
+            DockPanel.SetDock(speakButton, Avalonia.Controls.Dock.Left);
             ToolTip.SetTip(speakButton, "Read aloud / stop");
             speakButton[!Visual.IsVisibleProperty] = new Binding("IsAssistant");
             // The bubble's DataContext is the message, so the command is taken from the enclosing
@@ -100,7 +100,7 @@ public partial class AiEducationWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             footer.Children.Add(timestamp);
-            DockPanel.SetDock(timestamp, Dock.Right);
+            DockPanel.SetDock(timestamp, Avalonia.Controls.Dock.Right);
             timestamp.Classes.Add("chatTimestamp");
             // Uses a 24-hour clock and drops the date and seconds, so 14:05:37 shows as "14:05".
             timestamp[!TextBlock.TextProperty] = new Binding("Timestamp")

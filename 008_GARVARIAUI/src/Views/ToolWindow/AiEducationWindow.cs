@@ -7,6 +7,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -349,14 +350,14 @@ public partial class AiEducationWindow : Window
 			Name = "ChatScroll",
 			HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
 			VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-			Padding = new Thickness(16, 12, 20, 14),
 		};
 		Grid.SetRow(ChatScroll, 3);
 		layout.Children.Add(ChatScroll);
 
 		var messages = new ItemsControl
 		{
-			Margin = new Thickness(0, 0, 0, 20),
+			// The padding sits on the list: a ScrollViewer's own Padding makes wrapped text overrun the viewport.
+			Margin = new Thickness(16, 12, 20, 34),
 			ItemTemplate = new FuncDataTemplate<ChatMessage>((message, _) => (Control)XamlClosure_15.Build_37(null)),
 		};
 		messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messages"));
@@ -432,7 +433,8 @@ public partial class AiEducationWindow : Window
 			Converter = this.FindResource("FlowConv") as IValueConverter,
 		});
 		InputBox.Bind(TextBox.TextProperty, new Binding("InputText") { Mode = BindingMode.TwoWay });
-		InputBox.KeyDown += OnInputKeyDown;
+		// Tunnelling, so Enter arrives before the TextBox turns it into a new line (AcceptsReturn).
+		InputBox.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
 		InputBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsSending"));
 		inputGrid.Children.Add(InputBox);
 
