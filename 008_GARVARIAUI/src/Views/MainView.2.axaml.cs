@@ -449,8 +449,9 @@ public partial class MainView : UserControl
             // Restore MDI windows
             if (workspace.MdiWindows.Count > 0)
             {
-                // Wait until the chart window menu has subscribed to MdiChartService.Charts
-                await MdiChartService.Instance.WaitForMenuSubscriptionAsync(200);
+                // Wait until the chart window menu has subscribed to MdiChartService.Charts (the MDI host is
+                // found by InitializeMdiChartService's retries, 300 ms to 4.5 s after load, so 200 ms was too short)
+                await MdiChartService.Instance.WaitForMenuSubscriptionAsync(5000);
 
                 await MdiChartService.Instance.RestoreMdiWindowsAsync(workspace.MdiWindows);
 

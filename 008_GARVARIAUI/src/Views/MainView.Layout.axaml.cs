@@ -106,8 +106,8 @@ public partial class MainView
         => MdiChartService.Instance.FindWindowByChartId(tab.ChartId)?.RequestClose();
 
     /// <summary>
-    /// Saves the open chart windows (MDI, in their z-order, and the active one) for the user logged in now,
-    /// through the workspace service, for the restore after that user's next login.
+    /// Saves the open chart windows (MDI, in their z-order, and the active one; the detached ones) for the user
+    /// logged in now, through the workspace service, for the restore after that user's next login.
     /// </summary>
     private static void SaveChartWorkspace(string? clientId)
     {
@@ -115,19 +115,18 @@ public partial class MainView
         if (workspaceService == null || string.IsNullOrEmpty(clientId)) return;
         workspaceService.SetClientId(clientId);
 
-        var client = BriveTraClientService.Instance.Client;
-        var windows = MdiChartService.Instance.GetMdiWindows().OrderBy(w => w.ZIndex).ToList();
+        var charts = MdiChartService.Instance;
         var state = new WorkspaceStateDto
         {
-            MdiWindows = windows.Select((w, order) => new MdiWindowStateDto
+            MdiWindows = charts.GetMdiWindows().OrderBy(w => w.ZIndex).Select((w, order) => new MdiWindowStateDto
             {
-                ChartId = w.ChartId,
-                SymbolName = w.SymbolName,
-                SymbolId = client?.MarketData.GetCachedSymbolByName(w.SymbolName)?.Id.Value ?? 0,
-                Timeframe = w.Timeframe,
-                DisplayOrder = order
+                ChartId = w.ChartId, SymbolName = w.SymbolName, SymbolId = w.SymbolId.Value, Timeframe = w.Timeframe, DisplayOrder = order
             }).ToList(),
-            ActiveMdiWindowId = MdiChartService.Instance.GetActiveWindow()?.ChartId
+            DetachedWindows = charts.GetDetachedWindows().Select(w => new DetachedWindowStateDto
+            {
+                ChartId = w.ChartId, SymbolName = w.SymbolName, SymbolId = w.SymbolId.Value, Timeframe = w.Timeframe
+            }).ToList(),
+            ActiveMdiWindowId = charts.GetActiveWindow()?.ChartId
         };
         workspaceService.SaveWorkspaceAsync(state);
     }

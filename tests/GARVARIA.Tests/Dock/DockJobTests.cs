@@ -13,6 +13,7 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
 using GARVARIA.UI;
 using GARVARIA.UI.Controls;
+using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
@@ -31,7 +32,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     private static async Task<MainWindow> ShowMainAsync()
     {
         var window = App.ShowMainWindow();
-        await Until(() => App.WorkspaceRestoreCompleted, "the workspace restore");
+        await Until(() => Rendered(App.WorkspaceRestoreCompleted), "the workspace restore");
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         return window;
     }
@@ -47,6 +48,8 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         var retired = window.MainView;
         App.WorkspaceRestoreCompleted = false;
         retired.ResetDockLayout();
+        foreach (var chart in MdiChartService.Instance.GetMdiWindows().ToList()) chart.RequestClose();
+        MdiChartService.Instance.Initialize(null!);   // its chart area goes with it, as at the program's exit
         var toolViews = Tools(Layout(window)).Select(tool =>
             ControlRecyclingDataTemplate.GetControlRecycling((Avalonia.AvaloniaObject)tool)?.TryGetValue(tool.Id, out var view) == true ? view as Control : null);
         foreach (var element in toolViews.OfType<Control>().Prepend(retired).SelectMany(c => c.GetVisualDescendants().OfType<Avalonia.StyledElement>().Prepend(c)))
@@ -54,6 +57,13 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         retired.FindControl<DockControl>("DockControl")!.Layout = null;
         window.Content = App.Services!.GetRequiredService<MainView>();
         return await ShowMainAsync();
+    }
+
+    /// <summary>A layout pass (headless has no render timer of its own), then the condition.</summary>
+    private static bool Rendered(bool condition)
+    {
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        return condition;
     }
 
     private static IDock Layout(MainWindow window) => window.MainView.FindControl<DockControl>("DockControl")!.Layout!;
@@ -149,6 +159,8 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         {
             if (main.MainView.IsToolVisible("MarketWatch")) main.MainView.ToggleDockToolFromHotKey("MarketWatch");
             SavedAccountsNode(main).IsExpanded = true;
+            ChartHelper.OpenChart("GBPUSD", new(2));
+            await Until(() => MdiChartService.Instance.GetMdiWindows().Any(w => w.SymbolName == "GBPUSD"), "the GBPUSD chart");
             App.SaveWorkspace();
 
             await BriveTraClientService.Instance.LogoutAsync();
@@ -157,6 +169,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             Assert.False(next.MainView.IsToolVisible("MarketWatch"));
             Assert.True(next.MainView.IsToolVisible("Navigator"));
             await Until(() => SavedAccountsNode(next).IsExpanded, "the Navigator's expanded node");
+            await Until(() => Rendered(MdiChartService.Instance.GetMdiWindows().Any(w => w.SymbolName == "GBPUSD")), "the GBPUSD chart back");
             ClickMenu(next, "Reset Layout");
             Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(next, "LeftColumnDock"));
 
@@ -165,12 +178,16 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             var other = await RestartMainViewAsync();
             Assert.True(other.MainView.IsToolVisible("MarketWatch"));
             Assert.False(SavedAccountsNode(other).IsExpanded);
+            Assert.Empty(MdiChartService.Instance.GetMdiWindows());
         }
         finally
         {
             var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
             dockState.SetClientId(demoId);
             dockState.Delete();
+            var workspace = App.Services!.GetRequiredService<WorkspacePersistenceService>();
+            workspace.SetClientId(demoId);
+            workspace.Delete();
         }
     }
 
