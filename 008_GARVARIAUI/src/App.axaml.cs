@@ -83,13 +83,18 @@ public partial class App : Avalonia.Application
             await closed.Task;
         }
 
-        if (!await AccountsManagerService.Instance.AutoLoginAsync() && !await ShowLoginAsync(demo: false))
+        if (!(IsKnownServer(AccountsManagerService.Instance.GetLastActiveAccount()?.Server) && await AccountsManagerService.Instance.AutoLoginAsync())
+            && !await ShowLoginAsync(demo: false))
         {
             desktop.Shutdown();
             return;
         }
         ShowMainWindow();
     }
+
+    /// <summary>A saved account logs in only on a server of the servers file (never on the accounts service's fallback address).</summary>
+    private static bool IsKnownServer(string? server)
+        => !string.IsNullOrEmpty(server) && CompaniesRepository.Instance.GetBaseUrlByCompanyName(server) != null;
 
     /// <summary>Asks the update server; returns the update window when a newer version is offered.</summary>
     public static async Task<UpdateWindow?> CheckForUpdateAsync()
@@ -141,6 +146,8 @@ public partial class App : Avalonia.Application
     public static async Task LogoutAsync()
     {
         SaveWorkspace();
+        var auth = AuthenticationService.Instance;
+        await AccountSwitchService.PrepareForAccountSwitchAsync(auth.UserName, auth.Server, null, null);
         await BriveTraClientService.Instance.LogoutAsync();
         MainWindow?.Hide();
         if (await ShowLoginAsync(demo: false))
@@ -154,16 +161,23 @@ public partial class App : Avalonia.Application
     {
         SaveWorkspace();
         if (await ShowLoginAsync(demo)) AfterLoginToAnotherAccount();
+        else if (!AuthenticationService.Instance.IsAuthenticated) await LogoutAsync();
     }
 
-    /// <summary>Switches to a saved account (its own login and server).</summary>
+    /// <summary>Switches to a saved account (its own login and server); when that login fails, back to the login window.</summary>
     public static async Task<bool> SwitchSavedAccountAsync(string login, string server)
     {
+        if (!IsKnownServer(server)) return false;
         SaveWorkspace();
         var auth = AuthenticationService.Instance;
         await AccountSwitchService.PrepareForAccountSwitchAsync(auth.UserName, auth.Server, login, server);
         if (BriveTraClientService.Instance.Client is { IsAuthenticated: true } old) await old.LogoutAsync();
-        if (!await AccountsManagerService.Instance.SwitchToAccount(login, server)) return false;
+        if (!await AccountsManagerService.Instance.SwitchToAccount(login, server))
+        {
+            AuthenticationService.Instance.Logout();
+            await LogoutAsync();
+            return false;
+        }
         AfterLoginToAnotherAccount();
         return true;
     }

@@ -26,7 +26,6 @@ public sealed class AuthenticationService
     private string? _password;
 
     public event Action<LoginResponse>? OnLoginSucceeded;
-    public event Action? OnLoggedOut;
 
     private AuthenticationService() { }
 
@@ -52,6 +51,5 @@ public sealed class AuthenticationService
         if (!IsAuthenticated) return;
         IsAuthenticated = false;
         LoginResponse = null;
-        OnLoggedOut?.Invoke();
     }
 }

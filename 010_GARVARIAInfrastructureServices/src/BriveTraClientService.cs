@@ -34,7 +34,7 @@ public sealed class BriveTraClientService : IDisposable
 
     public async Task LogoutAsync()
     {
-        if (Client != null) await Client.LogoutAsync();
+        if (Client is { IsAuthenticated: true }) await Client.LogoutAsync();
         AuthenticationService.Instance.Logout();
     }
 

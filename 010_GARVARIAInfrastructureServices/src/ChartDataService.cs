@@ -17,13 +17,11 @@ public sealed class ChartDataService
     private readonly Dictionary<(string, int), List<ChartDataPoint>> _data = new();
     private readonly Dictionary<string, SymbolId> _symbolIds = new();
     private readonly SymbolCacheService _symbols;
-    private readonly TickCacheService _ticks;
     private MarketDataFacade? _tickSource;
 
-    public ChartDataService(SymbolCacheService symbols, TickCacheService ticks)
+    public ChartDataService(SymbolCacheService symbols)
     {
         _symbols = symbols;
-        _ticks = ticks;
     }
 
     /// <summary>
@@ -100,7 +98,6 @@ public sealed class ChartDataService
     /// <summary>A bid tick moves the forming bar of each loaded timeframe of its symbol, or opens the next bar.</summary>
     private void OnTick(object? sender, MarketTickQuote tick)
     {
-        _ticks.Update(tick);
         var nowUtc = tick.Timestamp == default ? DateTime.UtcNow : ToUtc(tick.Timestamp);
         var bid = tick.Bid;
         var updated = new List<(string, int, ChartDataPoint)>();

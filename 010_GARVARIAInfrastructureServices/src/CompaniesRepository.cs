@@ -4,7 +4,7 @@ namespace GARVARIA.Infrastructure.Services;
 
 /// <summary>
 /// The trading servers the login offers (company name → base URL) and the program's other hosts (update manifest,
-/// brand logo), read from servers.json beside the program.
+/// brand logo, the AI assistant's provider API when its settings name none), read from servers.json beside the program.
 /// </summary>
 public sealed class CompaniesRepository
 {
@@ -16,6 +16,7 @@ public sealed class CompaniesRepository
     public List<CompanyServer> Companies { get; } = new();
     public string? UpdateManifestUrl { get; }
     public string? DesktopLogoUrl { get; }
+    public string? AiBaseUrl { get; }
 
     private CompaniesRepository()
     {
@@ -27,6 +28,7 @@ public sealed class CompaniesRepository
         Companies.AddRange(file.Companies);
         UpdateManifestUrl = file.UpdateManifestUrl;
         DesktopLogoUrl = file.DesktopLogoUrl;
+        AiBaseUrl = file.AiBaseUrl;
     }
 
     public List<string> GetCompanyNames() => Companies.Select(c => c.Name).ToList();
@@ -39,6 +41,7 @@ public sealed class CompaniesRepository
         public List<CompanyServer> Companies { get; set; } = new();
         public string? UpdateManifestUrl { get; set; }
         public string? DesktopLogoUrl { get; set; }
+        public string? AiBaseUrl { get; set; }
     }
 }
 

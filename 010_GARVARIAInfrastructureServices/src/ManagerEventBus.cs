@@ -34,10 +34,7 @@ public sealed class ManagerEventBus
     public event EventHandler<SymbolParametersChangeEventArgs>? SymbolParametersChanged;
 
     public void PublishAccountSummary(AccountSummary summary) => AccountSummaryUpdated?.Invoke(this, summary);
-    public void PublishAccountTransaction(AccountHistory transaction) => AccountTransactionReceived?.Invoke(this, transaction);
     public void PublishAccountChanged(AccountId accountId) => AccountChanged?.Invoke(this, new AccountChangedEventArgs(accountId));
-    public void PublishSymbolChanged(SymbolId symbolId) => SymbolChanged?.Invoke(this, new SymbolChangeEventArgs(symbolId));
-    public void PublishSymbolParametersChanged(SymbolId symbolId) => SymbolParametersChanged?.Invoke(this, new SymbolParametersChangeEventArgs(symbolId));
 }
 
 /// <summary>Keeps the account summary in step with the back office and announces each refresh.</summary>

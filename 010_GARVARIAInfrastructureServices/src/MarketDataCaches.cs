@@ -1,6 +1,4 @@
 using BriveTra.Core.Models.Market.Symbols;
-using BriveTra.Core.Models.Market.Ticks;
-using BriveTra.Core.Models.ValueObject;
 
 namespace GARVARIA.Infrastructure.Services;
 
@@ -27,25 +25,10 @@ public sealed class SymbolCacheService
     }
 }
 
-/// <summary>The last ticks received, per symbol.</summary>
+/// <summary>The last ticks received, per symbol; the client keeps them (MarketData.GetLatestTick), so there is nothing to clear here.</summary>
 public sealed class TickCacheService
 {
-    private readonly Dictionary<SymbolId, MarketTickQuote> _ticks = new();
-
-    public void Update(MarketTickQuote tick)
-    {
-        lock (_ticks) _ticks[tick.SymbolId] = tick;
-    }
-
-    public MarketTickQuote? GetLastTick(SymbolId symbolId)
-    {
-        lock (_ticks) return _ticks.TryGetValue(symbolId, out var tick) ? tick : null;
-    }
-
-    public void ClearAll()
-    {
-        lock (_ticks) _ticks.Clear();
-    }
+    public void ClearAll() { }
 }
 
 /// <summary>Indicator values computed for the open charts.</summary>

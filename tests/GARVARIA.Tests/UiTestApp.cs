@@ -40,7 +40,7 @@ public abstract class UiTestBase(StandInServerFixture server) : IAsyncLifetime
         {
             _configured = true;
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, CompaniesRepository.FileName),
-                $$"""{"Companies":[{"Name":"{{Company}}","BaseUrl":"{{Server.BaseUrl}}"}],"UpdateManifestUrl":"{{Server.BaseUrl}}/updates/manifest","DesktopLogoUrl":"{{Server.BaseUrl}}/brand/logo.png"}""");
+                $$"""{"Companies":[{"Name":"{{Company}}","BaseUrl":"{{Server.BaseUrl}}"}],"UpdateManifestUrl":"{{Server.BaseUrl}}/updates/manifest","DesktopLogoUrl":"{{Server.BaseUrl}}/brand/logo.png","AiBaseUrl":"{{Server.BaseUrl}}"}""");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("garvaria-ui").FullName);
             Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<Avalonia.Controls.Window>((w, _) => OpenWindows.Add(w));
             Avalonia.Controls.Window.WindowClosedEvent.AddClassHandler<Avalonia.Controls.Window>((w, _) => OpenWindows.Remove(w));

@@ -8,7 +8,9 @@ public static class SoundOutput
 {
     private static readonly List<PlayedSound> PlayedList = new();
 
-    /// <summary>What was played, oldest first.</summary>
+    private const int MaxKept = 100;
+
+    /// <summary>What was played (the last 100), oldest first.</summary>
     public static IReadOnlyList<PlayedSound> Played
     {
         get { lock (PlayedList) return PlayedList.ToArray(); }
@@ -18,7 +20,11 @@ public static class SoundOutput
 
     public static void Play(SoundType type, string path, byte[] data)
     {
-        lock (PlayedList) PlayedList.Add(new PlayedSound(type, path, data.Length, DateTime.Now));
+        lock (PlayedList)
+        {
+            PlayedList.Add(new PlayedSound(type, path, data.Length, DateTime.Now));
+            if (PlayedList.Count > MaxKept) PlayedList.RemoveAt(0);
+        }
         IsPlaying = true;
     }
 

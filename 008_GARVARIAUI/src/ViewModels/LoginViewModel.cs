@@ -78,6 +78,7 @@ public partial class LoginViewModel : ObservableObject
                 var auth = AuthenticationService.Instance;
                 await AccountSwitchService.PrepareForAccountSwitchAsync(auth.UserName, auth.Server, login, Server);
                 await current.LogoutAsync();
+                auth.Logout();
             }
             clientService.Dispose();
             clientService.Initialize(baseUrl);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.ValueObject;
@@ -18,7 +19,7 @@ public partial class PendingOrderViewModel : ObservableObject
         IsBuy = order.Type is EnPendingType.BuyLimit or EnPendingType.BuyStop;
         Digits = BriveTra.Trading.Symbols.SymbolRepository.Instance.Get(order.SymbolId)?.Digits ?? 5;
         OpenTime = order.DateTime;
-        _volume = order.Amount.ToString("F2");
+        _volume = order.Amount.ToString("F2", CultureInfo.InvariantCulture);
         _priceValue = order.Price;
         _stopLossValue = order.StopLoss is > 0 ? order.StopLoss : null;
         _takeProfitValue = order.TakeProfit is > 0 ? order.TakeProfit : null;
@@ -40,9 +41,9 @@ public partial class PendingOrderViewModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(TakeProfit))] private double? _takeProfitValue;
     [ObservableProperty] private string _comment;
 
-    public string Price => PriceValue.ToString($"F{Digits}");
-    public string StopLoss => StopLossValue is > 0 ? StopLossValue.Value.ToString($"F{Digits}") : "-";
-    public string TakeProfit => TakeProfitValue is > 0 ? TakeProfitValue.Value.ToString($"F{Digits}") : "-";
+    public string Price => PriceValue.ToString($"F{Digits}", CultureInfo.InvariantCulture);
+    public string StopLoss => StopLossValue is > 0 ? StopLossValue.Value.ToString($"F{Digits}", CultureInfo.InvariantCulture) : "-";
+    public string TakeProfit => TakeProfitValue is > 0 ? TakeProfitValue.Value.ToString($"F{Digits}", CultureInfo.InvariantCulture) : "-";
 
     public static string TypeText(EnPendingType type) => type switch
     {

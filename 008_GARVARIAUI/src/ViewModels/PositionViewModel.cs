@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Media;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Positions;
@@ -19,27 +20,27 @@ public partial class PositionViewModel : ObservableObject
         Type = IsBuy ? "Buy" : "Sell";
         SymbolDigits = position.SymbolDigits > 0 ? position.SymbolDigits : 5;
         OpenTime = position.DateTime;
-        _volume = position.Amount.ToString("F2");
+        _volume = position.Amount.ToString("F2", CultureInfo.InvariantCulture);
         _price = position.OpenPrice;
-        _openPrice = position.OpenPrice.ToString($"F{SymbolDigits}");
-        _currentPrice = position.CurrentPrice?.ToString($"F{SymbolDigits}") ?? "-";
+        _openPrice = position.OpenPrice.ToString($"F{SymbolDigits}", CultureInfo.InvariantCulture);
+        _currentPrice = position.CurrentPrice?.ToString($"F{SymbolDigits}", CultureInfo.InvariantCulture) ?? "-";
         _profitValue = position.ProfitLoss;
-        _profit = position.ProfitLoss.ToString("F2");
+        _profit = position.ProfitLoss.ToString("F2", CultureInfo.InvariantCulture);
         _profitColor = position.ProfitLoss >= 0 ? TradePanelViewModel.ColorProfit : TradePanelViewModel.ColorLoss;
-        _interest = position.Interest.ToString("F2");
-        _commission = position.OpenCommissionValue.ToString("F2");
+        _interest = position.Interest.ToString("F2", CultureInfo.InvariantCulture);
+        _commission = position.OpenCommissionValue.ToString("F2", CultureInfo.InvariantCulture);
         _comment = string.IsNullOrEmpty(position.Comment) ? "-" : position.Comment;
         if (position.StopLoss is > 0)
         {
             _stopLoss = position.StopLoss.Value;
             _stopLossValue = position.StopLoss.Value;
-            _stopLossDisplay = position.StopLoss.Value.ToString($"F{SymbolDigits}");
+            _stopLossDisplay = position.StopLoss.Value.ToString($"F{SymbolDigits}", CultureInfo.InvariantCulture);
         }
         if (position.TakeProfit is > 0)
         {
             _takeProfit = position.TakeProfit.Value;
             _takeProfitValue = position.TakeProfit.Value;
-            _takeProfitDisplay = position.TakeProfit.Value.ToString($"F{SymbolDigits}");
+            _takeProfitDisplay = position.TakeProfit.Value.ToString($"F{SymbolDigits}", CultureInfo.InvariantCulture);
         }
     }
 

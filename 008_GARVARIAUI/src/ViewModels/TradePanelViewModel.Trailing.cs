@@ -68,6 +68,9 @@ public partial class TradePanelViewModel
         if (!_armedTrailing.Values.Contains(tick.SymbolId)) return;
         Dispatcher.UIThread.Post(() =>
         {
+            // Tickets whose position has left the panel (closed, or another account) are disarmed here.
+            foreach (var ticket in _armedTrailing.Keys.Where(t => Positions.All(p => p.Ticket != t)).ToList())
+                _armedTrailing.TryRemove(ticket, out _);
             foreach (var position in Positions.ToList())
             {
                 if (position.SymbolId != tick.SymbolId || position.TrailingStopPoints <= 0) continue;

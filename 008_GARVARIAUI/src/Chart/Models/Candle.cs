@@ -11,15 +11,4 @@ public class Candle
     public double Low { get; set; }
     public double Close { get; set; }
     public double Volume { get; set; }
-
-    /// <summary>Maps the library's candle (open time as DateTime, optional volume) onto the chart's bar.</summary>
-    public static Candle FromLibrary(BriveTra.Core.Models.Market.Candles.Candle candle) => new()
-    {
-        Time = new DateTimeOffset(DateTime.SpecifyKind(candle.OpenTime, DateTimeKind.Utc)).ToUnixTimeMilliseconds(),
-        Open = candle.Open,
-        High = candle.High,
-        Low = candle.Low,
-        Close = candle.Close,
-        Volume = candle.Volume ?? 0
-    };
 }

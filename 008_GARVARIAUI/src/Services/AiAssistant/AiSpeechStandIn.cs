@@ -21,7 +21,11 @@ public sealed class AiSpeechStandIn
 
     public void Speak(string text)
     {
-        lock (_spoken) _spoken.Add(text);
+        lock (_spoken)
+        {
+            _spoken.Add(text);
+            if (_spoken.Count > 100) _spoken.RemoveAt(0);
+        }
     }
 
     public void StopSpeaking()

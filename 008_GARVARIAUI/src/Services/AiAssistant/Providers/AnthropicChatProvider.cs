@@ -37,7 +37,7 @@ internal sealed class AnthropicChatProvider : IAiChatProvider
         _temperature = settings.Temperature;
         _maxTokens = settings.MaxOutputTokens;
         _http = AiHttpClientFactory.Get(string.IsNullOrWhiteSpace(settings.CustomProxyBaseUrl)
-            ? DefaultBaseUrl
+            ? GARVARIA.Infrastructure.Services.CompaniesRepository.Instance.AiBaseUrl ?? DefaultBaseUrl
             : settings.CustomProxyBaseUrl);
     }
 

@@ -33,7 +33,7 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
         _temperature = settings.Temperature;
         _maxTokens = settings.MaxOutputTokens;
         _http = AiHttpClientFactory.Get(string.IsNullOrWhiteSpace(settings.CustomProxyBaseUrl)
-            ? DefaultBaseUrl
+            ? GARVARIA.Infrastructure.Services.CompaniesRepository.Instance.AiBaseUrl ?? DefaultBaseUrl
             : settings.CustomProxyBaseUrl);
     }
 
