@@ -12,8 +12,11 @@ namespace GARVARIA.UI.ViewModels;
 /// <summary>The toolbar's commands, acting on the active chart window.</summary>
 public partial class ChartViewModel : ObservableObject
 {
-    /// <summary>The chart of the active MDI window, if any.</summary>
-    public static StockChartView? ActiveChartView => MdiChartService.Instance.GetActiveWindow()?.Content as StockChartView;
+    /// <summary>The chart of the active MDI window, else of the active detached window (the active chart tab), if any.</summary>
+    public static StockChartView? ActiveChartView => MdiChartService.Instance.GetActiveWindow()?.Content as StockChartView
+        ?? (ChartTabService.Instance.GetActiveChartTab() is { } tab && ChartTabService.Instance.GetOpenTabs().TryGetValue(tab.TabId, out var open)
+            ? open.Item1.Content as StockChartView
+            : null);
 
     /// <summary>Runs a toolbar item (an id of ToolbarConfigurationViewModel.AllItems).</summary>
     [RelayCommand]

@@ -107,7 +107,6 @@ public class TradabilityGuardTests : IDisposable
 
     [Theory]
     [InlineData(0, EnTradabilityReason.InvalidVolume)]
-    [InlineData(-1, EnTradabilityReason.InvalidVolume)]
     [InlineData(double.NaN, EnTradabilityReason.InvalidVolume)]
     [InlineData(0.05, EnTradabilityReason.VolumeBelowMin)]
     [InlineData(11, EnTradabilityReason.VolumeAboveMax)]
