@@ -238,7 +238,8 @@ public sealed class TradingEngine
         {
             ClientId = u.Id, FullName = u.FullName, AccountId = a.Id, TradingType = s.TradingType, Balance = s.Balance,
             FloatingProfitLoss = s.FloatingProfitLoss, Equity = s.Equity, UsedMargin = s.UsedMargin,
-            FreeMargin = s.FreeMargin, MarginLevel = s.MarginLevel, Credit = s.Credit
+            FreeMargin = s.FreeMargin, MarginLevel = s.MarginLevel, Credit = s.Credit,
+            DemoAccount = a.Info.DemoAccount, CapabilityProfile = new AccountCapabilityProfile { AccountType = a.Info.AccountType.ToString() }
         };
     }).ToList();
 

@@ -19,18 +19,6 @@ public partial class TaskManagerWindow : Window
             if (Screens.Primary is { } screen) _resolution = $"{screen.Bounds.Width} x {screen.Bounds.Height}";
             LoadGpuInfo();
         };
-        _ = LoadAsync();
-    }
-
-    /// <summary>The login's accounts first (their demo flags), then the device and account details.</summary>
-    private async Task LoadAsync()
-    {
-        var client = GARVARIA.Infrastructure.Services.BriveTraClientService.Instance.Client;
-        if (client is { IsAuthenticated: true })
-        {
-            try { AccountDetailsTaskManagerExtensions.Remember(await client.Account.GetAccessibleAccountsAsync()); }
-            catch (Exception ex) { Console.WriteLine($"[TaskManager] accounts not loaded: {ex.Message}"); }
-        }
         LoadDeveloperInfo();
     }
 

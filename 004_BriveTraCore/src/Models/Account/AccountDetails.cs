@@ -32,4 +32,16 @@ public sealed class AccountDetails
     public double? MarginLevel { get; set; }
 
     public double? Credit { get; set; }
+
+    /// <summary>Whether this is a demo account.</summary>
+    public bool DemoAccount { get; set; }
+
+    /// <summary>What the account may do, as the server describes it; null when it sends none.</summary>
+    public AccountCapabilityProfile? CapabilityProfile { get; set; }
+}
+
+/// <summary>What an account may do; the task manager shows its account type.</summary>
+public sealed class AccountCapabilityProfile
+{
+    public string? AccountType { get; set; }
 }
