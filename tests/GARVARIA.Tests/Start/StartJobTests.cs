@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using GARVARIA.Application.Update;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
@@ -9,6 +10,7 @@ using GARVARIA.UI;
 using GARVARIA.UI.MessageWindow;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
+using GARVARIA.UI.Views.ToolsMenu;
 
 namespace GARVARIA.Tests.Start;
 
@@ -132,8 +134,15 @@ public sealed class StartJobTests(StandInServerFixture server) : UiTestBase(serv
         {
             var client = BriveTraClientService.Instance.Client!;
             Assert.Equal(2001UL, client.Session.AccountId!.Value.Value);
-            await App.SwitchTradingAccountAsync(new(2002));
-            Assert.Equal(2002UL, client.Session.AccountId!.Value.Value);
+            // File → Switch Account lists the login's other account; its item switches to it.
+            var menu = App.ShowMainWindow().GetVisualDescendants().OfType<MainMenuView>().Single();
+            var fileMenu = menu.FindControl<MenuItem>("FileMenu")!;
+            fileMenu.IsSubMenuOpen = true;
+            var switchMenu = menu.FindControl<MenuItem>("SwitchAccountMenu")!;
+            await Until(() => switchMenu.ItemsSource is IEnumerable<MenuItem> items && items.Any(i => Equals(i.Header, "#2002")), "the account in the menu");
+            ((IEnumerable<MenuItem>)switchMenu.ItemsSource!).Single(i => Equals(i.Header, "#2002")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            fileMenu.IsSubMenuOpen = false;
+            await Until(() => client.Session.AccountId!.Value.Value == 2002UL, "the switch to 2002");
 
             Assert.True(await App.SwitchSavedAccountAsync("demo", Company));
             Assert.Equal("demo", BriveTraClientService.Instance.Client!.Session.UserName);

@@ -3,6 +3,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using DaltaVex.Services;
+using GARVARIA.Application.Journal;
+using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Services;
@@ -70,7 +72,7 @@ public partial class MainMenuView : UserControl
 
     private async void OnResetInterfaceClick(object? sender, RoutedEventArgs e)
     {
-        if (MainView is { } mainView) await mainView.ResetInterfaceAsync();
+        if (MainView is { } mainView) await SafelyAsync(mainView.ResetInterfaceAsync);
     }
 
     private void OnNewOrderClick(object? sender, RoutedEventArgs e) => TradingWindowManager.Instance.ShowNewTradeWindow();
@@ -105,11 +107,11 @@ public partial class MainMenuView : UserControl
 
     protected void RequestToggleTool(string toolId) => ToggleToolRequested?.Invoke(this, toolId);
 
-    private async void OnLoginToAccountClick(object? sender, RoutedEventArgs e) => await App.LoginToAnotherAccountAsync(demo: false);
+    private async void OnLoginToAccountClick(object? sender, RoutedEventArgs e) => await SafelyAsync(() => App.LoginToAnotherAccountAsync(demo: false));
 
-    private async void OnOpenDemoAccountClick(object? sender, RoutedEventArgs e) => await App.LoginToAnotherAccountAsync(demo: true);
+    private async void OnOpenDemoAccountClick(object? sender, RoutedEventArgs e) => await SafelyAsync(() => App.LoginToAnotherAccountAsync(demo: true));
 
-    private async void OnLogoutClick(object? sender, RoutedEventArgs e) => await App.LogoutAsync();
+    private async void OnLogoutClick(object? sender, RoutedEventArgs e) => await SafelyAsync(App.LogoutAsync);
 
     private void OnExitClick(object? sender, RoutedEventArgs e)
     {
@@ -117,29 +119,57 @@ public partial class MainMenuView : UserControl
             desktop.Shutdown();
     }
 
-    /// <summary>Lists the saved accounts and the other accounts of this login, each switching to it on click.</summary>
-    private async void OnSwitchAccountMenuOpened(object? sender, RoutedEventArgs e)
+    /// <summary>A menu action's failure (e.g. the server unreachable) goes to the journal and a toast, not out of the handler.</summary>
+    private static async Task SafelyAsync(Func<Task> action)
     {
-        var menu = SwitchAccountMenu;
-        var items = new List<MenuItem>();
-        var client = BriveTraClientService.Instance.Client;
-        if (client != null && client.IsAuthenticated)
+        try
         {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            Journal.Add(JournalSource.Error, $"Menu action failed: {ex.Message}");
+            ToastService.Instance.ShowError(ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// File menu opened: New Chart lists the login's symbols (each opens its chart); Switch Account lists the other
+    /// accounts of this login and the saved accounts, each switching to it on click.
+    /// </summary>
+    private async void OnFileMenuOpened(object? sender, RoutedEventArgs e)
+    {
+        if (!ReferenceEquals(e.Source, FileMenu)) return;
+        var symbols = (App.Services?.GetService(typeof(ViewModels.SymbolsViewModel)) as ViewModels.SymbolsViewModel)?.Symbols.ToList() ?? new();
+        NewChartMenu.ItemsSource = symbols.Count > 0
+            ? symbols.Select(s =>
+            {
+                var item = new MenuItem { Header = s.Symbol };
+                item.Click += (_, _) => ChartHelper.OpenChart(s.Symbol, s.SymbolId);
+                return item;
+            }).ToList()
+            : new List<MenuItem> { new() { Header = "(no symbols)", IsEnabled = false } };
+
+        var items = new List<MenuItem>();
+        await SafelyAsync(async () =>
+        {
+            var client = BriveTraClientService.Instance.Client;
+            if (client == null || !client.IsAuthenticated) return;
             foreach (var account in await client.GetAccessibleAccountsAsync())
             {
                 var id = account.Id;
                 var item = new MenuItem { Header = $"#{id.Value}", IsEnabled = client.Session.AccountId != id };
-                item.Click += async (_, _) => await App.SwitchTradingAccountAsync(id);
+                item.Click += async (_, _) => await SafelyAsync(() => App.SwitchTradingAccountAsync(id));
                 items.Add(item);
             }
-        }
+        });
         var active = AccountsManagerService.Instance.GetActiveAccount();
         foreach (var saved in AccountsManagerService.Instance.GetAllAccounts().Where(a => a != active))
         {
             var item = new MenuItem { Header = $"{saved.Login} ({saved.Server})" };
-            item.Click += async (_, _) => await App.SwitchSavedAccountAsync(saved.Login, saved.Server);
+            item.Click += async (_, _) => await SafelyAsync(() => App.SwitchSavedAccountAsync(saved.Login, saved.Server));
             items.Add(item);
         }
-        menu.ItemsSource = items.Count > 0 ? items : new[] { new MenuItem { Header = "(no other account)", IsEnabled = false } };
+        SwitchAccountMenu.ItemsSource = items.Count > 0 ? items : new List<MenuItem> { new() { Header = "(no other account)", IsEnabled = false } };
     }
 }
