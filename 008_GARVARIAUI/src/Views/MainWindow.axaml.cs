@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -20,7 +19,6 @@ public partial class MainWindow : Window
         Title = session?.AccountId is { } account
             ? $"{Brand.DisplayName} - {account.Value} - {session.ServerName ?? AuthenticationService.Instance.Server}"
             : Brand.DisplayName;
-        EnglishOnlyTextInputFilter.Register();
         // Tunnel, so the hot keys work whichever control has the focus.
         AddHandler(KeyDownEvent, OnHotKey, RoutingStrategies.Tunnel);
         // Closing the window (or Exit, whose shutdown closes it) saves the workspace; a programmatic shutdown
