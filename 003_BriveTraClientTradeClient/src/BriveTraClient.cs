@@ -1627,9 +1627,10 @@ namespace BriveTra.Client.TradeClient
             try
             {
                 StopReconnectLoop();
-                // The async stops are waited on synchronously, because Dispose cannot be async.
-                StopTradingPollingAsync().GetAwaiter().GetResult();
-                DisconnectWebSocketsAsync(CancellationToken.None).GetAwaiter().GetResult();
+                // The async stops are waited on synchronously, because Dispose cannot be async; they run on
+                // the thread pool, so a caller on the UI thread does not wait on its own dispatcher.
+                Task.Run(StopTradingPollingAsync).GetAwaiter().GetResult();
+                Task.Run(() => DisconnectWebSocketsAsync(CancellationToken.None)).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

@@ -37,6 +37,9 @@ public partial class App : Avalonia.Application
     {
         Services = ConfigureServices();
         Helpers.EnglishOnlyTextInputFilter.Register();
+        // The next login (another user, or the same after a logout) starts from the default layout with no charts;
+        // its own workspace is then restored. The leaving user's was saved before the logout.
+        AuthenticationService.Instance.OnLoggedOut += () => Dispatcher.UIThread.Invoke(() => MainWindow?.MainView.ClearWorkspace());
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
@@ -173,9 +176,9 @@ public partial class App : Avalonia.Application
         var auth = AuthenticationService.Instance;
         await AccountSwitchService.PrepareForAccountSwitchAsync(auth.UserName, auth.Server, login, server);
         if (BriveTraClientService.Instance.Client is { IsAuthenticated: true } old) await old.LogoutAsync();
+        auth.Logout();
         if (!await AccountsManagerService.Instance.SwitchToAccount(login, server))
         {
-            AuthenticationService.Instance.Logout();
             await LogoutAsync();
             return false;
         }

@@ -27,6 +27,9 @@ public sealed class AuthenticationService
 
     public event Action<LoginResponse>? OnLoginSucceeded;
 
+    /// <summary>Raised when the logged-in user logs out (also before another login replaces the session).</summary>
+    public event Action? OnLoggedOut;
+
     private AuthenticationService() { }
 
     public void Login(LoginResponse loginResponse, string server)
@@ -51,5 +54,6 @@ public sealed class AuthenticationService
         if (!IsAuthenticated) return;
         IsAuthenticated = false;
         LoginResponse = null;
+        OnLoggedOut?.Invoke();
     }
 }

@@ -80,6 +80,28 @@ public partial class MainView
             _ => Enumerable.Empty<Dock.Model.Avalonia.Controls.Tool>()
         };
 
+    /// <summary>
+    /// Closes every chart, collapses the Navigator's nodes and puts the default layout back (a logout: the next login
+    /// restores its own workspace).
+    /// </summary>
+    public void ClearWorkspace()
+    {
+        var navigator = this.GetVisualDescendants().OfType<Navigator>().FirstOrDefault();
+        Collapse(navigator?.NavigatorTreeView.Items.OfType<TreeViewItem>());
+        CloseAllChartsForInterfaceReset();
+        ClearSymbolTabBar();
+        ResetDockLayout();
+
+        static void Collapse(IEnumerable<TreeViewItem>? items)
+        {
+            foreach (var item in items ?? Enumerable.Empty<TreeViewItem>())
+            {
+                item.IsExpanded = false;
+                Collapse(item.Items.OfType<TreeViewItem>());
+            }
+        }
+    }
+
     private void DumpVisualTreeFull(Control? control, int depth, int maxDepth)
     {
         if (control == null || depth > maxDepth) return;

@@ -213,7 +213,6 @@ public partial class MainView : UserControl
             // so the restore runs before those two.
             Dispatcher.UIThread.Post(async () => await RestoreWorkspaceAfterUIReady(),
                 DispatcherPriority.Background);
-            return;
         }
 
         Console.WriteLine("[Restore] Subscribing to AuthenticationService.OnLoginSucceeded.");

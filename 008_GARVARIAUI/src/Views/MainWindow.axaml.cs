@@ -15,10 +15,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         Content = App.Services!.GetRequiredService<MainView>();
-        var session = BriveTraClientService.Instance.Client?.Session;
-        Title = session?.AccountId is { } account
-            ? $"{Brand.DisplayName} - {account.Value} - {session.ServerName ?? AuthenticationService.Instance.Server}"
-            : Brand.DisplayName;
+        UpdateTitle();
+        ManagerEventBus.Instance.AccountChanged += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(UpdateTitle);
         // Tunnel, so the hot keys work whichever control has the focus.
         AddHandler(KeyDownEvent, OnHotKey, RoutingStrategies.Tunnel);
         // Closing the window (or Exit, whose shutdown closes it) saves the workspace; a programmatic shutdown
@@ -27,6 +25,15 @@ public partial class MainWindow : Window
     }
 
     public MainView MainView => (MainView)Content!;
+
+    /// <summary>The brand, the session's account and server.</summary>
+    private void UpdateTitle()
+    {
+        var session = BriveTraClientService.Instance.Client?.Session;
+        Title = session?.AccountId is { } account
+            ? $"{Brand.DisplayName} - {account.Value} - {session.ServerName ?? AuthenticationService.Instance.Server}"
+            : Brand.DisplayName;
+    }
 
     /// <summary>The key binder: Ctrl+M Market Watch, Ctrl+N Navigator, Ctrl+T the Trade panel, F9 a new order.</summary>
     private void OnHotKey(object? sender, KeyEventArgs e)

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Controls.Recycling;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -37,28 +36,6 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         return window;
     }
 
-    /// <summary>
-    /// The main window with a new main view, as the next start builds it. The view it replaces (all its tools shown)
-    /// is cut from the program's view models and its dock (its Market Watch double-click handler then opens no
-    /// chart), since the program never has two.
-    /// </summary>
-    private static async Task<MainWindow> RestartMainViewAsync()
-    {
-        var window = App.ShowMainWindow();
-        var retired = window.MainView;
-        App.WorkspaceRestoreCompleted = false;
-        retired.ResetDockLayout();
-        foreach (var chart in MdiChartService.Instance.GetMdiWindows().ToList()) chart.RequestClose();
-        MdiChartService.Instance.Initialize(null!);   // its chart area goes with it, as at the program's exit
-        var toolViews = Tools(Layout(window)).Select(tool =>
-            ControlRecyclingDataTemplate.GetControlRecycling((Avalonia.AvaloniaObject)tool)?.TryGetValue(tool.Id, out var view) == true ? view as Control : null);
-        foreach (var element in toolViews.OfType<Control>().Prepend(retired).SelectMany(c => c.GetVisualDescendants().OfType<Avalonia.StyledElement>().Prepend(c)))
-            element.DataContext = null;
-        retired.FindControl<DockControl>("DockControl")!.Layout = null;
-        window.Content = App.Services!.GetRequiredService<MainView>();
-        return await ShowMainAsync();
-    }
-
     /// <summary>A layout pass (headless has no render timer of its own), then the condition.</summary>
     private static bool Rendered(bool condition)
     {
@@ -71,9 +48,6 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     private static IDockable? Find(IDockable dockable, string id)
         => dockable.Id == id ? dockable
          : (dockable as IDock)?.VisibleDockables?.Select(d => Find(d, id)).FirstOrDefault(d => d != null);
-
-    private static IEnumerable<IDockable> Tools(IDockable dockable)
-        => dockable is IDock { VisibleDockables: { } children } ? children.SelectMany(Tools) : [dockable];
 
     private static IList<string?> Children(MainWindow window, string dockId)
         => ((IDock)Find(Layout(window), dockId)!).VisibleDockables!.Select(d => d.Id).ToList();
@@ -150,7 +124,7 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     }
 
     [AvaloniaFact]
-    public async Task Workspace_SavedAtShutdown_ComesBackForThatUserOnly()
+    public async Task Workspace_SavedAtLogout_ComesBackForThatUserOnly()
     {
         await LoginAsync("demo", "demo123");
         var demoId = AuthenticationService.Instance.UserId!;
@@ -161,24 +135,28 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
             SavedAccountsNode(main).IsExpanded = true;
             ChartHelper.OpenChart("GBPUSD", new(2));
             await Until(() => MdiChartService.Instance.GetMdiWindows().Any(w => w.SymbolName == "GBPUSD"), "the GBPUSD chart");
+
+            // Another user logs in after a logout: the default layout, no chart.
             App.SaveWorkspace();
-
             await BriveTraClientService.Instance.LogoutAsync();
-            await LoginAsync("demo", "demo123");
-            var next = await RestartMainViewAsync();
-            Assert.False(next.MainView.IsToolVisible("MarketWatch"));
-            Assert.True(next.MainView.IsToolVisible("Navigator"));
-            await Until(() => SavedAccountsNode(next).IsExpanded, "the Navigator's expanded node");
-            await Until(() => Rendered(MdiChartService.Instance.GetMdiWindows().Any(w => w.SymbolName == "GBPUSD")), "the GBPUSD chart back");
-            ClickMenu(next, "Reset Layout");
-            Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(next, "LeftColumnDock"));
-
-            await BriveTraClientService.Instance.LogoutAsync();
+            App.WorkspaceRestoreCompleted = false;
             await LoginAsync("trader", "trader123");
-            var other = await RestartMainViewAsync();
-            Assert.True(other.MainView.IsToolVisible("MarketWatch"));
-            Assert.False(SavedAccountsNode(other).IsExpanded);
+            await ShowMainAsync();
+            Assert.True(main.MainView.IsToolVisible("MarketWatch"));
+            Assert.False(SavedAccountsNode(main).IsExpanded);
             Assert.Empty(MdiChartService.Instance.GetMdiWindows());
+
+            // The first user again: the hidden tool, the expanded node and the chart come back.
+            await BriveTraClientService.Instance.LogoutAsync();
+            App.WorkspaceRestoreCompleted = false;
+            await LoginAsync("demo", "demo123");
+            await ShowMainAsync();
+            Assert.False(main.MainView.IsToolVisible("MarketWatch"));
+            Assert.True(main.MainView.IsToolVisible("Navigator"));
+            await Until(() => SavedAccountsNode(main).IsExpanded, "the Navigator's expanded node");
+            await Until(() => Rendered(MdiChartService.Instance.GetMdiWindows().Any(w => w.SymbolName == "GBPUSD")), "the GBPUSD chart back");
+            ClickMenu(main, "Reset Layout");
+            Assert.Equal(["MarketWatchDock", "LeftTopSplitter", "NavigatorBottomDock"], Children(main, "LeftColumnDock"));
         }
         finally
         {
