@@ -60,12 +60,14 @@ public sealed class MdiChartService
     public async Task RestoreMdiWindowsAsync(IEnumerable<Domain.DTOs.MdiWindowStateDto> windows)
     {
         var loads = new List<Task>();
-        foreach (var state in windows.OrderBy(w => w.DisplayOrder))
+        var states = windows.OrderBy(w => w.DisplayOrder).ToList();
+        foreach (var state in states)
         {
             var timeframe = state.Timeframe > 0 ? state.Timeframe : ChartHelper.DefaultTimeframe;
             var (view, load) = ChartHelper.CreateChart(state.SymbolName, new SymbolId(state.SymbolId), timeframe);
             AddChart(view, state.SymbolName, timeframe, string.IsNullOrEmpty(state.ChartId) ? ChartHelper.NewChartId() : state.ChartId);
             loads.Add(load);
+            WorkspaceRestoreManager.Instance.ReportProgress("Restoring charts", loads.Count, states.Count, state.SymbolName);
         }
         await Task.WhenAll(loads);
     }

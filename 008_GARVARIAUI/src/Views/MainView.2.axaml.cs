@@ -450,7 +450,7 @@ public partial class MainView : UserControl
             if (workspace.MdiWindows.Count > 0)
             {
                 // Wait until the chart window menu has subscribed to MdiChartService.Charts (the MDI host is
-                // found by InitializeMdiChartService's retries, 300 ms to 4.5 s after load, so 200 ms was too short)
+                // found by InitializeMdiChartService's retries, 300 ms to 4.5 s after load)
                 await MdiChartService.Instance.WaitForMenuSubscriptionAsync(5000);
 
                 await MdiChartService.Instance.RestoreMdiWindowsAsync(workspace.MdiWindows);

@@ -733,6 +733,7 @@ public partial class MainView : UserControl
         {
             // First show the Navigator dock (auto-activates via ShowTool)
             ShowTool("NavigatorDock");
+            ShowTool("Navigator");
             
             // Then switch to Chat Support tab via Navigator
             Avalonia.Threading.Dispatcher.UIThread.Post(() => 
@@ -769,6 +770,7 @@ public partial class MainView : UserControl
         try
         {
             ShowTool("NavigatorDock");
+            ShowTool("Navigator");
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 ActivateNavigatorTelegramTab();

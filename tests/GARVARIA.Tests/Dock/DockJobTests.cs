@@ -105,6 +105,20 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     }
 
     [AvaloniaFact]
+    public async Task Chats_WithTheNavigatorHidden_ShowsItOnItsChatSupportTab()
+    {
+        await LoginAsync("demo", "demo123");
+        var window = await ShowMainAsync();
+        ClickMenu(window, "Navigator");
+        Assert.False(window.MainView.IsToolVisible("Navigator"));
+
+        ClickMenu(window, "Chats");
+        await Until(() => Rendered(window.MainView.GetVisualDescendants().OfType<Navigator>()
+            .SingleOrDefault()?.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex == 1), "the Chat Support tab");
+        Assert.True(window.MainView.IsToolVisible("Navigator"));
+    }
+
+    [AvaloniaFact]
     public async Task CtrlM_TogglesMarketWatch()
     {
         await LoginAsync("demo", "demo123");
