@@ -1243,7 +1243,10 @@ namespace BriveTra.Client.TradeClient
             // The old token source is disposed here because its loop has already ended.
             _tradingPollingCts?.Dispose();
             _tradingPollingCts = new CancellationTokenSource();
-            _tradingPollingTask = RunTradingPollingAsync(_tradingPollingCts.Token);
+            // The loop runs on the thread pool, like the socket's receive loop, so that stopping it
+            // (Dispose waits for it) never needs the caller's UI thread.
+            var token = _tradingPollingCts.Token;
+            _tradingPollingTask = Task.Run(() => RunTradingPollingAsync(token));
         }
 
         /// <summary>

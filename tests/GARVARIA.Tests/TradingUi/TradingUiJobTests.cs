@@ -33,7 +33,10 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         App.ShowMainWindow();
         var panel = App.Services.GetRequiredService<TradePanelViewModel>();
         ManagerEventBus.Instance.PublishAccountChanged(Account);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs(); // the panel's posted clear (footer to 0)
         await Until(() => panel.Balance > 0, "the footer balance");
+        // The positions reload can end after the footer; a row opened before it ends is replaced by its snapshot.
+        await Task.Delay(500);
         return panel;
     }
 
