@@ -4,7 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Services;
 
-/// <summary>Deletes the saved layout, workspace and UI settings of the current user (reset interface).</summary>
+/// <summary>Deletes the saved layout and workspace of the current user (reset interface; the toolbar is reset by its own
+/// view model, and the alerts' runtime settings in the UI settings stay).</summary>
 public static class InterfaceResetService
 {
     public static void DeletePersistedState()
@@ -19,9 +20,5 @@ public static class InterfaceResetService
         var workspace = App.Services.GetService<WorkspacePersistenceService>();
         workspace?.SetClientId(clientId);
         workspace?.Delete();
-
-        var uiSettings = App.Services.GetService<UISettingsPersistenceService>();
-        uiSettings?.SetClientId(clientId);
-        uiSettings?.DeleteAll();
     }
 }

@@ -36,12 +36,6 @@ public class UISettingsPersistenceService
         finally { _gate.Release(); }
     }
 
-    /// <summary>Deletes the current user's settings file.</summary>
-    public void DeleteAll()
-    {
-        if (File.Exists(FilePath)) File.Delete(FilePath);
-    }
-
     private async Task<Dictionary<string, JsonElement>> ReadAllAsync()
     {
         await _gate.WaitAsync();

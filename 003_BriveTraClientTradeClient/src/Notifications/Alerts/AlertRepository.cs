@@ -14,8 +14,6 @@ namespace BriveTra.Notifications.Alerts
 
         public bool Remove(ulong alertId) => _alerts.TryRemove(alertId, out _);
 
-        public IEnumerable<Alert> GetAll() => _alerts.Values.ToList();
-
         public void Clear() => _alerts.Clear();
     }
 }

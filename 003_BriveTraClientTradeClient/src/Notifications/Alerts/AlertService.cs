@@ -26,8 +26,6 @@ namespace BriveTra.Notifications.Alerts
             _logger = LogManager.Instance.GetLogger(nameof(AlertService));
         }
 
-        public IEnumerable<Alert> GetCachedAlerts() => _repository.GetAll();
-
         public async Task<ApiResponse<IEnumerable<Alert>>> GetAllAlertsAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
             var alerts = await _apiClient.PostAsync<object, List<Alert>>(ApiEndpoints.AlertsAll, new { AccountId = accountId }, cancellationToken);
