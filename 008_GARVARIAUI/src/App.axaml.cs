@@ -153,6 +153,9 @@ public partial class App : Avalonia.Application
         var auth = AuthenticationService.Instance;
         await AccountSwitchService.PrepareForAccountSwitchAsync(auth.UserName, auth.Server, null, null);
         await BriveTraClientService.Instance.LogoutAsync();
+        // The old session's windows go with it: hidden with the main window, they would stop the next session's opening.
+        TradingWindowManager.Instance.CloseAllWindows();
+        foreach (var window in MainWindow?.OwnedWindows.ToList() ?? []) window.Close();
         MainWindow?.Hide();
         if (await ShowLoginAsync(demo: false))
             AfterLoginToAnotherAccount();

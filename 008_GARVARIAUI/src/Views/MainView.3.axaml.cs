@@ -153,6 +153,19 @@ namespace GARVARIA.UI.Views
                     dock.Proportion = proportion;
                 }
             }
+
+            // A splitter drag unbinds the rendered panes' proportions from their docks, so the panes get them too,
+            // once the layout has put the restored docks' panes back in the tree.
+            var dockControl = GetDockControl();
+            dockControl?.UpdateLayout();
+            foreach (var pane in dockControl?.GetVisualDescendants().OfType<Control>() ?? [])
+            {
+                if (pane.GetVisualParent() is Dock.Controls.ProportionalStackPanel.ProportionalStackPanel
+                    && pane.DataContext is IDock { Id: { } paneId } && DefaultDockProportions.TryGetValue(paneId, out var paneProportion))
+                {
+                    Dock.Controls.ProportionalStackPanel.ProportionalStackPanel.SetProportion(pane, paneProportion);
+                }
+            }
         }
 
         private void CaptureDefaultDockLayout(IDockable root)

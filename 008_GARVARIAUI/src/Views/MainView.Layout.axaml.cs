@@ -39,6 +39,7 @@ public partial class MainView
     /// <summary>The proportions of the default layout (MainView.axaml).</summary>
     private static readonly Dictionary<string, double> DefaultDockProportions = new()
     {
+        ["ChartsRowDock"] = .7,
         ["LeftColumnDock"] = .05,
         ["MarketWatchDock"] = .2,
         ["NavigatorBottomDock"] = .2,

@@ -43,6 +43,9 @@ public class StockChartTests
     private static Point At(StockChart chart, int bar, double price)
         => new(chart.Viewport.IndexToX(bar, PlotW), chart.Viewport.PriceToY(price, PlotH));
 
+    /// <summary>The price span of one pixel of the plot.</summary>
+    private static double OnePixel(StockChart chart) => (chart.Viewport.MaxPrice - chart.Viewport.MinPrice) / PlotH;
+
     private static void Click(Window window, Point p)
     {
         window.MouseDown(p, MouseButton.Left);
@@ -142,14 +145,14 @@ public class StockChartTests
 
         Assert.NotNull(completed);
         Assert.Equal((ticket, PositionOverlayLineType.TakeProfit), (completed.Value.Ticket, completed.Value.Type));
-        Assert.Equal(1.107, completed.Value.Price, 4);
+        Assert.Equal(1.107, completed.Value.Price, OnePixel(chart));
 
         // The open position's entry dragged down for a buy becomes its stop-loss.
         window.MouseDown(At(chart, 150, 1.100), MouseButton.Left);
         window.MouseMove(At(chart, 150, 1.098));
         window.MouseUp(At(chart, 150, 1.098), MouseButton.Left);
         Assert.Equal(PositionOverlayLineType.StopLoss, completed.Value.Type);
-        Assert.Equal(1.098, completed.Value.Price, 4);
+        Assert.Equal(1.098, completed.Value.Price, OnePixel(chart));
     }
 
     [AvaloniaFact]

@@ -142,6 +142,8 @@ public sealed class ChartJobTests(StandInServerFixture server) : UiTestBase(serv
         await Until(() => PositionLineService.Instance.GetLines("EURUSD").Any(l => l.Ticket == ticket && l.LineType == PositionOverlayLineType.TakeProfit && l.Price != tp),
             "the TP line at its new price");
         var serverTp = (await client.Trading.GetAllSLTPOrdersAsync()).Data!.Single(o => o.PositionId == ticket).TakeProfit;
-        Assert.Equal(target, serverTp!.Value, 4);
+        // The symbol's point (5 digits) plus what one pixel of the chart spans.
+        var tolerance = 1e-5 + (chart.Viewport.MaxPrice - chart.Viewport.MinPrice) / plotH;
+        Assert.Equal(target, serverTp!.Value, tolerance);
     }
 }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -184,10 +185,27 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     }
 
     [AvaloniaFact]
-    public async Task ResetLayout_RestoresTheDefault()
+    public async Task ResetLayout_RestoresTheDefaultDocksAndSizes()
     {
         await LoginAsync("demo", "demo123");
         var window = await ShowMainAsync();
+        Control Rendered(string dockId) => window.MainView.GetVisualDescendants().OfType<ToolDockControl>().First(c => c.DataContext is IDock d && d.Id == dockId);
+        (double Charts, double Bottom, double MarketWatch, double Navigator) Sizes()
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            return (Rendered("MdiDock").Bounds.Height, Rendered("BottomPane").Bounds.Height, Rendered("MarketWatchDock").Bounds.Height, Rendered("NavigatorBottomDock").Bounds.Height);
+        }
+        var initial = Sizes();
+
+        // The split between the Charts row and the Trade Panel dragged up.
+        var splitter = window.MainView.GetVisualDescendants().OfType<global::Dock.Controls.ProportionalStackPanel.ProportionalStackPanelSplitter>()
+            .First(s => s.DataContext is IDockable { Id: "CenterBottomSplitter" });
+        var from = splitter.TranslatePoint(new Point(splitter.Bounds.Width / 2, splitter.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from - new Point(0, 170));
+        window.MouseUp(from - new Point(0, 170), MouseButton.Left);
+        Assert.True(Sizes().Bottom > initial.Bottom + 100);
         window.MainView.ToggleDockToolFromHotKey("Navigator");
         window.MainView.ToggleDockToolFromHotKey("MarketWatch");
         window.MainView.ToggleDockToolFromHotKey("JournalTool");
@@ -198,6 +216,10 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
         Assert.Equal(["Terminal", "HistoryTool", "JournalTool", "AlertsTool", "NewsTool", "MailboxTool"], Children(window, "BottomPane"));
         Assert.True(window.MainView.IsToolVisible("Navigator"));
         Assert.False(Find(Layout(window), "MarketWatchDock")!.IsEmpty);
+        var reset = Sizes();
+        Assert.Equal(initial.Charts, reset.Charts, 1.0);
+        Assert.Equal(initial.Bottom, reset.Bottom, 1.0);
+        Assert.Equal(reset.MarketWatch, reset.Navigator, 1.0);
     }
 
     [AvaloniaFact]

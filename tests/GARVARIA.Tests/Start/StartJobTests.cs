@@ -8,6 +8,7 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.Tests.Trading;
 using GARVARIA.UI;
 using GARVARIA.UI.MessageWindow;
+using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
@@ -108,18 +109,24 @@ public sealed class StartJobTests(StandInServerFixture server) : UiTestBase(serv
     {
         await LoginAsync("demo", "demo123");
         App.ShowMainWindow();
+        TradingWindowManager.Instance.ShowSymbolSpecificationWindow();
+        await Until(() => OpenWindows.OfType<SymbolSpecificationWindow>().Any(), "the specification window");
 
         var logout = App.LogoutAsync();
         await Until(() => OpenWindows.OfType<LoginWindow>().Any(w => w.IsVisible), "the login window");
         Assert.False(AuthenticationService.Instance.IsAuthenticated);
         Assert.False(BriveTraClientService.Instance.Client!.IsAuthenticated);
         Assert.False(App.MainWindow!.IsVisible);
+        Assert.Empty(OpenWindows.OfType<SymbolSpecificationWindow>());
 
         var login = OpenWindows.OfType<LoginWindow>().Single(w => w.IsVisible);
         login.ViewModel.Password = "demo123";
         await login.ViewModel.LoginCommand.ExecuteAsync(null);
         await logout;
         Assert.True(App.MainWindow!.IsVisible);
+        // The new session opens the windows as the first did.
+        TradingWindowManager.Instance.ShowSymbolSpecificationWindow();
+        await Until(() => OpenWindows.OfType<SymbolSpecificationWindow>().Any(), "the specification window again");
     }
 
     [AvaloniaFact]

@@ -1,5 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using BriveTra.Account.Parameters;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
@@ -11,6 +16,7 @@ using GARVARIA.UI;
 using GARVARIA.UI.MessageWindow;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI.Views.ToolWindow;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -47,6 +53,17 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         return OpenWindows.OfType<NewTradeWindow>().Single();
     }
 
+    /// <summary>Clicks the window's button with the mouse, as the user does; the button must be shown.</summary>
+    private static void Press(Window window, string name)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var button = window.FindControl<Button>(name)!;
+        Assert.True(button.IsEffectivelyVisible, $"{name} is shown");
+        var center = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
+    }
+
     private async Task<PositionViewModel> OpenAsync(TradePanelViewModel panel, EnSideType side, double volume)
     {
         var opened = await Client.Trading.CreateNewOrderAsync(new NewMarketOrderRequest { AccountId = Account, SymbolId = EurUsd, Side = side, Amount = volume });
@@ -77,10 +94,11 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         await Until(() => Math.Abs(panel.Profit - row.ProfitValue) < 0.01, "the footer P/L");
 
         window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowMarketExecutionWindow(row));
-        Assert.True(window.ViewModel.IsClosingPosition);
+        Assert.False(window.FindControl<Button>("BuyButton")!.IsEffectivelyVisible);
         window.ViewModel.Volume = 0.05m;
-        await window.ViewModel.ClosePositionCommand.ExecuteAsync(null);
+        Press(window, "ClosePositionButton");
         await Until(() => panel.Positions.Single().Volume == "0.15", "the partly closed row");
+        Assert.Equal(0.15, (await ServerPositionsAsync()).Single().Amount, 6);
 
         await panel.ClosePositionCommand.ExecuteAsync(panel.Positions.Single());
         Assert.Empty(panel.Positions);
@@ -94,14 +112,35 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
     {
         var panel = await LoginAsync();
 
-        var window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowPendingOrderWindow("EURUSD", EurUsd));
+        var pendingGrid = App.MainWindow!.GetVisualDescendants().OfType<TerminalView>().Single().FindControl<DataGrid>("PendingOrdersGrid")!;
+        void NewPendingOrder() => pendingGrid.ContextMenu!.Items.OfType<MenuItem>().Single(m => Equals(m.Header, "New Pending Order…"))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        // No row selected: the symbol comes from the picker.
+        var window = await OrderWindowAsync(NewPendingOrder);
+        window.ViewModel.SelectedSymbol = Client.MarketData.GetCachedSymbol(EurUsd);
         window.ViewModel.SelectedPendingType = "Buy Limit";
         window.ViewModel.PendingPrice = 1.08000m;
         window.ViewModel.Volume = 0.1m;
-        await window.ViewModel.PlaceOrderCommand.ExecuteAsync(null);
+        Press(window, "PlaceButton");
         await Until(() => panel.PendingOrders.Count == 1, "the pending order's row");
         var order = panel.PendingOrders[0];
         Assert.Equal(("Buy Limit", "1.08000"), (order.Type, order.Price));
+
+        // At the selected row's symbol; an empty volume is refused.
+        pendingGrid.SelectedItem = order;
+        window = await OrderWindowAsync(NewPendingOrder);
+        Assert.Equal("EURUSD", window.ViewModel.SymbolName);
+        (window.ViewModel.SelectedPendingType, window.ViewModel.PendingPrice, window.ViewModel.Volume) = ("Sell Stop", 1.08200m, null);
+        Press(window, "PlaceButton");
+        await Until(() => OpenWindows.OfType<UltraErrorWindow>().Any(), "the invalid volume box");
+        OpenWindows.OfType<UltraErrorWindow>().Single().Close();
+        await Until(() => !window.ViewModel.PlaceOrderCommand.IsRunning, "the refused request's end");
+        window.ViewModel.Volume = 0.1m;
+        Press(window, "PlaceButton");
+        await Until(() => panel.PendingOrders.Count == 2, "the sell stop's row");
+        Assert.Equal(2, (await Client.Trading.GetAllPendingOrdersAsync()).Data!.Count());
+        await panel.DeletePendingOrderCommand.ExecuteAsync(panel.PendingOrders.Single(o => o.Type == "Sell Stop"));
 
         window = await OrderWindowAsync(() => panel.ModifyPendingOrderCommand.Execute(order));
         window.ViewModel.PendingPrice = 1.07900m;
@@ -146,6 +185,16 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
         window.ViewModel.StopLoss = 1.08200m;
         await window.ViewModel.ModifyCommand.ExecuteAsync(null);
         await Until(() => row.StopLossDisplay == "1.08200", "the modified SL");
+
+        // An emptied stop loss leaves the row and is not filled in again.
+        window = await OrderWindowAsync(() => panel.ModifyPositionCommand.Execute(row));
+        window.ViewModel.StopLoss = null;
+        await window.ViewModel.ModifyCommand.ExecuteAsync(null);
+        Assert.Equal(("-", "1.09000"), (row.StopLossDisplay, row.TakeProfitDisplay));
+        Assert.Null((await ServerPositionsAsync()).Single().StopLoss);
+        window = await OrderWindowAsync(() => panel.ModifyPositionCommand.Execute(row));
+        Assert.Null(window.ViewModel.StopLoss);
+        window.Close();
 
         await panel.ClearStopLossCommand.ExecuteAsync(row);
         Assert.Equal("-", row.StopLossDisplay);

@@ -15,6 +15,7 @@ using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.Services.Trading;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.ViewModels.Window;
 
@@ -74,7 +75,7 @@ public partial class NewTradeWindowViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _isSymbolPickerEnabled = true;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsMarketMode), nameof(IsPendingMode), nameof(IsModifyPositionMode),
-        nameof(IsModifyPendingMode), nameof(IsNewMarketOrder), nameof(IsClosingPosition), nameof(Title))]
+        nameof(IsModifyPendingMode), nameof(IsNewMarketOrder), nameof(IsClosingPosition), nameof(IsNewPendingOrder), nameof(Title))]
     private OrderMode _orderMode = OrderMode.MarketExecution;
 
     [ObservableProperty] private string _symbolName = string.Empty;
@@ -167,6 +168,9 @@ public partial class NewTradeWindowViewModel : ObservableObject, IDisposable
     {
         SetPosition(ticket, symbol, symbolId, lotSize, originalOpenPrice, originalTradeType, originalSl, originalTp, bid, ask);
         OrderMode = OrderMode.MarketExecution;
+        // The mode is usually MarketExecution already, so its change notifications don't come: the layout follows the ticket.
+        OnPropertyChanged(nameof(IsNewMarketOrder));
+        OnPropertyChanged(nameof(IsClosingPosition));
         OnPropertyChanged(nameof(Title));
     }
 
@@ -339,6 +343,12 @@ public partial class NewTradeWindowViewModel : ObservableObject, IDisposable
             if (!ok)
                 return message ?? "SL/TP change rejected";
             Journal.Add(JournalSource.TradePanel, $"✅ SL/TP of #{_positionTicket} set: SL {Text(sl)} TP {Text(tp)}");
+            // An emptied leg leaves the row as Clear Stop Loss / Clear Take Profit do: the panel copies only positive levels.
+            if (App.Services?.GetService<TradePanelViewModel>()?.Positions.FirstOrDefault(p => p.Ticket == _positionTicket) is { } row)
+            {
+                if (sl == null) (row.StopLoss, row.StopLossValue, row.StopLossDisplay) = (0, 0, "-");
+                if (tp == null) row.HasTakeProfit = false;
+            }
             SoundService.Instance.PlaySound(SoundType.Success);
             PositionLineService.Instance.RequestTradePanelRefresh();
             return null;

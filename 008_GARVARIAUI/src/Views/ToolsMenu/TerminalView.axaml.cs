@@ -82,6 +82,8 @@ public partial class TerminalView : UserControl
         {
             ItemsSource = new object[]
             {
+                Item("New Pending Order…", () => TradingWindowManager.Instance.ShowPendingOrderWindow(
+                    Selected<PendingOrderViewModel>(PendingOrdersGrid)?.Symbol, Selected<PendingOrderViewModel>(PendingOrdersGrid)?.SymbolId ?? default)),
                 Item("Modify Order…", vm.ModifyPendingOrderCommand),
                 Item("Partial TP/SL…", vm.PendingPartialTpSlCommand),
                 Item("Delete Order", vm.DeletePendingOrderCommand),
