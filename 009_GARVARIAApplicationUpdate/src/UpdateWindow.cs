@@ -385,6 +385,7 @@ public class UpdateWindow : Window
             updateInfo.Mandatory ? 132 : 126);
 
         _updateButton = CreateButton("Download & Install", primary: true, 148);
+        (_updateButton.IsDefault, _laterButton.IsCancel) = (true, true);
 
         _laterButton.Click += LaterButton_Click;
         _updateButton.Click += UpdateButton_Click;

@@ -163,17 +163,27 @@ public partial class StockChart
     {
         base.OnPointerWheelChanged(e);
         if (e.Delta.Y == 0) return;
-        // Zoom about the right edge: up shows fewer, wider bars; down more, narrower ones.
-        int zoomed = (int)Math.Round(_visibleCandles * (e.Delta.Y > 0 ? 0.8 : 1.25));
-        _visibleCandles = zoomed != _visibleCandles ? zoomed : _visibleCandles + (e.Delta.Y > 0 ? -1 : 1);
+        Zoom(e.Delta.Y > 0);
         UpdateViewport();
         InvalidateVisual();
         e.Handled = true;
     }
 
+    /// <summary>Zooms about the right edge: in shows fewer, wider bars; out more, narrower ones.</summary>
+    private void Zoom(bool zoomIn)
+    {
+        int zoomed = (int)Math.Round(_visibleCandles * (zoomIn ? 0.8 : 1.25));
+        _visibleCandles = zoomed != _visibleCandles ? zoomed : _visibleCandles + (zoomIn ? -1 : 1);
+    }
+
+    /// <summary>
+    /// Delete / Backspace / Escape the drawings; Ctrl+L the tick volumes; + / - zoom, NumPad 5 resets it; the arrows,
+    /// Page Up / Page Down scroll by a bar or a screen, Home / End go to the first or last record.
+    /// </summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
+        e.Handled = true;
         switch (e.Key)
         {
             case Key.Delete:
@@ -185,9 +195,20 @@ public partial class StockChart
             case Key.Escape:
                 DrawingManager.ResetMode();
                 DrawingManager.DeselectAll();
-                e.Handled = true;
                 break;
+            case Key.L when e.KeyModifiers == KeyModifiers.Control: ShowTickVolumes = !ShowTickVolumes; break;
+            case Key.Add or Key.OemPlus: Zoom(true); break;
+            case Key.Subtract or Key.OemMinus: Zoom(false); break;
+            case Key.NumPad5 or Key.Clear: (_visibleCandles, _yZoom) = (DefaultVisibleCandles, 1); break;
+            case Key.Left: _endIndex--; break;
+            case Key.Right: _endIndex++; break;
+            case Key.PageUp: _endIndex -= _visibleCandles; break;
+            case Key.PageDown: _endIndex += _visibleCandles; break;
+            case Key.Home: _endIndex = 0; break;
+            case Key.End: _endIndex = _candles.Count; break;
+            default: e.Handled = false; break;
         }
+        UpdateViewport();
         InvalidateVisual();
     }
 

@@ -136,7 +136,7 @@ internal static class ToolPropertiesTheme
                 titleBlock.Text = win.Title ?? string.Empty;
         };
 
-        var close = new Button { Content = "✕", Classes = { "props-titleclose" } };
+        var close = new Button { Content = "✕", IsCancel = true, Classes = { "props-titleclose" } };
         ToolTip.SetTip(close, "Close");
         close.Click += (_, _) => win.Close();
         Grid.SetColumn(close, 1);
@@ -197,7 +197,7 @@ internal static class ToolPropertiesTheme
     /// <summary>A full-width rule.</summary>
     public static Border Separator() => new() { Classes = { "props-separator" } };
 
-    public static Button PrimaryButton(string text) => new() { Content = text, Classes = { "props-primary" } };
+    public static Button PrimaryButton(string text) => new() { Content = text, IsDefault = true, Classes = { "props-primary" } };
 
     public static Button SecondaryButton(string text) => new() { Content = text, Classes = { "props-secondary" } };
 

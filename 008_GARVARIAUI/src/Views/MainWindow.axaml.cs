@@ -35,22 +35,26 @@ public partial class MainWindow : Window
             : Brand.DisplayName;
     }
 
-    /// <summary>The key binder: Ctrl+M Market Watch, Ctrl+N Navigator, Ctrl+T the Trade panel, F9 a new order.</summary>
+    /// <summary>
+    /// The key binder: F9 a new order, F11 full screen, F8 the active chart's options; Ctrl+M Market Watch,
+    /// Ctrl+N Navigator, Ctrl+T / Ctrl+F9 the Trade panel's Trade tab, Ctrl+U the symbols, Ctrl+W / Ctrl+F4 close
+    /// the active chart.
+    /// </summary>
     private void OnHotKey(object? sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F9 && e.KeyModifiers == KeyModifiers.None)
+        var activeChart = MdiChartService.Instance.GetActiveWindow();
+        e.Handled = true;
+        switch (e.KeyModifiers, e.Key)
         {
-            TradingWindowManager.Instance.ShowNewTradeWindow();
-            e.Handled = true;
-        }
-        if (e.KeyModifiers == KeyModifiers.Control)
-        {
-            switch (e.Key)
-            {
-                case Key.M: MainView.ToggleDockToolFromHotKey("MarketWatch"); e.Handled = true; break;
-                case Key.N: MainView.ToggleDockToolFromHotKey("Navigator"); e.Handled = true; break;
-                case Key.T: MainView.FocusTradePanelFromHotKey(); e.Handled = true; break;
-            }
+            case (KeyModifiers.None, Key.F9): TradingWindowManager.Instance.ShowNewTradeWindow(); break;
+            case (KeyModifiers.None, Key.F11): WindowState = WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen; break;
+            case (KeyModifiers.None, Key.F8) when activeChart?.Content is Chart.StockChartView chart: chart.ShowOptions(); break;
+            case (KeyModifiers.Control, Key.M): MainView.ToggleDockToolFromHotKey("MarketWatch"); break;
+            case (KeyModifiers.Control, Key.N): MainView.ToggleDockToolFromHotKey("Navigator"); break;
+            case (KeyModifiers.Control, Key.T or Key.F9): MainView.FocusTradePanelFromHotKey(); break;
+            case (KeyModifiers.Control, Key.U): TradingWindowManager.Instance.ShowSymbolSpecificationWindow(); break;
+            case (KeyModifiers.Control, Key.W or Key.F4) when activeChart != null: activeChart.RequestClose(); break;
+            default: e.Handled = false; break;
         }
     }
 }

@@ -120,22 +120,87 @@ public sealed class DockJobTests(StandInServerFixture server) : UiTestBase(serve
     }
 
     [AvaloniaFact]
-    public async Task CtrlM_TogglesMarketWatch()
+    public async Task HotKeys_ActAsTheHotKeysWindowListsThem()
     {
         await LoginAsync("demo", "demo123");
         var window = await ShowMainAsync();
-
+        foreach (var chart in MdiChartService.Instance.GetMdiWindows().ToList()) chart.RequestClose();
         // The keys go to the focused element (which an earlier test may have left in a window of its own).
-        window.MainView.GetVisualDescendants().OfType<InputElement>().First(e => e.Focusable && e.IsEffectivelyVisible).Focus();
-        void CtrlM()
+        void Press(TopLevel target, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
         {
-            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
-            window.KeyRelease(Key.M, RawInputModifiers.None, PhysicalKey.M, "m");
+            target.KeyPress(key, modifiers, PhysicalKey.None, null);
+            target.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         }
-        CtrlM();
+        window.MainView.GetVisualDescendants().OfType<InputElement>().First(e => e.Focusable && e.IsEffectivelyVisible).Focus();
+
+        Press(window, Key.M, RawInputModifiers.Control);
         Assert.False(window.MainView.IsToolVisible("MarketWatch"));
-        CtrlM();
+        Press(window, Key.M, RawInputModifiers.Control);
         Assert.True(window.MainView.IsToolVisible("MarketWatch"));
+        Press(window, Key.F11);
+        Assert.Equal(WindowState.FullScreen, window.WindowState);
+        Press(window, Key.F11);
+        Assert.Equal(WindowState.Normal, window.WindowState);
+        var panel = App.Services!.GetRequiredService<TradePanelViewModel>();
+        panel.ActiveTab = TerminalTab.History;
+        Press(window, Key.F9, RawInputModifiers.Control);
+        Assert.Equal(TerminalTab.Trade, panel.ActiveTab);
+        Press(window, Key.U, RawInputModifiers.Control);
+        await Until(() => OpenWindows.OfType<SymbolSpecificationWindow>().Any(), "the symbols' specification window");
+        OpenWindows.OfType<SymbolSpecificationWindow>().Single().Close();
+
+        // Market Watch: typed letters select a symbol, Enter opens its chart.
+        var grid = window.MainView.GetVisualDescendants().OfType<GARVARIA.UI.Views.ToolWindow.MarketWatchView>().Single().FindControl<DataGrid>("MarketWatchDataGrid")!;
+        await Until(() => grid.ItemsSource is IEnumerable<MarketSymbol> rows && rows.Any(r => r.Symbol == "GBPUSD"), "the Market Watch rows");
+        grid.Focus();
+        window.KeyTextInput("G");
+        window.KeyTextInput("b");
+        Assert.Equal("GBPUSD", (grid.SelectedItem as MarketSymbol)?.Symbol);
+        Press(window, Key.Enter);
+        await Until(() => MdiChartService.Instance.GetActiveWindow() is { SymbolName: "GBPUSD", Content: GARVARIA.UI.Chart.StockChartView { Chart.Candles.Count: > 150 } }, "the GBPUSD chart");
+
+        // The chart: tick volumes, zoom, scroll; F8 its options; Ctrl+W closes it.
+        var view = (GARVARIA.UI.Chart.StockChartView)MdiChartService.Instance.GetActiveWindow()!.Content!;
+        view.Chart.Focus();
+        Press(window, Key.L, RawInputModifiers.Control);
+        Assert.False(view.Chart.ShowTickVolumes);
+        var visible = view.Chart.Viewport.EndIndex - view.Chart.Viewport.StartIndex;
+        Press(window, Key.Add);
+        Assert.True(view.Chart.Viewport.EndIndex - view.Chart.Viewport.StartIndex < visible);
+        Press(window, Key.NumPad5);
+        Assert.Equal(100, visible = view.Chart.Viewport.EndIndex - view.Chart.Viewport.StartIndex); // the default zoom
+        var end = view.Chart.Viewport.EndIndex;
+        Press(window, Key.Left);
+        Assert.Equal(end - 1, view.Chart.Viewport.EndIndex);
+        Press(window, Key.PageUp);
+        Assert.Equal(end - 1 - visible, view.Chart.Viewport.EndIndex);
+        Press(window, Key.Home);
+        Assert.Equal(0, view.Chart.Viewport.StartIndex);
+        Press(window, Key.End);
+        Assert.Equal(view.Chart.Candles.Count, view.Chart.Viewport.EndIndex);
+        Press(window, Key.F8);
+        await Until(() => OpenWindows.OfType<GARVARIA.UI.Chart.ChartOptionsWindow>().Any(), "the chart options");
+        OpenWindows.OfType<GARVARIA.UI.Chart.ChartOptionsWindow>().Single().Close();
+        Press(window, Key.W, RawInputModifiers.Control);
+        Assert.Empty(MdiChartService.Instance.GetMdiWindows());
+
+        // The Journal: Ctrl+A selects every row, Ctrl+C copies them.
+        panel.ActiveTab = TerminalTab.Journal;
+        DataGrid? Journal() => window.MainView.GetVisualDescendants().OfType<DataGrid>().FirstOrDefault(g => g.Name == "JournalGrid" && g.IsEffectivelyVisible);
+        await Until(() => Rendered(Journal() != null), "the Journal tab");
+        Journal()!.Focus();
+        Press(window, Key.A, RawInputModifiers.Control);
+        Press(window, Key.C, RawInputModifiers.Control);
+        var copied = await window.Clipboard!.GetTextAsync();
+        Assert.Contains(GARVARIA.Application.Journal.Journal.Entries.Last().Text, copied);
+
+        // A dialog's Escape presses its cancel button.
+        ClickMenu(window, "Risk Disclosure");
+        var dialog = OpenWindows.OfType<GARVARIA.UI.TextDisclaimer.DisclaimerWindow>().Single();
+        dialog.GetVisualDescendants().OfType<Button>().Single().Focus(); // the window's activation, which headless has not
+        dialog.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Empty(OpenWindows.OfType<GARVARIA.UI.TextDisclaimer.DisclaimerWindow>());
     }
 
     [AvaloniaFact]

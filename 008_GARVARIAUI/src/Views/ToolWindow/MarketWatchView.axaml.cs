@@ -63,6 +63,28 @@ public partial class MarketWatchView : UserControl
         InitializeViewportTracking();
         // A realised row is a row scrolled or loaded into view: its symbol needs live ticks.
         MarketWatchDataGrid.LoadingRow += (_, _) => QueueViewportReport();
+        // Enter opens the selected symbol's chart (before the grid moves to the next row); typed letters select a symbol.
+        MarketWatchDataGrid.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key != Key.Enter || SelectedRow is not { } row) return;
+            _viewModel.RaiseSymbolDoubleClicked(row);
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel);
+        MarketWatchDataGrid.TextInput += (_, e) => SelectTypedSymbol(e.Text);
+    }
+
+    private string _typed = string.Empty;
+    private DateTime _typedAt;
+
+    /// <summary>Selects the first symbol that starts with the letters typed within a second of each other.</summary>
+    private void SelectTypedSymbol(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text) || _viewModel == null) return;
+        _typed = DateTime.UtcNow - _typedAt < TimeSpan.FromSeconds(1) ? _typed + text : text;
+        _typedAt = DateTime.UtcNow;
+        if (_viewModel.Symbols.FirstOrDefault(s => s.Symbol.StartsWith(_typed, StringComparison.OrdinalIgnoreCase)) is not { } match) return;
+        MarketWatchDataGrid.SelectedItem = match;
+        MarketWatchDataGrid.ScrollIntoView(match, null);
     }
 
     /// <summary>
