@@ -62,9 +62,9 @@ public sealed class SymbolRepository : ISymbolRepository
 
         lock (_lockObject)
         {
-            // Drop the old name first so a rename does not leave the previous name resolving to
-            // this symbol.
-            if (_symbolsById.TryGetValue(symbol.Id, out var oldSymbol))
+            // Drop the old name on a rename, so the previous name does not resolve to this symbol; an
+            // unchanged name stays in place, so a lookup by name never misses it during the update.
+            if (_symbolsById.TryGetValue(symbol.Id, out var oldSymbol) && oldSymbol.Name != symbol.Name)
             {
                 _symbolsByName.TryRemove(oldSymbol.Name, out _);
             }
@@ -80,7 +80,7 @@ public sealed class SymbolRepository : ISymbolRepository
 
         lock (_lockObject)
         {
-            if (_symbolsById.TryGetValue(symbol.Id, out var oldSymbol))
+            if (_symbolsById.TryGetValue(symbol.Id, out var oldSymbol) && oldSymbol.Name != symbol.Name)
             {
                 _symbolsByName.TryRemove(oldSymbol.Name, out _);
             }
