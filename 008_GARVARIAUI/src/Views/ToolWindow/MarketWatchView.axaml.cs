@@ -48,6 +48,8 @@ public partial class MarketWatchView : UserControl
     private ScrollViewer? _dataGridScrollViewer;
     private double _estimatedRowHeight = 20;
     private System.Threading.Timer? _viewportDebounceTimer;
+    private string _typed = string.Empty;
+    private DateTime _typedAt;
 
     public MarketWatchView()
     {
@@ -72,9 +74,6 @@ public partial class MarketWatchView : UserControl
         }, RoutingStrategies.Tunnel);
         MarketWatchDataGrid.TextInput += (_, e) => SelectTypedSymbol(e.Text);
     }
-
-    private string _typed = string.Empty;
-    private DateTime _typedAt;
 
     /// <summary>Selects the first symbol that starts with the letters typed within a second of each other.</summary>
     private void SelectTypedSymbol(string? text)
