@@ -149,9 +149,9 @@ public sealed class BalanceService
                     .Where(p => p.FloatingProfit < 0)
                     .Sum(p => p.FloatingProfit));
 
-                // Adds the magnitude of losses, so this is gross movement, not net: +50 and -30
-                // give 80.
-                _accountBalances!.FloatingProfitLoss = totalProfit + totalLoss;
+                // Subtracts the magnitude of losses, so this is the net result: +50 and -30
+                // give 20.
+                _accountBalances!.FloatingProfitLoss = totalProfit - totalLoss;
             }
         }
     }
