@@ -51,7 +51,7 @@ namespace BriveTra.Account.Profile
 
                 // Also update session context with client ID
                 // Account ID will be set when needed
-                var accountId = SessionContextManager.Instance.AccountId;
+                var accountId = _currentAccountId ?? SessionContextManager.Instance.AccountId;
                 SessionContextManager.Instance.SetContext(clientId, accountId);
                 _logger.Info($"Current profile set for UserId: {clientId}, Username: {profile.FullName}");
             }
@@ -65,7 +65,7 @@ namespace BriveTra.Account.Profile
 
                 // With no profile set, the account id is stored locally but the session context is
                 // not updated. GetCurrentAccountId reads the session context, so it will not see
-                // this id.
+                // this id until a profile is set.
                 if (_currentProfile != null)
                 {
                     var clientId = _currentProfile.Id;
