@@ -740,11 +740,11 @@ namespace BriveTra.Client.TradeClient
                 }
                 else
                 {
-                    // After a failed connect the session falls back to Authenticated, and no
-                    // exception is raised. The reconnect loop therefore treats this attempt as
-                    // finished.
+                    // After a failed connect the session falls back to Authenticated, and an
+                    // exception is raised so that the reconnect loop tries again.
                     Session.SetState(SessionState.Authenticated);
                     _logger.Warning("Reconnect completed without WebSocket connectivity");
+                    throw new InvalidOperationException("WebSocket connection failed during reconnect");
                 }
             }
             catch (Exception ex)
