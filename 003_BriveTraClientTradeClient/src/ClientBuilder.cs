@@ -9,7 +9,7 @@ namespace BriveTra.Client.TradeClient
     /// </summary>
     public class ClientBuilder
     {
-        private string _baseUrl;
+        private string _baseUrl = string.Empty;
         /// <summary>
         /// This stays empty until a base URL is given. Build then yields a URL consisting of the
         /// stream path alone.
