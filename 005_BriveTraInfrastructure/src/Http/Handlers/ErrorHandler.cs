@@ -42,10 +42,10 @@ namespace BriveTra.Infrastructure.Http.Handlers
                 }
 
                 // Log response preview for debugging (only for DemoAccounts to reduce noise)
-                if (requestUri.Contains("DemoAccounts", StringComparison.OrdinalIgnoreCase))
+                if (_enableSensitiveLogging && requestUri.Contains("DemoAccounts", StringComparison.OrdinalIgnoreCase))
                 {
-                    // This logs the raw body at Warning level regardless of
-                    // EnableSensitiveLogging, though it is still truncated.
+                    // This logs the raw body at Warning level only when
+                    // EnableSensitiveLogging is on, and it is truncated.
                     _logger.Warning($"Raw response from {requestUri}: {Truncate(content)}");
                 }
 
@@ -54,7 +54,7 @@ namespace BriveTra.Infrastructure.Http.Handlers
                 // Log deserialization result for debugging
                 if (value is null)
                 {
-                    _logger.Warning($"HTTP response deserialized to null. URI: {requestUri}, Content: {Truncate(content)}");
+                    _logger.Warning($"HTTP response deserialized to null. URI: {requestUri}, Content: {(_enableSensitiveLogging ? Truncate(content) : "<redacted>")}");
                 }
                 else if (requestUri.Contains("DemoAccounts", StringComparison.OrdinalIgnoreCase))
                 {
@@ -80,8 +80,7 @@ namespace BriveTra.Infrastructure.Http.Handlers
         {
             var statusCode = response.StatusCode;
             var rawContent = await response.Content.ReadAsStringAsync();
-            // The raw body is read even when redacted, because the BadRequest branch below uses
-            // it.
+            // The raw body is read even when redacted.
             var content = _enableSensitiveLogging ? Truncate(rawContent) : "<redacted>";
 
             _logger.Error($"HTTP request failed. URI: {requestUri}, Status: {statusCode}, Content: {content}");
@@ -98,9 +97,9 @@ namespace BriveTra.Infrastructure.Http.Handlers
                     _logger.Warning($"Resource not found: {requestUri}");
                     break;
                 case HttpStatusCode.BadRequest:
-                    // This logs the full untruncated body regardless of the sensitive-logging
+                    // This logs the body redacted or truncated according to the sensitive-logging
                     // setting.
-                    _logger.Warning($"Bad request: {rawContent}");
+                    _logger.Warning($"Bad request: {content}");
                     break;
                 case HttpStatusCode.InternalServerError:
                     _logger.Warning("Internal server error occurred.");
