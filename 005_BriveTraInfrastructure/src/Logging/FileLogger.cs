@@ -158,7 +158,7 @@ public sealed class FileLogger : IDisposable, IAsyncDisposable
                 await WriteBatchAsync(writer, batch).ConfigureAwait(false);
 
                 var nowTick = Environment.TickCount64;
-                if (nowTick >= nextFlushTick)
+                if (nowTick >= nextFlushTick || _logChannel.Reader.Count == 0)
                 {
                     await writer.FlushAsync().ConfigureAwait(false);
                     nextFlushTick = nowTick + (long)_flushInterval.TotalMilliseconds;
@@ -177,10 +177,13 @@ public sealed class FileLogger : IDisposable, IAsyncDisposable
             }
         }
 
-        // After cancellation, one last batch of at most batchSize entries is written and flushed;
-        // anything still queued past that is not written.
-        DrainChannel(batch);
-        await WriteBatchAsync(writer, batch).ConfigureAwait(false);
+        // After cancellation, the remaining queued entries are written in batches and flushed.
+        do
+        {
+            DrainChannel(batch);
+            await WriteBatchAsync(writer, batch).ConfigureAwait(false);
+        }
+        while (batch.Count > 0);
         await writer.FlushAsync().ConfigureAwait(false);
     }
 
@@ -285,10 +288,10 @@ public sealed class FileLogger : IDisposable, IAsyncDisposable
         }
 
         _disposed = true;
-        // Cancelling first stops the wait in the loop; completing the writer then rejects further
-        // entries.
-        _cancellationTokenSource.Cancel();
+        // Completing the writer first rejects further entries; cancelling then stops the wait in
+        // the loop.
         _logChannel.Writer.TryComplete();
+        _cancellationTokenSource.Cancel();
 
         try
         {
