@@ -19,6 +19,7 @@ namespace BriveTra.Infrastructure.WebSocket
         private Task? _receiveTask;
         private EnConnectionState _state;
         private int _reconnectAttempts;
+        private volatile bool _reconnectInProgress;
         private bool _disposed;
         private readonly SemaphoreSlim _sendSemaphore;
         private readonly CancellationTokenSource _lifetimeTokenSource;
@@ -129,7 +130,7 @@ namespace BriveTra.Infrastructure.WebSocket
                 _logger.Error($"Failed to connect WebSocket: {_config.Url}", ex);
                 ErrorOccurred?.Invoke(this, ex);
 
-                if (_config.AutoReconnect)
+                if (_config.AutoReconnect && !_reconnectInProgress)
                 {
                     // Reconnect runs on the lifetime token rather than the caller's, so only
                     // Dispose stops it; the exception is still rethrown to the caller.
@@ -149,10 +150,6 @@ namespace BriveTra.Infrastructure.WebSocket
 
             try
             {
-                // Cancelling first ends a pending ReceiveAsync in the loop before the close
-                // handshake is awaited.
-                _cancellationTokenSource?.Cancel();
-
                 if (_webSocket?.State == WebSocketState.Open)
                 {
                     await _webSocket.CloseAsync(
@@ -160,6 +157,10 @@ namespace BriveTra.Infrastructure.WebSocket
                         "Closing",
                         cancellationToken);
                 }
+
+                // Cancelling after the close handshake ends a pending ReceiveAsync in the loop
+                // without aborting the socket before the close frame is sent.
+                _cancellationTokenSource?.Cancel();
 
                 if (_receiveTask != null)
                 {
@@ -314,8 +315,7 @@ namespace BriveTra.Infrastructure.WebSocket
             {
                 _logger.Error($"WebSocket IO error in receive loop: {_config.Url}", ioEx);
                 ErrorOccurred?.Invoke(this, ioEx);
-                // IO and socket errors drop the connection and may start a reconnect, unlike the
-                // generic catch below, which only logs and reports.
+                // IO, socket and other errors drop the connection and may start a reconnect.
                 CleanupWebSocket();
                 State = EnConnectionState.Disconnected;
 
@@ -340,6 +340,13 @@ namespace BriveTra.Infrastructure.WebSocket
             {
                 _logger.Error($"Unexpected error in WebSocket receive loop: {_config.Url}", ex);
                 ErrorOccurred?.Invoke(this, ex);
+                CleanupWebSocket();
+                State = EnConnectionState.Disconnected;
+
+                if (_config.AutoReconnect)
+                {
+                    _ = Task.Run(() => AutoReconnectAsync(_lifetimeTokenSource.Token));
+                }
             }
             finally
             {
@@ -352,9 +359,10 @@ namespace BriveTra.Infrastructure.WebSocket
         {
             _logger.Info($"WebSocket close received. Status: {result.CloseStatus}, Description: {result.CloseStatusDescription}");
 
+            bool disconnecting = State == EnConnectionState.Disconnecting;
             State = EnConnectionState.Disconnected;
 
-            if (_config.AutoReconnect)
+            if (_config.AutoReconnect && !disconnecting)
             {
                 await AutoReconnectAsync(_lifetimeTokenSource.Token);
             }
@@ -388,14 +396,19 @@ namespace BriveTra.Infrastructure.WebSocket
 
                 try
                 {
-                    // A failed ConnectAsync schedules another AutoReconnectAsync of its own before
-                    // rethrowing, and that new loop shares this counter.
+                    // A failed ConnectAsync made from this loop does not schedule another
+                    // AutoReconnectAsync; this loop makes the next attempt itself.
+                    _reconnectInProgress = true;
                     await ConnectAsync(cancellationToken);
                 }
                 catch (Exception ex)
                 {
                     _logger.Warning($"Reconnect attempt {_reconnectAttempts} failed", ex);
                     continue;
+                }
+                finally
+                {
+                    _reconnectInProgress = false;
                 }
 
                 return;
