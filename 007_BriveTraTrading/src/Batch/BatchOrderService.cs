@@ -50,8 +50,12 @@ namespace BriveTra.Trading.Batch
 				// A false reply leaves local positions untouched so they still match the server.
 				if (success)
 				{
-					// Clears the whole repository, not just this account's positions.
-					_positionRepository.Clear();
+					// Removes only this account's positions, not the whole repository.
+					var remainingPositions = _positionRepository.GetByAccountId(accountId);
+					foreach (var position in remainingPositions)
+					{
+						_positionRepository.Remove(position.Id);
+					}
 					_logger.Debug($"Closed all market orders for account: {accountId}.");
 					return new ApiResponse<bool> { Success = true, Data = true };
 				}
@@ -80,7 +84,7 @@ namespace BriveTra.Trading.Batch
 
 				if (success)
 				{
-					// Unlike the plain close, this removes only this account's positions and keeps
+					// Like the plain close, this removes only this account's positions and keeps
 					// other accounts' cached positions.
 					var remainingPositions = _positionRepository.GetByAccountId(accountId);
 					foreach (var position in remainingPositions)
