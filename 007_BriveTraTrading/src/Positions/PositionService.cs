@@ -311,21 +311,24 @@ public sealed class PositionService : IPositionService
             _logger.Debug($"Closing positions for account {accountId} and symbol {symbolId}.");
 
             var positions = _repository.GetByAccountId(accountId);
+            var allClosed = true;
             // Works only from the cache: positions never cached are not closed.
             foreach (var position in positions)
             {
                 if (position.SymbolId == symbolId)
                 {
-                    // Each close result is ignored, so this returns success even if some or all
-                    // closes failed.
-                    await ClosePositionAsync(position.Id, cancellationToken);
+                    // Any failed close makes the overall result a failure.
+                    var closeResult = await ClosePositionAsync(position.Id, cancellationToken);
+                    if (!closeResult.Success)
+                        allClosed = false;
                 }
             }
 
             return new ApiResponse<bool>
             {
-                Success = true,
-                Data = true
+                Success = allClosed,
+                Data = allClosed,
+                Message = allClosed ? null : "Failed to close one or more positions"
             };
         }
         catch (Exception ex)
@@ -356,8 +359,11 @@ public sealed class PositionService : IPositionService
 
             if (response)
             {
-                // Clears the whole cache, including positions of other accounts.
-                _repository.Clear();
+                // Removes only this account's positions, not the whole cache.
+                foreach (var position in _repository.GetByAccountId(accountId))
+                {
+                    _repository.Remove(position.Id);
+                }
                 _logger.Debug($"Closed all positions for account: {accountId}.");
                 return new ApiResponse<bool>
                 {
