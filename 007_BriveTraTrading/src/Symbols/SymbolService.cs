@@ -18,6 +18,7 @@ public sealed class SymbolService : ISymbolService
     private readonly IRestApiClient _apiClient;
     private readonly ISymbolRepository _repository;
     private readonly FileLogger _logger;
+    private volatile bool _allSymbolsLoaded;
 
     public SymbolService(
         IRestApiClient apiClient,
@@ -44,9 +45,9 @@ public sealed class SymbolService : ISymbolService
                 break;
             }
 
-            // Any cached symbol at all counts as a full list; the API is only called while the
-            // repository is completely empty.
-            if (hasData)
+            // Cached symbols count as a full list only once the full list has been fetched; until
+            // then, or while the repository is empty, the API is called.
+            if (hasData && _allSymbolsLoaded)
             {
                 _logger.Debug("Returned cached symbols.");
                 return new ApiResponse<IEnumerable<Symbol>> { Success = true, Data = cachedSymbols };
@@ -62,6 +63,7 @@ public sealed class SymbolService : ISymbolService
             if (response != null)
             {
                 _repository.AddRange(response);
+                _allSymbolsLoaded = true;
                 _logger.Debug("Fetched symbols from API.");
 
                 return new ApiResponse<IEnumerable<Symbol>>
