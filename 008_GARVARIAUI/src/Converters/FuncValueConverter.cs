@@ -17,7 +17,7 @@ namespace GARVARIA.UI.Converters
         {
             // The direct cast throws if the value is of another type. A null value becomes
             // default(TIn) for value types.
-            return _convert((TIn)value, parameter);
+            return _convert(value is null ? default(TIn)! : (TIn)value, parameter);
         }
 
         public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture)
