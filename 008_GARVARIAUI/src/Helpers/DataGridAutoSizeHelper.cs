@@ -112,7 +112,7 @@ public static class DataGridAutoSizeHelper
             var collection = _grid.ItemsSource as INotifyCollectionChanged;
             // The same collection instance is kept as is, so repeated Apply calls do not stack
             // CollectionChanged handlers.
-            if (ReferenceEquals(collection, _observedCollection))
+            if (collection != null && ReferenceEquals(collection, _observedCollection))
             {
                 return;
             }
@@ -165,6 +165,24 @@ public static class DataGridAutoSizeHelper
             }
 
             var changed = false;
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                foreach (var item in _observedItems)
+                {
+                    item.PropertyChanged -= OnItemPropertyChanged;
+                }
+                _observedItems.Clear();
+
+                if (_grid.ItemsSource != null)
+                {
+                    foreach (var item in _grid.ItemsSource)
+                    {
+                        ObserveItem(item);
+                        changed |= CaptureItemTextLengths(item);
+                    }
+                }
+            }
+
             if (e.NewItems != null)
             {
                 foreach (var item in e.NewItems)
