@@ -127,9 +127,7 @@ public sealed class PanelEdgeResizeHelper
         // ratio stays finite.
         _startOwnProp = SafeProportion(_target!, 0.5);
         _startNeighborProp = SafeProportion(_neighbor!, 0.5);
-        _startSizePx = IsHorizontal(_hoverEdge)
-            ? _owner.Bounds.Width
-            : _owner.Bounds.Height;
+        _startSizePx = GetTargetSizePx(IsHorizontal(_hoverEdge));
 
         // Positions are measured against the root because the owner itself moves and resizes while
         // its left or top edge is dragged.
@@ -216,6 +214,19 @@ public sealed class PanelEdgeResizeHelper
     }
 
     private static bool IsHorizontal(Edge e) => e is Edge.Left or Edge.Right;
+
+    private double GetTargetSizePx(bool horizontal)
+    {
+        Visual host = _owner;
+        if (_target is not null && _target.Id != _dockId)
+        {
+            foreach (var v in _owner.GetVisualAncestors())
+            {
+                if (ReferenceEquals(v.DataContext, _target)) host = v;
+            }
+        }
+        return horizontal ? host.Bounds.Width : host.Bounds.Height;
+    }
 
     private void ResetCursor()
     {
