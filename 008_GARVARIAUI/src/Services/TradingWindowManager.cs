@@ -286,10 +286,10 @@ namespace GARVARIA.UI.Services
                 (bidPrice, askPrice) = ResolveMarketWatchPrices(position.Symbol, position.SymbolId, bidPrice, askPrice);
 
                 var window = new NewTradeWindow(position.Symbol, position.SymbolId, bidPrice, askPrice);
-                // This uses the current culture, unlike the Partial TP/SL path. On a comma-decimal
-                // locale, "0.10" may therefore parse differently. Text that fails to parse becomes
+                // This uses the invariant culture, like the Partial TP/SL path. On a comma-decimal
+                // locale, "0.10" therefore still reads as 0.1. Text that fails to parse becomes
                 // 0.01 lots.
-                var lotSize = double.TryParse(position.Volume, out var vol) ? vol : 0.01;
+                var lotSize = double.TryParse(position.Volume, NumberStyles.Any, CultureInfo.InvariantCulture, out var vol) ? vol : 0.01;
 
                 window.ViewModel.SetPositionForMarketExecution(
                     position.TicketNumber,  // Use the actual ticket number
@@ -333,7 +333,7 @@ namespace GARVARIA.UI.Services
                 (bidPrice, askPrice) = ResolveMarketWatchPrices(order.Symbol, order.SymbolId, bidPrice, askPrice);
                 var window = new NewTradeWindow(order.Symbol, order.SymbolId, bidPrice, askPrice);
 
-                var lotSize = double.TryParse(order.Volume, out var vol) ? vol : 0.01;
+                var lotSize = double.TryParse(order.Volume, NumberStyles.Any, CultureInfo.InvariantCulture, out var vol) ? vol : 0.01;
 
                 window.ViewModel.SetPendingOrderForModify(
                     order.Ticket,
@@ -383,7 +383,7 @@ namespace GARVARIA.UI.Services
 
                 var window = new NewTradeWindow(position.Symbol, position.SymbolId, bidPrice, askPrice);
 
-                var lotSize = double.TryParse(position.Volume, out var vol) ? vol : 0.01;
+                var lotSize = double.TryParse(position.Volume, NumberStyles.Any, CultureInfo.InvariantCulture, out var vol) ? vol : 0.01;
 
                 window.ViewModel.SetPositionForModify(
                     position.TicketNumber,  // Use the actual ticket number

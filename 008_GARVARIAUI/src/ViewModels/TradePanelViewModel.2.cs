@@ -102,7 +102,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                 var existingPosition = Positions.FirstOrDefault(p => p.Ticket == latestPosition.Id);
                 if (existingPosition != null)
                 {
-                    existingPosition.Volume = latestPosition.Amount.ToString("F2");
+                    existingPosition.Volume = latestPosition.Amount.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                     // Prices are formatted with the symbol's digit count. A missing current price
                     // shows as "-".
                     existingPosition.CurrentPrice = latestPosition.CurrentPrice?.ToString($"F{existingPosition.SymbolDigits}") ?? "-";
@@ -284,7 +284,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                 totalPL += position.ProfitValue;
 
                 // Calculate holdings value (volume * price)
-                if (double.TryParse(position.Volume, out var volume))
+                if (double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var volume))
                 {
                     // Holdings value uses the position's Price property. A volume that fails to
                     // parse contributes nothing.
@@ -795,7 +795,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             {
                 AccountId = SessionContextManager.Instance.AccountId,
                 PositionId = position.Ticket,
-                Amount = double.TryParse(position.Volume, out var volume) ? volume : 0.0,
+                Amount = double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var volume) ? volume : 0.0,
                 Comment = comment
             };
 
@@ -878,7 +878,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             {
                 AccountId = SessionContextManager.Instance.AccountId,
                 PositionId = position.Ticket,
-                Amount = double.TryParse(position.Volume, out var volume) ? volume : 0.0,
+                Amount = double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var volume) ? volume : 0.0,
                 Comment = comment
             };
 

@@ -592,7 +592,7 @@ namespace GARVARIA.UI.ViewModels
                     if (existing != null)
                     {
                         // Position existiert bereits — Werte aktualisieren
-                        var newVolume = e.Amount.ToString("F2");
+                        var newVolume = e.Amount.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                         // Volume is compared as two-decimal text, so a change smaller than
                         // rounding to 0.01 does not trigger the SL/TP reload.
                         var volumeChanged = existing.Volume != newVolume;

@@ -108,6 +108,29 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
     }
 
     [AvaloniaFact]
+    public async Task UnderACommaDecimalCulture_TheCloseWindowAndTheCloseTakeTheShownVolume()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var panel = await LoginAsync();
+            var row = await OpenAsync(panel, EnSideType.Buy, 0.2);
+            var window = await OrderWindowAsync(() => TradingWindowManager.Instance.ShowMarketExecutionWindow(row));
+            Assert.Equal(0.2m, window.ViewModel.Volume);
+            window.ViewModel.Volume = 0.05m;
+            Press(window, "ClosePositionButton");
+            await Until(() => panel.Positions.Single().Volume == "0.15", "the partly closed row");
+            await panel.ClosePositionCommand.ExecuteAsync(panel.Positions.Single());
+            Assert.Empty(await ServerPositionsAsync());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [AvaloniaFact]
     public async Task PendingOrder_PlaceModifyDelete_AndBulkDelete()
     {
         var panel = await LoginAsync();
