@@ -60,8 +60,9 @@ namespace GARVARIA.UI.TextDisclaimer
             {
                 // Falls back to the process path when the entry assembly has no location, as in
                 // single-file publishing.
+                var entryLocation = Assembly.GetEntryAssembly()?.Location;
                 var exeDir = System.IO.Path.GetDirectoryName(
-                    Assembly.GetEntryAssembly()?.Location ?? System.Environment.ProcessPath ?? string.Empty);
+                    (string.IsNullOrEmpty(entryLocation) ? null : entryLocation) ?? System.Environment.ProcessPath ?? string.Empty);
                 if (string.IsNullOrEmpty(exeDir))
                 {
                     return null;
@@ -126,8 +127,9 @@ namespace GARVARIA.UI.TextDisclaimer
         {
             try
             {
+                var entryLocation = Assembly.GetEntryAssembly()?.Location;
                 var exeDir = System.IO.Path.GetDirectoryName(
-                    Assembly.GetEntryAssembly()?.Location ?? System.Environment.ProcessPath ?? string.Empty);
+                    (string.IsNullOrEmpty(entryLocation) ? null : entryLocation) ?? System.Environment.ProcessPath ?? string.Empty);
                 if (string.IsNullOrEmpty(exeDir))
                 {
                     return null;
