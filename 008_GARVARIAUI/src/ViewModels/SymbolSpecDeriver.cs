@@ -147,7 +147,7 @@ internal static partial class SymbolSpecDeriver
         }
 
         // A six-letter name with no known quote is split 3+3, as in a currency pair.
-        if (clean.Length == 6)
+        if (clean.Length == 6 && clean.All(char.IsLetter))
             return (clean[..3], clean[3..]);
 
         return (clean, string.Empty);
