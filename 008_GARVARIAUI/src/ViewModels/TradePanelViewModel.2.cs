@@ -275,6 +275,10 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                     ResetFooterValues();
                 }
 
+                // No positions means no margin in use: clear the warning and any breach tracking.
+                IsMarginCallWarning = false;
+                _stopOutBreachStartUtc = null;
+                _stopOutBreachTicks = 0;
                 return;
             }
 

@@ -312,6 +312,19 @@ public sealed class TradingUiJobTests(StandInServerFixture server) : UiTestBase(
     }
 
     [AvaloniaFact]
+    public async Task MarginCallWarning_ClearsWhenThePositionsAreClosed()
+    {
+        var panel = await LoginAsync();
+        // About half the balance in margin; the drop then leaves equity at about 55% of it (warning below 100%, stop-out at 50%).
+        await OpenAsync(panel, EnSideType.Buy, Math.Round(panel.Balance / 2000, 2));
+        Server.Market.SetQuote(EurUsd, 1.07100, 1.07110);
+        await Until(() => panel.IsMarginCallWarning, "the margin call warning");
+
+        await panel.CloseAllPositionsCommand.ExecuteAsync(null);
+        await Until(() => !panel.IsMarginCallWarning, "the warning to clear");
+    }
+
+    [AvaloniaFact]
     public async Task AccountSwitch_ClearsAndReloadsThePanel_ForTheNewAccount()
     {
         var panel = await LoginAsync("trader", "trader123");
