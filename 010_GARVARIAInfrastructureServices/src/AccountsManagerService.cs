@@ -119,7 +119,7 @@ public class AccountsManagerService
             });
         }
 
-        foreach (var kv in _storage.Accounts.Where(a => a != existing && a.Login != login))
+        foreach (var kv in _storage.Accounts.Where(a => a != existing && !(a.Login == login && a.Server == server)))
         {
             kv.IsActive = false;
         }
