@@ -37,10 +37,11 @@ public sealed class PendingOrderRepository
         if (order == null)
             throw new ArgumentNullException(nameof(order));
 
-        // Only replaces entries that already exist; between the check and the write another thread
-        // may remove the entry, which then comes back.
-        if (_orders.ContainsKey(order.Id))
-            _orders[order.Id] = order;
+        // Only replaces entries that already exist; an entry removed by another thread stays removed.
+        while (_orders.TryGetValue(order.Id, out PendingOrder current)
+               && !_orders.TryUpdate(order.Id, order, current))
+        {
+        }
     }
 
     public void AddOrUpdate(PendingOrder order)

@@ -38,10 +38,11 @@ namespace BriveTra.Trading.Orders.MarketOrders
             if (order == null)
                 throw new ArgumentNullException(nameof(order));
 
-            // The contains check and the write are not atomic. A removal between them can let this
-            // write bring the order back.
-            if (_orders.ContainsKey(order.Id))
-                _orders[order.Id] = order;
+            // Only replaces entries that already exist; an entry removed by another thread stays removed.
+            while (_orders.TryGetValue(order.Id, out var current)
+                   && !_orders.TryUpdate(order.Id, order, current))
+            {
+            }
         }
 
         public void AddOrUpdate(MarketOrder order)

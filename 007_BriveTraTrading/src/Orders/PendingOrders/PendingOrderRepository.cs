@@ -39,10 +39,11 @@ namespace BriveTra.Trading.Orders.PendingOrders
             if (order == null)
                 throw new ArgumentNullException(nameof(order));
 
-            // The check and the write are two separate steps. A concurrent Remove between them can
-            // make this re-insert an order that was just removed.
-            if (_orders.ContainsKey(order.Id))
-                _orders[order.Id] = order;
+            // Only replaces entries that already exist; an entry removed by another thread stays removed.
+            while (_orders.TryGetValue(order.Id, out var current)
+                   && !_orders.TryUpdate(order.Id, order, current))
+            {
+            }
         }
 
         public void AddOrUpdate(PendingOrder order)

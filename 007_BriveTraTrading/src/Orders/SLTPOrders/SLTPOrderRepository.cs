@@ -46,12 +46,11 @@ public sealed class SLTPOrderRepository
     public void Update(SLTPOrder order)
     {
         if (order == null) throw new ArgumentNullException(nameof(order));
-        // Check and write are separate steps, so a concurrent removal between them can re-add the
-        // order.
-        if (_orders.ContainsKey(order.Id))
+        // Unknown ids are ignored rather than added; an entry removed by another thread stays
+        // removed.
+        while (_orders.TryGetValue(order.Id, out var current)
+               && !_orders.TryUpdate(order.Id, order, current))
         {
-            // Unknown ids are ignored rather than added.
-            _orders[order.Id] = order;
         }
     }
 
