@@ -373,7 +373,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             // Selects the breach test by liquidation type: margin level (percent) for
             // MarginLevel, raw equity in account currency for Equity. Any other type
             // never counts as a breach, so no stop-out fires for it.
-            bool breachecked = liquidationType switch
+            bool levelBreached = liquidationType switch
             {
                 EnMinimumLiquidationType.MarginLevel => _marginLevel > 0 && _marginLevel <= liquidationPoint,
                 EnMinimumLiquidationType.Equity => _equity > 0 && _equity <= liquidationPoint,
@@ -389,7 +389,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                 ? _usedMargin > 0
                 : true;
 
-            bool isBreach = breachecked && balancePresent && marginInUse;
+            bool isBreach = levelBreached && balancePresent && marginInUse;
 
             if (!isBreach)
             {

@@ -14,7 +14,7 @@ public partial class HistoryViews : UserControl
 {
     private partial class HistoryCellBuilders
     {
-        public static object BuildTypeCell3(IServiceProvider serviceProvider)
+        public static object BuildOrderSourceCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             // The converter resource is resolved when each cell is built. If it is missing or is
@@ -51,7 +51,7 @@ public partial class HistoryViews : UserControl
         public static object BuildPlainTypeCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
-            // Shows the raw Type value, unlike BuildTypeCell3, which runs it through a converter.
+            // Shows the raw Type value, unlike BuildOrderSourceCell, which runs it through a converter.
             textBlock.Bind(TextBlock.TextProperty, new Binding("Type"));
             textBlock.Classes.Add("HistoryGridCell");
             return textBlock;

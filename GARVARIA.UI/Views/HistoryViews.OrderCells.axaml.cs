@@ -52,7 +52,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildSymbolNameCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderSymbolCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("SymbolName"));
@@ -60,7 +60,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildTicketCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderTicketCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Ticket"));
@@ -68,7 +68,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildDateTimeCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderTimeCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("DateTime") { StringFormat = "yyyy.MM.dd HH:mm:ss" });
@@ -76,7 +76,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildTypeCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderTypeCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Type"));
@@ -84,7 +84,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildSideCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderSideCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Side"));
@@ -92,7 +92,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildAmountCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderAmountCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding("Amount") { StringFormat = "{0:F2}" });
@@ -100,7 +100,7 @@ public partial class HistoryViews : UserControl
             return textBlock;
         }
 
-        public static object BuildOpenPriceCell2(IServiceProvider serviceProvider)
+        public static object BuildOrderPriceCell(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             // Prices show five decimals, so 1.234567 becomes "1.23457".

@@ -24,13 +24,13 @@ public partial class AiChatPanel : UserControl
 
     public static readonly IValueConverter FlowConverter =
         new FuncValueConverter<string?, string>(
-            text => IsEnglish(text) ? "LeftToRight" : "RightToLeft");
+            text => IsLeftToRight(text) ? "LeftToRight" : "RightToLeft");
 
     /// <summary>
     /// The first letter decides: Hebrew, Arabic, Syriac, Thaana and N'Ko letters (and the Hebrew and Arabic
     /// presentation forms) read right to left; any other text, and text without letters, left to right.
     /// </summary>
-    private static bool IsEnglish(string? text)
+    private static bool IsLeftToRight(string? text)
     {
         foreach (var ch in text ?? string.Empty)
         {
