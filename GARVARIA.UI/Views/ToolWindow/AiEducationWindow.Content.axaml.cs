@@ -15,7 +15,7 @@ namespace GARVARIA.UI.Views.ToolWindow;
 /// </summary>
 public partial class AiEducationWindow : Window
 {
-    private partial class XamlContentBuilder
+    private partial class MessageBubbleBuilder
     {
         /// <summary>
         /// Builds the chat bubble shown for a single message.

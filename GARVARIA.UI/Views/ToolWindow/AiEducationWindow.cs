@@ -42,47 +42,47 @@ public partial class AiEducationWindow : Window
 		var resources = new ResourceDictionary();
 
 		var light = new ResourceDictionary();
-		light.AddDeferred("ChatBg", XamlClosure_15.Build_1);
-		light.AddDeferred("ChatHeaderBg", XamlClosure_15.Build_2);
-		light.AddDeferred("ChatBorder", XamlClosure_15.Build_3);
-		light.AddDeferred("ChatText", XamlClosure_15.Build_4);
-		light.AddDeferred("ChatHint", XamlClosure_15.Build_5);
-		light.AddDeferred("ChatAccent", XamlClosure_15.Build_6);
-		light.AddDeferred("ChatAccentText", XamlClosure_15.Build_7);
-		light.AddDeferred("ChatBubbleAi", XamlClosure_15.Build_8);
-		light.AddDeferred("ChatBubbleAiText", XamlClosure_15.Build_9);
-		light.AddDeferred("ChatBubbleUser", XamlClosure_15.Build_10);
-		light.AddDeferred("ChatBubbleUserText", XamlClosure_15.Build_11);
-		light.AddDeferred("ChatInputBg", XamlClosure_15.Build_12);
-		light.AddDeferred("ChatErrBg", XamlClosure_15.Build_13);
-		light.AddDeferred("ChatErrText", XamlClosure_15.Build_14);
-		light.AddDeferred("ChatActionHover", XamlClosure_15.Build_15);
-		light.AddDeferred("ChatActionPressed", XamlClosure_15.Build_16);
-		light.AddDeferred("ChatAccentSoft", XamlClosure_15.Build_17);
+		light.AddDeferred("ChatBg", ChatPalette.LightChatBg);
+		light.AddDeferred("ChatHeaderBg", ChatPalette.LightChatHeaderBg);
+		light.AddDeferred("ChatBorder", ChatPalette.LightChatBorder);
+		light.AddDeferred("ChatText", ChatPalette.LightChatText);
+		light.AddDeferred("ChatHint", ChatPalette.LightChatHint);
+		light.AddDeferred("ChatAccent", ChatPalette.LightChatAccent);
+		light.AddDeferred("ChatAccentText", ChatPalette.LightChatAccentText);
+		light.AddDeferred("ChatBubbleAi", ChatPalette.LightChatBubbleAi);
+		light.AddDeferred("ChatBubbleAiText", ChatPalette.LightChatBubbleAiText);
+		light.AddDeferred("ChatBubbleUser", ChatPalette.LightChatBubbleUser);
+		light.AddDeferred("ChatBubbleUserText", ChatPalette.LightChatBubbleUserText);
+		light.AddDeferred("ChatInputBg", ChatPalette.LightChatInputBg);
+		light.AddDeferred("ChatErrBg", ChatPalette.LightChatErrBg);
+		light.AddDeferred("ChatErrText", ChatPalette.LightChatErrText);
+		light.AddDeferred("ChatActionHover", ChatPalette.LightChatActionHover);
+		light.AddDeferred("ChatActionPressed", ChatPalette.LightChatActionPressed);
+		light.AddDeferred("ChatAccentSoft", ChatPalette.LightChatAccentSoft);
 		resources.ThemeDictionaries.Add(ThemeVariant.Light, light);
 
 		var dark = new ResourceDictionary();
-		dark.AddDeferred("ChatBg", XamlClosure_15.Build_18);
-		dark.AddDeferred("ChatHeaderBg", XamlClosure_15.Build_19);
-		dark.AddDeferred("ChatBorder", XamlClosure_15.Build_20);
-		dark.AddDeferred("ChatText", XamlClosure_15.Build_21);
-		dark.AddDeferred("ChatHint", XamlClosure_15.Build_22);
-		dark.AddDeferred("ChatAccent", XamlClosure_15.Build_23);
-		dark.AddDeferred("ChatAccentText", XamlClosure_15.Build_24);
-		dark.AddDeferred("ChatBubbleAi", XamlClosure_15.Build_25);
-		dark.AddDeferred("ChatBubbleAiText", XamlClosure_15.Build_26);
-		dark.AddDeferred("ChatBubbleUser", XamlClosure_15.Build_27);
-		dark.AddDeferred("ChatBubbleUserText", XamlClosure_15.Build_28);
-		dark.AddDeferred("ChatInputBg", XamlClosure_15.Build_29);
-		dark.AddDeferred("ChatErrBg", XamlClosure_15.Build_30);
-		dark.AddDeferred("ChatErrText", XamlClosure_15.Build_31);
-		dark.AddDeferred("ChatActionHover", XamlClosure_15.Build_32);
-		dark.AddDeferred("ChatActionPressed", XamlClosure_15.Build_33);
-		dark.AddDeferred("ChatAccentSoft", XamlClosure_15.Build_34);
+		dark.AddDeferred("ChatBg", ChatPalette.DarkChatBg);
+		dark.AddDeferred("ChatHeaderBg", ChatPalette.DarkChatHeaderBg);
+		dark.AddDeferred("ChatBorder", ChatPalette.DarkChatBorder);
+		dark.AddDeferred("ChatText", ChatPalette.DarkChatText);
+		dark.AddDeferred("ChatHint", ChatPalette.DarkChatHint);
+		dark.AddDeferred("ChatAccent", ChatPalette.DarkChatAccent);
+		dark.AddDeferred("ChatAccentText", ChatPalette.DarkChatAccentText);
+		dark.AddDeferred("ChatBubbleAi", ChatPalette.DarkChatBubbleAi);
+		dark.AddDeferred("ChatBubbleAiText", ChatPalette.DarkChatBubbleAiText);
+		dark.AddDeferred("ChatBubbleUser", ChatPalette.DarkChatBubbleUser);
+		dark.AddDeferred("ChatBubbleUserText", ChatPalette.DarkChatBubbleUserText);
+		dark.AddDeferred("ChatInputBg", ChatPalette.DarkChatInputBg);
+		dark.AddDeferred("ChatErrBg", ChatPalette.DarkChatErrBg);
+		dark.AddDeferred("ChatErrText", ChatPalette.DarkChatErrText);
+		dark.AddDeferred("ChatActionHover", ChatPalette.DarkChatActionHover);
+		dark.AddDeferred("ChatActionPressed", ChatPalette.DarkChatActionPressed);
+		dark.AddDeferred("ChatAccentSoft", ChatPalette.DarkChatAccentSoft);
 		resources.ThemeDictionaries.Add(ThemeVariant.Dark, dark);
 
-		resources.AddDeferred("AlignConv", XamlClosure_15.Build_35);
-		resources.AddDeferred("FlowConv", XamlClosure_15.Build_36);
+		resources.AddDeferred("AlignConv", ChatPalette.AlignConverter);
+		resources.AddDeferred("FlowConv", ChatPalette.FlowConverter);
 		Resources = resources;
 
 		var handCursor = new Cursor(StandardCursorType.Hand);
@@ -358,7 +358,7 @@ public partial class AiEducationWindow : Window
 		{
 			// The padding sits on the list: a ScrollViewer's own Padding makes wrapped text overrun the viewport.
 			Margin = new Thickness(16, 12, 20, 34),
-			ItemTemplate = new FuncDataTemplate<ChatMessage>((message, _) => (Control)XamlClosure_15.Build_37(null)),
+			ItemTemplate = new FuncDataTemplate<ChatMessage>((message, _) => (Control)ChatPalette.MessageBubble(null)),
 		};
 		messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messages"));
 		ChatScroll.Content = messages;
