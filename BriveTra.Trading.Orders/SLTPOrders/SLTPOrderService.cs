@@ -120,10 +120,9 @@ namespace BriveTra.Trading.Orders.SLTPOrders
                     };
                 }
 
-                AccountId accoutId = SessionContextManager.Instance.AccountId;
                 GetSLTPOrderRequest param = new GetSLTPOrderRequest
                 {
-                    AccountId = accoutId,
+                    AccountId = SessionContextManager.Instance.AccountId,
                     Id = orderId
                 };
 

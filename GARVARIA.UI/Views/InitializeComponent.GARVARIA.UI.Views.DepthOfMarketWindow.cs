@@ -17,11 +17,11 @@ namespace GARVARIA.UI.Views {
     /// </summary>
     public partial class DepthOfMarketWindow : Avalonia.Controls.Window {
         private partial class DepthOfMarketTemplateBuilder {
-            public static object BuildSpinnerTemplate(System.IServiceProvider? property) {
+            public static object BuildSpinnerTemplate(System.IServiceProvider? serviceProvider) {
                 // Wrapping the spinner in this control lets validation errors from the owner
                 // appear around the whole field.
                 var root = new DataValidationErrors();
-                var nameScope = property?.GetService(typeof(INameScope)) as INameScope;
+                var nameScope = serviceProvider?.GetService(typeof(INameScope)) as INameScope;
 
                 var spinner = new ButtonSpinner();
                 root.Content = spinner;
@@ -31,7 +31,7 @@ namespace GARVARIA.UI.Views {
                 // scope.
                 nameScope?.Register("PART_Spinner", spinner);
 
-                var theme = new StaticResourceExtension("TradeCompactButtonSpinnerTheme").ProvideValue(property!);
+                var theme = new StaticResourceExtension("TradeCompactButtonSpinnerTheme").ProvideValue(serviceProvider!);
                 // Template priority beats plain style setters but loses to local values and
                 // triggered styles, so the owner can still override these values.
                 spinner.SetValue(StyledElement.ThemeProperty, theme as ControlTheme, BindingPriority.Template);

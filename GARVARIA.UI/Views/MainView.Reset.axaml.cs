@@ -542,27 +542,25 @@ namespace GARVARIA.UI.Views
         
         private void InitializeMdiChartService(int retryCount = 0)
         {
-            MdiHost? mdiHost = null;
-            
-            mdiHost = this.GetVisualDescendants().OfType<MdiHost>().FirstOrDefault();
+            MdiHost? mdiHost = this.GetVisualDescendants().OfType<MdiHost>().FirstOrDefault();
 
             if (mdiHost == null)
             {
-                var dockControl2 = GetDockControl();
-                if (dockControl2 != null)
+                var dockControl = GetDockControl();
+                if (dockControl != null)
                 {
-                    mdiHost = dockControl2.GetVisualDescendants().OfType<MdiHost>().FirstOrDefault();
+                    mdiHost = dockControl.GetVisualDescendants().OfType<MdiHost>().FirstOrDefault();
                 }
             }
             
             if (mdiHost == null)
             {
-                var dockControl3 = GetDockControl();
+                var dockControl = GetDockControl();
                 var tradeWindowTool = this.GetVisualDescendants().OfType<Tool>().FirstOrDefault(t => t.Id == "TradeWindow");
                 
-                if (dockControl3?.Factory != null && tradeWindowTool != null)
+                if (dockControl?.Factory != null && tradeWindowTool != null)
                 {
-                    dockControl3.Factory.SetActiveDockable(tradeWindowTool);
+                    dockControl.Factory.SetActiveDockable(tradeWindowTool);
                     
                     // Activating the trade window builds its visual content later; the search runs
                     // again at Background priority, after layout has finished.

@@ -439,7 +439,7 @@ public partial class MainView : UserControl
                         if (IsDockableVisible(tool))
                         {
                             dockControl.Factory.SetActiveDockable(tool);
-                            if (tool is ToolDock vtd2) ActivateToolDockChild(dockControl.Factory, vtd2);
+                            if (tool is ToolDock toolDock) ActivateToolDockChild(dockControl.Factory, toolDock);
                             restored = true;
                         }
                     }
@@ -513,7 +513,7 @@ public partial class MainView : UserControl
                             }
 
                             dockControl.Factory.SetActiveDockable(tool);
-                            if (tool is ToolDock vtd3) ActivateToolDockChild(dockControl.Factory, vtd3);
+                            if (tool is ToolDock toolDock) ActivateToolDockChild(dockControl.Factory, toolDock);
                             restored = true;
                         }
                     }
@@ -523,7 +523,7 @@ public partial class MainView : UserControl
                     {
                         dockControl.Factory.PinDockable(tool);
                         dockControl.Factory.SetActiveDockable(tool);
-                        if (tool is ToolDock vtd4) ActivateToolDockChild(dockControl.Factory, vtd4);
+                        if (tool is ToolDock toolDock) ActivateToolDockChild(dockControl.Factory, toolDock);
                     }
                 }
             }

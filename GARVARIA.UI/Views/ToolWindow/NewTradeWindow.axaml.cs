@@ -80,11 +80,11 @@ public partial class NewTradeWindow : Window
         // The prefix test is already covered by Contains, so a leaf matches when the query appears
         // anywhere in its name; an empty or null query matches every leaf, which is what restores
         // full opacity.
-        bool match2 = string.IsNullOrEmpty(query) ||
+        bool isMatch = string.IsNullOrEmpty(query) ||
                       name.StartsWith(query, StringComparison.OrdinalIgnoreCase) ||
                       name.Contains(query, StringComparison.OrdinalIgnoreCase);
-        node.NodeOpacity = match2 ? 1.0 : 0.25;
-        return match2;
+        node.NodeOpacity = isMatch ? 1.0 : 0.25;
+        return isMatch;
     }
 
     /// <summary>
