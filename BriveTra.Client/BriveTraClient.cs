@@ -1210,8 +1210,8 @@ namespace BriveTra.Client.TradeClient
             _positionCalculator.UpdateAllPositions(
                 positions,
                 tick.SymbolId,
-                bid: (double)tick.Bid,
-                ask: (double)tick.Ask);
+                bid: tick.Bid,
+                ask: tick.Ask);
 
             var profitValues = positions.Select(position => new PositionProfitValue
             {

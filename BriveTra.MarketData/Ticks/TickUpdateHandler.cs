@@ -80,8 +80,8 @@ namespace BriveTra.MarketData.Ticks
             if (symbol == null)
                 return;
 
-            symbol.Bid = (double)tick.Bid;
-            symbol.Ask = (double)tick.Ask;
+            symbol.Bid = tick.Bid;
+            symbol.Ask = tick.Ask;
             // A missing High or Low is written as 0 rather than keeping the symbol's previous
             // value.
             symbol.High = (double)(tick.High ?? 0);

@@ -17,7 +17,7 @@ public static class MarketWatchPriceLookup
             symbolId = marketData.GetCachedSymbolByName(symbolName)?.Id ?? default;
         var tick = symbolId.IsValid ? marketData.GetLatestTick(symbolId) : null;
         if (tick is { Bid: > 0, Ask: > 0 })
-            return ((double)tick.Bid, (double)tick.Ask, true);
+            return (tick.Bid, tick.Ask, true);
 
         var symbol = symbolId.IsValid ? marketData.GetCachedSymbol(symbolId) : null;
         if (symbol is { Bid: > 0, Ask: > 0 })

@@ -968,7 +968,7 @@ public sealed class TradingEngine
     {
         if (!Enum.IsDefined(condition))
             throw new ApiError(400, "InvalidCondition", "Unknown alert condition.");
-        if ((int)condition <= 4 && (symbol is not { } s || _market.GetSymbol(s) == null))
+        if ((int)condition <= (int)EnAlertConditions.AskLess && (symbol is not { } s || _market.GetSymbol(s) == null))
             throw new ApiError(400, "SymbolRequired", "Price alerts need a known symbol.");
     }
 
@@ -993,7 +993,7 @@ public sealed class TradingEngine
         var symbol = r.SymbolId ?? al.SymbolId;
         CheckAlertSymbol(condition, symbol);
         al.Condition = condition;
-        al.SymbolId = (int)condition <= 4 ? symbol : null;
+        al.SymbolId = (int)condition <= (int)EnAlertConditions.AskLess ? symbol : null;
         if (Enum.IsDefined(r.Type))
             al.Type = r.Type;
         al.Value = r.Value;

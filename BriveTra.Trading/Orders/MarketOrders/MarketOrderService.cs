@@ -101,9 +101,7 @@ public sealed class MarketOrderService
                         var position = _repository.Get(order.Id);
                         if (position != null)
                         {
-                            // RemainingAmount is cast to double because the stored position keeps
-                            // Amount as a double.
-                            position.Amount = (double)order.RemainingAmount;
+                            position.Amount = order.RemainingAmount;
                             _repository.AddOrUpdate(position);
                         }
                     }

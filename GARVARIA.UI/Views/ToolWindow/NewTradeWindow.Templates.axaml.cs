@@ -55,8 +55,8 @@ public partial class NewTradeWindow : Avalonia.Controls.Window
             buttonSpinner.Content = textBox;
             textBox.Name = "PART_TextBox";
             nameScope?.Register("PART_TextBox", textBox);
-            textBox.Background = new ImmutableSolidColorBrush(16777215u);
-            textBox.BorderBrush = new ImmutableSolidColorBrush(16777215u);
+            textBox.Background = new ImmutableSolidColorBrush(Colors.Transparent);
+            textBox.BorderBrush = new ImmutableSolidColorBrush(Colors.Transparent);
             textBox.BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0);
             textBox.CornerRadius = new CornerRadius(0.0, 0.0, 0.0, 0.0);
             textBox.Margin = new Thickness(16.0, 0.0, 0.0, 0.0);
