@@ -129,7 +129,7 @@ namespace BriveTra.Infrastructure.SignalR
             if (ids.Count == 0 || connection?.State != HubConnectionState.Connected)
                 return;
 
-            var response = await connection.InvokeAsync<SubscribtionResponse>(
+            var response = await connection.InvokeAsync<SubscriptionResponse>(
                 "SubscribeSymbols", new SubscribeSymbolsRequest { SymbolIds = ids }, cancellationToken);
             if (response?.Success != true)
                 _logger.Warning($"Hub refused the subscription: {response?.Message}");
@@ -148,7 +148,7 @@ namespace BriveTra.Infrastructure.SignalR
             if (ids.Count == 0 || connection?.State != HubConnectionState.Connected)
                 return;
 
-            await connection.InvokeAsync<SubscribtionResponse>(
+            await connection.InvokeAsync<SubscriptionResponse>(
                 "UnsubscribeSymbols", new UnsubscribeSymbolsRequest { SymbolIds = ids }, cancellationToken);
         }
 

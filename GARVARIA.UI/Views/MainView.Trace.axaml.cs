@@ -29,13 +29,13 @@ public partial class MainView : UserControl
             // Falls back to "unknown" when the assembly carries no informational version
             // attribute.
             string version = versionInfo?.InformationalVersion ?? "unknown";
-            var traceOutput = Path.Combine(UT.Traces, "DaltaVex.log");
-            UT.SetupTrace(assembly.GetName().Name!, traceOutput, enableTrace);
+            var traceOutput = Path.Combine(TraceSetup.Traces, "DaltaVex.log");
+            TraceSetup.SetupTrace(assembly.GetName().Name!, traceOutput, enableTrace);
             
-            TR.Info("DaltaVex", $"======================================");
-            TR.Info("DaltaVex", $"Client starting - Version: {version}");            
-            TR.Info("DaltaVex", $"======================================");
-            TR.Info("DaltaVex", "=== TRACE STARTED ===");                        
+            TraceLog.Info("DaltaVex", $"======================================");
+            TraceLog.Info("DaltaVex", $"Client starting - Version: {version}");            
+            TraceLog.Info("DaltaVex", $"======================================");
+            TraceLog.Info("DaltaVex", "=== TRACE STARTED ===");                        
         }
     }
 }

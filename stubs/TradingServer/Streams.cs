@@ -133,7 +133,7 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
         return base.OnConnectedAsync();
     }
 
-    public async Task<SubscribtionResponse> SubscribeSymbols(SubscribeSymbolsRequest request)
+    public async Task<SubscriptionResponse> SubscribeSymbols(SubscribeSymbolsRequest request)
     {
         var ids = (request?.SymbolIds ?? []).Distinct().ToList();
         var known = ids.Where(i => market.GetSymbol(i) != null).ToList();
@@ -146,7 +146,7 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
         return Response(ids, known, "Subscribed");
     }
 
-    public async Task<SubscribtionResponse> UnsubscribeSymbols(UnsubscribeSymbolsRequest request)
+    public async Task<SubscriptionResponse> UnsubscribeSymbols(UnsubscribeSymbolsRequest request)
     {
         var ids = (request?.SymbolIds ?? []).Distinct().ToList();
         var known = ids.Where(i => market.GetSymbol(i) != null).ToList();
@@ -155,10 +155,10 @@ public sealed class MarketDataHub(SessionStore sessions, MarketSimulator market)
         return Response(ids, known, "Unsubscribed");
     }
 
-    private static SubscribtionResponse Response(List<SymbolId> asked, List<SymbolId> known, string verb)
+    private static SubscriptionResponse Response(List<SymbolId> asked, List<SymbolId> known, string verb)
     {
         var unknown = asked.Except(known).ToList();
-        return new SubscribtionResponse
+        return new SubscriptionResponse
         {
             Success = unknown.Count == 0,
             Message = unknown.Count == 0 ? verb : $"{verb}; unknown symbols: {string.Join(", ", unknown)}",

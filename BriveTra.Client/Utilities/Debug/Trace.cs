@@ -30,7 +30,7 @@ public static class BriveTraDev
 }
 
 /// <summary>Trace set-up: the traces folder and a file listener on System.Diagnostics.Trace.</summary>
-public static class UT
+public static class TraceSetup
 {
     public static string Traces
     {
@@ -51,7 +51,7 @@ public static class UT
 }
 
 /// <summary>Trace lines: time, category, message.</summary>
-public static class TR
+public static class TraceLog
 {
     public static void Info(string category, string message)
         => Trace.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{category}] {message}");

@@ -5,7 +5,7 @@ namespace BriveTra.Core.Models.Market.MarketData;
 /// <summary>
 /// SymbolIds may be null, for example when the request failed.
 /// </summary>
-public sealed class SubscribtionResponse
+public sealed class SubscriptionResponse
 {
     public bool Success { get; set; }
     public string? Message { get; set; }
