@@ -15,7 +15,7 @@ using BriveTra.Core.Models.ValueObject;
 namespace TradingServer;
 
 /// <summary>A body with every loosely used field; each endpoint reads the ones it needs.</summary>
-public sealed class Req
+public sealed class RequestBody
 {
     public TicketId Id { get; set; }
     public AccountId AccountId { get; set; }
@@ -45,13 +45,13 @@ public static class Api
 {
     private sealed record ErrorBody(string ErrorCode, string Message);
 
-    public sealed class Ctx(Session? session, JsonElement json, HttpContext http)
+    public sealed class RequestContext(Session? session, JsonElement json, HttpContext http)
     {
-        public Session S => session ?? throw new ApiError(401, "Unauthorized", "Login required.");
-        public UserRecord U => S.User;
+        public Session Session => session ?? throw new ApiError(401, "Unauthorized", "Login required.");
+        public UserRecord User => Session.User;
         public HttpContext Http => http;
         public T Body<T>() => json.Deserialize<T>(Wire.Options) ?? throw new ApiError(400, "BadRequest", "A JSON body is required.");
-        public Req R => Body<Req>();
+        public RequestBody Request => Body<RequestBody>();
     }
 
     public static void Map(WebApplication app)
@@ -61,9 +61,9 @@ public static class Api
         var market = app.Services.GetRequiredService<MarketSimulator>();
         var seed = app.Services.GetRequiredService<SeedData>();
 
-        void On(string path, string[] verbs, Func<Ctx, object?> handler, bool anonymous = false)
+        void On(string path, string[] verbs, Func<RequestContext, object?> handler, bool anonymous = false)
             => app.MapMethods(path, verbs, (HttpContext http) => Run(http, handler, anonymous, engine, sessions));
-        void Post(string path, Func<Ctx, object?> handler, bool anonymous = false) => On(path, ["POST"], handler, anonymous);
+        void Post(string path, Func<RequestContext, object?> handler, bool anonymous = false) => On(path, ["POST"], handler, anonymous);
         string[] put = ["PUT", "POST"], delete = ["DELETE", "POST"], get = ["GET", "POST"];
 
         // --- login
@@ -78,53 +78,53 @@ public static class Api
         }, anonymous: true);
         Post("/api/Login/RefreshToken", c =>
         {
-            var s = sessions.Refresh(c.R.RefreshToken)
+            var s = sessions.Refresh(c.Request.RefreshToken)
                     ?? throw new ApiError(401, "InvalidRefreshToken", "The refresh token is unknown or expired.");
             return engine.LoginResponse(s, sessions.TokenMinutes);
         }, anonymous: true);
         Post("/api/Logout/Logout", c =>
         {
-            sessions.Logout(c.S);
+            sessions.Logout(c.Session);
             return true;
         });
 
         // --- accounts and client settings
-        Post("/api/Accounts/All", c => engine.Accounts(c.U));
-        Post("/api/Accounts/Account", c => engine.Own(c.U, new AccountId(c.R.Id.Value)).Info);
+        Post("/api/Accounts/All", c => engine.Accounts(c.User));
+        Post("/api/Accounts/Account", c => engine.Own(c.User, new AccountId(c.Request.Id.Value)).Info);
         Post("/api/Accounts/History", c =>
         {
-            var r = c.R;
-            return engine.History(c.U, r.AccountId, r.From, r.To);
+            var r = c.Request;
+            return engine.History(c.User, r.AccountId, r.From, r.To);
         });
-        Post("/api/Accounts/AccountDetails", c => engine.Details(c.U));
+        Post("/api/Accounts/AccountDetails", c => engine.Details(c.User));
         Post("/api/Accounts/Summary", c =>
         {
-            var r = c.R;
-            return engine.Summary(engine.Own(c.U, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value)));
+            var r = c.Request;
+            return engine.Summary(engine.Own(c.User, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value)));
         });
-        Post("/api/Clients/SymbolsParameters", c => c.U.SymbolParameters);
-        Post("/api/Clients/GeneralParameters", c => c.U.General);
-        Post("/api/Clients/ChangePassword", c => engine.ChangePassword(c.U, c.Body<ChangePasswordRequest>()));
+        Post("/api/Clients/SymbolsParameters", c => c.User.SymbolParameters);
+        Post("/api/Clients/GeneralParameters", c => c.User.General);
+        Post("/api/Clients/ChangePassword", c => engine.ChangePassword(c.User, c.Body<ChangePasswordRequest>()));
         Post("/api/Clients/ResetPassword", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             return engine.ResetPassword(r.Username, r.Email);
         }, anonymous: true);
         Post("/api/DemoAccounts/CreateWithoutUsername", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             return engine.CreateDemo(r.Name, r.Email, r.Deposit);
         }, anonymous: true);
 
         // --- symbols and candles
         Post("/api/Symbols/All", _ => market.Definitions.Select(market.Snapshot).ToList());
         Post("/api/Symbols/SymbolById", c =>
-            market.GetSymbol(c.R.Id is { IsValid: true } id ? new SymbolId(id.Value) : c.R.SymbolId) is { } s ? market.Snapshot(s) : null);
-        Post("/api/Symbols/SymbolByName", c => market.GetSymbol(c.R.Name) is { } s ? market.Snapshot(s) : null);
+            market.GetSymbol(c.Request.Id is { IsValid: true } id ? new SymbolId(id.Value) : c.Request.SymbolId) is { } s ? market.Snapshot(s) : null);
+        Post("/api/Symbols/SymbolByName", c => market.GetSymbol(c.Request.Name) is { } s ? market.Snapshot(s) : null);
         On("/api/SymbolsGroup/All", get, _ => market.Groups);
         Post("/api/Candles/ChartHistory", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             var symbol = market.GetSymbol(r.SymbolId) ?? throw new ApiError(404, "SymbolNotFound", $"Symbol {r.SymbolId} not found.");
             var period = Math.Max(1, r.Period);
             var to = r.To is { } t && t != default ? t : DateTime.UtcNow;
@@ -133,7 +133,7 @@ public static class Api
         });
         Post("/api/Candles/Last", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             var symbol = market.GetSymbol(r.SymbolId) ?? throw new ApiError(404, "SymbolNotFound", $"Symbol {r.SymbolId} not found.");
             var period = Math.Max(1, r.Period);
             var count = r.NumbersOfCandles > 0 ? r.NumbersOfCandles : 100;
@@ -142,80 +142,80 @@ public static class Api
         });
 
         // --- positions and market orders
-        Post("/api/Positions/All", c => engine.Positions(c.U, c.R.AccountId));
+        Post("/api/Positions/All", c => engine.Positions(c.User, c.Request.AccountId));
         Post("/api/Positions/Position", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             var id = r.OrderId.IsValid ? r.OrderId : r.PositionId.IsValid ? r.PositionId : r.Id;
-            return engine.OwnPosition(c.U, id).Item2;
+            return engine.OwnPosition(c.User, id).Item2;
         });
-        Post("/api/MarketOrders/All", c => engine.MarketOrders(c.U, c.R.AccountId));
+        Post("/api/MarketOrders/All", c => engine.MarketOrders(c.User, c.Request.AccountId));
         Post("/api/MarketOrders/Order", c =>
         {
-            var r = c.R;
-            return engine.MarketOrder(c.U, r.Id.IsValid ? r.Id : r.OrderId);
+            var r = c.Request;
+            return engine.MarketOrder(c.User, r.Id.IsValid ? r.Id : r.OrderId);
         });
-        Post("/api/MarketOrders/New", c => engine.NewMarketOrder(c.U, c.Body<NewMarketOrderRequest>()));
+        Post("/api/MarketOrders/New", c => engine.NewMarketOrder(c.User, c.Body<NewMarketOrderRequest>()));
         Post("/api/MarketOrders/Close", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             if (r.PositionId.IsValid)
-                return engine.CloseMarketOrder(c.U, r.AccountId, r.PositionId, r.Amount, r.Comment);
+                return engine.CloseMarketOrder(c.User, r.AccountId, r.PositionId, r.Amount, r.Comment);
             if (!r.OrderId.IsValid)
                 throw new ApiError(400, "BadRequest", "PositionId or OrderId is required.");
-            engine.CloseMarketOrder(c.U, default, r.OrderId, 0, r.Comment);
+            engine.CloseMarketOrder(c.User, default, r.OrderId, 0, r.Comment);
             return true;
         });
-        Post("/api/MarketOrders/CloseByHedge", c => engine.CloseByHedge(c.U, c.Body<CloseMarketOrdersByHedgeRequest>()));
-        Post("/api/Batch/CloseAllMarketOrders", c => engine.CloseAll(c.U, c.R.AccountId));
-        Post("/api/Batch/CloseAllMarketOrdersByHedge", c => engine.CloseAllByHedge(c.U, c.R.AccountId));
-        Post("/api/Batch/DeleteAllPendingOrders", c => engine.DeleteAllPending(c.U, c.R.AccountId));
-        Post("/api/Batch/DeleteAllSLTPOrders", c => engine.DeleteAllSlTp(c.U, c.R.AccountId));
+        Post("/api/MarketOrders/CloseByHedge", c => engine.CloseByHedge(c.User, c.Body<CloseMarketOrdersByHedgeRequest>()));
+        Post("/api/Batch/CloseAllMarketOrders", c => engine.CloseAll(c.User, c.Request.AccountId));
+        Post("/api/Batch/CloseAllMarketOrdersByHedge", c => engine.CloseAllByHedge(c.User, c.Request.AccountId));
+        Post("/api/Batch/DeleteAllPendingOrders", c => engine.DeleteAllPending(c.User, c.Request.AccountId));
+        Post("/api/Batch/DeleteAllSLTPOrders", c => engine.DeleteAllSlTp(c.User, c.Request.AccountId));
 
         // --- pending orders
-        Post("/api/PendingOrders/All", c => engine.PendingOrders(c.U, c.R.AccountId));
-        Post("/api/PendingOrders/Order", c => engine.PendingOrder(c.U, c.R.Id));
-        Post("/api/PendingOrders/New", c => engine.NewPending(c.U, c.Body<NewPendingOrderRequest>()));
-        On("/api/PendingOrders/Update", put, c => engine.UpdatePending(c.U, c.Body<UpdatePendingOrderRequest>()));
-        On("/api/PendingOrders/Delete", delete, c => engine.DeletePending(c.U, c.R.Id));
+        Post("/api/PendingOrders/All", c => engine.PendingOrders(c.User, c.Request.AccountId));
+        Post("/api/PendingOrders/Order", c => engine.PendingOrder(c.User, c.Request.Id));
+        Post("/api/PendingOrders/New", c => engine.NewPending(c.User, c.Body<NewPendingOrderRequest>()));
+        On("/api/PendingOrders/Update", put, c => engine.UpdatePending(c.User, c.Body<UpdatePendingOrderRequest>()));
+        On("/api/PendingOrders/Delete", delete, c => engine.DeletePending(c.User, c.Request.Id));
 
         // --- SL/TP orders
         Post("/api/SLTPOrders/All", c =>
         {
-            var r = c.R;
-            return engine.SlTpOrders(c.U, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value));
+            var r = c.Request;
+            return engine.SlTpOrders(c.User, r.AccountId.IsValid ? r.AccountId : new AccountId(r.Id.Value));
         });
-        Post("/api/SLTPOrders/Order", c => engine.SlTpOrder(c.U, c.R.Id));
+        Post("/api/SLTPOrders/Order", c => engine.SlTpOrder(c.User, c.Request.Id));
         Post("/api/SLTPOrders/New", c =>
         {
-            var r = c.R;
+            var r = c.Request;
             if (r.PositionId.IsValid)
-                return engine.NewSlTp(c.U, r.AccountId, r.PositionId, r.Amount, r.StopLoss, r.TakeProfit);
+                return engine.NewSlTp(c.User, r.AccountId, r.PositionId, r.Amount, r.StopLoss, r.TakeProfit);
             if (!r.OrderId.IsValid)
                 throw new ApiError(400, "BadRequest", "PositionId or OrderId is required.");
-            return engine.SetPositionSlTp(c.U, r.OrderId, r.StopLoss, r.TakeProfit);
+            return engine.SetPositionSlTp(c.User, r.OrderId, r.StopLoss, r.TakeProfit);
         });
-        On("/api/SLTPOrders/Update", put, c => engine.UpdateSlTp(c.U, c.Body<UpdateSLTPOrderRequest>()));
-        On("/api/SLTPOrders/Delete", delete, c => engine.DeleteSlTp(c.U, c.R.Id));
+        On("/api/SLTPOrders/Update", put, c => engine.UpdateSlTp(c.User, c.Body<UpdateSLTPOrderRequest>()));
+        On("/api/SLTPOrders/Delete", delete, c => engine.DeleteSlTp(c.User, c.Request.Id));
 
         // --- events socket subscription
-        Post("/api/WebSocket/Subscribe", c => engine.Subscribe(c.S, c.R.AccountId));
+        Post("/api/WebSocket/Subscribe", c => engine.Subscribe(c.Session, c.Request.AccountId));
         On("/api/WebSocket/Unsubscribe", get, c =>
         {
             var q = c.Http.Request.Query["accountId"].ToString();
-            return engine.Unsubscribe(c.S, ulong.TryParse(q, out var id) ? new AccountId(id) : c.R.AccountId);
+            return engine.Unsubscribe(c.Session, ulong.TryParse(q, out var id) ? new AccountId(id) : c.Request.AccountId);
         });
 
         // --- alerts, mails, news, time
-        Post("/api/Alerts/All", c => engine.Alerts(c.U, c.R.AccountId));
-        Post("/api/Alerts/Alert", c => engine.Alert(c.U, c.R.Id.Value));
-        Post("/api/Alerts/New", c => engine.NewAlert(c.U, c.Body<NewAlertRequest>()));
-        On("/api/Alerts/Update", put, c => engine.UpdateAlert(c.U, c.Body<UpdateAlertRequest>()));
-        On("/api/Alerts/Delete", delete, c => engine.DeleteAlert(c.U, c.R.Id.Value));
-        Post("/api/Mails/SendToUsername", c => engine.SendMail(c.U, c.Body<SendMailRequest>()));
-        Post("/api/Mails/All", c => engine.Mails(c.U));
-        Post("/api/Mails/Mail", c => engine.ReadMail(c.U, c.R.Id.Value));
-        On("/api/Mails/Delete", delete, c => engine.DeleteMail(c.U, c.R.Id.Value));
+        Post("/api/Alerts/All", c => engine.Alerts(c.User, c.Request.AccountId));
+        Post("/api/Alerts/Alert", c => engine.Alert(c.User, c.Request.Id.Value));
+        Post("/api/Alerts/New", c => engine.NewAlert(c.User, c.Body<NewAlertRequest>()));
+        On("/api/Alerts/Update", put, c => engine.UpdateAlert(c.User, c.Body<UpdateAlertRequest>()));
+        On("/api/Alerts/Delete", delete, c => engine.DeleteAlert(c.User, c.Request.Id.Value));
+        Post("/api/Mails/SendToUsername", c => engine.SendMail(c.User, c.Body<SendMailRequest>()));
+        Post("/api/Mails/All", c => engine.Mails(c.User));
+        Post("/api/Mails/Mail", c => engine.ReadMail(c.User, c.Request.Id.Value));
+        On("/api/Mails/Delete", delete, c => engine.DeleteMail(c.User, c.Request.Id.Value));
         On("/api/News/All", get, _ => seed.News.OrderByDescending(n => n.DateTime).ToList());
         On("/api/ServerTime", get, _ => new ServerTimeModel
         {
@@ -226,7 +226,7 @@ public static class Api
         }, anonymous: true);
     }
 
-    private static async Task Run(HttpContext http, Func<Ctx, object?> handler, bool anonymous, TradingEngine engine,
+    private static async Task Run(HttpContext http, Func<RequestContext, object?> handler, bool anonymous, TradingEngine engine,
         SessionStore sessions)
     {
         Session? session = null;
@@ -260,7 +260,7 @@ public static class Api
         {
             lock (engine.Gate)
             {
-                var result = handler(new Ctx(session, json, http));
+                var result = handler(new RequestContext(session, json, http));
                 status = result == null ? 404 : 200;
                 body = result ?? new ErrorBody("NotFound", "Not found.");
                 // Serialized under the lock: the result may be live engine state.

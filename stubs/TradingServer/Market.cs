@@ -24,7 +24,7 @@ public sealed class MarketSimulator
     private sealed class Walk
     {
         public required Symbol Def;
-        public required Quote Q;
+        public required Quote Quote;
         public double Spread, Sigma, StartBid;
         public readonly List<Bar> Bars = [];
         public readonly Dictionary<int, List<Candle>> Past = [];
@@ -58,7 +58,7 @@ public sealed class MarketSimulator
             _walks[s.Id] = new Walk
             {
                 Def = s,
-                Q = new Quote(s.Id, s.Name, s.Digits, s.Bid, s.Ask, s.Bid, s.Bid, s.Bid, StartTime),
+                Quote = new Quote(s.Id, s.Name, s.Digits, s.Bid, s.Ask, s.Bid, s.Bid, s.Bid, StartTime),
                 Spread = Math.Max(0, Math.Round(s.Ask - s.Bid, s.Digits)),
                 Sigma = seed.Volatility.GetValueOrDefault(s.Name, 0.0001),
                 StartBid = s.Bid
@@ -78,12 +78,12 @@ public sealed class MarketSimulator
     public Quote? GetQuote(SymbolId id)
     {
         lock (_gate)
-            return _walks.TryGetValue(id, out var w) ? w.Q : null;
+            return _walks.TryGetValue(id, out var w) ? w.Quote : null;
     }
 
     public DateTime LastTickTime
     {
-        get { lock (_gate) return _walks.Values.Select(w => w.Q.Time).DefaultIfEmpty(StartTime).Max(); }
+        get { lock (_gate) return _walks.Values.Select(w => w.Quote.Time).DefaultIfEmpty(StartTime).Max(); }
     }
 
     /// <summary>A copy of the symbol with its current bid/ask/high/low.</summary>
@@ -124,7 +124,7 @@ public sealed class MarketSimulator
             var now = DateTime.UtcNow;
             foreach (var w in _walks.Values)
             {
-                var mid = (w.Q.Bid + w.Q.Ask) / 2 * Math.Exp(w.Sigma * Gauss(_rng));
+                var mid = (w.Quote.Bid + w.Quote.Ask) / 2 * Math.Exp(w.Sigma * Gauss(_rng));
                 var bid = Math.Round(mid - w.Spread / 2, w.Def.Digits);
                 var ask = Math.Round(bid + w.Spread, w.Def.Digits);
                 if (bid > 0)
@@ -137,10 +137,10 @@ public sealed class MarketSimulator
 
     private static Quote Apply(Walk w, double bid, double ask, DateTime time)
     {
-        w.Q = w.Q with
+        w.Quote = w.Quote with
         {
             Bid = bid, Ask = ask, Time = time,
-            High = Math.Max(w.Q.High, bid), Low = Math.Min(w.Q.Low, bid)
+            High = Math.Max(w.Quote.High, bid), Low = Math.Min(w.Quote.Low, bid)
         };
         var minute = Minute(time);
         var last = w.Bars.Count > 0 ? w.Bars[^1] : null;
@@ -157,7 +157,7 @@ public sealed class MarketSimulator
             if (w.Bars.Count > 60000)
                 w.Bars.RemoveRange(0, 10000);
         }
-        return w.Q;
+        return w.Quote;
     }
 
     public static long Minute(DateTime t) => (long)Math.Floor((Wire.Utc(t) - DateTime.UnixEpoch).TotalMinutes);

@@ -70,7 +70,7 @@ public sealed class TradingEngine
     public object Gate { get; } = new();
 
     private static DateTime Now => DateTime.UtcNow;
-    private static double R2(double v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+    private static double RoundMoney(double v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
     private static EnSideType Opposite(EnSideType s) => s == EnSideType.Buy ? EnSideType.Sell : EnSideType.Buy;
 
     public TradingEngine(SeedData seed, MarketSimulator market, EventBus bus)
@@ -346,7 +346,7 @@ public sealed class TradingEngine
             if (rate > 0)
                 m = prm.InitialMarginReferenceSymbolCalculationType == EnReferenceSymbolCalculationType.SYMBOLS ? m / rate : m * rate;
         }
-        return R2(m);
+        return RoundMoney(m);
     }
 
     private static double ClosingPrice(Position p, MarketSimulator.Quote q) => p.Side == EnSideType.Buy ? q.Bid : q.Ask;
@@ -357,8 +357,8 @@ public sealed class TradingEngine
         var s = Sym(p.SymbolId);
         var price = ClosingPrice(p, Q(p.SymbolId));
         var prm = Prm(a, p.SymbolId);
-        var closeCommission = R2(Commission(prm.CloseCommissionType, prm.CloseCommissionValue, s, p.Amount, price, p.Side));
-        var pl = R2(Gross(s, p.Side, p.OpenPrice, price, p.Amount) - closeCommission + p.Interest);
+        var closeCommission = RoundMoney(Commission(prm.CloseCommissionType, prm.CloseCommissionValue, s, p.Amount, price, p.Side));
+        var pl = RoundMoney(Gross(s, p.Side, p.OpenPrice, price, p.Amount) - closeCommission + p.Interest);
         var margin = Margin(a, p);
         var changed = pl != p.ProfitLoss || p.CurrentPrice != price || margin != p.UsedMargin;
         p.CurrentPrice = price;
@@ -379,17 +379,17 @@ public sealed class TradingEngine
             floating += p.ProfitLoss - p.OpenCommissionValue;
             used += p.UsedMargin;
         }
-        var equity = R2(a.Balance + a.Credit + floating);
-        used = R2(used);
+        var equity = RoundMoney(a.Balance + a.Credit + floating);
+        used = RoundMoney(used);
         return new AccountSummary
         {
             AccountId = a.Id,
-            Balance = R2(a.Balance),
-            FloatingProfitLoss = R2(floating),
+            Balance = RoundMoney(a.Balance),
+            FloatingProfitLoss = RoundMoney(floating),
             Equity = equity,
             UsedMargin = used,
-            FreeMargin = R2(equity - used),
-            MarginLevel = used > 0 ? R2(equity / used * 100) : 0,
+            FreeMargin = RoundMoney(equity - used),
+            MarginLevel = used > 0 ? RoundMoney(equity / used * 100) : 0,
             Credit = a.Credit
         };
     }
@@ -412,7 +412,7 @@ public sealed class TradingEngine
 
     private void BalanceOp(AccountRecord a, double amount, string comment, bool push)
     {
-        a.Balance = R2(a.Balance + amount);
+        a.Balance = RoundMoney(a.Balance + amount);
         AddHistory(a, new AccountHistory
         {
             AccountId = a.Id, Ticket = ++_ticket, Type = amount >= 0 ? EnHistoryType.Deposit : EnHistoryType.Withdrawal,
@@ -545,7 +545,7 @@ public sealed class TradingEngine
             Amount = amount, SymbolId = s.Id, SymbolName = s.Name, OpenPrice = price, Comment = comment,
             Status = EnPositionStatus.Open, SymbolDigits = s.Digits, LastUpdateTime = Now
         };
-        p.OpenCommissionValue = R2(Commission(prm.OpenCommissionType, prm.OpenCommissionValue, s, amount, price, side));
+        p.OpenCommissionValue = RoundMoney(Commission(prm.OpenCommissionType, prm.OpenCommissionValue, s, amount, price, side));
         Refresh(a, p);
         if (checkMargin)
         {
@@ -583,10 +583,10 @@ public sealed class TradingEngine
             amount = p.Amount;
         var full = amount >= p.Amount;
         var price = atPrice ?? ClosingPrice(p, Q(p.SymbolId));
-        var gross = R2(Gross(s, p.Side, p.OpenPrice, price, amount));
-        var closeCommission = R2(Commission(prm.CloseCommissionType, prm.CloseCommissionValue, s, amount, price, p.Side));
-        var openShare = full ? p.OpenCommissionValue : R2(p.OpenCommissionValue * amount / p.Amount);
-        a.Balance = R2(a.Balance + gross - closeCommission - openShare);
+        var gross = RoundMoney(Gross(s, p.Side, p.OpenPrice, price, amount));
+        var closeCommission = RoundMoney(Commission(prm.CloseCommissionType, prm.CloseCommissionValue, s, amount, price, p.Side));
+        var openShare = full ? p.OpenCommissionValue : RoundMoney(p.OpenCommissionValue * amount / p.Amount);
+        a.Balance = RoundMoney(a.Balance + gross - closeCommission - openShare);
 
         var ticket = new TicketId(++_ticket);
         var before = p.Amount;
@@ -600,7 +600,7 @@ public sealed class TradingEngine
         {
             AccountId = a.Id, Ticket = ticket.Value, Type = EnHistoryType.Close, DateTime = Now, SymbolId = p.SymbolId,
             SymbolName = p.SymbolName, Amount = amount, Side = p.Side, OpenTime = p.DateTime, OpenPrice = p.OpenPrice,
-            ClosePrice = price, StopLoss = p.StopLoss, TakeProfit = p.TakeProfit, Commission = R2(closeCommission + openShare),
+            ClosePrice = price, StopLoss = p.StopLoss, TakeProfit = p.TakeProfit, Commission = RoundMoney(closeCommission + openShare),
             Intereset = 0, ProfitLoss = gross, Comment = comment, Status = full ? "Closed" : "PartiallyClosed",
             OpenTicket = p.Id.Value, CloseTicket = ticket.Value, OpenPositionAmount = before, OpenPositionTime = p.DateTime,
             PositionOpenCommission = openShare
@@ -621,7 +621,7 @@ public sealed class TradingEngine
         else
         {
             p.Amount = Math.Round(before - amount, 8);
-            p.OpenCommissionValue = R2(p.OpenCommissionValue - openShare);
+            p.OpenCommissionValue = RoundMoney(p.OpenCommissionValue - openShare);
             if (sltp != null && sltp.Amount > p.Amount)
             {
                 sltp.Amount = p.Amount;
