@@ -284,16 +284,16 @@ namespace GARVARIA.UI.Chart.Drawing
                     var tlP2 = new Point(tlX2, tlY2);
                     // A wide, faint pen is drawn first and the thin line over it, which gives a
                     // glow around the preview.
-                    var tlP0 = new Pen(new SolidColorBrush(Color.FromArgb(60, 220, 38, 38)), 6.0) { LineCap = PenLineCap.Round };
-                    ctx.DrawLine(tlP0, tlP1, tlP2);
-                    var tlP1G = new Pen(new SolidColorBrush(Color.FromArgb(160, 220, 38, 38)), 1.5) { LineCap = PenLineCap.Round };
-                    ctx.DrawLine(tlP1G, tlP1, tlP2);
-                    var tlB = new SolidColorBrush(Color.FromArgb(220, 220, 38, 38));
-                    var tlPn = new Pen(tlB, 1.2);
+                    var glowPen = new Pen(new SolidColorBrush(Color.FromArgb(60, 220, 38, 38)), 6.0) { LineCap = PenLineCap.Round };
+                    ctx.DrawLine(glowPen, tlP1, tlP2);
+                    var linePen = new Pen(new SolidColorBrush(Color.FromArgb(160, 220, 38, 38)), 1.5) { LineCap = PenLineCap.Round };
+                    ctx.DrawLine(linePen, tlP1, tlP2);
+                    var anchorBrush = new SolidColorBrush(Color.FromArgb(220, 220, 38, 38));
+                    var ringPen = new Pen(anchorBrush, 1.2);
                     // The filled dot marks the fixed anchor and the hollow ring marks the end
                     // still following the cursor.
-                    ctx.DrawEllipse(tlB, null, tlP1, 4, 4);
-                    ctx.DrawEllipse(null, tlPn, tlP2, 4, 4);
+                    ctx.DrawEllipse(anchorBrush, null, tlP1, 4, 4);
+                    ctx.DrawEllipse(null, ringPen, tlP2, 4, 4);
                 }
                     break;
 
