@@ -799,7 +799,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             {
                 AccountId = SessionContextManager.Instance.AccountId,
                 PositionId = position.Ticket,
-                Amount = double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var volume) ? volume : 0.0,
+                Amount = ParseVolume(position.Volume),
                 Comment = comment
             };
 
@@ -882,7 +882,7 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
             {
                 AccountId = SessionContextManager.Instance.AccountId,
                 PositionId = position.Ticket,
-                Amount = double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var volume) ? volume : 0.0,
+                Amount = ParseVolume(position.Volume),
                 Comment = comment
             };
 
