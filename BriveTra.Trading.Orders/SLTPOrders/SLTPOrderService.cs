@@ -266,8 +266,8 @@ namespace BriveTra.Trading.Orders.SLTPOrders
                         guardedPosition, positionId, amount, stopLoss, takeProfit, cancellationToken
                     );
 
-                    // The placeholder result wins only when the full fallback (create plus
-                    // placeholder removal) succeeded.
+                    // The placeholder result wins when the full fallback (create plus placeholder
+                    // removal) succeeded, or when its order could be neither stripped nor deleted.
                     return placeholderOrder ?? parsed;
                 }
 
@@ -313,8 +313,9 @@ namespace BriveTra.Trading.Orders.SLTPOrders
         /// If the placeholder cannot be removed, the created order is deleted again.
         /// </para>
         /// <para>
-        /// Returns <see langword="null"/> whenever this fallback does not succeed, so the
-        /// original rejection propagates unchanged.
+        /// Returns <see langword="null"/> whenever this fallback does not succeed and leaves no
+        /// order, so the original rejection propagates unchanged; an order that could be neither
+        /// stripped nor deleted comes back as a failure carrying that order.
         /// </para>
         /// </remarks>
         private async Task<ApiResponse<SLTPOrder>> TryCreateStopLossOnlyViaPlaceholderAsync(
@@ -421,20 +422,30 @@ namespace BriveTra.Trading.Orders.SLTPOrders
             _logger.Warning(
                 $"Failed to strip placeholder TP from SL/TP order {created.Id} — deleting it again."
             );
-            // DeleteOrderAsync catches its own errors and reports failure in its response, which
-            // is not checked; if the delete fails, the order carrying the placeholder take-profit
-            // can stay on the server.
+            // DeleteOrderAsync catches its own errors and reports failure in its response; if the
+            // delete fails, the order carrying the placeholder take-profit stays on the server and
+            // the caller is told so, with that order.
             try
             {
-                await DeleteOrderAsync(created.Id, cancellationToken);
+                ApiResponse<bool> deleted = await DeleteOrderAsync(created.Id, cancellationToken);
+                if (!deleted.Success)
+                {
+                    return new ApiResponse<SLTPOrder>
+                    {
+                        Success = false,
+                        Data = created,
+                        Message = $"SL/TP order {created.Id} was created, but its placeholder take-profit {placeholderTakeProfit} " +
+                                  $"could not be removed and the order could not be deleted: {deleted.Message}"
+                    };
+                }
             }
             catch (Exception ex)
             {
                 _logger.Error($"Failed to delete placeholder SL/TP order {created.Id}.", ex);
             }
 
-            // Returning null on cleanup makes the caller report the first rejection, although a
-            // second create was attempted.
+            // Returning null after the cleanup delete makes the caller report the first rejection,
+            // although a second create was attempted.
             return null;
         }
 

@@ -584,8 +584,8 @@ public partial class StockChart : Control
                   double bgW = hoverText.Width + padX * 2;
                   double bgH = hoverText.Height + padY * 2;
                   // The tooltip is centred on the pointer but kept two pixels inside the chart
-                  // edges.
-                  double bgX = Math.Clamp(_hoveredPointerPos.X - bgW / 2, chartRect.Left + 2, chartRect.Right - bgW - 2);
+                  // edges; one wider than the chart starts at its left edge.
+                  double bgX = Math.Clamp(_hoveredPointerPos.X - bgW / 2, chartRect.Left + 2, Math.Max(chartRect.Left + 2, chartRect.Right - bgW - 2));
                   double bgY = y - bgH - 4;
                   // When there is no room above the line, the tooltip flips below it.
                   if (bgY < chartRect.Top + 2) bgY = y + 4;

@@ -509,7 +509,7 @@ namespace GARVARIA.UI.Chart.Drawing
                         return true;
                     }
 
-                    d.IsSelected = true;
+                    foreach (var other in _drawings) other.IsSelected = other == d;
                     _selectedDrawing = d;
                     DrawingSelected?.Invoke(_selectedDrawing);
                     _isDragging = true;

@@ -103,6 +103,28 @@ public class StockChartTests
     }
 
     [AvaloniaFact]
+    public void Plain_click_after_a_ctrl_click_selection_selects_only_the_clicked_drawing()
+    {
+        var (window, chart) = Open();
+        var manager = chart.DrawingManager;
+        foreach (var price in new[] { 1.095, 1.100, 1.105 })
+        {
+            manager.SetMode(ChartDrawingMode.HorizontalLine);
+            Click(window, At(chart, 150, price));
+        }
+        Click(window, At(chart, 120, 1.0975));
+        window.MouseDown(At(chart, 150, 1.095), MouseButton.Left, RawInputModifiers.Control);
+        window.MouseUp(At(chart, 150, 1.095), MouseButton.Left, RawInputModifiers.Control);
+        window.MouseDown(At(chart, 150, 1.100), MouseButton.Left, RawInputModifiers.Control);
+        window.MouseUp(At(chart, 150, 1.100), MouseButton.Left, RawInputModifiers.Control);
+        Click(window, At(chart, 150, 1.105));
+
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        Assert.Equal(2, manager.Drawings.Count);
+        Assert.DoesNotContain(manager.Drawings, d => d.IsSelected);
+    }
+
+    [AvaloniaFact]
     public void Advanced_tool_is_resized_by_its_handle_unless_locked()
     {
         var (window, chart) = Open();
@@ -153,6 +175,22 @@ public class StockChartTests
         window.MouseUp(At(chart, 150, 1.098), MouseButton.Left);
         Assert.Equal(PositionOverlayLineType.StopLoss, completed.Value.Type);
         Assert.Equal(1.098, completed.Value.Price, OnePixel(chart));
+    }
+
+    [AvaloniaFact]
+    public void Hovered_take_profit_tooltip_wider_than_a_narrow_chart_still_renders()
+    {
+        var chart = new StockChart();
+        var window = new Window { Width = 200, Height = 300, Content = chart };
+        window.Show();
+        chart.SetCandles(Series(200));
+        chart.SetPositionLines([new PositionOverlayLine { Ticket = new TicketId(7), LineType = PositionOverlayLineType.TakeProfit, Price = 1.105, IsBuy = true }]);
+        chart.PositionLineHoverInfoProvider = (ticket, _, _) => $"Take profit #{ticket}: +1234567 points";
+        Render();
+
+        window.MouseMove(new Point(60, chart.Viewport.PriceToY(1.105, 300 - 22)));
+        Render();
+        Assert.True(chart.IsVisible);
     }
 
     [AvaloniaFact]

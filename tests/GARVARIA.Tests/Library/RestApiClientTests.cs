@@ -3,12 +3,17 @@ using System.Net.Sockets;
 using System.Text;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Market.Symbols;
+using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Http;
 using BriveTra.Infrastructure.Http.Configuration;
+using BriveTra.Trading.Orders.SLTPOrders;
+using BriveTra.Trading.Positions;
+using BriveTra.Trading.Symbols;
 
 namespace GARVARIA.Tests.Library;
 
+[Collection("Singletons")]
 public class RestApiClientTests : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -16,6 +21,7 @@ public class RestApiClientTests : IDisposable
     private readonly List<(string? Auth, string Body)> _requests = new();
     private int _status = 200;
     private string _reply = "{}";
+    private readonly Queue<(int Status, string Reply)> _replies = new();
 
     public RestApiClientTests()
     {
@@ -47,8 +53,9 @@ public class RestApiClientTests : IDisposable
                 string body = await reader.ReadToEndAsync();
                 lock (_requests) _requests.Add((ctx.Request.Headers["Authorization"], body));
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(_reply);
-            ctx.Response.StatusCode = _status;
+            var (status, reply) = _replies.TryDequeue(out var next) ? next : (_status, _reply);
+            byte[] bytes = Encoding.UTF8.GetBytes(reply);
+            ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json";
             await ctx.Response.OutputStream.WriteAsync(bytes);
             ctx.Response.Close();
@@ -106,5 +113,33 @@ public class RestApiClientTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, result.StatusCode);
         Assert.Equal("{\"error\":\"SL required\"}", result.RawContent);
         Assert.Null(result.Data);
+    }
+
+    [Fact]
+    public async Task StopLossOnlyFallback_WhoseOrderCanBeNeitherStrippedNorDeleted_ReturnsThatOrder()
+    {
+        var symbolId = new SymbolId(9105);
+        SymbolRepository.Instance.AddOrUpdate(new Symbol { Id = symbolId, Name = "SLTPTEST", TradeMode = EnTradeMode.Full });
+        try
+        {
+            var positions = new PositionRepository();
+            positions.Add(new Position { Id = new TicketId(7), SymbolId = symbolId, Side = EnSideType.Buy, OpenPrice = 1.1, SymbolDigits = 5, Amount = 1 });
+            var service = new SLTPOrderService(_client, new SLTPOrderRepository(), positions, SymbolRepository.Instance);
+            _replies.Enqueue((400, "{\"error\":\"TP required\"}"));                                   // SL-only create
+            _replies.Enqueue((200, "{\"id\":41,\"positionId\":7,\"symbolId\":9105,\"stopLoss\":1.09,\"takeProfit\":1.155,\"amount\":1}"));
+            _replies.Enqueue((400, "{}"));                                                            // placeholder removal
+            _replies.Enqueue((400, "{}"));                                                            // cleanup delete
+
+            var result = await service.CreateOrderAsync(new TicketId(7), 1, stopLoss: 1.09);
+
+            Assert.Equal(4, _requests.Count);
+            Assert.False(result.Success);
+            Assert.Equal(41UL, result.Data.Id.Value);
+            Assert.Contains("placeholder take-profit 1.155", result.Message);
+        }
+        finally
+        {
+            SymbolRepository.Instance.Remove(symbolId);
+        }
     }
 }
